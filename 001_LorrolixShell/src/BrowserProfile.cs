@@ -270,7 +270,7 @@ internal static class ProfileCatalog
     }
 
     /// <summary>Opens the browser as another profile; it and this one stay independent.</summary>
-    internal static void Launch(BrowserProfile profile, bool activateExisting = false)
+    internal static void Launch(BrowserProfile profile, bool activateExisting = false, bool privateWindow = false)
     {
         // Default has no catalog entry and is always allowed.
         if (profile.Id is not null && Read().All(entry => entry.Id != profile.Id))
@@ -290,6 +290,10 @@ internal static class ProfileCatalog
         if (activateExisting)
         {
             startInfo.ArgumentList.Add("--lorrolix-task=activate-profile");
+        }
+        else if (privateWindow)
+        {
+            startInfo.ArgumentList.Add("--lorrolix-task=new-private-window");
         }
         // Disposing only releases this handle. The new process keeps running.
         using var started = System.Diagnostics.Process.Start(startInfo) ??

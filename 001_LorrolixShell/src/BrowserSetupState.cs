@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Lorrolix.Shell;
 
 /// <summary>User-owned profile completion marker. It lives inside the profile root, beside the

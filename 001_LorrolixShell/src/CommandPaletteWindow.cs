@@ -27,6 +27,55 @@ internal class CommandPaletteWindow : EverydayToolWindow {
    int refreshVersion;
    string displayedQuery, displayedSource;
    Border preview;
+
+   /// <summary>
+   /// Searches entries as the person types (after a short pause), optionally within one source,
+   /// and runs the chosen entry with execute. authorized is asked before every search and run; the
+   /// palette closes once it says no. With showPreview, the selected entry is described on the
+   /// right.
+   /// </summary>
+   internal CommandPaletteWindow(Window owner, IReadOnlyList<LocalSearchItem> entries, Func<bool> authorized,
+      Func<LocalSearchItem, Task> execute, bool showPreview = true) : base(owner, "Command palette", 820, 560) {
+      this.entries = entries;
+      this.authorized = authorized;
+      this.execute = execute;
+      query = Named(Input("Search commands, tabs, settings, bookmarks and history", 200), "PaletteQuery");
+      query.Margin = new(0, 0, 0, 10);
+      Body.Children.Add(DockTop(query));
+      var sources = new WrapPanel { Margin = new(0, 0, 0, 8) };
+      foreach (var name in new string[] { null }.Concat(order)) {
+         var chip = new RadioButton { Content = name ?? "All", GroupName = "PaletteSource", IsChecked = name is null };
+         chip.Checked += (_, _) => { source = name; Refresh(); };
+         sources.Children.Add(chip);
+      }
+      Body.Children.Add(DockTop(sources));
+      status = ChromeLabel("");
+      DockPanel.SetDock(status, Dock.Bottom);
+      Body.Children.Add(status);
+      if (showPreview) {
+         preview = new Border { Width = 250, Padding = new(16), Margin = new(12, 0, 0, 0), CornerRadius = new(12) };
+         preview.SetResourceReference(Border.BackgroundProperty, "ChromeInput");
+         DockPanel.SetDock(preview, Dock.Right);
+         Body.Children.Add(preview);
+      }
+      results = Named(new ListBox { DisplayMemberPath = nameof(LocalSearchItem.DisplayTitle) }, "PaletteResults");
+      results.SelectionChanged += (_, _) => ShowPreview(results.SelectedItem as LocalSearchItem);
+      results.MouseDoubleClick += (_, _) => _ = RunSelectedAsync();
+      Body.Children.Add(results);
+      debounce = new DispatcherTimer(DispatcherPriority.Input, Dispatcher) { Interval = TimeSpan.FromMilliseconds(120) };
+      debounce.Tick += (_, _) => { debounce.Stop(); Refresh(); };
+      query.TextChanged += (_, _) => { debounce.Stop(); debounce.Start(); };
+      query.PreviewKeyDown += (_, e) => {
+         if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; _ = RunSelectedAsync(); }
+         else if (e.Key is System.Windows.Input.Key.Down or System.Windows.Input.Key.Up && results.Items.Count > 0) {
+            e.Handled = true;
+            results.SelectedIndex = Math.Clamp(results.SelectedIndex + (e.Key == System.Windows.Input.Key.Down ? 1 : -1), 0, results.Items.Count - 1);
+            results.ScrollIntoView(results.SelectedItem);
+         }
+      };
+      Loaded += (_, _) => { query.Focus(); Refresh(); };
+      Closed += (_, _) => debounce.Stop();
+   }
    internal bool SuppressReturnFocus { get; private set; }
    internal void CloseForOwnerChange() { SuppressReturnFocus = true; if (!retired) Close(); }
    /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using CefSharp;
 
 namespace Lorrolix.Shell;
@@ -17,6 +18,12 @@ internal sealed class DownloadService : IDisposable {
 
   public event Action? Changed;
   internal event Action<DownloadSnapshot>? Completed;
+  /// <summary>
+  /// Raised by ShowPanel for every browser window; the window the person is using (the active one)
+  /// opens its downloads panel.
+  /// </summary>
+  internal event Action? PanelRequested;
+  internal void ShowPanel() => PanelRequested?.Invoke();
 
   internal void RoutingFeedback(DownloadIdentity id, string message) {
     lock (gate) if (items.TryGetValue(id, out DownloadSnapshot snapshot)) items[id] = snapshot with { ControlFeedback = message };

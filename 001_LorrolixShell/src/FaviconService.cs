@@ -170,7 +170,12 @@ internal sealed class FaviconService : IDisposable
         Changed?.Invoke();
     }
 
-    public ImageSource GetCached(string address, bool isPrivate = false, string? privateScope = null)
+    /// <summary>
+    /// Without synchronousPreference, an ordinary miss also starts a background read of the disk
+    /// cache, so a later call (after Changed) finds the icon.
+    /// </summary>
+    public ImageSource GetCached(string address, bool isPrivate = false, string? privateScope = null,
+        bool synchronousPreference = true)
     {
         if (IsInternalAddress(address)) return LorrolixIcon;
         var origin = Origin(address);
@@ -184,6 +189,7 @@ internal sealed class FaviconService : IDisposable
                 cache[key] = (found.Icon, ++access);
                 return found.Icon;
             }
+        if (!synchronousPreference && !isPrivate) _ = PrimeCacheAsync([address]);
         return GlobeIcon;
     }
 

@@ -42,6 +42,66 @@ namespace Lorrolix.Shell
         protected override bool UsesInstallerFrame { get { return false; } }
 
         /// <summary>
+        /// The player floats above other windows. Playback buttons and the volume panel send their
+        /// command to the source tab; a right-click on the picture opens the poster menu.
+        /// </summary>
+        internal FloatingVideoWindow(MainWindow owner, Action<MusicPlaybackAction, double?> command, Action posterMenu, bool isPrivate)
+            : base(owner, "Lorrolix - Floating video")
+        {
+            this.command = command;
+            Width = 560; Height = 390; MinWidth = 280; MinHeight = 200;
+            Topmost = true;
+            WindowStyle = WindowStyle.None;
+            ResizeMode = ResizeMode.CanResize;
+            normalChrome = new WindowChrome { CaptionHeight = 0, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0), CornerRadius = new CornerRadius(0) };
+            WindowChrome.SetWindowChrome(this, normalChrome);
+            SourceInitialized += (_, _) => InstallerToolChrome.RoundedDarkFrame(this);
+
+            picture = new Image { Stretch = Stretch.Uniform };
+            heading = new TextBlock { Text = isPrivate ? "Private video" : "Floating video", Foreground = Brushes.White, FontSize = 12, Margin = new Thickness(12, 8, 48, 0), VerticalAlignment = VerticalAlignment.Top, TextTrimming = TextTrimming.CharacterEllipsis, IsHitTestVisible = false };
+            status = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(24), IsHitTestVisible = false };
+            AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+            toggle = IconButton("Play", "M8 4l12 8-12 8z", (_, _) => command(MusicPlaybackAction.Toggle, null));
+            next = IconButton("Next video", "M6 6l9 6-9 6z M18 6v12", (_, _) => command(MusicPlaybackAction.Next, null));
+            speaker = IconButton("Volume", "M4 9h4l5-4v14l-5-4H4z M16 8q6 4 0 8", (_, _) =>
+                volumePanel!.Visibility = volumePanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible);
+            quieter = IconButton("Quieter", "M5 12h14", (_, _) => command(MusicPlaybackAction.Volume, Math.Max(0, volume!.Value - 0.1)));
+            louder = IconButton("Louder", "M5 12h14 M12 5v14", (_, _) => command(MusicPlaybackAction.Volume, Math.Min(1, volume!.Value + 0.1)));
+            expand = IconButton("Full screen", "M4 9V4h5 M15 4h5v5 M20 15v5h-5 M9 20H4v-5", (_, _) => SetVideoOnly(true));
+            restore = IconButton("Exit full screen", "M9 4v5H4 M20 9h-5V4 M15 20v-5h5 M4 15h5v5", (_, _) => SetVideoOnly(false));
+            restore.HorizontalAlignment = HorizontalAlignment.Right;
+            restore.VerticalAlignment = VerticalAlignment.Top;
+            restore.Visibility = Visibility.Collapsed;
+            volume = new Slider { Minimum = 0, Maximum = 1, Width = 110, VerticalAlignment = VerticalAlignment.Center };
+            AutomationProperties.SetName(volume, "Volume");
+            volume.ValueChanged += (_, e) => { if (!updating) command(MusicPlaybackAction.Volume, e.NewValue); };
+            var volumeRow = new StackPanel { Orientation = Orientation.Horizontal };
+            volumeRow.Children.Add(quieter); volumeRow.Children.Add(volume); volumeRow.Children.Add(louder);
+            volumePanel = new Border { Child = volumeRow, CornerRadius = new CornerRadius(17), Background = new SolidColorBrush(Color.FromArgb(150, 18, 18, 18)), Margin = new Thickness(6, 0, 0, 0), Visibility = Visibility.Collapsed };
+            var controls = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 10) };
+            controls.Children.Add(toggle); controls.Children.Add(next); controls.Children.Add(speaker); controls.Children.Add(volumePanel); controls.Children.Add(expand);
+            playbackControls = controls;
+
+            var stage = new Grid { Background = Brushes.Black };
+            stage.Children.Add(picture);
+            stage.Children.Add(heading);
+            stage.Children.Add(status);
+            stage.Children.Add(controls);
+            stage.Children.Add(restore);
+            stage.MouseLeftButtonDown += MoveVideo;
+            stage.MouseRightButtonUp += (_, e) => { e.Handled = true; posterMenu(); };
+            frame = new Border { Child = stage, BorderThickness = new Thickness(1) };
+            frame.SetResourceReference(Border.BorderBrushProperty, "ChromeDivider");
+            Content = frame;
+            // In full screen the exit button shows for three seconds, then Escape, F11 or a
+            // double-click leave.
+            exitHintTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            exitHintTimer.Tick += (_, _) => { exitHintTimer.Stop(); restore.Visibility = Visibility.Collapsed; };
+            NativeToolAccessibility.Attach(this, frame, toggle);
+            Closed += (_, _) => exitHintTimer.Stop();
+        }
+
+        /// <summary>
         /// Builds a 34 by 34 round icon button whose tooltip and automation name are both the given
         /// name.
         /// </summary>

@@ -8,9 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace Lorrolix.Shell;
 
-internal sealed record ShortcutAsset(string Id, string Kind, int Width, int Height, double Duration,
-    long Bytes, string CoverFile, string? ClipFile = null);
-
 internal sealed record ShortcutImportOptions(double Start = 0, double Duration = 10, double Poster = 0);
 
 internal sealed class HomeShortcutStore

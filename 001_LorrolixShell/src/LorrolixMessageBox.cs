@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -74,6 +75,47 @@ internal static class LorrolixMessageBox
         {
             CrashLog.Write("Styled message could not be shown", ex);
             return MessageBox.Show(lorrolixOwner, safeText, safeCaption, button, icon, defaultResult, options);
+        }
+    }
+
+    /// <summary>A question owned by a tool window, with the caption first. Wait keeps the caller waiting for the answer.</summary>
+    internal static MessageBoxResult Owned(Window owner, string caption, string text, MessageBoxButton button,
+        MessageBoxImage icon, MessageBoxResult defaultResult, MessageBoxPlacement placement)
+        => Show(owner, text, caption, button, icon, defaultResult);
+
+    /// <summary>
+    /// Asks first: confirm returns the change to make, or null when the person declined or the
+    /// subject changed meanwhile. The change runs off the UI thread; done is then told of its
+    /// failure, or of null when it went through.
+    /// </summary>
+    internal static async Task TakeConfirmed(Func<Action?> confirm, Action<Exception?> done)
+    {
+        if (confirm() is not { } change) return;
+        Exception? failure = null;
+        try { await Task.Run(change); }
+        catch (Exception error) when (error is IOException or InvalidOperationException or ArgumentException or UnauthorizedAccessException)
+        {
+            failure = error;
+            CrashLog.Write("Confirmed change failed", error);
+        }
+        done(failure);
+    }
+
+    /// <summary>
+    /// A Yes/No question asked after the current input has been handled, so it never opens inside
+    /// another handler. True only for Yes; a dialog that can't be shown counts as No.
+    /// </summary>
+    internal static async Task<bool> ShowConfirmationAsyncSafely(Window owner, string caption, string text)
+    {
+        try
+        {
+            return await owner.Dispatcher.InvokeAsync(() => Show(owner, text, caption, MessageBoxButton.YesNo,
+                MessageBoxImage.Question, MessageBoxResult.No)) == MessageBoxResult.Yes;
+        }
+        catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            CrashLog.Write("Confirmation could not be shown", error);
+            return false;
         }
     }
 
@@ -250,7 +292,7 @@ internal sealed class LorrolixDialogWindow : LorrolixStyledWindow
             BorderThickness = new Thickness(1),
         });
         // Round caps turn the tiny 0.1-unit segments into the dots of the "?", "!" and "i" glyphs.
-        grid.Children.Add(new Path
+        grid.Children.Add(new System.Windows.Shapes.Path
         {
             Data = Geometry.Parse(geometry),
             Stroke = icon switch

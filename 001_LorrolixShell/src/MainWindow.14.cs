@@ -41,7 +41,7 @@ public partial class MainWindow
             // Private and unusable tabs are excluded, as is every tab past the 100th capture. Each
             // exclusion is counted for the summary.
             if (tab.IsPrivate || !CanUseWorkspaceTab(tab) || captured.Count >= 100) { excluded++; continue; }
-            if (!Protection.WorkspaceStore.TryNormalizeAddress(RecoveryAddress(tab), out var normalized)) { excluded++; continue; }
+            if (!WorkspaceStore.TryNormalizeAddress(RecoveryAddress(tab), out var normalized)) { excluded++; continue; }
             // This maps each tab to its position in the saved list, not in tabs. Active and split
             // indexes therefore stay valid after earlier tabs are excluded.
             captureIndexes[tab] = captured.Count;
@@ -62,16 +62,16 @@ public partial class MainWindow
         // give 0.6. A zero right width falls back to .5, and the result is then clamped to .1 to
         // .9.
         double ratio = leftWidth + rightWidth > 0 && rightWidth > 0 ? leftWidth / (leftWidth + rightWidth) : .5;
-        var workspace = Protection.WorkspaceStore.Validate(new(Guid.NewGuid().ToString("N"), name, DateTimeOffset.UtcNow, captured.AsReadOnly(), active, left, right, Math.Clamp(ratio, .1, .9), verticalSidebarOpen));
+        var workspace = WorkspaceStore.Validate(new(Guid.NewGuid().ToString("N"), name, DateTimeOffset.UtcNow, captured.AsReadOnly(), active, left, right, Math.Clamp(ratio, .1, .9), verticalSidebarOpen));
         return (workspace, excluded == 0 ? "All eligible website tabs were captured." : $"Excluded {excluded} private, local, authentication, unavailable or excess tabs. Saved {captured.Count} website tabs.");
     }
-    internal async Task<string> RestoreNamedWorkspaceAsync(Protection.SavedWorkspace saved, bool newWindow, CancellationToken cancellationToken)
+    internal async Task<string> RestoreNamedWorkspaceAsync(SavedWorkspace saved, bool newWindow, CancellationToken cancellationToken)
     {
         Dispatcher.VerifyAccess();
         if (!CanAccessSavedWorkspaces) throw new InvalidOperationException("Workspaces are available from normal browsing only.");
         if (workspaceRestoreRunning) throw new InvalidOperationException("A workspace is already opening.");
         // Saved input is validated again before any tab is created.
-        var workspace = Protection.WorkspaceStore.Validate(saved);
+        var workspace = WorkspaceStore.Validate(saved);
         // The restore stops when either the caller cancels or this window's workspace lifetime
         // ends.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, workspaceLifetime.Token);

@@ -68,6 +68,13 @@ public partial class MainWindow : Window, IPageNotesController
         internal CancellationTokenSource? Asking;
         internal TaskCompletionSource<bool>? Confirm;
         internal string ConfirmId;
+        /// <summary>The agent this view asks; empty asks the default one.</summary>
+        internal string Provider = "";
+        /// <summary>The replies under way, by the page they read and whether they may act on it.</summary>
+        internal readonly HashSet<(string Page, bool Act)> Runs = [];
+
+        /// <summary>Ends a reply's run; true when it was still counted, so the watch state changed.</summary>
+        internal bool ReleaseRun(string page, bool act) => Runs.Remove((page, act));
 
         public HuntingView(string documentId)
         {

@@ -93,7 +93,7 @@ public partial class MainWindow : Window, IPageNotesController
         noticeCard.BeginAnimation(UIElement.OpacityProperty, fade);
     }
 
-    private void PageFullscreenChanged(BrowserTab tab, ChromiumWebBrowser? browser, bool on)
+    internal void PageFullscreenChanged(BrowserTab tab, ChromiumWebBrowser? browser, bool on)
     {
         if (closed || !IsCurrentBrowser(tab, browser)) return;
         if (on)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers;
 using System.Net.Http;
 using System.Runtime.CompilerServices;

@@ -56,7 +56,7 @@ internal sealed class PageDocumentCoordinator
             }
 
             // Every commit gets a fresh document id, even when the address repeats.
-            var identity = new PageIdentity(sessionId, Guid.NewGuid().ToString("N"), address!);
+            var identity = new PageIdentity(sessionId, Guid.NewGuid().ToString("N"), address!) { HasDocument = true };
             pages[sessionId] = (identity, navigationVersion);
             return identity;
         }
@@ -83,6 +83,31 @@ internal sealed class PageDocumentCoordinator
             else
                 pages.Remove(sessionId);
         }
+    }
+
+    /// <summary>
+    /// Registers a page the shell shows itself under key, with no owner, and returns its fresh
+    /// identity. It stays current until the key is set again or invalidated.
+    /// </summary>
+    internal PageIdentity Set(string key, string address)
+    {
+        lock (gate)
+        {
+            var identity = new PageIdentity(key, Guid.NewGuid().ToString("N"), address) { HasDocument = true };
+            pages[key] = (identity, 0);
+            return identity;
+        }
+    }
+
+    /// <summary>Drops every session attached under owner, with its page, when that browser goes away.</summary>
+    internal void Forget(string owner)
+    {
+        lock (gate)
+            foreach (var session in owners.Where(entry => entry.Value == owner).Select(entry => entry.Key).ToArray())
+            {
+                owners.Remove(session);
+                pages.Remove(session);
+            }
     }
 
     internal void Invalidate(string sessionId, string? owner = null)

@@ -3,7 +3,14 @@ using System.Collections.Generic;
 
 namespace Lorrolix.Shell;
 
-internal sealed record PageIdentity(string SessionId, string DocumentId, string Address);
+internal sealed record PageIdentity(string SessionId, string DocumentId, string Address)
+{
+	internal string Url => Address;
+	/// <summary>True for a document the browser committed or the shell registered; false for an identity made up elsewhere.</summary>
+	internal bool HasDocument { get; init; }
+	/// <summary>True while a dialog or sign-in prompt of the page waits for the person.</summary>
+	internal bool HasBlockingUi { get; init; }
+}
 
 /// <summary>
 /// StartOffset is nullable, so an anchor can hold the quote and its context without a position.

@@ -306,6 +306,24 @@ internal sealed class PageScriptBridge : IDisposable
         Deliver(e.ExecutionContextId, e.Payload);
     }
 
+    /// <summary>
+    /// While the bridge carries the page's messages, one that still arrives through CefSharp's
+    /// channel is delivered the same way and claimed, so every message takes one path. Before the
+    /// bridge has started, or after it is disposed, nothing is claimed.
+    /// </summary>
+    internal bool TryHandle(JavascriptMessageReceivedEventArgs e)
+    {
+        lock (gate)
+        {
+            if (disposed || client is null)
+            {
+                return false;
+            }
+        }
+        received(e.Frame.IsMain ? e.Frame.Url : string.Empty, e.Frame.IsMain, e.Message);
+        return true;
+    }
+
     private void Deliver(int contextId, string payload)
     {
         string url;

@@ -174,6 +174,22 @@ internal sealed class PhoneHandoffWindow : Window
 		}
 	}
 
+	/// <summary>
+	/// Called when the shared tab's address changes. The code shows one exact page, so once the tab
+	/// has moved to another document the window closes rather than show a stale link.
+	/// </summary>
+	internal void RefreshPreview(string address)
+	{
+		if (!closed && !stillCurrent()) Close();
+	}
+
+	/// <summary>Drops the generated code and stops work still running for it; called once the window has closed.</summary>
+	internal void DisposeCapture()
+	{
+		++operationRevision; png = null; modules = 0; qrImage.Source = null;
+		lifetime.Cancel();
+	}
+
 	private bool IsOperationCurrent(long revision)
 	{
 		if (closed || revision != operationRevision || !stillCurrent()) return false;

@@ -8,7 +8,7 @@ internal abstract class ProfileExperienceWindow : NativeBookmarkWindow
 	private readonly MainWindow shell;
 	private readonly System.Windows.Threading.DispatcherTimer privacyTimer;
 	private bool retired;
-	protected readonly System.Windows.Controls.StackPanel Fields;
+	protected readonly System.Windows.Controls.StackPanel Fields = new() { Margin = new System.Windows.Thickness(24) };
 	protected readonly System.Windows.Controls.TextBlock Status;
 
 	/// <summary>

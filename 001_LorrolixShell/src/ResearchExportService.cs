@@ -76,6 +76,23 @@ internal static class ResearchExportService
         return text;
     }
 
+    /// <summary>The export text of document in format, as Render makes it.</summary>
+    internal static string Export(ResearchExportDocument document, ResearchExportFormat format) => Render(document, format);
+
+    /// <summary>
+    /// The title as the export uses it: control characters removed, trimmed and cut to 200
+    /// characters; the prepared document's own title when the text is blank.
+    /// </summary>
+    internal static string PreparedTitle(string? text, ResearchExportDocument prepared)
+    {
+        var title = new string((text ?? "").Where(character => !char.IsControl(character)).ToArray()).Trim();
+        return title.Length == 0 ? prepared.Title : title.Length > 200 ? title[..200] : title;
+    }
+
+    /// <summary>Writes the export of document to output as UTF-8.</summary>
+    internal static void Save(ResearchExportDocument document, Stream output, ResearchExportFormat format) =>
+        output.Write(Encoding.UTF8.GetBytes(Render(document, format)));
+
     internal static async Task ExportAsync(string text, string destination, bool overwrite, Func<bool> current, CancellationToken token)
     {
         byte[] bytes = Encoding.UTF8.GetBytes(text);

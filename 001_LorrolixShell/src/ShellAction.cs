@@ -43,4 +43,9 @@ public enum ShellAction
     BookmarkPage,
     BookmarkAllTabs,
     SystemMenu,
+    Readability,
+    NextMatch,
+    PreviousMatch,
+    FocusNextPane,
+    FocusPreviousPane,
 }

@@ -5,4 +5,4 @@ namespace Lorrolix.Shell;
 
 // Hash-addressed local covers used by shortcut outlines. Files resolve only beneath the Mod asset
 // store and have a hard schema/count/byte ceiling; a missing or altered cover reverts to a square.
-internal sealed record ShortcutAsset(string Id, string Kind, string CoverFile, int Width, int Height, long Bytes, double Duration, bool CarriesAlpha);
+internal sealed record ShortcutAsset(string Id, string Kind, int Width, int Height, double Duration, long Bytes, string CoverFile, string? ClipFile = null);

@@ -11,6 +11,10 @@ namespace Lorrolix.Shell;
 internal class StudyToolWindow : Window
 {
     private readonly DockPanel footer;
+    private readonly StackPanel header;
+    private readonly FrameworkElement titleBar, backdrop;
+    private readonly Border card;
+    private string? interaction;
     internal bool Retired { get; private set; }
 
     internal Button FooterAction(Button button)
@@ -64,7 +68,7 @@ internal class StudyToolWindow : Window
         var root = new DockPanel { Margin = new Thickness(36, 4, 34, 26) };
         // Description is a fixed header; the action row stays pinned at the bottom
         // even when the dialog's content grows taller than the window.
-        var header = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
+        header = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
         var heading = Label(title, 28);
         heading.FontFamily = LorrolixStyledWindow.Display;
         heading.FontWeight = FontWeights.SemiBold;
@@ -91,7 +95,7 @@ internal class StudyToolWindow : Window
         DockPanel.SetDock(footer, Dock.Bottom);
         root.Children.Add(footer);
         // Everything between description and actions scrolls together.
-        root.Children.Add(new Border
+        root.Children.Add(card = new Border
         {
             Padding = new Thickness(20, 18, 14, 10),  // 14 keeps content clear of the 8px scroll bar
             CornerRadius = new CornerRadius(14),
@@ -101,13 +105,13 @@ internal class StudyToolWindow : Window
             Child = new ScrollViewer { Content = Body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(0, 0, 6, 0) },
         });
         var shellContent = new DockPanel();
-        var shellTitleBar = InstallerToolChrome.TitleBar(this, title, false);
+        var shellTitleBar = titleBar = InstallerToolChrome.TitleBar(this, title, false);
         DockPanel.SetDock(shellTitleBar, Dock.Top);
         shellContent.Children.Add(shellTitleBar);
         shellContent.Children.Add(root);
         var shell = new Grid();
         // Added first so the content that follows draws over the backdrop.
-        shell.Children.Add(InstallerToolChrome.Backdrop("bhimbetka-hunt.jpg"));
+        shell.Children.Add(backdrop = InstallerToolChrome.Backdrop("bhimbetka-hunt.jpg"));
         shell.Children.Add(shellContent);
         Content = shell;
         NativeToolAccessibility.Attach(this, root);
@@ -132,6 +136,97 @@ internal class StudyToolWindow : Window
         // A dialog closed by the user stops the timer too, so it does not keep ticking.
         Closed += (_, _) => timer.Stop();
         timer.Start();
+    }
+
+    /// <summary>Raised once the window has closed and its own clean-up has run.</summary>
+    internal event EventHandler AfterClosed { add => Closed += value; remove => Closed -= value; }
+
+    /// <summary>True while keyboard focus is inside this window, for example while its list is being moved through.</summary>
+    internal bool IsDescendantFocused => IsKeyboardFocusWithin;
+
+    /// <summary>Cancelled when the current interaction (see EnterInteractiveToken) is abandoned or the window closes.</summary>
+    internal CancellationTokenSource InteractionToken { get; private set; } = new();
+
+    /// <summary>Drops the heading and description, for a compact window.</summary>
+    internal void HideTitle() => header.Visibility = Visibility.Collapsed;
+
+    /// <summary>Drops the title strip and the cave painting behind it.</summary>
+    internal void HideChrome() { titleBar.Visibility = Visibility.Collapsed; backdrop.Visibility = Visibility.Collapsed; }
+
+    /// <summary>The plain dark look of the command windows: no painting, a dark card.</summary>
+    internal void ApplyDarkCommandTheme()
+    {
+        backdrop.Visibility = Visibility.Collapsed;
+        Background = LorrolixStyledWindow.Shell;
+        card.Background = LorrolixStyledWindow.Frozen("#FF1E1914");
+    }
+
+    /// <summary>Opens the window just below anchor, inside the anchor's screen.</summary>
+    internal void RelativeTo(FrameworkElement anchor)
+    {
+        if (PresentationSource.FromVisual(anchor)?.CompositionTarget is not { } target) return;
+        var at = target.TransformFromDevice.Transform(anchor.PointToScreen(new Point(0, anchor.ActualHeight)));
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        Left = Math.Max(SystemParameters.VirtualScreenLeft, Math.Min(at.X, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - Width));
+        Top = at.Y + 4;
+    }
+
+    /// <summary>The selected entry of list in records, or null when nothing valid is selected or the window has closed.</summary>
+    internal T? BoundRecord<T>(IReadOnlyList<T> records, ListBox list) where T : class =>
+        !Retired && list.SelectedIndex >= 0 && list.SelectedIndex < records.Count ? records[list.SelectedIndex] : null;
+
+    /// <summary>Records compare by value, so any change since expected was read makes them differ.</summary>
+    internal bool SameRecord<T>(T expected, T current) where T : class => Equals(expected, current);
+
+    /// <summary>True while list still selects expected and a fresh copy of it (current) exists.</summary>
+    internal bool RecordStillSelected<T>(IReadOnlyList<T> records, ListBox list, T expected, T? current) where T : class =>
+        current is not null && BoundRecord(records, list) is { } selected && SameRecord(expected, selected);
+
+    /// <summary>True when answer agreed and list still selects expected.</summary>
+    internal bool RecordStillSelected<T>(IReadOnlyList<T> records, ListBox list, MessageBoxResult answer, T expected) where T : class =>
+        answer is MessageBoxResult.OK or MessageBoxResult.Yes && BoundRecord(records, list) is { } selected && SameRecord(expected, selected);
+
+    /// <summary>
+    /// Starts an interaction that must not overlap another (such as a save with its file dialog).
+    /// Null, with a note in Status, while another one runs; Release ends it.
+    /// </summary>
+    internal InteractionLease? EnterInteractiveToken(string reason)
+    {
+        if (Retired) return null;
+        if (interaction is not null) { Status.Text = "Finish " + interaction + " first."; return null; }
+        interaction = reason;
+        InteractionToken = CancellationTokenSource.CreateLinkedTokenSource(Lifetime.Token);
+        return new InteractionLease(this);
+    }
+
+    /// <summary>
+    /// A small window over this one that holds the person's attention while exclusive work runs;
+    /// closing it abandons the work. Null when authorization says the work may no longer start.
+    /// </summary>
+    internal ExclusiveWindow? Exclusive(string title, Func<bool>? authorization)
+    {
+        if (Retired || authorization?.Invoke() == false) return null;
+        return new ExclusiveWindow(this, title);
+    }
+
+    internal sealed class InteractionLease(StudyToolWindow owner)
+    {
+        internal void Release() { owner.interaction = null; owner.InteractionToken.Cancel(); }
+    }
+
+    internal sealed class ExclusiveWindow : Window
+    {
+        /// <summary>Raised when the window is gone, whether the work closed it or the person did.</summary>
+        internal event EventHandler? HandleDestroyed;
+
+        internal ExclusiveWindow(StudyToolWindow owner, string title)
+        {
+            Owner = owner; Title = title; Width = 360; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
+            ShowInTaskbar = false; WindowStartupLocation = WindowStartupLocation.CenterOwner; WindowStyle = WindowStyle.ToolWindow;
+            Background = LorrolixStyledWindow.Shell; Foreground = LorrolixStyledWindow.Ink; FontFamily = LorrolixStyledWindow.UiFont;
+            Content = new TextBlock { Text = title + "…", Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap };
+            Closed += (_, e) => HandleDestroyed?.Invoke(this, e);
+        }
     }
 
     internal TextBlock Label(string value, double size = 13)

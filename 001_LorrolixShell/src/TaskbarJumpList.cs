@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using Lorrolix.Persistence;
+using System.IO;
 using Lorrolix.WindowsIntegration;
 
 namespace Lorrolix.Shell;
@@ -413,7 +413,3 @@ internal sealed class TaskbarJumpList : IDisposable
         }
     }
 }
-
-internal sealed record TaskbarFavourite(string Id, string Title, string Url);
-internal sealed record TaskbarVisit(string Id, string Url, string Title, string SessionId, int Count, DateTimeOffset VisitedAt);
-internal sealed record TaskbarClosed(string Id, string Url, string Title, string SessionId, DateTimeOffset ClosedAt);

@@ -14,27 +14,10 @@ namespace Lorrolix.Shell
     /// Configuration stays null when AppEdition.IsSeparate is set, so every caller must handle a
     /// null configuration before reading any channel, key or hash.
     /// </summary>
-    internal static class AutomaticUpdateDeployment
+    internal static partial class AutomaticUpdateDeployment
     {
         internal const string UnsignedPublisher =
             "0000000000000000000000000000000000000000000000000000000000000000";
-
-        /// <summary>
-        /// The key is kept as PEM text with a newline after every line, including the footer, and
-        /// is passed whole as ManifestPublicKeyPem.
-        /// </summary>
-        private const string ManifestPublicKey =
-            "-----BEGIN PUBLIC KEY-----\n" +
-            "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA0mgJy4gxONLw2TYSDOCz\n" +
-            "Zq+jucKAyPHYZjfv8JcynO6Bu1IvNgVQuV3O9OiU6/jl52SwgHDcYgjgeBagHFae\n" +
-            "FDfUsBVDdlx6F1+5vjVq2h0gDmakkUKh3vDa4SmckZzoOhbqigshEHXJ+S8k8fan\n" +
-            "2mrSpxAKCs7QjYOgVMxYwC7GFSafZhLDMB4e26kr9tnOk2pzu/d6s/8k0fn8HTcs\n" +
-            "4qKTTyjPd8/oV4xzUDz/ZEq3K/KAJh50ViSf0atNIoJy8GBeXqhCPmSOyxHjr51r\n" +
-            "3bJOTNd+tUu7Dz4jSngOa/f6um6oA69/1u8cYm0wtrC+HUTW1gqqxoOygPfWwsN2\n" +
-            "pwrefcJza+qvUi+epHuA13T35s6Q1MoaYgCgRuljod/b74SAzGpGbVDUdcnqxmsr\n" +
-            "ILlWWcPSUXBNxY1iM1H5X1lUJPubofbljPi83oy0v3su/MFMJbzKgyOiWkvn+LGx\n" +
-            "cIGKo/1v7+2lqrB+XaDMQJm/3WzNBvuWJlpl1/pS/EJ1AgMBAAE=\n" +
-            "-----END PUBLIC KEY-----\n";
 
         /// <summary>
         /// Arguments are positional and must follow the record's order: stable, preview, manifest
@@ -42,11 +25,11 @@ namespace Lorrolix.Shell
         /// </summary>
         internal static AutomaticUpdateConfiguration Configuration { get; } =
             AppEdition.IsSeparate ? null : new(
-                new Uri("https://downloads.example/updates/stable.json"),
-                new Uri("https://downloads.example/updates/preview.json"),
+                new Uri(StableFeed),
+                new Uri(PreviewFeed),
                 ManifestPublicKey,
                 UnsignedPublisher,
-                "A7BC3A152737E36582C3C7556B161F77264E4BA71A6703DC673F448181BD3D80");
+                "3550110B89D723A5672F5C9F2AC86B6310408F13B2ED48B88DE9A913A02946AA");
     }
 
     /// <summary>Automatic-update preference.</summary>

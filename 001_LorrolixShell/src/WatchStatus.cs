@@ -12,4 +12,6 @@ internal enum WatchStatus
     NeedsLogin,
     MissingTarget,
     Failed,
+    Paused,
+    Checking,
 }

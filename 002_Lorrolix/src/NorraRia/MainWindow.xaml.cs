@@ -480,7 +480,7 @@ namespace NorraRia
             var newVersion = UpdaterTarget.Display(Version.Parse(manifest.Version));
             // The edition line says where we are going; the spelling up
             // top already says what this is.
-            var edition = _engine.Target.AppName.Length > 7 ? "  ·  " + _engine.Target.AppName.Substring(7) : "";
+            var edition = _engine.Target.AppName.Length > 9 ? "  ·  " + _engine.Target.AppName.Substring(9) : "";
             EditionText.Text = Current + "  →  " + newVersion + edition;
             TaglineText.Text = "A new Lorrolix is ready.";
             // The size is shown in MiB, rounded to a whole number.
@@ -493,8 +493,8 @@ namespace NorraRia
             Animate(LogoScale, ScaleTransform.ScaleXProperty, 1, 650, 120, back);
             Animate(LogoScale, ScaleTransform.ScaleYProperty, 1, 650, 120, back);
             // Letters start at 260 ms and are staggered 45 ms apart. The copy follows 80 ms after
-            // the last letter and the buttons 320 ms after. For example, with six letters the copy
-            // starts at 610 ms and the buttons at 850 ms.
+            // the last letter and the buttons 320 ms after. For example, with eight letters the copy
+            // starts at 700 ms and the buttons at 940 ms.
             var delay = 260;
             foreach (UIElement letter in Wordmark.Children)
             {
@@ -650,7 +650,7 @@ namespace NorraRia
                 _finished = true;
                 _target = 100;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (_work.IsCancellationRequested)
             {
                 StopWork();
                 ShowError("Update canceled", "Nothing was installed. You can update later from Settings.");

@@ -10,7 +10,7 @@ using System.Windows.Shapes;
 
 namespace BravaNix
 {
-  /* The logo. Six letters, each drawn as vector text and filled with its own
+  /* The logo. Eight letters, each drawn as vector text and filled with its own
      part of one shared photograph. */
   internal static class WordmarkLetters
   {

@@ -1,7 +1,7 @@
 using Lorrolix.Shell;
 using Xunit;
 
-namespace Lorrolix.Tests;
+namespace Lorrolix.Tests.Shell.Address;
 
 public class CalculatorEngineTests
 {

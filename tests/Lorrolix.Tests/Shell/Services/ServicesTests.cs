@@ -1,0 +1,156 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using Lorrolix.Shell;
+using Xunit;
+
+namespace Lorrolix.Tests.Shell.Services;
+
+internal static class TemporaryProfile
+{
+    /// <summary>
+    /// ProfilePaths keeps every profile under LocalApplicationData (XDG_DATA_HOME on Linux). It is
+    /// pointed at a fresh folder before any test runs, so no test touches a real profile.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Use() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("lorrolix-profile-").FullName);
+}
+
+public class ServicesTests
+{
+    [Fact]
+    public void SettingsAreSavedAndReadBackAndABadFileIsKept()
+    {
+        var settings = new SettingsStore();
+        settings.Update("themePreset", "stone");
+        settings.Update("seenNew", "1/look");
+        Assert.Throws<ArgumentException>(() => settings.Update("noSuchPreference", true));
+        Assert.Throws<ArgumentException>(() => settings.Update("reduceMotion", "yes"));
+        Assert.Throws<InvalidOperationException>(() => settings.ApplyMods(settings.Current, settings.AppearanceRevision - 1));
+        var reread = new SettingsStore();
+        Assert.Equal(("stone", "1/look", true), (reread.Current.ThemePreset, reread.Current.SeenNew.Single(), reread.HasSavedPreferences));
+
+        var path = ProfilePaths.FilePath("Preferences.json");
+        File.WriteAllText(path, "{ not json");
+        var broken = new SettingsStore();
+        Assert.NotNull(broken.LoadError);
+        Assert.Equal("charcoal", broken.Current.ThemePreset);
+        Assert.Throws<InvalidDataException>(() => broken.Update("themePreset", "black"));
+        Assert.Equal("{ not json", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public async Task SearchHistoryAddsSuggestsRemovesAndClearsWithItsTrails()
+    {
+        var history = new SearchHistoryStore();
+        var trails = new ResearchTrailStore();
+        history.Clearing += trails.Clear;
+        history.RemovingSession += trails.RemoveSession;
+        history.Add("bow drill fire", "s1");
+        history.Add("flint knapping", "s2");
+        history.Add("Bow drill fire", "s2");
+        Assert.Equal(["Bow drill fire", "flint knapping"], history.Entries.Select(entry => entry.Query));
+        Assert.Equal("flint knapping", history.Suggest("FLINT", 8).Single().Query);
+        history.Remove(history.Entries[0].Id);
+        await history.FlushAsync();
+        Assert.Equal("flint knapping", new SearchHistoryStore().Entries.Single().Query);
+        var generation = trails.ClearGeneration;
+        history.Clear();
+        Assert.Empty(history.Entries);
+        Assert.NotEqual(generation, trails.ClearGeneration);
+    }
+
+    [Fact]
+    public async Task SiteZoomIsRememberedPerSite()
+    {
+        var zoom = new SiteZoomStore();
+        string? changed = null;
+        zoom.Changed += site => changed = site;
+        zoom.Set("https://Example.com/a", 150);
+        Assert.Equal((150, 100, "example.com"), (zoom.Get("https://example.com/b"), zoom.Get("https://other.test/"), changed));
+        Assert.Throws<ArgumentException>(() => zoom.Set("file:///c/page.html", 150));
+        await zoom.FlushAsync();
+        Assert.Equal(150, new SiteZoomStore().Get("http://example.com/"));
+    }
+
+    [Fact]
+    public void BoundedStoreKeepsItsCapsAndRefusesAStaleGeneration()
+    {
+        var store = new BoundedProfileStore<string>("bounded-test.json", 3, 64, value => value.Length > 0);
+        File.WriteAllText(ProfilePaths.FilePath("bounded-test.json"), "[\"\", \"kept\"]");
+        Assert.Equal(["kept"], store.Read());
+        Assert.Throws<InvalidOperationException>(() => store.Write(["a", "b", "c", "d"], store.Generation));
+        Assert.Throws<InvalidOperationException>(() => store.Write([new string('x', 80)], store.Generation));
+        Assert.Throws<OperationCanceledException>(() => store.Write(["a"], store.Generation, () => false));
+        var generation = store.Generation;
+        store.Clear();
+        Assert.Throws<InvalidOperationException>(() => store.Write(["a"], generation));
+        store.Write(["a", "b"], store.Generation);
+        Assert.Equal(["a", "b"], store.Read());
+    }
+
+    [Fact]
+    public void LoginVaultSavesReadsRemovesAndImportsCsv()
+    {
+        static byte[] Flip(byte[] bytes) => bytes.Select(value => (byte)~value).ToArray();
+        var csv = Path.Combine(Directory.CreateTempSubdirectory("logins-").FullName, "export.csv");
+        File.WriteAllText(csv, "name,url,username,password\nmail,https://mail.test/login,ana,pa55\nold,ftp://files.test,bo,pw\n");
+        var vault = new LoginVault(Flip, Flip);
+        vault.Save("https://shop.test/cart", "bo", "secret");
+        Assert.Equal((1, 1), vault.Import(csv));
+        Assert.Throws<ArgumentException>(() => vault.Save("http://plain.test/", "bo", "secret"));
+
+        var reread = new LoginVault(Flip, Flip);
+        Assert.Equal(["https://shop.test", "https://mail.test"], reread.Summaries.Select(login => login.Origin));
+        var mail = reread.Summaries.Single(login => login.Username == "ana");
+        Assert.Equal("pa55", reread.ReadPassword(mail.Id));
+        reread.Remove(mail.Id);
+        Assert.Equal("bo", new LoginVault(Flip, Flip).Summaries.Single().Username);
+    }
+
+    [Fact]
+    public void TrackerProtectionKeepsPerSiteChoicesPrivateSessionsInMemory()
+    {
+        using var protection = new TrackerProtection();
+        protection.SetSiteProtectionEnabled("https://news.test/a", false);
+        protection.SetSiteProtectionEnabled("https://shop.test/", false, "private-1");
+        Assert.False(protection.GetSiteProtectionEnabled("https://news.test/b"));
+        Assert.Equal((true, false), (protection.GetSiteProtectionEnabled("https://shop.test/"), protection.GetSiteProtectionEnabled("https://shop.test/", "private-1")));
+        protection.ClearPrivateSession("private-1");
+        Assert.True(protection.GetSiteProtectionEnabled("https://shop.test/", "private-1"));
+        Assert.Throws<ArgumentException>(() => protection.SetSiteProtectionEnabled("file:///c/page.html", false));
+        Assert.False(new ShieldPreferencesStore().GetEnabled("news.test"));
+    }
+
+    [Fact]
+    public void StudyCollectionsAreSavedRenamedAndRestoredAfterDeletion()
+    {
+        var study = new StudySessionStore();
+        var saved = study.Save(" Biology ", [new("https://cells.test/a#part", "Cells", false, false, null!, false, false),
+            new("file:///c/notes.txt", "Notes", false, false, null!, false, false)], null);
+        Assert.Equal(("Biology", "https://cells.test/a"), (saved.Name, saved.Tabs.Single().Address));
+        study.Rename(saved.Id, "Cells");
+        var renamed = study.List().Single();
+        var generation = study.ClearGeneration;
+        study.Delete(saved.Id);
+        Assert.Empty(study.List());
+        study.RestoreDeleted(renamed, 0, generation);
+        Assert.Equal("Cells", new StudySessionStore().List().Single().Name);
+        Assert.Throws<InvalidOperationException>(() => study.RestoreDeleted(renamed, 0, generation));
+        study.Clear();
+        Assert.Throws<InvalidOperationException>(() => study.RestoreDeleted(renamed, 0, generation));
+        Assert.Throws<ArgumentException>(() => StudySessionStore.ValidateName("  "));
+    }
+
+    [Fact]
+    public void PhoneHandoffRefusesNonWebAddressesAndAsksForSignedLinks()
+    {
+        var local = PhoneHandoffService.Preview("file:///C:/Users/me/secret.txt");
+        Assert.False(local.Error is null || local.CanCopy);
+        Assert.Throws<InvalidOperationException>(() => PhoneHandoffService.GeneratePng(local, true));
+        var signed = PhoneHandoffService.Preview("https://files.test/d?X-Amz-Signature=1");
+        Assert.True(signed.RequiresConfirmation);
+        Assert.Throws<InvalidOperationException>(() => PhoneHandoffService.GeneratePng(signed, false));
+        Assert.Equal(0x89, PhoneHandoffService.GeneratePng(PhoneHandoffService.Preview("https://example.com/"), false)[0]);
+    }
+}
