@@ -304,6 +304,19 @@ internal sealed class FaviconService : IDisposable
     }
 
     /// <summary>
+    /// Starts the lookup of the icon a page declared; the icon found also lands in the cache and
+    /// raises Changed. Every icon is scaled to 32 x 32, so the declared size changes nothing here.
+    /// </summary>
+    public IFavicon Request(string address, string iconUrl, bool isPrivate, string? privateScope, int size,
+        System.Windows.Threading.Dispatcher dispatcher, CancellationToken cancellationToken) =>
+        new FaviconRequest(GetCached(address, isPrivate, privateScope), dispatcher, cancellationToken,
+            token => ResolveAsync(address, [iconUrl], isPrivate, privateScope, token));
+
+    /// <summary>Reads an ordinary page's icon from the disk cache into memory; Changed follows.</summary>
+    public void Request(TabSession session, string address) =>
+        GetCached(address, session.IsPrivate, session.SessionId, synchronousPreference: false);
+
+    /// <summary>
     /// Uses length framing rather than newline joins: ordered, bounded icon
     /// URLs with adversarial line feeds cannot collide onto another declaration key.
     /// </summary>

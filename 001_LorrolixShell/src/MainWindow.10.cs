@@ -67,7 +67,7 @@ public partial class MainWindow : IPageNotesController
             }, burnable, tab.IsMuted);
         // Enabled while at least one target is still awake.
         AddItem(group ? "Put tabs to sleep" : "Put tab to sleep", "", "update",
-            () => { foreach (var entry in targets) DormantizeTab(entry); }, burnable && targets.Any(entry => !entry.IsDormant));
+            () => _ = SleepTabsNowAsync(targets), burnable && targets.Any(entry => !entry.IsDormant));
         // Like mute, every target copies the clicked tab's inverted flag instead of toggling on
         // its own.
         AddItem("Keep awake", "", "update",
@@ -109,7 +109,7 @@ public partial class MainWindow : IPageNotesController
         // itself.
         burn.Click += (_, _) => { _ = BurnTabAsync(tab); };
         menu.Items.Add(burn);
-        AddItem(group ? $"Close {targets.Length} tabs" : "Close tab", "Ctrl+W", "close", CloseCurrentTab, burnable);
+        AddItem(group ? $"Close {targets.Length} tabs" : "Close tab", "Ctrl+W", "close", () => { foreach (var entry in targets) CloseTab(entry); }, burnable);
         source.ContextMenu = menu;
         OpenMenu(source, menu);
         // Marked handled so the default context handling does not also run.

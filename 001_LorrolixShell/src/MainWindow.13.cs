@@ -192,7 +192,7 @@ namespace Lorrolix.Shell
             if (!canDrag) return tile;
             tile.PreviewMouseLeftButtonDown += (_, press) =>
                 toolStartedAt = press.GetPosition(toolTiles);
-            tile.PreviewMouseLeftButtonUp += (_, _) => toolDrag = null;
+            tile.PreviewMouseLeftButtonUp += (_, _) => toolStartedAt = null;
             tile.PreviewMouseMove += (_, move) =>
             {
                 // A null start means the press did not begin on a tile, so the move is ignored.
@@ -206,13 +206,11 @@ namespace Lorrolix.Shell
                     // Past the small threshold it is a move, not a
                     // click: start the drag, capture the mouse, and
                     // leave the Button translucent.
-                    toolDrag = new ToolDrag(key, AutomationProperties.GetName(tile), this,
-                        toolTiles.Children.OfType<Button>().ToList().FindIndex(other => (string)other.Tag == key));
+                    BeginToolDrag(key, fromMenu: true);
                     // Capture keeps moves arriving after the pointer leaves the tile.
                     tile.CaptureMouse();
                     tile.Opacity = 0.3;
                 }
-                if (toolDrag != null) toolDrag.Move(move.GetPosition(FloorForGeometry()));
             };
             tile.PreviewKeyDown += (_, press) => MoveToolTileWithKeyboard(tile, key, press);
             return tile;

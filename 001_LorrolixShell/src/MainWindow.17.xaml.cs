@@ -129,7 +129,7 @@ public partial class MainWindow : Window, IPageNotesController
                     + (target!.Query.Length > 0 ? " (with extra data in the address: " + (target.Query.Length > 120 ? target.Query[..120] + "…" : target.Query) + ")" : "") + "?",
                 "play" => (step.Text == "pause" ? "Pause" : "Play") + " the video on " + host + "?",
                 _ => "Click " + where + " on " + host + (goesAway ? ", which opens " + target!.Host : "") + "?" };
-            if (!await ConfirmHuntingAsync(tab, view, what, token))
+            if (!await AskHuntingConfirmationAsync(tab, view, what, token))
                 return ("refused by the person", source);
             // Waiting for the person can take a while. If the tab closed or moved to another host
             // in the meantime, acting now would hit a different page.

@@ -81,7 +81,7 @@ public partial class MainWindow : Window, IPageNotesController
                 if (Hunting.Permissions["read"] == "ask" && !asked)
                 {
                     asked = true;
-                    if (!await ConfirmHuntingAsync(tab, view, "Read “" + source.DisplayTitle + "”?", token))
+                    if (!await AskHuntingConfirmationAsync(tab, view, "Read “" + source.DisplayTitle + "”?", token))
                     {
                         SendHuntingAnswer(tab, view, "Stopped: the page was not read.");
                         return;

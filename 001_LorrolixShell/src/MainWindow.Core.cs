@@ -270,6 +270,9 @@ public partial class MainWindow : Window
         }
         string address = browser.Address;
         long navigation = browser.NativeNavigationVersion;
+        // The page must still be the one the request started on: same browser, navigation and address.
+        bool Current() => IsCurrentBrowser(tab, browser) && browser.NativeNavigationVersion == navigation && !tab.IsBurning
+            && !tab.IsTransferring && !clearingBrowsingData && browser.Address == address;
         savingReadingArticle = true;
         try
         {
@@ -384,6 +387,9 @@ public partial class MainWindow : Window
         }
         string address = browser.Address;
         long navigation = browser.NativeNavigationVersion;
+        // The page must still be the one the request started on: same browser, navigation and address.
+        bool Current() => IsCurrentBrowser(tab, browser) && browser.NativeNavigationVersion == navigation && !tab.IsBurning
+            && !tab.IsTransferring && !clearingBrowsingData && browser.Address == address;
         if (!TranslationRequest.IsPublicWebAddress(address))
         {
             ReadingNotice("Online translation supports public HTTP and HTTPS pages without "

@@ -8,6 +8,8 @@ namespace Lorrolix.Shell;
 
 internal static partial class StartupSnapshot
 {
+    private static bool shown;
+
     /// <summary>Runs for every new window; only the first ordinary one of the run gets the cover.</summary>
     internal static void WindowShown()
     {

@@ -15,7 +15,6 @@ namespace Lorrolix.Shell;
 internal static partial class StartupSnapshot
 {
     private static Window? cover;
-    private static bool shown;
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool PrintWindow(nint window, nint context, uint flags);

@@ -30,6 +30,7 @@ namespace CefSharp
         void Invalidate(PaintElementType type);
         void Find(string searchText, bool forward, bool matchCase, bool findNext);
         void StopFinding(bool clearSelection);
+        IntPtr GetWindowHandle();
     }
 
     public interface IFrame : IDisposable
@@ -102,7 +103,13 @@ namespace CefSharp
     }
 
     public interface IWindowInfo { void SetAsChild(IntPtr parentHandle, int left, int top, int right, int bottom); }
-    public interface IPopupFeatures { }
+    public interface IPopupFeatures
+    {
+        int? X { get; }
+        int? Y { get; }
+        int? Width { get; }
+        int? Height { get; }
+    }
     public interface IBrowserSettings { }
     public interface IJsDialogCallback : IDisposable { void Continue(bool success); }
 

@@ -68,7 +68,7 @@ namespace CefSharp.DevTools.Page
     public class FrameNavigatedEventArgs : EventArgs { public Frame Frame { get; set; } public NavigationType Type { get; set; } }
     public enum NavigationType { Navigation }
     public enum CaptureScreenshotFormat { Jpeg, Png }
-    public enum SetWebLifecycleStateState { Frozen }
+    public enum SetWebLifecycleStateState { Frozen, Active }
 
     public class Viewport
     {

@@ -87,6 +87,12 @@ namespace CefSharp.Handler
         protected virtual void OnGotFocus(IWebBrowser chromiumWebBrowser, IBrowser browser) { }
     }
 
+    public class DisplayHandler : IDisplayHandler
+    {
+        protected virtual void OnFaviconUrlChange(IWebBrowser chromiumWebBrowser, IBrowser browser, IList<string> urls) { }
+        protected virtual void OnFullscreenModeChange(IWebBrowser chromiumWebBrowser, IBrowser browser, bool fullscreen) { }
+    }
+
     public class DownloadHandler : IDownloadHandler
     {
         protected virtual bool OnBeforeDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem,
