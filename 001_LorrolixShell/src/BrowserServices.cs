@@ -20,6 +20,7 @@ internal sealed class BrowserServices
     public TrackerProtection Protection { get; } = new();
     public SitePermissionStore SitePermissions { get; } = new();
     public FormDraftStore FormDrafts { get; } = new();
+    internal BrowserServicePaths Paths { get; } = new();
     public TaskbarStore Taskbar { get; } = new();
     public DownloadService Downloads { get; } = new();
     /// <summary>

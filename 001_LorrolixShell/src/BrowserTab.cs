@@ -101,6 +101,21 @@ public sealed class BrowserTab : INotifyPropertyChanged
     internal string? LoginUsernameOrigin { get; set; }
     internal DateTime LoginUsernameAt { get; set; }
     internal DateTime LastLoginOffer { get; set; }
+    /// <summary>Cancelled when the tab's own work should stop; icon lookups are tied to it.</summary>
+    internal CancellationTokenSource Source { get; } = new();
+    internal bool PageHasFocus { get; set; }
+    /// <summary>Share of the current load done, 0 to 1; null while unknown.</summary>
+    internal double? LoadingProgress { get; set; }
+    /// <summary>The highest ordinal used so far when this tab named a new group.</summary>
+    internal int LastGroupOrdinal { get; set; }
+    /// <summary>The address the tab is to show: the pending one while it waits, else the loaded one.</summary>
+    internal string ExpectedAddress => this.PendingAddress ?? this.Address;
+    /// <summary>What the tab was asked to load, when that is not what it shows: a failed or pending address.</summary>
+    internal string? SourceUrl => this.FailedAddress ?? this.PendingAddress;
+    internal string Url => this.Address;
+    internal bool NavigationBegun => this.Browser is TabWebBrowser { NativeNavigationVersion: > 0 };
+    internal bool IsNavigating => this.IsLoading || this.PendingAddress is not null;
+    internal bool IsFailed => this.FailedAddress is not null;
 
     public int WakeCount { get => this.waking; internal set => this.Set(ref this.waking, value); }
     // Address is the authoritative loaded location.

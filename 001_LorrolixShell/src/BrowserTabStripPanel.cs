@@ -62,9 +62,9 @@ public sealed class BrowserTabStripPanel : Panel
 
     public static readonly DependencyProperty ShowInactiveDividerProperty = ShowInactiveDividerPropertyKey.DependencyProperty;
 
-    public static readonly DependencyProperty IsSelectedHeaderProperty = RegisterHeaderFlag(nameof(IsSelectedHeader));
-    public static readonly DependencyProperty IsBurningHeaderProperty = RegisterHeaderFlag(nameof(IsBurningHeader));
-    public static readonly DependencyProperty IsTransferringHeaderProperty = RegisterHeaderFlag(nameof(IsTransferringHeader));
+    public static readonly DependencyProperty IsSelectedHeaderProperty = RegisterHeaderFlag("IsSelectedHeader");
+    public static readonly DependencyProperty IsBurningHeaderProperty = RegisterHeaderFlag("IsBurningHeader");
+    public static readonly DependencyProperty IsTransferringHeaderProperty = RegisterHeaderFlag("IsTransferringHeader");
 
     public static bool GetShowInactiveDivider(DependencyObject element) => (bool)element.GetValue(ShowInactiveDividerProperty);
     public static bool GetIsSelectedHeader(DependencyObject element) => (bool)element.GetValue(IsSelectedHeaderProperty);

@@ -88,8 +88,9 @@ internal sealed class FireOutWindow : LorrolixStyledWindow {
                 double t = ShellMotion.Enabled ? (scene.Tick / 26.0 + i / 3.0) % 1.0 : 0.5;
                 scene.Add(new Path { Data = Geometry.Parse("M0,0 q6,-8 0,-16 t0,-16"), Stroke = CaveStage.StoneGrey, StrokeThickness = 2, Opacity = 1 - t }, 210 + i * 6, 122 - t * 60);
             }
-            // Poses change at ticks 10 and 22, the second matching the ember reaching 0.
-            scene.Man(scene.Tick < 10 ? CavePoses.Windup() : scene.Tick < 22 ? CavePoses.Throw() : CavePoses.Stand());
+            // Poses change at ticks 10 and 22, the second matching the ember reaching 0. He stands
+            // left of the fire at 140, facing it.
+            scene.Man(scene.Tick < 10 ? CavePoses.Windup() : scene.Tick < 22 ? CavePoses.Throw() : CavePoses.Stand(), 140);
         }, "bhimbetka-hunt.jpg") { ManScale = 0.7 };
         // Reads stage.Background before the next line clears it, so the picture moves onto the
         // rounded border. Swapping the two lines loses the picture.

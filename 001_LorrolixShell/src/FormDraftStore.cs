@@ -8,7 +8,11 @@ namespace Lorrolix.Shell; internal sealed class FormDraftStore{
  /// Records need a 32-hex-digit "N" GUID id and a payload of 1 to 180000 characters. The store
  /// holds at most 50 records and 4194304 bytes.
  /// </summary>
- readonly BoundedProfileStore<EncryptedFormDraft> store=new("form-drafts.json",50,4194304,r=>Guid.TryParseExact(r.Id,"N",out _)&&(r.Payload?.Length is>0 and<=180000));
+ /// <summary>
+ /// The draft file in the profile's data directory; DraftVaultRuntime reads the same file.
+ /// </summary>
+ internal const string FileName="form-drafts.json";
+ readonly BoundedProfileStore<EncryptedFormDraft> store=new(FileName,50,4194304,r=>Guid.TryParseExact(r.Id,"N",out _)&&(r.Payload?.Length is>0 and<=180000));
  int removalRevision;
  internal int RemovalRevision=>Volatile.Read(ref removalRevision);
  internal int Generation=>store.Generation;
@@ -27,6 +31,16 @@ namespace Lorrolix.Shell; internal sealed class FormDraftStore{
  /// </summary>
  internal void Delete(string id,int generation){lock(gate){store.Write(List().Where(d=>d.Id!=id).Select(Encode),generation,null);Interlocked.Increment(ref removalRevision);}}
  internal void Clear(){store.Clear();Interlocked.Increment(ref removalRevision);}
+ internal void DeleteAll()=>Clear();
+ /// <summary>
+ /// Starts filling a saved draft back into its field. Null when the page moved on or the draft with this id and field is
+ /// no longer saved.
+ /// </summary>
+ internal SavedDraftRestoreState? BeginFieldRestore(string id,DraftFieldKey key,PageDocumentCoordinator documents,PageIdentity page,long navigationVersion){if(!documents.IsCurrent(page,navigationVersion))return null;var draft=List().FirstOrDefault(d=>d.Id==id&&d.Key==key);return draft is null?null:new SavedDraftRestoreState(draft);}
+ /// <summary>
+ /// Records how a restore went. The draft is kept either way; a fill that failed on a page that did not move is traced.
+ /// </summary>
+ internal void FinishFieldRestore(SavedDraftRestoreState checkpoint,DraftDeliveryExecution execution,DraftDeliveryResult result){if(Volatile.Read(ref checkpoint.Retired)==0&&(execution!=DraftDeliveryExecution.Executed||result!=DraftDeliveryResult.Confirmed))System.Diagnostics.Trace.TraceWarning("Form draft restore: {0}, {1}",execution,result);}
  static EncryptedFormDraft Encode(CapturedDraft value)=>new(value.Id,Convert.ToBase64String(ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(value),null,DataProtectionScope.CurrentUser)));
  /// <summary>
  /// Decrypted payloads over 100000 bytes are rejected before JSON parsing.

@@ -6,10 +6,10 @@ internal sealed record HomeShortcut
     public string Name { get; init; } = "";
     public string Url { get; init; } = "";
     public string DeckId { get; init; } = "default";
-    public string FolderId { get; init; } = "";
-    public string Icon { get; init; } = "";
-    public string IconData { get; init; } = "";
-    public string IconOrigin { get; init; } = "";
+    public string? FolderId { get; init; }
+    public string? Icon { get; init; }
+    public string? IconData { get; init; }
+    public string? IconOrigin { get; init; }
     public ShortcutAppearance Appearance { get; init; } = new();
 }
 

@@ -571,10 +571,10 @@ public partial class MainWindow : IPageNotesController
             window.CloseWebsitePanel();
             window.CloseAllPopups();
             // A completion request sitting in its debounce delay must not arrive after the purge.
-            window.CancelSearchCompletions(clearResults: true);
+            window.CancelSearchCompletions(clearCache: true);
             window.CancelShortcutIconRequests();
             window.CancelShortcutMediaRequests();
-            window.CancelHomepageSuggestions(clearResults: true);
+            window.CancelHomepageSuggestions(clearCache: true);
         }
         await AuxiliaryChromiumWindows.CloseAsync();
         SessionSnapshotStore.Clear();

@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             MinHeight = 380;
             ResizeMode = ResizeMode.NoResize;
             var stack = new StackPanel();
-            stack.Children.Add(Label("Sign in", bold: true));
+            stack.Children.Add(Label("Sign in", heading: true));
             stack.Children.Add(Label(
                 $"{site}{(proxy ? " needs a user name and password." : " asks for a user name and password.")}"));
             if (plainHttp)

@@ -2,7 +2,10 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using System.Windows.Shell;
 using System.Runtime.Versioning;
 using Brushes = System.Windows.Media.Brushes;
@@ -318,7 +321,7 @@ public partial class MainWindow : Window, IPageNotesController
     internal bool IsShellClosed => closed;
 
     private string WindowTitle(BrowserTab tab) =>
-        DescribeTab(tab).Title + (IsPrivateWindow ? " — Lorrolix (Private window)" : " — Lorrolix")
+        DescribeTab(tab, 0).Title + (IsPrivateWindow ? " — Lorrolix (Private window)" : " — Lorrolix")
         + (ProfilePaths.IsDefault ? string.Empty : $" - {ProfilePaths.CurrentDisplayName}");
 
     internal IEnumerable<SavedTab> ExportSessionTabs() => tabs
@@ -442,7 +445,7 @@ public partial class MainWindow : Window, IPageNotesController
                 if (closed) return;
                 foreach (var tab in tabs.ToArray())
                     if (tab.SettingsDocumentId is not null)
-                        SendSettingsSnapshot(tab, "", taskbarStoreRefreshed: true);
+                        SendSettingsSnapshot(tab, "", includeTaskbar: true);
             });
     }
 

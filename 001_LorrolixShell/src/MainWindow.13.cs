@@ -405,7 +405,7 @@ namespace Lorrolix.Shell
             // removed only after the tab exists.
             if (closed || clearingBrowsingData || IsPrivateWindow || services.ClosedTabs.Peek() is not ClosedTabSnapshot snapshot) return;
             if (isFullscreen) ChangeFullscreen(false);
-            var tab = AddTab(snapshot.Address, activate: true, pinned: snapshot.Pinned, keepAwake: snapshot.KeepAwake);
+            var tab = AddTab(snapshot.Address, select: true, pinned: snapshot.Pinned, keepAwake: snapshot.KeepAwake);
             if (tab == null) return;
             services.ClosedTabs.Remove(snapshot);
             tab.Title = snapshot.Title;

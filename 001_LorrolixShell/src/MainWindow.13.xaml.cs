@@ -325,7 +325,7 @@ public partial class MainWindow
 
                     if (type == "lorrolix.shortcuts.reuse")
                     {
-                        var dialog = new ShortcutMediaLibraryWindow(ghj, ghj.services.ShortcutMedia, ghj.services.HomeShortcuts, reuseMode: true);
+                        var dialog = new ShortcutMediaLibraryWindow(ghj, ghj.services.ShortcutMedia, ghj.services.HomeShortcuts, select: true);
                         bool? accepted;
                         // The page is put in modal state before the dialog opens and always
                         // restored in finally, even if ShowDialog throws.
@@ -609,7 +609,7 @@ public partial class MainWindow
         {
             EnsureCurrent();
             // The reset delegate is created on first use and kept in the reset field.
-            await Task.Run(reset ??= () => owner.services.SitePermissions.Reset(origin, scope));
+            await Task.Run(reset ??= new Action(() => owner.services.SitePermissions.Reset(origin, scope)));
             // Every requester is reset for every capability in turn, so 2 requesters and 5
             // capabilities make 10 sequential awaits.
             foreach (var requester in requesters)

@@ -186,8 +186,8 @@ public partial class MainWindow
         if (!IsBootstrapAddress(browser.Address))
             _ = owner.TryRevealBrowserAsync(
                 tab, browser, null, null,
-                ignoreWhileHidden: false,
-                allowNativePaintError: true);
+                allowDegradedReveal: false,
+                committedNavigation: true);
         owner.RefreshTabSearchResults();
         owner.RelockSettingsHistory(tab, false);
         owner.RelockResearch(tab);
@@ -351,13 +351,13 @@ public partial class MainWindow
             tab.TaskbarDocumentAddress = null;
             owner.CancelShortcutIconRequests(tab);
             owner.CancelShortcutMediaRequests(tab);
-            owner.CancelHomepageSuggestions(tab, cancelNative: false);
+            owner.CancelHomepageSuggestions(tab);
             if (!IsBootstrapAddress(loadingAddress))
             {
                 owner.PrepareBrowserPresentation(tab, browser, loadingAddress);
                 _ = owner.TryRevealBrowserAsync(
                     tab, browser, null, loadingAddress,
-                    ignoreWhileHidden: false, allowNativePaintError: true);
+                    allowDegradedReveal: false, committedNavigation: true);
             }
             owner.RelockSettingsHistory(tab, false);
             owner.RelockResearch(tab);
@@ -661,7 +661,7 @@ public partial class MainWindow
         owner.RetireUpdatesView(tab);
         owner.CancelShortcutIconRequests(tab);
         owner.CancelShortcutMediaRequests(tab);
-        owner.CancelHomepageSuggestions(tab, cancelNative: false);
+        owner.CancelHomepageSuggestions(tab);
         detachIdentity();
         pageFilter.Dispose();
         scriptBridge.Dispose();

@@ -360,7 +360,7 @@ public partial class MainWindow : Window, IPageNotesController
                     {
                         // Re-check the current document before the note is added.
                         if (eligibleSelection && observedPage is not null && owner.IsCurrent(observedPage))
-                            owner.AddSelectedPageNote(browserTab, observedPage, selectedText);
+                            owner.AnnotateSelectionAsync(browserTab, observedPage, selectedText);
                         return;
                     }
                     if (commandId is RescueForm)

@@ -78,8 +78,8 @@ public partial class MainWindow : IPageNotesController
                 // Visuals for the selected ids are replaced, and all other shortcut visuals are
                 // kept.
                 customization = customization with { Shortcuts = customization.Shortcuts.Where(shortcut => !ids.Contains(shortcut.Id))
-                    .Concat(ids.Select(id => new ShortcutVisual(id, imported.Asset, target == "shortcutImage" ? "picture" : "animation",
-                        "cover", "middle-center", 1, 0, 1, 1))).ToArray() };
+                    .Concat(ids.Select(id => new ShortcutVisual(id, Kind: target == "shortcutImage" ? "image" : "animation",
+                        AssetId: imported.Asset.Id, FocalX: 0.5, FocalY: 0.5, Zoom: 1))).ToArray() };
                 draft = draft with { Customization = customization };
             }
             else if (target == "toolbar")

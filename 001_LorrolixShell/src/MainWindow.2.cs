@@ -455,7 +455,7 @@ public partial class MainWindow
             // this one or more than 30 years ahead, gives month 0 and year 0.
             if (month is < 1 or > 12 || year < now.Year || year > now.Year + 30) (month, year) = (0, 0);
             // OfferCard shows modal windows, so it runs through QueueUi.
-            QueueUi(() => OfferCard(new SavedCard("", name, number, month, year, origin, DateTimeOffset.MinValue), origin), DispatcherPriority.Normal);
+            QueueUi(() => OfferCard(new SavedCard("", "", name, number, month, year), origin), DispatcherPriority.Normal);
         }
     }
 

@@ -98,8 +98,8 @@ public partial class MainWindow : Window, IPageNotesController
             {
                 source.PendingCommand = null;
                 var result = await MediaRuntimeAsync(source.Browser,
-                    MusicPlaybackScripts.Command(source.Lease, command.Action, command.Volume),
-                    trustedMedia: true);
+                    MusicPlaybackScripts.Command(source.Lease, command.Action, command.Arg),
+                    userGesture: true);
                 if (!OwnsFloatingVideo(source)) return;
                 if (result.TryGetProperty("applied", out var applied) && !applied.GetBoolean())
                     source.Window.ShowPlaybackError(
@@ -400,7 +400,7 @@ public partial class MainWindow : Window, IPageNotesController
                 var deleted = await Task.Run(services.FormDrafts.List);
                 foreach (var item in deleted.Where(item => item.Key.PageAddress == previous.Key.PageAddress &&
                     item.Key.FieldIdentifier == previous.Key.FieldIdentifier))
-                    await Task.Run(() => services.FormDrafts.Delete(item));
+                    await Task.Run(() => services.FormDrafts.Delete(item.Id, services.FormDrafts.Generation));
                 return;
             }
             if (LorrolixMessageBox.Show(this, "Save text only from this selected HTTPS textarea, encrypted locally for seven days? Do not enable this for passwords, payment data or sensitive personal prose. Lorrolix cannot recognize every sensitive sentence.",
@@ -516,11 +516,11 @@ public partial class MainWindow : Window, IPageNotesController
                     try { await Task.Run(() => services.FormDrafts.FinishFieldRestore(checkpoint, execution: result.Success ? DraftDeliveryExecution.Executed : DraftDeliveryExecution.Failed, result: result.Success ? DraftDeliveryResult.Confirmed : DraftDeliveryResult.Failed)); }
                     catch (Exception error) { view.Status.Text = error.Message; return; }
                     if (!result.Success || !IsCurrent(page)) view.Status.Text = "This page moved before the draft could be filled.";
-                    else Close();
+                    else view.Close();
                 }));
-                view.Body.Children.Add(view.Button("Delete draft", async () => { services.FormDrafts.Delete(draft); Status.Text = "Form draft deleted."; Close(); }));
+                view.Body.Children.Add(view.Button("Delete draft", async () => { services.FormDrafts.Delete(draft.Id, generation); view.Status.Text = "Form draft deleted."; view.Close(); }));
             }
-            view.Body.Children.Add(view.Button("Stop captures and clear all drafts…", async () => { services.FormDrafts.DeleteAll(); foreach (var capture in draftCaptures.Values) Interlocked.Exchange(ref capture.Retired, 1); Status.Text = "Form rescue was stopped and all drafts were removed."; Close(); }));
+            view.Body.Children.Add(view.Button("Stop captures and clear all drafts…", async () => { services.FormDrafts.DeleteAll(); foreach (var capture in draftCaptures.Values) Interlocked.Exchange(ref capture.Retired, 1); view.Status.Text = "Form rescue was stopped and all drafts were removed."; view.Close(); }));
             view.Status.Text = drafts.Length > 0 ? $"{drafts.Length} saved drafts." : "No saved drafts.";
         }
         catch (Exception error) { if (!view.Retired) view.Status.Text = error.Message; }

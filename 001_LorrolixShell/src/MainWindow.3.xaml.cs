@@ -773,7 +773,7 @@ public partial class MainWindow : Window, IPageNotesController
         // A local start page is the expected Mods Manager destination. Reuse
         // the first normal unburning page before creating another tab.
         var target = tabs.FirstOrDefault(t => !t.IsPrivate && !t.IsBurning && IsNormalStartPage(t.Address));
-        target ??= AddTab(startAddress, activate: true);
+        target ??= AddTab(startAddress, select: true);
         // AddTab can return null, and then no editor session starts.
         if (target is null)
         {

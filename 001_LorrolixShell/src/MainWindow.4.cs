@@ -520,7 +520,7 @@ public partial class MainWindow : Window, IPageNotesController
                          item.Contains((item.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? item[8..] :
                              item.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? item[7..] : item), StringComparison.OrdinalIgnoreCase)))
                     .Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToArray();
-                var renderer = tab.IsPrivate ? null : await ObservedTasks.WaitObservedAsync(BrowserSessionState.ReadAsync(tab.Session, [BrowserSessionPart.StartupLinks]));
+                var renderer = tab.IsPrivate ? null : await ObservedTasks.WaitObservedAsync(BrowserSessionState.ReadAsync(tab.Session, [BrowserSessionPart.StartupLinks]), TimeSpan.FromSeconds(2));
                 // Results are dropped when the box was replaced, the tab changed or the text moved
                 // on since the query was taken.
                 if (!ReferenceEquals(floatingAddress, window) || closed || ReferenceEquals(activeTab, tab) == false || input.Text != query) return;
@@ -686,7 +686,7 @@ public partial class MainWindow : Window, IPageNotesController
             {
                 // A new playback read starts only after the previous one finished, so slow reads
                 // do not pile up behind the timer.
-                if (source.FrameRead.IsCompleted) _ = UpdateFloatingVideoPlaybackAsync(source);
+                PollFloatingVideo(source);
                 CaptureFloatingVideo(source);
             };
             source.FrameTimer.Tick += (_, _) => CaptureFloatingVideo(source);

@@ -42,6 +42,7 @@ public partial class MainWindow
         // edit and lifetime are captured here so that later checks can tell whether this editor
         // session is still the one in use.
         if (modsEdit is not { } edit || modsEditLifetime is not { } lifetime) return;
+        bool IsModsEditorCurrent() => ReferenceEquals(modsEdit, edit) && !lifetime.IsCancellationRequested;
         using var input = JsonDocument.Parse(json);
         var name = input.RootElement.TryGetProperty("name", out var namedValue)
             ? namedValue.GetString()?.Trim() ?? ""

@@ -83,7 +83,7 @@ public partial class MainWindow : Window, IPageNotesController
                     asked = true;
                     if (!await AskHuntingConfirmationAsync(tab, view, "Read “" + source.DisplayTitle + "”?", token))
                     {
-                        SendHuntingAnswer(tab, view, "Stopped: the page was not read.");
+                        SendHuntingAnswer(tab, view, "Stopped: the page was not read.", true, "");
                         return;
                     }
                 }
@@ -122,12 +122,12 @@ public partial class MainWindow : Window, IPageNotesController
             if (wanted is null)
             {
                 // The model simply stopped talking, which is its answer.
-                SendHuntingAnswer(tab, view, reply.ToString().Trim());
+                SendHuntingAnswer(tab, view, reply.ToString().Trim(), true, "");
                 return;
             }
             if (wanted.Action == "done")
             {
-                SendHuntingAnswer(tab, view, "\n\n" + (wanted.Text.Length > 0 ? wanted.Text : wanted.Say));
+                SendHuntingAnswer(tab, view, "\n\n" + (wanted.Text.Length > 0 ? wanted.Text : wanted.Say), true, "");
                 return;
             }
             if (wanted.Say.Length > 0) SendHuntingStep(tab, view, wanted.Say);
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, IPageNotesController
             await Task.Delay(900, token);
         }
         // Reached only when all 15 steps ran without a done step or an early return.
-        SendHuntingAnswer(tab, view, "\n\nStopped after " + 15 + " steps.");
+        SendHuntingAnswer(tab, view, "\n\nStopped after " + 15 + " steps.", true, "");
     }
 
     /// <summary>Shows the hunted page beside the agent, keeping the hunting panel open.</summary>
@@ -159,7 +159,7 @@ public partial class MainWindow : Window, IPageNotesController
             if (source.IsDormant) WakeTab(source);
             splitLeft = source;
             splitRight = tab;
-            SelectTab(tab, useAnimation: false);
+            SelectTab(tab);
             RefreshWorkspaceViews();
         }
         catch (InvalidOperationException exception)
@@ -279,7 +279,7 @@ public partial class MainWindow : Window, IPageNotesController
                         await WaitOrAskAsync(tab, view, opened, label, token);
                         return opened is null ? ("could not open “" + label + "” in a new tab", null) : ("opened “" + label + "” in a new tab", opened);
                     }
-                    Navigate(source, target.AbsoluteUri, RoutedNavigationRequest.ExistingTabAutomation(source));
+                    Navigate(source, target.AbsoluteUri);
                     await WaitOrAskAsync(tab, view, source, item.Label, token);
                     return ("opened “" + item.Label + "”", source);
                 }
@@ -316,7 +316,7 @@ public partial class MainWindow : Window, IPageNotesController
                     await WaitForPageAsync(opened, token);
                     return ("opened the link in a new tab", opened);
                 }
-                Navigate(origin, address, RoutedNavigationRequest.ExistingTabAutomation(origin));
+                Navigate(origin, address);
                 await WaitForPageAsync(origin, token);
                 return ("opened " + address, origin);
             }
@@ -349,7 +349,7 @@ public partial class MainWindow : Window, IPageNotesController
                     await hunterPlayer.PlayAsync(step.Url, youtubeCancel.Token);
                     // The playing notice is sent as an answer directly. No tab is returned, so the
                     // page being hunted stays the same.
-                    SendHuntingAnswer(tab, view, $"\n\nNow playing “{hunterPlayer.Title}”{(hunterPlayer.ChannelName.Length > 0 ? " by " + hunterPlayer.ChannelName : "")}.");
+                    SendHuntingAnswer(tab, view, $"\n\nNow playing “{hunterPlayer.Title}”{(hunterPlayer.ChannelName.Length > 0 ? " by " + hunterPlayer.ChannelName : "")}.", false, "");
                     return ("playing the video now", null);
                 }
                 catch (OperationCanceledException) { return ("playing was cancelled", null); }
@@ -435,11 +435,11 @@ public partial class MainWindow : Window, IPageNotesController
         if (closed || clearingBrowsingData || !CanUseWorkspaceTab(tab) || tab.IsDormant || !tab.Browser.IsBrowserInitialized) return;
         if (ReferenceEquals(inspectorTab, tab) && inspectorDevToolsRequested) return;
         if (isFullscreen) ChangeFullscreen(false);
-        if (!ReserveSideToolSpace(keepBrowsingData: true)) return;
+        if (!ReserveSideToolSpace(inspector: true)) return;
         // CloseInspector clears the inspector fields, so it must run before the new tab and
         // browser are stored.
         CloseInspector();
-        SelectTab(tab, useAnimation: false);
+        SelectTab(tab);
         inspectorTab = tab;
         inspectorBrowser = tab.Browser;
         if (inspectorSurface is null) return;

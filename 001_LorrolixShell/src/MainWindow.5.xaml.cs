@@ -128,7 +128,7 @@ public partial class MainWindow : Window, IPageNotesController
         // Without a usable tab or page origin, the generic controls window opens instead.
         if (tab == null || browser == null || scope == null) { new SiteControlsWindow(this).Show(); return; }
         new SiteControlsWindow(this, scope.Origin, tab.Favicon, tab.IsPrivate,
-            () => activeTab == tab && tab.Browser == browser && tab.Address == browser.Address && browser.NativeNavigationVersion == scope.Version,
+            () => activeTab == tab && tab.Browser == browser && tab.Address == browser.Address && browser.NativeNavigationVersion == scope.Navigation,
             OpenSitePermissions,
             () => ClearSelectedSiteData(scope), () => CurrentSiteHostPolicySource(scope)).Show();
     }

@@ -212,7 +212,7 @@ public partial class MainWindow : Window, IPageNotesController
         {
             if (settled) return; settled = true;
             if (command is null) cancel();
-            else if (!Enum.IsDefined(typeof(CefMenuCommand), command.Value))
+            else if (!Enum.IsDefined(typeof(CefMenuCommand), command.Value) && command.Value < CefMenuCommand.UserFirst)
             {
                 CrashLog.Write("Page menu returned an undefined command", null,
                     command.Value.ToString());

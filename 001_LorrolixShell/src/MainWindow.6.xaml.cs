@@ -144,8 +144,10 @@ public partial class MainWindow : IPageNotesController
     {
         var menuItem = new MenuItem { Header = "Move to group", Style = (Style)FindResource("TabMenuItemStyle"), IsEnabled = !tab.IsPinned && !tab.IsVertical && tab.BurnError is null };
         var commandStyle = (Style)FindResource("TabMenuItemStyle");
-        menuItem.Click += (_, _) =>
+        menuItem.Click += (_, e) =>
         {
+            // Clicks on the group items below bubble up to here; only the header's own click counts.
+            if (!ReferenceEquals(e.OriginalSource, menuItem)) return;
             // The ordinal has a floor of 1, so a LastGroupOrdinal of 0 names the group "Group 2"
             // and 3 names it "Group 4".
             var group = new TabGroup(Guid.NewGuid().ToString("N"), $"Group {Math.Max(1, tab.LastGroupOrdinal) + 1}", tab.IsPrivate);
@@ -564,7 +566,7 @@ public partial class MainWindow : IPageNotesController
         if (isFullscreen)
             ChangeFullscreen(false);
 
-        AddTab(privateSession: true);
+        AddTab(isPrivate: true);
         FocusAddressBar();
     }
 }

@@ -185,7 +185,7 @@ public partial class MainWindow : IPageNotesController
     {
         if (closed || IsPrivateWindow || activeTab?.IsPrivate == true || clearingBrowsingData)
             return;
-        var captured = sourceTabs ?? CaptureStudyTabs(includePrivate: false);
+        var captured = sourceTabs ?? CaptureStudyTabs();
         var view = new StudyToolWindow(this, "Research export", $"Profile: {ProfilePaths.CurrentDisplayName}. Select sources, review quotes and metadata, then save locally. Unknown bibliography facts stay unknown.");
         view.Status.Text = "Loading saved notes…"; view.Show();
         try
@@ -221,6 +221,19 @@ public partial class MainWindow : IPageNotesController
             }
             var format = view.Choice("Export format", Enum.GetNames<ResearchExportFormat>(), nameof(ResearchExportFormat.Markdown));
             var preview = view.Input("Read-only export preview", "", 2097152, true); preview.IsReadOnly = true;
+            // The export as the boxes read now: the checked sources with their edited author and
+            // date, only their notes, and the cleaned title.
+            ResearchExportDocument PreparedExport()
+            {
+                var sources = selected.Where(s => s.Include.IsChecked == true).Select(s => s.Source with
+                {
+                    Author = s.Author.Text.Trim() is { Length: > 0 } author ? author : null,
+                    PublishedDate = s.Date.Text.Trim() is { Length: > 0 } date ? date : null
+                }).ToArray();
+                var addresses = sources.Select(s => s.Address).ToHashSet(StringComparer.Ordinal);
+                return new ResearchExportDocument(ResearchExportService.PreparedTitle(title.Text, document), sources,
+                    document.Annotations.Where(n => addresses.Contains(n.Source.Address)).ToArray());
+            }
             var review = view.Button("Review export", () => { preview.Text = document == null ? "" : ResearchExportService.Export(PreparedExport(), Enum.Parse<ResearchExportFormat>(format.SelectedItem.ToString()!)); return Task.CompletedTask; });
             view.FooterAction(view.Button("Save export…", async () =>
             {

@@ -380,7 +380,7 @@ public partial class MainWindow : Window, IPageNotesController
                 }
             }
         }
-        DisposeTabBrowser(tab, closePopups: false);
+        DisposeTabBrowser(tab);
         await tab.AllBrowsersClosed.WaitAsync(cancellationToken);
     }
 

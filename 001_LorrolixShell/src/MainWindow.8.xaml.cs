@@ -214,7 +214,7 @@ public partial class MainWindow
         // then a new tab with the same privacy as the chosen one.
         var companion = !ReferenceEquals(activeTab, tab) && activeTab is not null && CanUseWorkspaceTab(activeTab) ? activeTab :
             tabs.FirstOrDefault(entry => !ReferenceEquals(entry, tab) && CanUseWorkspaceTab(entry)) ??
-            AddTab(newPrivateTab: tab.IsPrivate);
+            AddTab(isPrivate: tab.IsPrivate);
         if (companion is null) return;
         if (tab.IsDormant) WakeTab(tab);
         if (companion.IsDormant) WakeTab(companion);
@@ -357,7 +357,7 @@ public partial class MainWindow
                 // return null, and then nothing is moved.
                 error.Text = validationError; AutomationProperties.SetName(field, $"{AutomationProperties.GetName(field)}, {validationError}"); return;
             }
-            var tab = AddTab(url, false); if (tab is not null) MoveToVertical(tab); popup.IsOpen = false; FocusAddressBox();
+            var tab = AddTab(url, false); if (tab is not null) MoveToVertical(tab); popup.IsOpen = false; FocusAddressBar();
         }
     }
 

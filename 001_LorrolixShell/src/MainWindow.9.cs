@@ -202,7 +202,7 @@ namespace Lorrolix.Shell
             var overall = protection.Stats.Totals();
             ShieldToday.Text = overall.Today.ToString("N0", CultureInfo.CurrentCulture);
             ShieldWeek.Text = overall.Week.ToString("N0", CultureInfo.CurrentCulture);
-            ShieldAll.Text = overall.All.ToString("N0", CultureInfo.CurrentCulture);
+            ShieldAll.Text = overall.AllTime.ToString("N0", CultureInfo.CurrentCulture);
             shieldWall.Moving = enabled;
             shieldWall.Redraw();
         }

@@ -151,6 +151,12 @@ public partial class MainWindow
             var mergedFolders = GetBookmarkFolders().ToList();
             var folderSet = new HashSet<string>(mergedFolders, StringComparer.OrdinalIgnoreCase);
             var known = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+            // A placement is an address in a folder; each is taken once.
+            bool RegisterImportedPlacement(string address, string? folder)
+            {
+                if (!known.TryGetValue(address, out var folders)) known[address] = folders = new(StringComparer.OrdinalIgnoreCase);
+                return folders.Add(folder ?? "");
+            }
             // Existing bookmarks are registered first so imported ones at an already-used
             // placement are rejected. Existing addresses with no canonical form are not
             // registered.

@@ -247,6 +247,8 @@ public partial class MainWindow : IPageNotesController
             // it to tell a timeout apart from a cancellation requested by WatchOwnerState.
             var deadline = DateTimeOffset.UtcNow.AddSeconds(20);
             var ownerEpoch = Volatile.Read(ref watchOwnerEpoch);
+            // A failure is written only while this window still owns the watch checks.
+            bool CanPersist() => Volatile.Read(ref watchOwnerEpoch) == ownerEpoch;
             WatchRecord? record = null;
             var generation = services.Watches.Generation;
             Func<bool> sourceCurrent = () => true;
@@ -289,7 +291,7 @@ public partial class MainWindow : IPageNotesController
                     var existing = observation?.Login == true
                         ? tabs.FirstOrDefault(candidate => !candidate.IsPrivate &&
                             candidate.NavigationBegun && !candidate.IsNavigating && !candidate.IsFailed &&
-                            candidate.Browser is TabWebBrowser { NativeNavigationVersion: not null } &&
+                            candidate.Browser is TabWebBrowser &&
                             !ReferenceEquals(candidate, activeTab) &&
                             AreHttpOrigin(candidate.Address, record.Source.Address) &&
                             CurrentPage(candidate.Session.SessionId) is { } page &&
@@ -308,7 +310,7 @@ public partial class MainWindow : IPageNotesController
                             existing.NavigationBegun && !existing.IsNavigating && !existing.IsFailed &&
                             existing.Browser is TabWebBrowser { NativeNavigationVersion: { } version } retained &&
                             version == sourceVersion && AreHttpOrigin(existing.Address, record.Source.Address) &&
-                            CurrentPage(observedPage) is { } retainedPage && !retainedPage.HasBlockingUi &&
+                            CurrentPage(observedPage.SessionId) is { } retainedPage && !retainedPage.HasBlockingUi &&
                             retainedPage.HasDocument && HasGrantedCapability(retainedPage, PageCapabilities.WatchReader) &&
                             string.Equals(TabsPage.WithoutFragment(retainedPage.Url), record.Source.Address,
                                 StringComparison.Ordinal);
@@ -474,7 +476,7 @@ public partial class MainWindow : IPageNotesController
 
                 Label("Hash-protected copies of earlier accepted texts, newest first:");
                 var history = view.Library(records.ElementAtOrDefault(list.SelectedIndex)?.History.Count > 0
-                    ? $"Earlier texts ({records[list.SelectedIndex].History.Count})" : "No earlier accepted texts");
+                    ? $"Earlier texts ({records[list.SelectedIndex].History.Count})" : "No earlier accepted texts", "");
                 var historyNow = refreshing ? records[list.SelectedIndex].History : Array.Empty<string>();
                 history.ItemsSource = historyNow.Select((value, index) => (index + 1) + ". " + WatchPreview(value)).ToArray();
                 var historyText = new TextBox { MaxLength = 4000, IsReadOnly = true }; view.Body.Children.Add(historyText);
@@ -484,7 +486,7 @@ public partial class MainWindow : IPageNotesController
                     return LorrolixMessageBox.TakeConfirmed(() => view.Retired || !view.RecordStillSelected(records, history,
                         LorrolixMessageBox.Owned(view, "Restore an earlier accepted text", "Make this earlier text the watch baseline and clear any changed state?",
                             MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel, MessageBoxPlacement.Wait), rec) ? null
-                        : () => services.Watches.RestoreBaseline(rec.Id, historyView[history.SelectedIndex], rec.History, rec.Generation), _ => {
+                        : () => services.Watches.RestoreBaseline(rec.Id, historyView[history.SelectedIndex], rec.History, rec.Generation), failure => {
                             if (!view.Retired) view.Status.Text = "History updated. Select the watch again to verify the refreshed list."; _ = Refresh(); }); }));
                 var entryState = new TabsView.EntryState(view, this);
                 var restoreBackup = view.Button("Restore from encrypted backup…", () => {
@@ -514,7 +516,7 @@ public partial class MainWindow : IPageNotesController
             {
                 var confirmed = await LorrolixMessageBox.ShowConfirmationAsyncSafely(this, "Remove watch", "Remove this watch, change history, and its pending backup or restore audit?");
                 if (!closed && !view.Retired)
-                    await RemoveWatchAfterConfirmationAsync(view, records, list, undoTimer, undoRemove!, removed, FinishRemove, candidate, confirmed);
+                    removed = await RemoveWatchAfterConfirmationAsync(view, records, list, undoTimer, undoRemove!, removed, FinishRemove, candidate, confirmed);
             }
             // These inserts shift the earlier children down by two, which is what the detailStart
             // offset expects.

@@ -77,7 +77,7 @@ public partial class MainWindow
         Sub(menu, "Page tools", "screenshot", page =>
         {
             Row(page, "View source", "source", UiText.T("Latest HTML"), ShowSourcePanel);
-            Row(page, "Take screenshot", "screenshot", "", TakeScreenshot);
+            Row(page, "Take screenshot", "screenshot", "", () => TakeScreenshot(false));
             Row(page, "Capture with Lorrolix Extreme…", "extreme", "", OpenScreenshotStudio);
             AddAppearancePresetMenu(page);
             Row(page, "Developer tools", "code", "F12", OpenPageInspect);
@@ -103,7 +103,7 @@ public partial class MainWindow
         {
             Sub(tabs, "Workspaces", "", WorkspaceMenu);
             // Prefers the tab's source address so the copy opens what the tab was asked to load.
-            Row(tabs, "Duplicate this tab", "", "", () => { if (activeTab != null) NewTab().NavigateTo(activeTab.SourceUrl ?? activeTab.Url); });
+            Row(tabs, "Duplicate this tab", "", "", () => { if (activeTab != null) AddTab(activeTab.SourceUrl ?? activeTab.Url); });
             Row(tabs, "Reload apps / frames", "reload", "", ReloadAppsAndFrames);
             Row(tabs, "Open last closed tab", "reopen", "Ctrl+Shift+T", ReopenLastClosedTab);
         });

@@ -588,16 +588,12 @@ public partial class MainWindow : Window
                         // The new tab is never selected here. A single selection is applied after
                         // the loop, and the saved session id is kept only when the startup
                         // identity is preserved.
-                        var tab = AddTab(address, selectNewTab: false, isPrivate: false,
-                            sessionIdOverride: preserveStartupIdentity ? saved.SessionId : null,
-                            isPinned: saved.IsPinned,
+                        var tab = AddTab(address, select: false, isPrivate: false,
+                            sessionId: preserveStartupIdentity ? saved.SessionId : null,
+                            pinned: saved.IsPinned,
                             keepAwake: saved.KeepAwake,
-                            isIntentionallyBlank: false,
                             isVertical: saved.IsVertical,
-                            // Programmatic state is submitted to the new
-                            // browser after its generation is established.
-                            sessionState: null,
-                            deferDormantCreation: true);
+                            dormant: true);
                         if (tab == null)
                             throw new InvalidOperationException("The tab could not be created.");
                         created = tab;
@@ -665,8 +661,7 @@ public partial class MainWindow : Window
                 // The saved selection wins. Otherwise the first restored tab is selected, and with
                 // nothing restored nothing is selected.
                 var target = selection ?? first;
-                // persist is false here, so restoring does not save a session snapshot.
-                if (target != null) SelectTab(target, persist: false);
+                if (target != null) SelectTab(target);
                 RestoreSavedSplitView();
             }
             return new RecoveryResult(restored, failed, skipped, cancelled, issues);
@@ -688,7 +683,7 @@ public partial class MainWindow : Window
 
     internal void OpenRecoveryWindow()
     {
-        application.ShowRecovery(this);
+        application.ShowRecovery(this, false);
     }
 
     internal bool ReleaseAnnouncementEditingBlocked =>

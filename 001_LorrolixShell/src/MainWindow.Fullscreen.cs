@@ -154,7 +154,7 @@ public partial class MainWindow
         ResizeMode = savedResizeMode;
         ShellFrame.BorderThickness = new Thickness(1);
         isFullscreen = false;
-        ApplyBrowserLayout(suspendSiblings: true);
+        ApplyBrowserLayout(force: true);
         ApplyVerticalSidebarVisibility();
         RefreshWorkspaceViews();
         RefreshBookmarksBar();
@@ -290,16 +290,7 @@ public partial class MainWindow
         tab.HistoryLockGeneration = -1;
         tab.HistoryAccessRevision++;
         if (send)
-            SendSettingsSnapshot(
-                tab,
-                string.Empty,
-                startupText: null,
-                startupAttention: null,
-                clearDefaultBrowserDiagnostic: true,
-                refreshProfiles: false,
-                refreshFlags: false,
-                refreshDangerous: false,
-                clearDangerousFlagDiagnostic: false);
+            SendSettingsSnapshot(tab, string.Empty, includeHistory: true);
     }
 
     private void HistoryLockChanged()
@@ -369,18 +360,18 @@ public partial class MainWindow
         historyPasscodeDialogOpen = true;
         try
         {
+            long? verifiedGeneration = null;
             var dialog = new HistoryPasscodeWindow(mode, async (currentPasscode, newPasscode) =>
             {
                 if (!CurrentHistoryAccess(tab, documentId, expectedGeneration, expectedEpoch))
                     throw new InvalidOperationException("Open Search History before changing its lock.");
-                await services.HistoryLock.ApplyAsync(
+                verifiedGeneration = await services.HistoryLock.ApplyAsync(
                     mode,
                     currentPasscode,
                     newPasscode,
-                    verifyOwner: null);
+                    () => CurrentHistoryAccess(tab, documentId, expectedGeneration, expectedEpoch));
             });
             dialog.Owner = this;
-            long? verifiedGeneration = null;
             var changed = dialog.ShowDialog() == true;
             if (changed && mode == HistoryPasscodeAction.Unlock
                 && CurrentHistoryAccess(tab, documentId, expectedGeneration, expectedEpoch)

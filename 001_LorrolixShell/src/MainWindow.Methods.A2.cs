@@ -1,4 +1,7 @@
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 using CefSharp.Wpf.HwndHost;
 
@@ -134,5 +137,71 @@ public partial class MainWindow
             if (shortcutMediaImports.TryGetValue(edit, out var running) && running == cancellation) shortcutMediaImports.Remove(edit);
             cancellation.Dispose();
         }
+    }
+
+    /// <summary>
+    /// The downloads panel: the download hunt over one row per download, kept in step with the
+    /// download list. ShowDownloads shows it in downloadsPopup.
+    /// </summary>
+    private FrameworkElement? downloadsPanel;
+    private Popup? downloadsPopup;
+    private readonly StackPanel downloadList = new();
+    private readonly Dictionary<DownloadIdentity, DownloadPanelRow> downloadRows = new();
+
+    private void InitializeDownloadsPanel()
+    {
+        downloadsPanel = new StackPanel { Children = { CreateDownloadHunt(), downloadList } };
+        services.Downloads.Changed += DownloadsChanged;
+        services.Downloads.PanelRequested += DownloadsPanelRequested;
+        RefreshDownloadsPanel();
+    }
+
+    private void DownloadsChanged() => QueueUi(RefreshDownloadsPanel);
+
+    /// <summary>Only the window the person is using opens its panel.</summary>
+    private void DownloadsPanelRequested() => QueueUi(() =>
+    {
+        if (IsActive) ShowDownloads(DownloadsButton.IsVisible ? DownloadsButton : MenuButton, new RoutedEventArgs());
+    });
+
+    private void RefreshDownloadsPanel()
+    {
+        var items = services.Downloads.GetSnapshot(downloadWindowScope, IsPrivateWindow);
+        UpdateDownloadHunt(items);
+        // Rows of entries gone from the list go; the others are updated and kept in list order.
+        foreach (var gone in downloadRows.Keys.Except(items.Select(item => item.Identity)).ToArray())
+            downloadRows.Remove(gone);
+        downloadList.Children.Clear();
+        foreach (var item in items)
+        {
+            if (!downloadRows.TryGetValue(item.Identity, out var row))
+                downloadRows[item.Identity] = row = new DownloadPanelRow(this, item);
+            row.Update(item);
+            downloadList.Children.Add(row.Surface);
+        }
+    }
+
+    private void CloseDownloadsPopup()
+    {
+        if (downloadsPopup is { IsOpen: true } popup) popup.IsOpen = false;
+    }
+
+    private void DisposeDownloadsPanel()
+    {
+        services.Downloads.Changed -= DownloadsChanged;
+        services.Downloads.PanelRequested -= DownloadsPanelRequested;
+        CloseDownloadsPopup();
+    }
+
+    /// <summary>Cancelled when the window closes, so a running music recognition stops listening.</summary>
+    private CancellationTokenSource? musicFinderLifetime;
+
+    private void InitializeMusicFinder() => musicFinderLifetime = new CancellationTokenSource();
+
+    private void DisposeMusicFinder()
+    {
+        musicFinderLifetime?.Cancel();
+        musicFinderLifetime?.Dispose();
+        musicFinderLifetime = null;
     }
 }

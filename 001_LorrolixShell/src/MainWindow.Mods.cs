@@ -230,7 +230,7 @@ public partial class MainWindow : IStyleConnector
                             modsEdit.Draft.Customization?.Clock ?? new()));
                     return;
                 }
-                if (action == "import") await ImportModsEditorMediaAsync(json);
+                if (action == "import") await OpenAppearanceImportAsync(json);
             }
             catch (Exception error)
             {

@@ -33,11 +33,12 @@ public partial class MainWindow
             var owner = tabs.FirstOrDefault(tab => tab.Browser == source);
             if (clearingBrowsingData || owner is null || owner.IsBurning || owner.BrowserClosing)
                 return;
-            AddTab(url, select, isPrivate, null, observedTrailNode: ObservedTrailNode(owner));
+            AddTab(url, select, isPrivate, null, trailOpener: ObservedTrailNode(owner));
         }, System.Windows.Threading.DispatcherPriority.Normal);
         return true;
     }
 
+#if NAVIGATION_ATTACH_DUPLICATE // duplicate of TabBrowserHooks (MainWindow.14.xaml.cs), which AttachBrowser in MainWindow.Methods.B.cs wires
     private void AttachBrowser(BrowserTab tab, ChromiumWebBrowser browser)
     {
         browser.MenuHandler = new PageContextMenuHandler(this, tab, OpenInspector, OpenWebsitePanel);
@@ -296,6 +297,7 @@ public partial class MainWindow
             detachIdentity?.Invoke();
         };
     }
+#endif
 
     /// <summary>
     /// True only while neither the window nor the tab is closing and this browser is still the

@@ -88,7 +88,7 @@ public partial class MainWindow
         }
 
         if (pageFullscreenTab is not null && pageFullscreenTab != tab)
-            EndPageFullscreen(exitWindowed: true);
+            EndPageFullscreen(true);
         var previous = activeTab;
         if (previous != tab)
             CancelHomepageSuggestions();
@@ -98,7 +98,7 @@ public partial class MainWindow
         if (previous is not null && previous != tab)
         {
             ScheduleTabPreview(previous);
-            RelockSettingsHistory(previous, requestRedaction: true);
+            RelockSettingsHistory(previous, send: true);
             RelockResearch(previous);
             previous.LastActivatedUtc = DateTime.UtcNow;
             previous.IsSelected = false;
@@ -462,7 +462,7 @@ public partial class MainWindow
     {
         switch (shortcut.Action)
         {
-            case ShellAction.ToggleFullscreen: ChangeFullscreen(); break;
+            case ShellAction.ToggleFullscreen: ChangeFullscreen(true); break;
             case ShellAction.Escape:
                 // Escape closes the first of these that is open: tab search, a toolbar flyout,
                 // find. Only when none is open does it leave fullscreen.
@@ -479,7 +479,7 @@ public partial class MainWindow
                 break;
             case ShellAction.NewTab: NewTab(); break;
             case ShellAction.NewPrivateTab: NewPrivateTab(); break;
-            case ShellAction.NewWindow: application.NewBrowserWindow(); break;
+            case ShellAction.NewWindow: application.NewBrowserWindow(false); break;
             case ShellAction.NewPrivateWindow: application.NewBrowserWindow(true); break;
             // A false when-guard falls through to default. With no active tab, reload shortcuts go
             // to HandleExtraShortcut.

@@ -384,12 +384,12 @@ public partial class MainWindow
             windowStateChanging = false;
         }
 
-        TabDropPreview? preview = null;
+        var preview = new TabDropPreview { owner = this, tab = tab, screenPoint = screenPoint, allowPrivateReceiver = allowPrivateReceiver };
         var handleValue = new WindowInteropHelper(this).Handle;
         var source = HwndSource.FromHwnd(handleValue);
         try
         {
-            source?.AddHook(Hook);
+            source?.AddHook(preview.WndProc);
             if (input.ReleasedAt is null && NativeWindowBounds.IsLeftButtonDown)
             {
                 NativeWindowBounds.BeginCaptionDrag(handleValue, screenPoint);
@@ -421,10 +421,10 @@ public partial class MainWindow
         }
         finally
         {
-            preview?.Window.HideTabDropMarker();
+            preview.preview?.Window.HideTabDropMarker();
             if (source is not null && !source.IsDisposed)
             {
-                source.RemoveHook(Hook);
+                source.RemoveHook(preview.WndProc);
             }
         }
     }
@@ -595,7 +595,7 @@ public partial class MainWindow
                 return;
             }
 
-            DisposeTabBrowser(tab, disposeDocument: false);
+            DisposeTabBrowser(tab, defer: false);
             // A timeout after 20 seconds throws and takes the recovery path.
             await tab.AllBrowsersClosed.WaitAsync(TimeSpan.FromSeconds(20));
             if (closed || destination.closed || closeAfterPurge || destination.closeAfterPurge)

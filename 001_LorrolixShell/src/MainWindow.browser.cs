@@ -556,7 +556,7 @@ public partial class MainWindow : Window, IPageNotesController
             // The state is checked again on the UI thread, because the tab may have navigated away
             // by now.
             if (!IsCurrentBrowser(tab, browser) || !IsErrorPage(browser.Address) || tab.ErrorDocumentId != token || tab.IsBurning || clearingBrowsingData) return;
-            RetryNavigation(tab, bypass: false);
+            RetryNavigation(tab, ignoreCache: false);
         }, DispatcherPriority.Normal);
     }
 

@@ -391,7 +391,7 @@ public partial class MainWindow : Window, IPageNotesController
         }
 
         for (int index = 0; index < folderBookmarks.Length; index++)
-            AddTab(folderBookmarks[index].Address, makeActive: index == 0);
+            AddTab(folderBookmarks[index].Address, select: index == 0);
     }
 
     internal bool DeleteBookmark(BookmarkEntry bookmark)

@@ -455,8 +455,29 @@ public partial class MainWindow : Window, IPageNotesController
             }), DispatcherPriority.Input);
           }
           break;
+        case "confirm":
+          // An answer settles only the question whose id it names, asked in this same document.
+          if (huntingViews.TryGetValue(tab, out HuntingView? asked) && asked.DocumentId == documentId && asked.ConfirmId == page)
+          {
+            asked.Confirm?.TrySetResult(value == "true");
+          }
+          break;
       }
     }, DispatcherPriority.Normal);
+
+    // The view of the document that sent the message. A new document id gets a new view, and
+    // whatever the old one was still answering stops.
+    HuntingView View(BrowserTab owner)
+    {
+      if (huntingViews.TryGetValue(owner, out HuntingView? current) && current.DocumentId == documentId)
+      {
+        return current;
+      }
+      current?.Asking?.Cancel();
+      return huntingViews[owner] = new HuntingView(documentId);
+    }
+
+    IEnumerable<BrowserTab> Tabs() => tabs.ToArray();
   }
 
   private void SendHuntingChats(BrowserTab tab, HuntingView view)

@@ -154,6 +154,19 @@ public partial class MainWindow
             default:
                 throw new ArgumentException("Unknown profile action.");
         }
+
+        // The profile the page names by its rules key.
+        BrowserProfile ResolveProfile() =>
+            ProfileCatalog.Read().FirstOrDefault(profile => ProfileRules.KeyFor(profile.Id) == key)
+            ?? throw new InvalidOperationException("That profile no longer exists.");
+
+        // With a manage PIN set, only a document that unlocked it may change profiles.
+        void RequireManage()
+        {
+            if (!CanManageProfiles(documentId ?? "")) throw new InvalidOperationException("Unlock Manage profiles first.");
+        }
+
+        static string StringValue(object? value) => value as string ?? throw new ArgumentException("The value must be text.");
     }
 
     /// <summary>
