@@ -194,6 +194,9 @@ internal sealed record AddressSuggestion(string Id, string Query, string Prefix,
     bool IsHistory = false, string? CopyValue = null, string? DestinationAddress = null,
     bool ForceSearch = false)
 {
+    /// <summary>The list shows at most eight rows; a kept selection takes the eighth.</summary>
+    internal const int VisibleLimit = 8;
+
     public string Group { get; init; } = "";
     public bool GroupStart { get; init; }
 

@@ -36,6 +36,30 @@ public sealed record BrowserPreferences
     public bool ReduceMotion { get; init; }
     /// <summary>Rough per-tab memory limit in MB before a hint appears (0 = no limit).</summary>
     public int TabMemoryLimitMb { get; init; }
+    /// <summary>Offer reader view for the page.</summary>
+    public bool ReaderMode { get; init; } = true;
+    /// <summary>Robust parsers that fix JSON and XML pages.</summary>
+    public bool ParserMode { get; init; }
+    /// <summary>Cookie protection.</summary>
+    public bool ProtectCookies { get; init; }
+    /// <summary>Port Authority protection.</summary>
+    public bool PortAuthorityProtection { get; init; }
+    /// <summary>The incognito keyboard.</summary>
+    public bool IncognitoKeyboard { get; init; }
+    /// <summary>The permission middleman.</summary>
+    public bool PermissionsMode { get; init; }
+    /// <summary>Block unsafe downloads.</summary>
+    public bool FilterDownloads { get; init; }
+    /// <summary>Levitation mode.</summary>
+    public bool LevitationMode { get; init; }
+    /// <summary>The local file browser.</summary>
+    public bool FileManagerMode { get; init; }
+    /// <summary>Colour mode: system, light or dark.</summary>
+    public string ColorMode { get; init; } = "system";
+    /// <summary>The Vibe UI shader background.</summary>
+    public bool VibeUi { get; init; }
+    /// <summary>The Pomme-UI mouse trail in pages.</summary>
+    public bool PommeUiMouseTrail { get; init; }
 
     /// <summary>The Performance-page mode the current hibernation + preview +
     /// motion settings correspond to. Derived, not stored — the mode is just
@@ -140,6 +164,23 @@ public sealed record BrowserPreferences
     public string WeatherPlace { get; init; } = "";
     /// <summary>Whether new Hunting activity from your goals counts as unseen (red dot).</summary>
     public bool AiHunting { get; init; }
+    /// <summary>Saved AI Hunting sets: set name, then agent and the level it holds in that set.</summary>
+    public IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> AiHuntingSets { get; init; } = new Dictionary<string, IReadOnlyDictionary<string, string>>();
+    /// <summary>The level each AI Hunting agent may act at.</summary>
+    public IReadOnlyDictionary<string, string> AiHuntingPermissions { get; init; } = new Dictionary<string, string>();
+    /// <summary>The AI Hunting agents the person added.</summary>
+    public string[] AiHuntingProviders { get; init; } = [];
+    /// <summary>The id each AI Hunting agent is known by.</summary>
+    public IReadOnlyDictionary<string, string> AiHuntingProviderIds { get; init; } = new Dictionary<string, string>();
+    /// <summary>What each AI Hunting tool may do, by the tool's Identity; a tool not listed asks.</summary>
+    [System.Text.Json.Serialization.JsonInclude]
+    internal IReadOnlyDictionary<string, ToolPermission> AiToolPermissions { get; init; } = new Dictionary<string, ToolPermission>();
+    /// <summary>The page the person commands AI Hunting from, left out of the pages it reads ("" = none).</summary>
+    public string CommandPage { get; init; } = "";
+    /// <summary>The person's own search templates, each with "{query}", so their results pages read as searches.</summary>
+    public string[] CustomSearchEngines { get; init; } = [];
+    /// <summary>Let the AI Hunting agent play YouTube videos.</summary>
+    public bool LorrolixTube { get; init; } = true;
     /// <summary>Finds already seen as New.</summary>
     public string[] SeenNew { get; init; } = [];
     /// <summary>Notify when a download completes.</summary>

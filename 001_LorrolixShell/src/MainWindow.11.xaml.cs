@@ -169,7 +169,7 @@ public partial class MainWindow : Window, IPageNotesController
                 modifiers.HasFlag(CefEventFlags.AltDown),
                 modifiers.HasFlag(CefEventFlags.CommandDown),
                 window.isFullscreen || window.toolbarFlyoutOpen || window.findOpen);
-            if (shortcut.Action == ShellShortcutAction.None)
+            if (shortcut.Action == ShellAction.None)
                 return false;
             // Returning true here takes the key from the page, so a resolved shortcut never
             // reaches page script. The shell action is queued only on RawKeyDown, so one press

@@ -66,10 +66,10 @@ public partial class MainWindow : IPageNotesController
             }
             else if (target == "shortcutImage" || target == "shortcutVideo")
             {
-                var existing = services.HomeShortcuts.Read();
-                // An empty selection, or any id that matches no saved shortcut, rejects the
+                var existing = services.HomeShortcuts.Read() is { } document ? document.Links.Select(link => link.Id).Concat(document.Folders.Select(folder => folder.Id)).ToArray() : Array.Empty<string>();
+                // An empty selection, or any id that matches no saved shortcut or folder, rejects the
                 // import.
-                if (ids.Length == 0 || ids.Any(id => !existing.Any(shortcut => shortcut.Id == id))) throw new ArgumentException("Select existing shortcuts or folders first.");
+                if (ids.Length == 0 || ids.Any(id => !existing.Contains(id))) throw new ArgumentException("Select existing shortcuts or folders first.");
                 var imported = await services.ShortcutMedia.ImportAsync(picker.FileName, new ShortcutImportOptions(0, 10, 0), progress, cancellation);
                 // The editor changed while the import ran, so nothing will own this lease;
                 // releasing it here keeps the imported asset from staying held.

@@ -24,7 +24,7 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using static NativeRenderer;
+using static Lorrolix.Shell.NativeRenderer;
 using Clipboard = System.Windows.Clipboard;
 using WIN = System.Windows.Input;
 
@@ -153,7 +153,7 @@ public partial class MainWindow : Window, IPageNotesController
         {
             // Scrolls 85% of the viewport height, so a 1000 px window moves 850 px and keeps some
             // overlap.
-            await LorrolixEvaluateAsync(source.Browser,
+            await source.Browser.LorrolixEvaluateAsync(
                 "scrollBy({ top: innerHeight * .85 * " + (step.Direction == "up" ? "-1" : "1") + ", behavior: 'smooth' })",
                 TimeSpan.FromSeconds(4));
             return ("scrolled", source);
@@ -195,7 +195,7 @@ public partial class MainWindow : Window, IPageNotesController
         if (step.Action == "click" && !kinds.Contains("submit"))
             command = "if (e.tagName === 'BUTTON' && e.form && (e.type === 'submit')) return 'use submit for this'; " + command;
 
-        var result = await LorrolixEvaluateAsync(source.Browser, "(() => { " + guard + command + " })()", TimeSpan.FromSeconds(6));
+        var result = await source.Browser.LorrolixEvaluateAsync("(() => { " + guard + command + " })()", TimeSpan.FromSeconds(6));
         return ((result is { Success: true } ? result.Result as string : null) ?? "it did not work", source);
     }
 
@@ -260,7 +260,7 @@ public partial class MainWindow : Window, IPageNotesController
                     || tab.Browser != browser || tab.Address != address || tab.Activity != activity
                     || !activity.IsReady || browser.IsLoading || activity.HasActiveDownloads || activity.HasAudioOrMediaActivity) continue;
                 // A failed release is logged for this tab only, and the sweep goes on.
-                activity.TryCommitSleep(probe, () => { try { tab.Dormant(false); } catch (InvalidOperationException ex) { Trace.TraceWarning("Tab sleep was skipped before the page could be released: {0}", ex.Message); } });
+                activity.TryCommitSleep(probe, () => { try { tab.ScrollX = probe.ScrollX; tab.ScrollY = probe.ScrollY; tab.RestoreScroll = true; tab.IsDormant = true; DisposeTabBrowser(tab); } catch (InvalidOperationException ex) { Trace.TraceWarning("Tab sleep was skipped before the page could be released: {0}", ex.Message); } });
             }
         }
         catch (Exception ex)

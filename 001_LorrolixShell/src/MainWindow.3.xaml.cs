@@ -793,11 +793,11 @@ public partial class MainWindow : Window, IPageNotesController
         var baseline = settings.Current with { Appearance = AppearanceOptions.From(settings.Current) };
         // A missing customization starts from the current tile shape. In either case it is given
         // the ids of existing links and folders.
-        baseline.Customization = (settings.Current.Customization ?? new()
+        baseline = baseline with { Customization = (settings.Current.Customization ?? new()
         {
             DefaultShape = AppearanceOptions.From(settings.Current).TileShape,
         }).ForExistingShortcuts(shortcuts.Links.Select(l => l.Id)
-            .Concat(shortcuts.Folders.Select(folder => folder.Id)));
+            .Concat(shortcuts.Folders.Select(folder => folder.Id))) };
         return baseline;
     }
 }

@@ -84,7 +84,7 @@ public partial class MainWindow : Window, IPageNotesController
             if (pinned) pins.Remove(extension.Id);
             else if (pins.Count < 3) pins.Add(extension.Id);
             else { LorrolixMessageBox.Show(this, "You can pin up to three extensions.", "Lorrolix extensions", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-            settings.Current.PinnedExtensions = [.. pins.OrderBy(item => item, StringComparer.Ordinal)];
+            settings.Update(p => p with { PinnedExtensions = [.. pins.OrderBy(item => item, StringComparer.Ordinal)] });
             settings.SaveNow();
             RefreshExtensionPins();
             // The row is rebuilt rather than edited so the pin label, enabled state and first/last
@@ -537,15 +537,14 @@ public partial class MainWindow : Window, IPageNotesController
                 }
                 // A mistyped local search must never become the preferred Enter target when
                 // a known favourite exists; direct address and matching bookmarks come first.
-                if (LooksLikeHost(query)) Add("Open " + query, Browser.NormalizeAddress(query, settings.Current.SearchEngine));
+                if (LooksLikeHost(query)) Add("Open " + query, NavigationRouter.Resolve(query, settings.Current.SearchEndpoint) ?? "");
                 foreach (var bookmark in bookmarks) Add(bookmark, bookmark);
                 if (renderer != null)
                     foreach (var address in renderer.StartupLinks)
                         if (address.Contains(query, StringComparison.OrdinalIgnoreCase)) Add(address, address);
-                Add(tab.Searchable ? textResources.Search + ": " + query : textResources.OpenFastestRoute,
-                    tab.Searchable ? query : tab.QuerySearchAddress(query));
+                Add(textResources.Search + ": " + query, query);
                 // Fallback row so a query with no other matches still offers a route.
-                if (rows.Children.Count == 0) Add(textResources.OpenFastestRoute, tab.QuerySearchAddress(query));
+                if (rows.Children.Count == 0) Add(textResources.OpenFastestRoute, NavigationRouter.Resolve(query, settings.Current.SearchEndpoint) ?? "");
                 rows.Visibility = Visibility.Visible;
                 // The first row is preselected so Enter opens it.
                 chosen = picks.Count == 0 ? -1 : 0;

@@ -164,7 +164,7 @@ public partial class MainWindow : Window, IPageNotesController
     }
     internal IReadOnlyList<CapturedStudyTab> CaptureStudyTabs(bool selectedOnly = false)
         => CaptureStudyTabsPreview(selectedOnly).Tabs;
-    internal (IReadOnlyList<CapturedStudyTab> Tabs, string Preflight) CaptureStudyTabsPreview(bool selectedOnly)
+    internal (IReadOnlyList<CapturedStudyTab> Tabs, string Exclusions) CaptureStudyTabsPreview(bool selectedOnly)
     {
         Dispatcher.VerifyAccess();
         // Filtering the tabs list keeps the capture in tab-strip order rather than selection
@@ -233,9 +233,9 @@ public partial class MainWindow : Window, IPageNotesController
         // A sibling counts only if it is still open in this window and has the same private,
         // pinned and vertical state as the retried tab. The nearest later entry is preferred, and
         // the nearest earlier entry is the fallback.
-        var following = operation.OpenedTabs.Where(entry => entry.Key > entryIndex && tabs.Contains(entry.Value) && entry.Value != created && entry.Value.WindowId == WindowId && entry.Value.IsPrivate == created.IsPrivate && entry.Value.IsPinned == created.IsPinned && entry.Value.IsVertical == created.IsVertical)
+        var following = operation.OpenedTabs.Where(entry => entry.Key > entryIndex && tabs.Contains(entry.Value) && entry.Value != created && entry.Value.IsPrivate == created.IsPrivate && entry.Value.IsPinned == created.IsPinned && entry.Value.IsVertical == created.IsVertical)
             .OrderBy(entry => entry.Key).Select(entry => entry.Value).FirstOrDefault();
-        var preceding = operation.OpenedTabs.Where(entry => entry.Key < entryIndex && tabs.Contains(entry.Value) && entry.Value != created && entry.Value.WindowId == WindowId && entry.Value.IsPrivate == created.IsPrivate && entry.Value.IsPinned == created.IsPinned && entry.Value.IsVertical == created.IsVertical)
+        var preceding = operation.OpenedTabs.Where(entry => entry.Key < entryIndex && tabs.Contains(entry.Value) && entry.Value != created && entry.Value.IsPrivate == created.IsPrivate && entry.Value.IsPinned == created.IsPinned && entry.Value.IsVertical == created.IsVertical)
             .OrderByDescending(entry => entry.Key).Select(entry => entry.Value).FirstOrDefault();
         int destination, current = tabs.IndexOf(created);
         if (following != null)

@@ -594,7 +594,7 @@ public partial class MainWindow : IPageNotesController
                         // Retention is 1 to 3650 days.
                         if (CanViewResearch(tab, state) && days is >= 1 and <= 3650
                             && ReferenceEquals(state.SourcePage, sourcePage))
-                            settings.SetInt(SettingsStore.ResearchTrailRetentionDays, (int)days.Value, true);
+                            services.ResearchTrails.SetRetention((int)days.Value);
                         break;
                 }
             }

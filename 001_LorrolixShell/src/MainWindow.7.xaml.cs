@@ -59,16 +59,15 @@ public partial class MainWindow : Window, IPageNotesController
 
     private async Task HibernateInactiveTabsAsync()
     {
-        // At most one tab sleeps per call. Idle time counts from SleepWorkHiddenAt when set, else
-        // from LastActivatedAt; with a 10 minute delay, a tab last used 12 minutes ago qualifies.
-        if (closed || clearingBrowsingData || settings.Current.SleepAfter?.Value is not { } delay ||
+        // At most one tab sleeps per call. Idle time counts from LastActivatedUtc; with a 10 minute
+        // delay, a tab last used 12 minutes ago qualifies.
+        if (closed || clearingBrowsingData || (settings.Current.HibernationMinutes > 0 ? TimeSpan.FromMinutes(settings.Current.HibernationMinutes) : (TimeSpan?)null) is not { } delay ||
             tabs.FirstOrDefault(tab => CanSleepTabNow(tab) &&
-                DateTimeOffset.Now - (tab.SleepWorkHiddenAt ?? tab.LastActivatedAt) >= delay) is not { } tab)
+                DateTime.UtcNow - tab.LastActivatedUtc >= delay) is not { } tab)
             return;
         string? reason = await SleepTabNowAsync(tab);
         if (reason != null)
         {
-            tab.HibernationWaiting = false;
             Trace.TraceInformation("Automatic tab sleep skipped: {0} was used.", reason);
             RefreshHibernationSchedule();
         }
@@ -546,7 +545,7 @@ public partial class MainWindow : Window, IPageNotesController
         }
         // These shortcuts stay available while the keyboard owns the result list.
         ShellShortcut shortcut = ResolveWpfShortcut(e);
-        if (shortcut.Action == ShellCommand.None) return;
+        if (shortcut.Action == ShellAction.None) return;
         e.Handled = true;
         // A repeated key is still handled but fires only shortcuts that allow repeat.
         if (!e.IsRepeat || shortcut.AllowsRepeat) HandleShellShortcut(shortcut);

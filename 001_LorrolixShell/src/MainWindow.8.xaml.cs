@@ -345,9 +345,9 @@ public partial class MainWindow
         panel.Children.Add(field);
         var error = FlyoutText("", false);
         panel.Children.Add(error);
-        panel.Children.Add(FlyoutButton("Add website", CreateWebsiteTab));
         field.KeyDown += DialogKeyDown;
         var popup = CreateShellFlyout(anchor, panel, 290);
+        panel.Children.Add(FlyoutButton("Add website", CreateWebsiteTab));
         activeToolbarPopup = popup; activeFlyoutAnchor = anchor; popup.IsOpen = true; toolbarFlyoutOpen = popup.IsOpen; field.Focus();
         void CreateWebsiteTab()
         {

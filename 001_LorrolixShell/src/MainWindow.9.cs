@@ -290,59 +290,29 @@ namespace Lorrolix.Shell
             {
                 // Reading runs off the UI thread and is cancelled with the tool window. The window
                 // may be closed during the await, so it is checked again before any UI is built.
-                var document = await Task.Run(() => services.HomeShortcuts.Read(), view.Lifetime.Token);
+                var editor = new ShortcutDeckEditorState { owner = this, view = view };
+                var document = await Task.Run(editor.LoadDocument, view.Lifetime.Token);
                 if (view.Retired)
                 {
                     return;
                 }
-                // First throws when no deck is active. The catch below then shows the message in
+                // First throws when no deck is selected. The catch below then shows the message in
                 // the tool window.
-                var picker = new ComboBox { ItemsSource = document.Decks, DisplayMemberPath = "Name", SelectedItem = document.Decks.First(deck => deck.Active), Style = BrowserToolsTheme.ComboStyle, Margin = new Thickness(0, 0, 0, 12) };
+                var picker = new ComboBox { ItemsSource = document.Decks, DisplayMemberPath = "Name", SelectedItem = document.Decks.First(deck => deck.Id == document.SelectedDeck), Style = BrowserToolsTheme.ComboStyle, Margin = new Thickness(0, 0, 0, 12) };
                 view.Body.Children.Add(picker);
                 var name = view.Input("Deck name", ((HomeShortcutDeck)picker.SelectedItem).Name);
-                picker.SelectionChanged += (_, _) => name.Text = ((HomeShortcutDeck)picker.SelectedItem).Name;
                 var links = new ListBox { MinHeight = 100, MaxHeight = 180, SelectionMode = SelectionMode.Multiple, Margin = new Thickness(0, 0, 0, 12), DisplayMemberPath = "Name", Foreground = Brushes.White, Background = Brushes.Transparent };
                 view.Body.Children.Add(links);
-                void Load()
-                {
-                    // Links are shown as anonymous items, so the move action reads their Id
-                    // through dynamic.
-                    links.ItemsSource = document.Links.Where(link => link.DeckId == ((HomeShortcutDeck)picker.SelectedItem).Id).Select(link => new { link.Id, Name = link.Name + " — " + link.Url }).ToArray();
-                }
-                Load();
+                var form = new ShortcutDeckEditorForm { document = document, picker = picker, name = name, links = links, editor = editor };
+                picker.SelectionChanged += form.OnDeckPicked;
+                form.RefreshLists();
                 var actions = new WrapPanel();
                 view.Body.Children.Add(actions);
-                actions.Children.Add(view.Button("Add deck", async () =>
-                {
-                    var next = services.HomeShortcuts.AddDeck(document, name.Text);
-                    // AddDeck returns the same document instance when the deck limit is reached.
-                    // Nothing is changed in that case.
-                    if (ReferenceEquals(next, document)) { view.Status.Text = "You can use up to six decks."; return; }
-                    document = next; picker.ItemsSource = document.Decks; picker.SelectedItem = document.Decks.Last(); Load(); RefreshHomeTilesFromSettings(); view.Status.Text = "Added.";
-                }));
-                actions.Children.Add(view.Button("Rename selected deck", async () =>
-                {
-                    document = services.HomeShortcuts.RenameDeck(document, ((HomeShortcutDeck)picker.SelectedItem).Id, name.Text);
-                    // The deck Id survives the rename. Selection is restored by Id because the
-                    // picker gets a new item list.
-                    var selected = ((HomeShortcutDeck)picker.SelectedItem).Id;
-                    picker.ItemsSource = document.Decks; picker.SelectedItem = document.Decks.First(deck => deck.Id == selected); Load(); RefreshHomeTilesFromSettings(); view.Status.Text = "Renamed.";
-                }));
-                actions.Children.Add(view.Button("Move selected links into this deck", async () =>
-                {
-                    document = services.HomeShortcuts.MoveToDeck(document, links.SelectedItems.Cast<dynamic>().Select(item => (string)item.Id), ((HomeShortcutDeck)picker.SelectedItem).Id);
-                    Load(); view.Status.Text = "Moved.";
-                }));
-                actions.Children.Add(view.Button("Make this deck active", async () =>
-                {
-                    document = services.HomeShortcuts.SetActiveDeck(document, ((HomeShortcutDeck)picker.SelectedItem).Id); picker.ItemsSource = document.Decks; picker.SelectedItem = document.Decks.First(deck => deck.Active); RefreshHomeTilesFromSettings(); view.Status.Text = "Active.";
-                }));
-                actions.Children.Add(view.Button("Remove selected deck", async () =>
-                {
-                    // After removal the active deck is selected, since the removed deck can no
-                    // longer be picked.
-                    document = services.HomeShortcuts.RemoveDeck(document, ((HomeShortcutDeck)picker.SelectedItem).Id); picker.ItemsSource = document.Decks; picker.SelectedItem = document.Decks.First(deck => deck.Active); Load(); RefreshHomeTilesFromSettings(); view.Status.Text = "Removed deck.";
-                }));
+                actions.Children.Add(view.Button("Add deck", form.AddDeckAsync));
+                actions.Children.Add(view.Button("Rename selected deck", form.RenameDeckAsync));
+                actions.Children.Add(view.Button("Move selected links into this deck", form.MoveLinksAsync));
+                actions.Children.Add(view.Button("Make this deck active", form.SelectDeckAsync));
+                actions.Children.Add(view.Button("Remove selected deck", form.RemoveDeckAsync));
                 foreach (var button in actions.Children.OfType<Button>())
                 {
                     button.Margin = new Thickness(0, 0, 8, 8);

@@ -67,7 +67,7 @@ public partial class MainWindow
             OpenUnifiedLibrary, CanSearchProfileLibrary);
         menu.Items.Add(BookmarksSubmenu());
         Row(menu, "Downloads", "@DownloadGlyph", "Ctrl+J", () => services.Downloads.ShowPanel());
-        Row(menu, "Saved logins", "@KeyGlyph", "", () => passwordQuery.FocusInput());
+        Row(menu, "Saved logins", "@KeyGlyph", "", () => OpenSettingsTab("logins"));
         Row(menu, "Extensions", "@ExtensionsGlyph", "", ShowExtensions);
         Separate(menu);
         menu.Items.Add(MenuPanel(BuildZoomRow()));
@@ -144,10 +144,7 @@ public partial class MainWindow
             Row(customize, settings.Current.PommeUiMouseTrail ? "Pomme-UI mouse trail" : "Pomme-UI mouse trail (off)",
                 "@PommeUiGlyph", "", () =>
                 {
-                    settings.Update(s => s.PommeUiMouseTrail = !s.PommeUiMouseTrail);
-                    // Re-applies the options to every open tab so the change shows at once, not
-                    // only in tabs opened later.
-                    foreach (BrowserTab tab in tabs) tab.Surface.ApplyPommeUiOptions();
+                    settings.Update(s => s with { PommeUiMouseTrail = !s.PommeUiMouseTrail });
                     UpdateProfileMarker();
                 });
             Separate(customize);

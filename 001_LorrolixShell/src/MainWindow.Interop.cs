@@ -27,6 +27,9 @@ public partial class MainWindow
     private static extern bool IsChild(nint parent, nint window);
     [DllImport("user32.dll")]
     private static extern bool GetCursorPos(out LayoutPoint point);
+    /// <summary>GetAsyncKeyState: the 0x8000 bit is set while the key or mouse button is held.</summary>
+    [DllImport("user32.dll", EntryPoint = "GetAsyncKeyState")]
+    private static extern short ToolKeyState(int key);
 
     [DllImport("gdi32.dll")]
     private static extern nint CreateRectRgn(int left, int top, int right, int bottom);

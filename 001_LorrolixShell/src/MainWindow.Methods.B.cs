@@ -279,7 +279,7 @@ public partial class MainWindow
             ?? throw new InvalidOperationException("A normal browser window could not be created.");
         var operation = retry ?? new StudyCollectionOpenOperation(collection, target);
         var entries = Enumerable.Range(0, collection.Tabs.Count)
-            .Where(index => retry == null || operation.Results[index].State is StudyOpenEntryState.Failed or StudyOpenEntryState.Cancelled).ToArray();
+            .Where(index => retry == null || operation.Results[index].State == StudyOpenEntryState.Failed).ToArray();
         if (newWindow && retry == null) target.receivingTab = false;
         int completed = 0;
         try

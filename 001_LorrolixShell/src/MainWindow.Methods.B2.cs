@@ -217,7 +217,7 @@ public partial class MainWindow
         Row(menu, "Manage workspaces…", "tabs", "", OpenWorkspaces, CanAccessSavedWorkspaces);
         if (!CanAccessSavedWorkspaces) return;
         SavedWorkspace[] saved;
-        try { saved = new WorkspaceStore().List(); }
+        try { saved = (workspaceStore ??= new WorkspaceStore()).List(); }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException) { return; }
         if (saved.Length > 0) Separate(menu);
         foreach (var workspace in saved.Take(12))

@@ -89,16 +89,19 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The shortcut folders placed in the sidebar, under the vertical tabs: each expands to its
+    /// The shortcut folders placed in the sidebar, below the vertical tabs: each expands to its
     /// links, and a link opens in a new tab.
     /// </summary>
     private void RefreshShortcutFolders()
     {
-        if (closed || VerticalTabHeaders.Parent is not Panel sidebar) return;
+        var list = VerticalTabHeaders.Parent as ScrollViewer ?? (FrameworkElement)VerticalTabHeaders;
+        if (closed || list.Parent is not Panel sidebar) return;
         if (sidebar.Children.OfType<StackPanel>().FirstOrDefault(panel => Equals(panel.Tag, "shortcut-folders")) is not { } host)
         {
+            // Docked under the tab list, which fills the rest of the sidebar.
             host = new StackPanel { Tag = "shortcut-folders", Margin = new Thickness(4, 6, 4, 6) };
-            sidebar.Children.Insert(sidebar.Children.IndexOf(VerticalTabHeaders) + 1, host);
+            DockPanel.SetDock(host, Dock.Bottom);
+            sidebar.Children.Insert(sidebar.Children.IndexOf(list), host);
         }
         host.Children.Clear();
         var document = IsPrivateWindow ? null : services.HomeShortcuts.Read();

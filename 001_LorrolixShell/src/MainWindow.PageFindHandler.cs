@@ -6,8 +6,9 @@ namespace Lorrolix.Shell;
 public partial class MainWindow
 {
     /// <summary>
-    /// Shows a tab's find results in the find bar. Chromium reports them on its own thread; only
-    /// the final result of the newest request, for the document it was made in, reaches the bar.
+    /// Shows a tab's find results in the find bar. Chromium reports them on its own thread through
+    /// IFindHandler.OnFindResult, which hands them to ShowResult; only the final result of the
+    /// newest request, for the document it was made in, reaches the bar.
     /// </summary>
     private sealed class PageFindHandler(MainWindow owner, BrowserTab tab, ChromiumWebBrowser view) : IFindHandler
     {
@@ -21,8 +22,8 @@ public partial class MainWindow
             Interlocked.Exchange(ref this.epoch, epoch);
         }
 
-        public void OnFindResult(IWebBrowser chromiumWebBrowser, IBrowser browser, int identifier, int count,
-            CefSharp.Structs.Rect selectionRect, int activeMatchOrdinal, bool finalUpdate)
+        /// <summary>One find result: the number of matches and which of them is selected.</summary>
+        internal void ShowResult(int count, int activeMatchOrdinal, bool finalUpdate)
         {
             if (!finalUpdate) return;
             long requestEpoch = Interlocked.Read(ref epoch);

@@ -64,7 +64,8 @@ public partial class MainWindow
     private int privateTabsClosed;
     private bool setupChecked;
     private Window? duplicateReview;
-    internal event Action<bool>? NewWindowRequested;
+    /// <summary>The menu's New window rows ask the application for a window, private when true.</summary>
+    private Action<bool> NewWindowRequested => application.NewBrowserWindow;
 
     // Tabs.
     private readonly ObservableCollection<BrowserTab> tabs = new();

@@ -40,7 +40,7 @@ public partial class MainWindow : IPageNotesController
 		if (canCustomize)
 		{
 			Row(item, "Mods and plugins", "ticket", "", () => OpenModsManager(), false);
-			var sub = new MenuItem { Background = item.Background, Foreground = item.Foreground, Header = UiText.T("Updates"), Icon = Icon("update", 18) };
+			var sub = new MenuItem { Background = item.Background, Foreground = item.Foreground, Header = UiText.T("Updates"), Icon = MenuIcon("update") };
 			updates(sub);
 			item.Items.Add(sub);
 		}

@@ -347,7 +347,7 @@ public partial class MainWindow : Window, IPageNotesController
           ShowHuntingChatsEverywhere();
           break;
         case "level":
-          settings.Update("huntingLevel", value);
+          Hunting.SetLevel(value);
           // The dictionary is copied first, so the loop does not depend on it staying unchanged
           // while every page is told.
           foreach ((BrowserTab other, HuntingView candidate) in huntingViews.ToArray())
@@ -419,11 +419,11 @@ public partial class MainWindow : Window, IPageNotesController
           }
           break;
         case "backup":
-          settings.Update("backup", value);
+          Hunting.SetJob(value, "backup");
           ShowHuntingEverywhere();
           break;
         case "quick":
-          settings.Update("huntingQuick", value);
+          Hunting.SetJob(value, "quick");
           ShowHuntingEverywhere();
           break;
         case "models":
@@ -450,7 +450,7 @@ public partial class MainWindow : Window, IPageNotesController
             {
               if (owner.WindowState == WindowState.Normal)
               {
-                NativeMethods.HandleResizeDrag((HwndSource)PresentationSource.FromVisual(owner), edge);
+                NativeWindowBounds.BeginResizeDrag(((HwndSource)PresentationSource.FromVisual(owner)).Handle, edge);
               }
             }), DispatcherPriority.Input);
           }

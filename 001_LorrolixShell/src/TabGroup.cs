@@ -29,4 +29,10 @@ internal sealed class TabGroup(string id, string name, bool isPrivate) : INotify
         get => isCollapsed;
         set { isCollapsed = value; PropertyChanged?.Invoke(this, new(nameof(IsCollapsed))); }
     }
+
+    /// <summary>The strip tabs in the group, counted each time the strip is rebuilt.</summary>
+    public int MemberCount { get; set; }
+
+    /// <summary>Tells bindings that every property may have changed.</summary>
+    internal void Refresh() => PropertyChanged?.Invoke(this, new(string.Empty));
 }
