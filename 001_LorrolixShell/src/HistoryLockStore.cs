@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace Lorrolix.Shell;
 internal sealed class HistoryLockStore{
  const int Iterations=600_000;static readonly byte[] Entropy=Encoding.UTF8.GetBytes("Lorrolix.SettingsHistoryLock.v1");static readonly JsonSerializerOptions JsonOptions=new(){PropertyNamingPolicy=JsonNamingPolicy.CamelCase,UnmappedMemberHandling=JsonUnmappedMemberHandling.Disallow};
- readonly string path=ProfilePaths.FilePath("history-lock.bin");readonly SemaphoreSlim gate=new(1,1);Document document=Disabled();
+ readonly string path=ProfilePaths.FilePath("history-lock.bin");readonly SemaphoreSlim gate=new(1,1);Document document=Disabled();long authorized=-1;
  /// <summary>
  /// A lock file that failed to load counts as enabled, so history stays guarded until a reset.
  /// </summary>
@@ -34,6 +34,7 @@ internal sealed class HistoryLockStore{
    if(action is HistoryPasscodeAction.Enable or HistoryPasscodeAction.Change){ValidateCode(newCode!);var salt=RandomNumberGenerator.GetBytes(16);var hash=await DeriveAsync(newCode!,salt).ConfigureAwait(false);RequireCurrent(isCurrentDocument);Write(new(1,true,salt,hash,0,default),true);}
    else if(action==HistoryPasscodeAction.Disable)Write(Disabled(),true);
    else if(document.Failures!=0||document.RetryAfter!=default)Write(document with{Failures=0,RetryAfter=default},false);
+   if(action==HistoryPasscodeAction.Unlock)authorized=Generation;
    return Generation;
   }
   finally{gate.Release();}
@@ -41,6 +42,11 @@ internal sealed class HistoryLockStore{
  /// <summary>
  /// There are exactly five ASCII digits, so 100000 possible codes, for example "00042".
  /// </summary>
+ /// <summary>
+ /// The unlock a correct passcode gave in this lock generation; null once the lock changes, fails to
+ /// load or was never unlocked.
+ /// </summary>
+ public HistoryLockAuthorization? CurrentAuthorization()=>LoadError is null&&document.Enabled&&authorized==Generation?new(Generation):null;
  internal static void ValidateCode(string code){if(code.Length!=5||code.Any(character=>character<'0'||character>'9'))throw new ArgumentException("Enter exactly 5 digits (0–9). Leading zeroes are allowed.");}
  static void RequireCurrent(Func<bool>isCurrentDocument){if(!isCurrentDocument())throw new InvalidOperationException("This Search History page is no longer active. Open it again.");}
  /// <summary>

@@ -66,7 +66,7 @@ public partial class MainWindow : IPageNotesController
             }
             else if (target == "shortcutImage" || target == "shortcutVideo")
             {
-                var existing = services.HomeShortcuts.Read() is { } document ? document.Links.Select(link => link.Id).Concat(document.Folders.Select(folder => folder.Id)).ToArray() : Array.Empty<string>();
+                var existing = services.HomeShortcuts.Read() is { } saved ? saved.Links.Select(link => link.Id).Concat(saved.Folders.Select(folder => folder.Id)).ToArray() : Array.Empty<string>();
                 // An empty selection, or any id that matches no saved shortcut or folder, rejects the
                 // import.
                 if (ids.Length == 0 || ids.Any(id => !existing.Contains(id))) throw new ArgumentException("Select existing shortcuts or folders first.");

@@ -95,7 +95,7 @@ public partial class MainWindow : Window, IPageNotesController
             scope != null, rules, (requesting, permission, decision) => Task.Run(() =>
             {
                 foreach (var requester in requesters)
-                    services.SitePermissions.Change(scope, origin, requester, permission, decision);
+                    services.SitePermissions.Set(origin, requester, permission, decision, scope);
             }),
             () => ResetChromiumPermission(tab, origin, origin, SitePermission.Camera)
                 .ContinueWith(_ => ResetChromiumPermission(tab, origin, origin, SitePermission.Microphone), TaskScheduler.Default)

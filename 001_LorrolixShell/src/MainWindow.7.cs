@@ -256,7 +256,6 @@ public partial class MainWindow : IPageNotesController
                     if (await PresentSaveStatus(view, "Save Lorrolix research export", prepared.Title + "." + extension, "Research export|*."+extension, output =>
                         ResearchExportService.Save(prepared, output, Enum.Parse<ResearchExportFormat>(format.SelectedItem.ToString()!)), always: true, authorization))
                         view.Close();
-                    else if (clipboardLease != null) DiscardCopiedResearchClipboard();
                 }
                 finally { update.Close(); }
                 }

@@ -223,6 +223,8 @@ public partial class MainWindow : IPageNotesController
                         await Task.Run(() => services.Watches.Create(page,
                             new WatchTarget(capture.Target.Selector, capture.Target.Tag, capture.Target.Before,
                                 capture.Target.After), selection, int.Parse(interval.Text), capture.Text));
+                        // Making the watch here lets a check read it from this signed-in page.
+                        grantedCapabilities.Add((page.DocumentId, PageCapabilities.WatchReader));
                         tool.Close();
                     }
                     finally { creatingWatch = false; if (create != null) create.IsEnabled = !tab.IsPrivate; }

@@ -22,6 +22,10 @@ public partial class MainWindow
             Interlocked.Exchange(ref this.epoch, epoch);
         }
 
+        public void OnFindResult(IWebBrowser chromiumWebBrowser, IBrowser browser, int identifier, int count,
+            CefSharp.Structs.Rect selectionRect, int activeMatchOrdinal, bool finalUpdate) =>
+            ShowResult(count, activeMatchOrdinal, finalUpdate);
+
         /// <summary>One find result: the number of matches and which of them is selected.</summary>
         internal void ShowResult(int count, int activeMatchOrdinal, bool finalUpdate)
         {

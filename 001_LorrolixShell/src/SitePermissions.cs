@@ -57,6 +57,8 @@ internal sealed record SitePermissionRule(
     SitePermission Capability,
     PermissionDecision Decision)
 {
+    /// <summary>The Permissions-Policy header the top site sent with the request, when one was kept.</summary>
+    public string? PermissionsPolicyHeader { get; init; }
 }
 
 internal sealed class SitePermissionStore

@@ -136,7 +136,11 @@ namespace CefSharp
     public interface IFocusHandler { }
     public interface IDownloadHandler { }
     public interface IDisplayHandler { }
-    public interface IFindHandler { }
+    public interface IFindHandler
+    {
+        void OnFindResult(IWebBrowser chromiumWebBrowser, IBrowser browser, int identifier, int count,
+            Structs.Rect selectionRect, int activeMatchOrdinal, bool finalUpdate);
+    }
     public interface IRequestHandler { }
     public interface IResourceRequestHandler { }
     public interface IResourceHandler { }
@@ -280,5 +284,5 @@ namespace CefSharp.Internals { internal static class NamespaceAnchor { } }
 namespace CefSharp.JavascriptBinding { internal static class NamespaceAnchor { } }
 namespace CefSharp.ModelBinding { internal static class NamespaceAnchor { } }
 namespace CefSharp.SchemeHandler { internal static class NamespaceAnchor { } }
-namespace CefSharp.Structs { internal static class NamespaceAnchor { } }
+namespace CefSharp.Structs { public readonly record struct Rect(int X, int Y, int Width, int Height); }
 namespace CefSharp.Web { internal static class NamespaceAnchor { } }
