@@ -181,6 +181,8 @@ public sealed record BrowserPreferences
     public string[] CustomSearchEngines { get; init; } = [];
     /// <summary>Let the AI Hunting agent play YouTube videos.</summary>
     public bool LorrolixTube { get; init; } = true;
+    /// <summary>Keep a history of the videos the AI Hunting agent plays.</summary>
+    public bool VideoHistory { get; init; } = true;
     /// <summary>Finds already seen as New.</summary>
     public string[] SeenNew { get; init; } = [];
     /// <summary>Notify when a download completes.</summary>

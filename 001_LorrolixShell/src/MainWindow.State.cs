@@ -532,6 +532,7 @@ public partial class MainWindow
     private readonly HashSet<string> namingChats = new(StringComparer.Ordinal);
     private readonly Dictionary<string, TaskCompletionSource<bool>> pendingHuntingConfirms = new(StringComparer.Ordinal);
     private CancellationTokenSource? youtubeCancel;
+    private Player? hunterPlayer;
     private Window? chatWindow;
     private static bool languageUsed;
     /// <summary>The longest text a Hunting turn or page excerpt may carry.</summary>

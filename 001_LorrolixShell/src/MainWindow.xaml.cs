@@ -366,7 +366,6 @@ public partial class MainWindow : Window, IPageNotesController
           ShowHuntingEverywhere();
           break;
         case "addset":
-          settings.ClearSecret("aiHuntingSet");
           Dictionary<string, IReadOnlyDictionary<string, string>> added = new(settings.Current.AiHuntingSets, StringComparer.Ordinal) { [value] = new Dictionary<string, string>(StringComparer.Ordinal) };
           settings.Update("aiHuntingSets", added);
           ShowHuntingEverywhere();
@@ -385,7 +384,6 @@ public partial class MainWindow : Window, IPageNotesController
           break;
         case "remove":
           {
-            settings.ClearSecret("aiHuntingProvider");
             string[] globalProviders = settings.Current.AiHuntingProviders.Where(candidate => !candidate.Equals(value, StringComparison.Ordinal)).ToArray();
             Dictionary<string, string> globalIds = new(settings.Current.AiHuntingProviderIds, StringComparer.Ordinal);
             globalIds.Remove(value);
