@@ -35,11 +35,6 @@ internal sealed class LoginVault
         }
     }
 
-    /// <summary>The page script that reports a trusted sign-in submit as lorrolix.login.submit.</summary>
-    internal static string CaptureScript => LoginPageScripts.Observe;
-    /// <summary>The page script that reads the visible sign-in fields as JSON, for "save this login".</summary>
-    internal static string ReadScript => LoginPageScripts.Read;
-
     internal string? LoadError { get; private set; }
     internal IReadOnlyList<LoginSummary> Summaries
     {
@@ -51,11 +46,6 @@ internal sealed class LoginVault
     internal static string? Origin(string? address) =>
         Uri.TryCreate(address, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps
         && uri.Host.Length > 0 && uri.UserInfo.Length == 0 ? uri.GetLeftPart(UriPartial.Authority).ToLowerInvariant() : null;
-
-    /// <summary>The fill script for one login, with every value passed as a JSON literal.</summary>
-    internal static string FillScript(LoginSummary login, string password) =>
-        "(" + LoginPageScripts.FillFunction + ")(" + JsonSerializer.Serialize(login.Origin) + "," +
-        JsonSerializer.Serialize(login.Username) + "," + JsonSerializer.Serialize(password) + ");";
 
     /// <summary>A login for the same origin and username is replaced.</summary>
     internal void Save(string site, string username, string password)

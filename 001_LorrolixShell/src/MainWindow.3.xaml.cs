@@ -416,7 +416,9 @@ public partial class MainWindow : Window, IPageNotesController
     private void OpenModsManager() => OpenModsManager(false);
     private void OpenModsManager(bool privateSound)
     {
-        OpenLiveModsEditor();
+        var window = new ModsManagerWindow(this, services.Settings);
+        window.Show();
+        if (privateSound) window.FocusPrivateSound();
     }
 
     private void InitializeModsAudio() => modsAudioReady = true;
