@@ -24,8 +24,7 @@ internal sealed class BookmarkEditorWindow : NativeBookmarkWindow
         fields.Children.Add(folder);
         var error = Label("", true);
         fields.Children.Add(error);
-        var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
-        var save = ActionButton("Save", (_, _) =>
+        ShowForm(this, fields, name, (_, _) =>
         {
             var title = name.Text.Trim();
             var label = folder.Text.Trim();
@@ -35,14 +34,21 @@ internal sealed class BookmarkEditorWindow : NativeBookmarkWindow
             Result = new BookmarkEntry(title, canonical, label.Length == 0 ? null : label);
             DialogResult = true;
         });
-        save.IsDefault = true;
-        var cancel = ActionButton("Cancel", (_, _) => Close());
+    }
+
+    /// <summary>Ends an editor's fields with Save (default) and Cancel, shows them and focuses the first input.</summary>
+    internal static void ShowForm(Window window, StackPanel fields, TextBox focus, RoutedEventHandler save)
+    {
+        var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+        var saveButton = ActionButton("Save", save);
+        saveButton.IsDefault = true;
+        var cancel = ActionButton("Cancel", (_, _) => window.Close());
         cancel.IsCancel = true;
-        actions.Children.Add(save);
+        actions.Children.Add(saveButton);
         actions.Children.Add(cancel);
         fields.Children.Add(actions);
-        Content = fields;
-        NativeToolAccessibility.Attach(this, fields, name);
+        window.Content = fields;
+        NativeToolAccessibility.Attach(window, fields, focus);
     }
 }
 
@@ -61,8 +67,7 @@ internal sealed class BookmarkFolderEditorWindow : NativeBookmarkWindow
         fields.Children.Add(name);
         var error = Label("", true);
         fields.Children.Add(error);
-        var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
-        var save = ActionButton("Save", (_, _) =>
+        BookmarkEditorWindow.ShowForm(this, fields, name, (_, _) =>
         {
             var value = name.Text.Trim();
             if (value.Length == 0 || value.Any(char.IsControl)) { error.Text = "Enter a folder name."; return; }
@@ -72,13 +77,5 @@ internal sealed class BookmarkFolderEditorWindow : NativeBookmarkWindow
             FolderName = value;
             DialogResult = true;
         });
-        save.IsDefault = true;
-        var cancel = ActionButton("Cancel", (_, _) => Close());
-        cancel.IsCancel = true;
-        actions.Children.Add(save);
-        actions.Children.Add(cancel);
-        fields.Children.Add(actions);
-        Content = fields;
-        NativeToolAccessibility.Attach(this, fields, name);
     }
 }
