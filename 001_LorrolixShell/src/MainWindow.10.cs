@@ -704,7 +704,8 @@ public partial class MainWindow : IPageNotesController
         RefreshHibernationSchedule();
     }
 
-    private async void HibernateTimerTick(object? sender, EventArgs e) => await HibernateInactiveTabsAsync();
+    // Each tick also runs the sweep, which alone enforces the tab memory limit.
+    private async void HibernateTimerTick(object? sender, EventArgs e) { await HibernateInactiveTabsAsync(); await EnforceMemoryLimitsAsync(); }
 
     // Stop the sweep outright while the user never hibernates.
     private void RefreshHibernationSchedule()

@@ -460,6 +460,10 @@ public partial class MainWindow : Window, IPageNotesController
             asked.Confirm?.TrySetResult(value == "true");
           }
           break;
+        default:
+          // The panel's other orders (agents, keys, sets, chats by id, test, stop, ask) are run by aan.
+          new aan { hmh = this, tab = tab, browser = browser, action = action, documentId = documentId, provider = provider, value = value, page = page, act = act, data = data, address = address, model = model, turns = turns }.Run();
+          break;
       }
     }, DispatcherPriority.Normal);
 
