@@ -563,7 +563,7 @@ public partial class MainWindow : IPageNotesController
         services.ClosedTabs.Clear();
         StopDraftCaptures();
         // These stores are cleared off the UI thread.
-        await Task.Run(() => { services.FormDrafts.Clear(); services.Watches.Clear(); services.NotificationReceipts.Clear(); });
+        await Task.Run(() => { services.FormDrafts.Clear(); services.Watches.Clear(); services.NotificationReceipts.Clear(); Player.ClearHistory(); });
         var windows = application.BrowserWindows;
         var allWindows = application.BrowserWindowsIncludingClosed;
         foreach (var window in windows)

@@ -22,6 +22,9 @@ internal sealed class Player
         this.changed = changed;
     }
 
+    /// <summary>Forgets the played addresses; clearing browsing data calls it.</summary>
+    internal static void ClearHistory() => History.Clear();
+
     internal string Title { get; private set; } = "";
     internal string ChannelName { get; private set; } = "";
 
