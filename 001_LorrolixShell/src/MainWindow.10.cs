@@ -55,7 +55,7 @@ public partial class MainWindow : IPageNotesController
         AddItem("Rename tab…", "", "notes", () => ShowNotesPanel(tab, true), burnable);
         AddItem("Duplicate tab", "", "page:copy", () => DuplicateTab(tab), burnable);
         AddItem(tab.IsPinned ? (group ? "Unpin tabs" : "Unpin tab") : (group ? "Pin tabs" : "Pin tab"), "", "@PinGlyph",
-            () => { foreach (var entry in targets) TogglePinned(entry); }, burnable, tab.IsPinned);
+            () => SetTabsPinned(targets, !tab.IsPinned), burnable, tab.IsPinned);
         AddItem(tab.IsMuted ? (group ? "Unmute tabs" : "Unmute tab") : (group ? "Mute tabs" : "Mute tab"),
             "", "@MusicGlyph",
             () =>
