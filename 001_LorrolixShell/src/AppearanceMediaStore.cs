@@ -14,8 +14,7 @@ internal static class AppearanceMediaStore
         ToolbarIconStore.ImportImage(path, ModsMediaStore.DirectoryPath, maxWidth: 1024, maxHeight: 1024, animated: true);
 
     /// <summary>A picture or GIF shown in place of the LORROLIX letters.</summary>
-    internal static string ImportWordmark(string path) =>
-        ToolbarIconStore.ImportImage(path, ModsMediaStore.DirectoryPath, animated: true);
+    internal static string ImportWordmark(string path) => WordmarkPictureStore.Import(path, CancellationToken.None);
 
     /// <summary>A toolbar icon (at most 512 pixels a side) or, for a tab, a tab background picture.</summary>
     internal static string ImportToolbarIcon(string path, bool tab) => tab

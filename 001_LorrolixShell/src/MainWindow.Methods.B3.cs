@@ -389,20 +389,27 @@ public partial class MainWindow
         CloseAllPopups();
         var view = new StudyToolWindow(this, "Download rules", "The first enabled rule that matches a download chooses where it goes.");
         var list = view.Library("Rules", nameof(DownloadRule.Folder));
-        var origin = view.Input("Site (optional)", "", 253);
-        var extension = view.Input("File extension (optional)", "", 16);
-        var mime = view.Input("File type (optional)", "", 128);
-        var folder = view.Input("Folder", "", 260);
-        var template = view.Input("File name template", "{name}", 260);
+        var origin = view.Input("Site", "", 253);
+        var extension = view.Input("File extension", "", 20);
+        var mime = view.Input("File type (optional)", "", 100);
+        var folder = view.Input("Folder", "", 240);
+        var template = view.Input("File name template", "{name}", 160);
+        var sample = view.Input("Sample file name, to try the rules", "", 260);
         void Refresh() => list.ItemsSource = services.DownloadRules.List();
         view.FooterAction(view.Button("Add rule", () =>
         {
-            var rule = new DownloadRule(Guid.NewGuid().ToString("N"), true, origin.Text.Trim(), extension.Text.Trim().TrimStart('.'), mime.Text.Trim(), folder.Text.Trim(), template.Text.Trim());
+            var rule = new DownloadRule(Guid.NewGuid().ToString("N"), true, origin.Text.Trim(), "." + extension.Text.Trim().TrimStart('.'), mime.Text.Trim(), folder.Text.Trim(), template.Text.Trim());
             if (!DownloadRuleStore.ValidTemplate(rule.Template)) { view.Status.Text = "The file name template is not valid."; return Task.CompletedTask; }
             DownloadRuleStore.AssertFolder(rule.Folder);
             services.DownloadRules.Replace([.. services.DownloadRules.List(), rule], services.DownloadRules.Generation);
             Refresh();
             view.Status.Text = "Rule added.";
+            return Task.CompletedTask;
+        }));
+        view.FooterAction(view.Button("Try sample", () =>
+        {
+            var candidate = new DownloadCandidate(origin.Text.Trim(), mime.Text.Trim() is { Length: > 0 } type ? type : null, sample.Text.Trim(), ProfilePaths.CurrentDisplayName, false);
+            view.Status.Text = DownloadRuleStore.DryRun(services.DownloadRules.List(), candidate).Message;
             return Task.CompletedTask;
         }));
         view.FooterAction(view.Button("Remove selected", () =>

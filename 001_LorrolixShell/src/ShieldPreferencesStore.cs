@@ -24,10 +24,10 @@ internal sealed class ShieldPreferencesStore
 
     public ShieldPreferencesStore()
     {
-        // On an IO failure the map stays empty and the error is kept, so every site gets the
-        // caller's fallback until a save succeeds.
+        // On an IO failure or a damaged file the map stays empty and the error is kept, so every
+        // site gets the caller's fallback until a save succeeds.
         try { preferences = ReadPreferences(); }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { loadError = exception; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException) { loadError = exception; }
     }
 
     public Exception LoadError => Volatile.Read(ref loadError);

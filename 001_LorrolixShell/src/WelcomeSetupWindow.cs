@@ -3,8 +3,8 @@ using System.Windows.Controls;
 namespace Lorrolix.Shell;
 
 /// <summary>
-/// First-run setup of a profile: the look, the search engine, whether to offer saving logins, and
-/// importing bookmarks. Done or Skip marks setup complete, so it is not offered again.
+/// First-run setup of a profile: the look, the search engine, whether to offer saving logins, School
+/// and Personal profiles, and importing bookmarks. Done or Skip marks setup complete, so it is not offered again.
 /// </summary>
 internal sealed class WelcomeSetupWindow : ProfileExperienceWindow
 {
@@ -29,10 +29,14 @@ internal sealed class WelcomeSetupWindow : ProfileExperienceWindow
         var logins = new CheckBox { Content = "Offer to save logins after I sign in", IsChecked = settings.Current.AskToSaveLogins };
         logins.SetResourceReference(ForegroundProperty, "ChromeText");
         Fields.Children.Add(logins);
+        var profiles = new CheckBox { Content = "Add a School and a Personal profile" };
+        profiles.SetResourceReference(ForegroundProperty, "ChromeText");
+        Fields.Children.Add(profiles);
         Fields.Children.Add(MakeButton("Import bookmarks…", importBookmarks));
         var actions = new WrapPanel();
         actions.Children.Add(MakeButton("Done", () =>
         {
+            if (profiles.IsChecked == true) ProfileCatalog.EnsureSchoolAndPersonal();
             settings.Update(current => current with { ThemePreset = (string)theme.SelectedItem, SearchEndpoint = Engines[engine.SelectedIndex].Template, AskToSaveLogins = logins.IsChecked == true });
             Finish(false);
         }));

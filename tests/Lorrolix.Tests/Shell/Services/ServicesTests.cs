@@ -16,6 +16,8 @@ internal static class TemporaryProfile
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("lorrolix-profile-").FullName);
 }
 
+/// <summary>Tests that write Preferences.json, shield-sites.json or the trail files share this collection.</summary>
+[Collection("profile files")]
 public class ServicesTests
 {
     [Fact]
@@ -39,6 +41,7 @@ public class ServicesTests
         Assert.Equal("charcoal", broken.Current.ThemePreset);
         Assert.Throws<InvalidDataException>(() => broken.Update("themePreset", "black"));
         Assert.Equal("{ not json", File.ReadAllText(path));
+        File.Delete(path);
     }
 
     [Fact]
