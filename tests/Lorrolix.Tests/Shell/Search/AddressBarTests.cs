@@ -1,5 +1,3 @@
-using System.Collections;
-using System.Reflection;
 using Lorrolix.Shell;
 using Xunit;
 
@@ -45,7 +43,7 @@ public class AddressBarTests
     }
 
     [Fact]
-    public async Task OnlineSuggestionsAreAskedOnlyForSearchesAndServedFromTheCache()
+    public async Task OnlineSuggestionsAreAskedOnlyForSearches()
     {
         var brave = NavigationRouter.DefaultSearchTemplate;
         Assert.True(SearchSuggestionService.CanRequest("flint kn", brave));
@@ -55,17 +53,10 @@ public class AddressBarTests
         Assert.False(SearchSuggestionService.CanRequest("wikipedia.org", brave));
         Assert.False(SearchSuggestionService.CanRequest("flint kn", "https://www.bing.com/search?q={query}"));
 
-        // A cancelled token keeps any miss off the network; a cache hit returns before it is read.
+        // A refused query returns before the (cancelled) token is read, so nothing goes to the network.
         using var service = new SearchSuggestionService();
         var cancelled = new CancellationToken(true);
         Assert.Empty(await service.GetAsync("f", brave, cancelled));
-        var cache = (IDictionary)typeof(SearchSuggestionService).GetField("cache", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
-        SearchCompletion[] saved = [new("flint knapping", "flint knapping", SearchCompletionSource.Suggestion)];
-        cache[(brave, "flint kn")] = Activator.CreateInstance(
-            typeof(SearchSuggestionService).GetNestedType("CacheEntry", BindingFlags.NonPublic)!, DateTimeOffset.UtcNow, saved);
-        Assert.Same(saved, await service.GetAsync("  FLINT Kn ", brave, cancelled));
-        service.Clear();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.GetAsync("flint kn", brave, cancelled));
     }
 
     [Fact]

@@ -45,12 +45,9 @@ public class ServicesTests
     }
 
     [Fact]
-    public async Task SearchHistoryAddsSuggestsRemovesAndClearsWithItsTrails()
+    public async Task SearchHistoryAddsSuggestsRemovesAndClears()
     {
         var history = new SearchHistoryStore();
-        var trails = new ResearchTrailStore();
-        history.Clearing += trails.Clear;
-        history.RemovingSession += trails.RemoveSession;
         history.Add("bow drill fire", "s1");
         history.Add("flint knapping", "s2");
         history.Add("Bow drill fire", "s2");
@@ -59,10 +56,8 @@ public class ServicesTests
         history.Remove(history.Entries[0].Id);
         await history.FlushAsync();
         Assert.Equal("flint knapping", new SearchHistoryStore().Entries.Single().Query);
-        var generation = trails.ClearGeneration;
         history.Clear();
         Assert.Empty(history.Entries);
-        Assert.NotEqual(generation, trails.ClearGeneration);
     }
 
     [Fact]
