@@ -200,6 +200,8 @@ public partial class MainWindow
         Row(more, "Calculator", "tools", "", OpenCalculator);
         Row(more, "Page notes", "notes", "", OpenPageNotes, CanUsePageTools(activeTab));
         Row(more, "Share page to phone", "share", "", () => SharePageToPhone(), CanUsePageTools(activeTab));
+        Row(more, "Translate page", "share", "", () => _ = TranslateCurrentPageAsync(), CanUsePageTools(activeTab));
+        Row(more, "Translate selected text", "share", "", () => _ = TranslateSelectedTextAsync(), CanUsePageTools(activeTab));
         Row(more, "Reading library", "tools", "", OpenReadingLibrary, CanSearchProfileLibrary);
         Row(more, "Study sessions", "study", "", OpenStudySessions, CanSearchProfileLibrary);
         Row(more, "Research trails", "study", "", OpenResearchTrails, CanSearchProfileLibrary);
@@ -228,24 +230,8 @@ public partial class MainWindow
             });
     }
 
-    /// <summary>The bookmarks submenu: the manager first, then up to 30 bookmarks in saved order.</summary>
-    private void WorkspaceBookmarkMenu(MenuItem saved)
-    {
-        Row(saved, "Manage bookmarks and folders", "@FolderGlyph", "", () => ShowBookmarkManager(null));
-        Separate(saved);
-        foreach (var bookmark in bookmarks.Take(30))
-        {
-            var item = new MenuItem
-            {
-                Header = bookmark.Title, ToolTip = bookmark.Address, Style = (Style)FindResource("AppMenuItemStyle"),
-                Icon = new Image { Source = GetBookmarkIcon(bookmark.Address), Width = 16, Height = 16 }
-            };
-            item.Click += (_, _) => { if (activeTab != null) Navigate(activeTab, bookmark.Address); };
-            saved.Items.Add(item);
-        }
-        if (bookmarks.Count == 0)
-            saved.Items.Add(new MenuItem { Header = "No saved bookmarks yet", IsEnabled = false, Style = (Style)FindResource("AppMenuItemStyle") });
-    }
+    /// <summary>The bookmarks submenu: the manager first, then up to 30 bookmarks kept outside any folder.</summary>
+    private void WorkspaceBookmarkMenu(MenuItem saved) => new ur { gvg = this, saved = saved }.BuildSavedMenu(saved, new RoutedEventArgs());
 
     /// <summary>Reloads every awake tab of this window, so web apps and their frames start fresh.</summary>
     private void ReloadAppsAndFrames()

@@ -131,13 +131,6 @@ public partial class MainWindow
     /// <summary>A link of a sidebar folder opens beside the current tabs.</summary>
     private void OpenFolderWebsite(HomeShortcut link) => AddTab(link.Url, true);
 
-    /// <summary>The quick links on open start pages follow a deck change at once.</summary>
-    private void RefreshHomeTilesFromSettings()
-    {
-        foreach (var tab in tabs.Where(tab => IsNormalStartPage(tab.Browser.Address)).ToArray())
-            ExecuteDashboardScript(tab, "window.lorrolixDashboard?.requestNativeShortcuts();", (tab.Browser as TabWebBrowser)?.Presentation.DocumentId);
-    }
-
     /// <summary>Covers held for start pages that are no longer shown are let go.</summary>
     private void RetireInactiveShortcutMedia()
     {

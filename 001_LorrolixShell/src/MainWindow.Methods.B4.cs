@@ -85,13 +85,6 @@ public partial class MainWindow
         !closed && revision == floatingVideoRevision && CanOpenFloatingMedia(tab) && MusicSourceSharesCurrentScope(tab)
         && ReferenceEquals(tab.Browser, browser) && ((browser as TabWebBrowser)?.NativeNavigationVersion ?? 0) == navigation;
 
-    /// <summary>Reads the video's playing state into its window; one read runs at a time.</summary>
-    private Task UpdateFloatingVideoPlaybackAsync(FloatingVideoSource source)
-    {
-        PollFloatingVideo(source);
-        return Task.CompletedTask;
-    }
-
     /// <summary>A control pressed in the floating video window runs in the video's own page.</summary>
     private Task RunManualFloatingAudioAsync(FloatingVideoSource source, MusicPlaybackAction action, double? volume)
     {

@@ -10,9 +10,3 @@ internal enum BrowsingScope
     /// <summary>Another site: refused.</summary>
     External,
 }
-
-/// <summary>How a navigation was asked for; the agent's steps reuse the tab they act in.</summary>
-internal sealed record RoutedNavigationRequest(BrowserTab Tab, bool ByAutomation)
-{
-    internal static RoutedNavigationRequest ExistingTabAutomation(BrowserTab tab) => new(tab, true);
-}
