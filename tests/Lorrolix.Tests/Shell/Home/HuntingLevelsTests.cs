@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Lorrolix.Tests.Shell.Home;
 
-public class HuntingLevelsAndIdleTests
+public class HuntingLevelsTests
 {
     [Fact]
     public void LevelsSetTheirPresetsAndRiskyAsksUntilEverythingElseIsAllowed()
@@ -33,13 +33,5 @@ public class HuntingLevelsAndIdleTests
         Assert.All(["Place order", "Check out", "Löschen", "Pošalji poruku", "Sign out"], label => Assert.True(HuntingPermissions.LooksRisky(label)));
         Assert.All(["Read more", "Sendung verfolgen", "Checkouts archive", "Next page"], label => Assert.False(HuntingPermissions.LooksRisky(label)));
         Assert.Throws<ArgumentNullException>(() => HuntingPermissions.LooksRisky(null!));
-    }
-
-    [Fact]
-    public void TheIdleMemoryCapCanBeSwitchedOff()
-    {
-        Environment.SetEnvironmentVariable("LORROLIX_ELASTIC_CAP", "OFF");
-        Assert.Null(ElasticMemoryCap.TryStart());
-        Environment.SetEnvironmentVariable("LORROLIX_ELASTIC_CAP", null);
     }
 }
