@@ -2,9 +2,6 @@ using System.Text.Json;
 
 namespace Lorrolix.Shell;
 
-/// <summary>A message a bundled page sent as text.</summary>
-internal sealed record SharedBrowserMessage(string Text);
-
 /// <summary>A control message of a bundled page: {type, trailId, id, payload}.</summary>
 internal sealed record LorrolixControlMessage(string Type, string? TrailId, string? Id, JsonElement Payload)
 {

@@ -32,6 +32,8 @@ public partial class MainWindow : Window, IPageNotesController
             });
         }
 
+        protected override void OnTakeFocus(IWebBrowser browserControl, IBrowser browser, bool next) => TakeFocus(browserControl, next);
+
         protected override void OnGotFocus(IWebBrowser browserControl, IBrowser browser)
         {
             fim.QueueUi(() =>

@@ -130,7 +130,7 @@ public partial class MainWindow : Window, IPageNotesController
         new SiteControlsWindow(this, scope.Origin, tab.Favicon, tab.IsPrivate,
             () => activeTab == tab && tab.Browser == browser && tab.Address == browser.Address && browser.NativeNavigationVersion == scope.Navigation,
             OpenSitePermissions,
-            () => ClearSelectedSiteData(scope), () => CurrentSiteHostPolicySource(scope)).Show();
+            new SiteDataClear { owner = this, tab = tab, browser = browser, scope = scope }.ClearAsync, () => CurrentSiteHostPolicySource(scope)).Show();
     }
     internal void OpenStudySessions()
     {

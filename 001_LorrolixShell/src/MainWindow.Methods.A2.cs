@@ -150,7 +150,11 @@ public partial class MainWindow
 
     private void InitializeDownloadsPanel()
     {
-        downloadsPanel = new StackPanel { Children = { CreateDownloadHunt(), downloadList } };
+        // Clearing drops only this window's finished entries; the files stay on disk.
+        var clear = CreateDownloadIcon("M2,4 L14,4 M2,8 L9,8 M2,12 L7,12 M10,10 L15,15 M15,10 L10,15", "Clear finished downloads");
+        clear.HorizontalAlignment = HorizontalAlignment.Right;
+        clear.Click += (_, _) => services.Downloads.ClearFinished(downloadWindowScope, IsPrivateWindow);
+        downloadsPanel = new StackPanel { Children = { CreateDownloadHunt(), clear, downloadList } };
         services.Downloads.Changed += DownloadsChanged;
         services.Downloads.PanelRequested += DownloadsPanelRequested;
         RefreshDownloadsPanel();

@@ -167,15 +167,6 @@ public partial class MainWindow
             ? BrowsingScope.Private : BrowsingScope.External;
     }
 
-    /// <summary>Clears the cookies and stored data of the site the controls were opened for.</summary>
-    private async Task ClearSelectedSiteData(SiteDataClearScope scope)
-    {
-        if (activeTab is not { Browser: TabWebBrowser browser } tab
-            || !scope.IsCurrent(browser.Address, tab.Session.Context, tab.IsPrivate ? tab.Session.SessionId : null!, browser.NativeNavigationVersion))
-            throw new InvalidOperationException("This page changed. Open site controls again to clear its data.");
-        await tab.Session.ClearSiteDataAsync(browser, scope.Origin);
-    }
-
     /// <summary>The permissions policy the site last sent with a permission request, if any.</summary>
     private string? CurrentSiteHostPolicySource(SiteDataClearScope scope) =>
         services.SitePermissions.List(scope.PrivateScope)

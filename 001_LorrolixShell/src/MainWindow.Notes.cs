@@ -566,6 +566,16 @@ public partial class MainWindow : IPageNotesController
         NotesTray.Closed += ToolbarPopupClosed;
         TabSearchPopup.Closed += ToolbarPopupClosed;
         ShieldPopup.Opened += (_, _) => UpdateProtection();
+        ProtectionButton.Click += (_, _) => ToggleToolbarPopup(ShieldPopup, ProtectionButton);
+        // The panel's switch saves this site's choice; a refused or failed save shows in the panel.
+        ShieldSiteToggle.Click += (_, _) =>
+        {
+            bool enabled = ShieldSiteToggle.IsChecked == true;
+            shieldSaveError = null;
+            try { if (enabled || !ProfileRules.Refuses("shield")) protection.SetSiteProtectionEnabled(activeTab?.Browser.Address ?? "", enabled, ActivePrivateSessionId); }
+            catch (Exception error) when (error is ArgumentException or IOException or InvalidDataException or UnauthorizedAccessException) { shieldSaveError = error.Message; }
+            UpdateProtection();
+        };
         ShieldPopup.Opened += ToolbarPopupOpened;
         NotesTray.Opened += ToolbarPopupOpened;
         TabSearchPopup.Opened += ToolbarPopupOpened;

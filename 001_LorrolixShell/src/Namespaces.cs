@@ -1,11 +1,8 @@
 // Namespaces the MainWindow pieces name in their using lines. The pieces take nothing from them
-// yet; each holds the one small type its name stands for.
+// yet; some hold the one small type their name stands for, the others stay empty.
 using System.ComponentModel;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows;
-using System.Windows.Input;
 using CefSharp;
 using CefSharp.Wpf.HwndHost;
 using Lorrolix.Shell;
@@ -31,34 +28,14 @@ namespace Lorrolix.Win32
 
 namespace Lorrolix.Shell.Input
 {
-    /// <summary>A key with its modifiers, written the way menus show shortcuts: "Ctrl+Shift+T".</summary>
-    internal readonly record struct KeyChord(Key Key, ModifierKeys Modifiers)
-    {
-        public override string ToString() =>
-            (Modifiers.HasFlag(ModifierKeys.Control) ? "Ctrl+" : "") + (Modifiers.HasFlag(ModifierKeys.Alt) ? "Alt+" : "")
-            + (Modifiers.HasFlag(ModifierKeys.Shift) ? "Shift+" : "") + Key;
-    }
 }
 
 namespace Lorrolix.Shell.IpcMessages
 {
-    /// <summary>Page messages the shell answers all carry a type under "lorrolix.".</summary>
-    internal static class PageMessageType
-    {
-        internal const string Prefix = "lorrolix.";
-
-        internal static bool IsShellMessage(string? type) => type?.StartsWith(Prefix, StringComparison.Ordinal) == true;
-    }
 }
 
 namespace Lorrolix.Shell.DevTools
 {
-    /// <summary>Chromium's own developer-tools pages.</summary>
-    internal static class DevToolsAddress
-    {
-        internal static bool IsDevTools(string? address) =>
-            address?.StartsWith("devtools://", StringComparison.OrdinalIgnoreCase) == true;
-    }
 }
 
 namespace Lorrolix.Shell.BrowserExperience
@@ -95,22 +72,10 @@ namespace Lorrolix.Shell.Infrastructure
 
 namespace Lorrolix.Shell.Browsing
 {
-    /// <summary>An absolute http or https address.</summary>
-    internal static class WebAddress
-    {
-        internal static bool IsHttp(string? address) =>
-            Uri.TryCreate(address, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https";
-    }
 }
 
 namespace Lorrolix.Shell.Security
 {
-    /// <summary>Compares secrets in constant time, so timing tells nothing of where they differ.</summary>
-    internal static class SecretText
-    {
-        internal static bool SameSecret(string first, string second) =>
-            CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(first), Encoding.UTF8.GetBytes(second));
-    }
 }
 
 namespace Lorrolix.Persistence

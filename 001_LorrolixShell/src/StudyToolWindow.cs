@@ -11,9 +11,6 @@ namespace Lorrolix.Shell;
 internal class StudyToolWindow : Window
 {
     private readonly DockPanel footer;
-    private readonly StackPanel header;
-    private readonly FrameworkElement titleBar, backdrop;
-    private readonly Border card;
     private string? interaction;
     internal bool Retired { get; private set; }
 
@@ -68,7 +65,7 @@ internal class StudyToolWindow : Window
         var root = new DockPanel { Margin = new Thickness(36, 4, 34, 26) };
         // Description is a fixed header; the action row stays pinned at the bottom
         // even when the dialog's content grows taller than the window.
-        header = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
+        var header = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
         var heading = Label(title, 28);
         heading.FontFamily = LorrolixStyledWindow.Display;
         heading.FontWeight = FontWeights.SemiBold;
@@ -95,7 +92,7 @@ internal class StudyToolWindow : Window
         DockPanel.SetDock(footer, Dock.Bottom);
         root.Children.Add(footer);
         // Everything between description and actions scrolls together.
-        root.Children.Add(card = new Border
+        root.Children.Add(new Border
         {
             Padding = new Thickness(20, 18, 14, 10),  // 14 keeps content clear of the 8px scroll bar
             CornerRadius = new CornerRadius(14),
@@ -105,16 +102,17 @@ internal class StudyToolWindow : Window
             Child = new ScrollViewer { Content = Body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(0, 0, 6, 0) },
         });
         var shellContent = new DockPanel();
-        var shellTitleBar = titleBar = InstallerToolChrome.TitleBar(this, title, false);
+        var shellTitleBar = InstallerToolChrome.TitleBar(this, title, false);
         DockPanel.SetDock(shellTitleBar, Dock.Top);
         shellContent.Children.Add(shellTitleBar);
         shellContent.Children.Add(root);
         var shell = new Grid();
         // Added first so the content that follows draws over the backdrop.
-        shell.Children.Add(backdrop = InstallerToolChrome.Backdrop("bhimbetka-hunt.jpg"));
+        shell.Children.Add(InstallerToolChrome.Backdrop("bhimbetka-hunt.jpg"));
         shell.Children.Add(shellContent);
         Content = shell;
-        NativeToolAccessibility.Attach(this, root);
+        var opener = Keyboard.FocusedElement;
+        NativeToolAccessibility.Attach(this, root, null, null, () => { owner.Dispatcher.BeginInvoke(() => owner.RestoreStudyToolFocus(opener)); return false; });
         PreviewKeyDown += (_, e) =>
         {
             // While a drop-down is open, Escape is left alone so it closes the drop-down and not
@@ -146,30 +144,6 @@ internal class StudyToolWindow : Window
 
     /// <summary>Cancelled when the current interaction (see EnterInteractiveToken) is abandoned or the window closes.</summary>
     internal CancellationTokenSource InteractionToken { get; private set; } = new();
-
-    /// <summary>Drops the heading and description, for a compact window.</summary>
-    internal void HideTitle() => header.Visibility = Visibility.Collapsed;
-
-    /// <summary>Drops the title strip and the cave painting behind it.</summary>
-    internal void HideChrome() { titleBar.Visibility = Visibility.Collapsed; backdrop.Visibility = Visibility.Collapsed; }
-
-    /// <summary>The plain dark look of the command windows: no painting, a dark card.</summary>
-    internal void ApplyDarkCommandTheme()
-    {
-        backdrop.Visibility = Visibility.Collapsed;
-        Background = LorrolixStyledWindow.Shell;
-        card.Background = LorrolixStyledWindow.Frozen("#FF1E1914");
-    }
-
-    /// <summary>Opens the window just below anchor, inside the anchor's screen.</summary>
-    internal void RelativeTo(FrameworkElement anchor)
-    {
-        if (PresentationSource.FromVisual(anchor)?.CompositionTarget is not { } target) return;
-        var at = target.TransformFromDevice.Transform(anchor.PointToScreen(new Point(0, anchor.ActualHeight)));
-        WindowStartupLocation = WindowStartupLocation.Manual;
-        Left = Math.Max(SystemParameters.VirtualScreenLeft, Math.Min(at.X, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - Width));
-        Top = at.Y + 4;
-    }
 
     /// <summary>The selected entry of list in records, or null when nothing valid is selected or the window has closed.</summary>
     internal T? BoundRecord<T>(IReadOnlyList<T> records, ListBox list) where T : class =>

@@ -85,6 +85,7 @@ namespace CefSharp.Handler
     public class FocusHandler : IFocusHandler
     {
         protected virtual void OnGotFocus(IWebBrowser chromiumWebBrowser, IBrowser browser) { }
+        protected virtual void OnTakeFocus(IWebBrowser chromiumWebBrowser, IBrowser browser, bool next) { }
     }
 
     public class DisplayHandler : IDisplayHandler

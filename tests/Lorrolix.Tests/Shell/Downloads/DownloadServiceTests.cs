@@ -100,4 +100,18 @@ public class DownloadServiceTests
         Assert.Equal((101, 1), (rows.Count, rows.Count(row => row.IsActive)));
         Assert.False(downloads.TryGetAddress(new(source, 1, 101), out _));
     }
+
+    [Fact]
+    public void ClearingFinishedRowsKeepsActiveOnesAndOtherWindowsRows()
+    {
+        using var downloads = new DownloadService();
+        var source = Guid.NewGuid();
+        downloads.Observe(source, 1, Item(1), false, false, "");
+        downloads.Observe(source, 1, Item(2, complete: true), false, false, "");
+        downloads.Observe(source, 1, Item(3, complete: true), false, true, "p1");
+        downloads.ClearFinished("p2", false);
+        Assert.Equal((1, 1), (downloads.GetSnapshot("", false).Count, downloads.GetSnapshot("p1", true).Count));
+        downloads.ClearFinished("p1", true);
+        Assert.Equal((1, 0), (downloads.GetSnapshot("", false).Count, downloads.GetSnapshot("p1", true).Count));
+    }
 }
