@@ -582,14 +582,17 @@ public partial class MainWindow : IPageNotesController
                             !services.Documents.IsCurrent(sourcePage, current.NativeNavigationVersion) || id == null ||
                             services.ResearchTrails.Get(id) is not { } node || !PageAnnotationStore.TryAddress(node.Address, out var address)) return;
                         AddTab(address); break;
-                    case "lorrolix.research.save":
-                        // The steps from the trail's root to this node, at most 100, are offered for
-                        // saving as a study collection named after the node.
+                    case "lorrolix.research.save" or "lorrolix.research.branch" or "lorrolix.research.export":
+                        // The steps from the trail's root to this node, at most 100, are saved as a study
+                        // collection named after the node, opened as one, or offered for export.
                         var branch = new List<CapturedStudyTab>();
                         for (var step = id != null && CanViewResearch(tab, state) ? services.ResearchTrails.Get(id) : null; step != null && branch.Count < 100;
                              step = step.ParentNodeId is { } parent ? services.ResearchTrails.Get(parent) : null)
                             branch.Insert(0, new CapturedStudyTab(step.Address, step.Title, false, false, null, false, false));
-                        if (branch.Count > 0) SaveStudyBranch(branch, branch[^1].Title);
+                        if (branch.Count == 0) break;
+                        if (type == "lorrolix.research.save") SaveStudyBranch(branch, branch[^1].Title);
+                        else if (type == "lorrolix.research.export") OpenResearchExport(branch);
+                        else _ = OpenStudyCollectionDetailedAsync(new(Guid.NewGuid().ToString("N"), "Research branch", DateTimeOffset.UtcNow, branch), false, CancellationToken.None, null, null);
                         break;
                     case "lorrolix.research.delete":
                         if (CanViewResearch(tab, state)) services.ResearchTrails.Delete(id!);
