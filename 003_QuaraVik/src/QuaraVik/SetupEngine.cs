@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -165,6 +166,12 @@ namespace QuaraVik
                         link.WorkingDirectory = folder;
                         link.Save();
                     }
+                    catch (Exception) { }
+                }
+                // The shell republishes its taskbar jump list for this install and exits (its installer-only repair run).
+                if (OperatingSystem.IsWindows())
+                {
+                    try { Process.Start(new ProcessStartInfo(Path.Combine(folder, "Lorrolix.exe"), "--lorrolix-task=refresh-taskbar") { WorkingDirectory = folder })?.Dispose(); }
                     catch (Exception) { }
                 }
                 return new SetupResult(0, null);
