@@ -80,15 +80,8 @@ internal static class InstallerToolChrome
     /// </summary>
     internal static FrameworkElement TitleBar(Window window, string title, bool showTitle)
     {
-        var bar = new DockPanel { Height = 40, Background = System.Windows.Media.Brushes.Transparent };
+        var bar = CloseStrip(window);
         AutomationProperties.SetName(bar, title);
-        bar.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) window.DragMove(); };
-        var close = LorrolixStyledWindow.Secondary("✕", window.Close);
-        close.Width = 32; close.Height = 28; close.MinWidth = 0; close.Padding = new Thickness(0);
-        close.Margin = new Thickness(0, 0, 8, 0); close.BorderThickness = new Thickness(0);
-        AutomationProperties.SetName(close, "Close");
-        DockPanel.SetDock(close, Dock.Right);
-        bar.Children.Add(close);
         if (showTitle)
             bar.Children.Add(new TextBlock
             {
@@ -96,6 +89,20 @@ internal static class InstallerToolChrome
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0),
                 TextTrimming = TextTrimming.CharacterEllipsis,
             });
+        return bar;
+    }
+
+    /// <summary>A 40-unit strip that drags the window, with a close button at its right end.</summary>
+    internal static DockPanel CloseStrip(Window window)
+    {
+        var bar = new DockPanel { Height = 40, Background = System.Windows.Media.Brushes.Transparent };
+        bar.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) window.DragMove(); };
+        var close = LorrolixStyledWindow.Secondary("✕", window.Close);
+        close.Width = 32; close.Height = 28; close.MinWidth = 0; close.Padding = new Thickness(0);
+        close.Margin = new Thickness(0, 0, 8, 0); close.BorderThickness = new Thickness(0);
+        AutomationProperties.SetName(close, "Close");
+        DockPanel.SetDock(close, Dock.Right);
+        bar.Children.Add(close);
         return bar;
     }
 

@@ -75,14 +75,7 @@ internal class LorrolixStyledWindow : Window
     /// </summary>
     internal void Show(UIElement content, bool centered = false, bool wordmark = false)
     {
-        var strip = new DockPanel { Height = 40, Background = Brushes.Transparent };
-        strip.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) DragMove(); };
-        var close = Secondary("✕", Close);
-        close.Width = 32; close.Height = 28; close.MinWidth = 0; close.Padding = new Thickness(0);
-        close.Margin = new Thickness(0, 0, 8, 0); close.BorderThickness = new Thickness(0);
-        AutomationProperties.SetName(close, "Close");
-        DockPanel.SetDock(close, Dock.Right);
-        strip.Children.Add(close);
+        var strip = InstallerToolChrome.CloseStrip(this);
         if (wordmark)
         {
             var letters = LorrolixLetters.Create(18, null!);
@@ -145,6 +138,15 @@ internal class LorrolixStyledWindow : Window
         Text = text, FontFamily = Display, FontSize = size, FontWeight = FontWeights.SemiBold,
         Foreground = Ink, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6),
     };
+
+    /// <summary>A site's favicon, when it has one, beside its host name.</summary>
+    internal static StackPanel SiteTitle(string origin, ImageSource? favicon)
+    {
+        var title = new StackPanel { Orientation = Orientation.Horizontal };
+        if (favicon is not null) title.Children.Add(new Image { Source = favicon, Width = 24, Height = 24, Margin = new Thickness(0, 0, 10, 6) });
+        title.Children.Add(Heading(PermissionArt.Host(origin), 22));
+        return title;
+    }
 
     internal static TextBlock Body(string text, Brush brush, double size) => new()
     {

@@ -585,10 +585,9 @@ public partial class MainWindow : IPageNotesController
                     case "lorrolix.research.save" or "lorrolix.research.branch" or "lorrolix.research.export":
                         // The steps from the trail's root to this node, at most 100, are saved as a study
                         // collection named after the node, opened as one, or offered for export.
-                        var branch = new List<CapturedStudyTab>();
-                        for (var step = id != null && CanViewResearch(tab, state) ? services.ResearchTrails.Get(id) : null; step != null && branch.Count < 100;
-                             step = step.ParentNodeId is { } parent ? services.ResearchTrails.Get(parent) : null)
-                            branch.Insert(0, new CapturedStudyTab(step.Address, step.Title, false, false, null, false, false));
+                        List<CapturedStudyTab> branch = id != null && CanViewResearch(tab, state)
+                            ? services.ResearchTrails.GetBranch(id).TakeLast(100).Select(step => new CapturedStudyTab(step.Address, step.Title, false, false, null, false, false)).ToList()
+                            : [];
                         if (branch.Count == 0) break;
                         if (type == "lorrolix.research.save") SaveStudyBranch(branch, branch[^1].Title);
                         else if (type == "lorrolix.research.export") OpenResearchExport(branch);

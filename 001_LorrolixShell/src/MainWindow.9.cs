@@ -296,16 +296,14 @@ namespace Lorrolix.Shell
                 {
                     return;
                 }
-                var form = new ShortcutDeckEditorForm { document = document, editor = editor };
                 // First throws when no deck is selected. The catch below then shows the message in
                 // the tool window.
-                var picker = form.picker = new ComboBox { ItemsSource = document.Decks, DisplayMemberPath = "Name", SelectedItem = document.Decks.First(form.IsSelectedDeck), Style = BrowserToolsTheme.ComboStyle, Margin = new Thickness(0, 0, 0, 12) };
+                var picker = new ComboBox { ItemsSource = document.Decks, DisplayMemberPath = "Name", SelectedItem = document.Decks.First(deck => deck.Id == document.SelectedDeck), Style = BrowserToolsTheme.ComboStyle, Margin = new Thickness(0, 0, 0, 12) };
                 view.Body.Children.Add(picker);
                 var name = view.Input("Deck name", ((HomeShortcutDeck)picker.SelectedItem).Name);
                 var links = new ListBox { MinHeight = 100, MaxHeight = 180, SelectionMode = SelectionMode.Multiple, Margin = new Thickness(0, 0, 0, 12), DisplayMemberPath = "Name", Foreground = Brushes.White, Background = Brushes.Transparent };
                 view.Body.Children.Add(links);
-                form.name = name;
-                form.links = links;
+                var form = new ShortcutDeckEditorForm { document = document, picker = picker, name = name, links = links, editor = editor };
                 picker.SelectionChanged += form.OnDeckPicked;
                 form.RefreshLists();
                 var actions = new WrapPanel();

@@ -19,10 +19,7 @@ internal sealed class PermissionReviewWindow : LorrolixStyledWindow
         : base(owner, "Site permissions", 500, 520, "bhimbetka-hunt.jpg")
     {
         var layout = new StackPanel { Margin = new Thickness(36, 4, 36, 24) };
-        var title = new StackPanel { Orientation = Orientation.Horizontal };
-        if (favicon is not null) title.Children.Add(new Image { Source = favicon, Width = 24, Height = 24, Margin = new Thickness(0, 0, 10, 6) });
-        title.Children.Add(Heading(PermissionArt.Host(origin), 22));
-        layout.Children.Add(title);
+        layout.Children.Add(SiteTitle(origin, favicon));
         layout.Children.Add(Body(isPrivate ? "Private tab: these choices are forgotten when its window closes." : "Saved for this site in this profile.", Muted, 12.5));
         var status = Body("", Muted, 12.5);
         var boxes = new List<ComboBox>();

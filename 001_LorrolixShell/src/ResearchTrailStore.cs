@@ -76,6 +76,19 @@ internal sealed class ResearchTrailStore
         }
     }
 
+    /// <summary>The steps from the trail's root to the node, the node last.</summary>
+    internal IReadOnlyList<TrailNode> GetBranch(string id)
+    {
+        lock (gate)
+        {
+            var branch = new List<TrailNode>();
+            for (var node = nodes.FirstOrDefault(item => item.Id == id); node is not null && branch.Count <= MaximumNodes;
+                 node = nodes.FirstOrDefault(item => item.Id == node.ParentNodeId))
+                branch.Insert(0, node);
+            return branch;
+        }
+    }
+
     internal void Delete(string id) => Change(ClearGeneration, list => Drop(list, list.Where(node => node.Id == id).ToArray()));
 
     internal void DeleteOlderThan(DateTimeOffset cutoff) => Change(ClearGeneration, list => Drop(list, list.Where(node => node.At < cutoff).ToArray()));

@@ -26,10 +26,7 @@ internal sealed class SiteControlsWindow : LorrolixStyledWindow
         : base(owner, "Site controls", 480, 420, "bhimbetka-hunt.jpg")
     {
         var layout = new StackPanel { Margin = new Thickness(36, 4, 36, 24) };
-        var title = new StackPanel { Orientation = Orientation.Horizontal };
-        if (favicon is not null) title.Children.Add(new Image { Source = favicon, Width = 24, Height = 24, Margin = new Thickness(0, 0, 10, 6) });
-        title.Children.Add(Heading(PermissionArt.Host(origin), 22));
-        layout.Children.Add(title);
+        layout.Children.Add(SiteTitle(origin, favicon));
         layout.Children.Add(Body(isPrivate ? "Private tab: permissions and data last until its window closes." : origin, Muted, 12.5));
         var policy = Body(hostPolicy() is { Length: > 0 } source ? "The site's own permissions policy: " + source : "The site sends no permissions policy.", Muted, 12.5);
         policy.Margin = new Thickness(0, 10, 0, 0);

@@ -37,7 +37,8 @@ public class ResearchTrailTests
         var root = trails.Record(Commit("https://stone.test/blades#top", "Blades", null, "search", search.Id), trails.ClearGeneration)!;
         var step = trails.Record(Commit("https://stone.test/knapping", "\u0007 ", root.Id, "link"), trails.ClearGeneration)!;
         var other = trails.Record(Visit("https://flint.test/", session: "tab-2"), trails.ClearGeneration)!;
-        Assert.Equal(("https://stone.test/blades", search.Id, "stone.test", root.Id), (root.Address, root.SearchEntryId, step.Title, step.ParentNodeId));
+        Assert.Equal(("https://stone.test/blades", search.Id, "stone.test"), (root.Address, root.SearchEntryId, step.Title));
+        Assert.Equal([root.Id, step.Id], trails.GetBranch(step.Id).Select(node => node.Id));
 
         history.Remove(search.Id);
         Assert.True(SpinWait.SpinUntil(() => trails.Get(root.Id)!.SearchEntryId is null, 5000));
