@@ -267,19 +267,24 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Opens address in another installed browser, Microsoft Edge first, where protected video
-    /// and its sign-in work; privateWindow asks that browser for a private window. Returns the
-    /// browser's name, or "your default browser" when only Windows' default can take it.
+    /// Opens address in another installed browser: the one the VideoBrowser preference names unless
+    /// it is "auto", then Microsoft Edge, where protected video and its sign-in work; privateWindow
+    /// asks that browser for a private window. Returns the browser's name, or "your default
+    /// browser" when only Windows' default can take it.
     /// </summary>
     private string OpenInVideoBrowser(string address, bool privateWindow)
     {
-        foreach (var hive in new[] { Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.Registry.LocalMachine })
+        var chosen = settings.Current.VideoBrowser;
+        var hives = new[] { Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.Registry.LocalMachine }
+            .Select(hive => hive.OpenSubKey(@"Software\Clients\StartMenuInternet")).OfType<Microsoft.Win32.RegistryKey>().ToArray();
+        try
         {
-            using var clients = hive.OpenSubKey(@"Software\Clients\StartMenuInternet");
-            foreach (var id in (clients?.GetSubKeyNames() ?? []).OrderBy(id => id.Contains("Edge", StringComparison.OrdinalIgnoreCase) ? 0 : 1))
+            foreach (var (clients, id) in hives.SelectMany(clients => clients.GetSubKeyNames().Select(id => (clients, id)))
+                .OrderBy(entry => chosen is not ("auto" or "") && entry.id.Contains(chosen, StringComparison.OrdinalIgnoreCase) ? 0
+                    : entry.id.Contains("Edge", StringComparison.OrdinalIgnoreCase) ? 1 : 2))
             {
                 if (id.Equals(AppEdition.Id, StringComparison.OrdinalIgnoreCase)) continue;
-                using var client = clients!.OpenSubKey(id);
+                using var client = clients.OpenSubKey(id);
                 using var command = client?.OpenSubKey(@"shell\open\command");
                 if (command?.GetValue(null) is not string line || line.Split('"', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() is not { } program
                     || !File.Exists(program)) continue;
@@ -291,6 +296,10 @@ public partial class MainWindow
                 System.Diagnostics.Process.Start(start);
                 return client!.GetValue(null) as string ?? id;
             }
+        }
+        finally
+        {
+            foreach (var key in hives) key.Dispose();
         }
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(address) { UseShellExecute = true });
         return "your default browser";

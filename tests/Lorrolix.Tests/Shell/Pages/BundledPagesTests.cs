@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Lorrolix.Shell;
 using Xunit;
 
 namespace Lorrolix.Tests.Shell.Pages;
@@ -63,5 +64,24 @@ public class BundledPagesTests
                 }
             }
         }
+    }
+
+    // A fragment change counts as an address change, which drops the settings document.
+    [Fact]
+    public void SettingsSwitchesSectionsInPlaceAndOffersWhatProfileRulesAccept()
+    {
+        string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Pages", "settings.html"));
+        Assert.DoesNotMatch(@"location\.hash\s*=[^=]|href:", text);
+        Assert.Equal(ProfileRules.Ask, Regex.Match(text, @"'profiles\.startup', null, '(\w+)'").Groups[1].Value);
+        Assert.Contains(Regex.Match(text, @"e\.g\. (\w+)=off").Groups[1].Value, ProfileRules.Limits);
+    }
+
+    [Fact]
+    public void StartPageReadsTheWallpaperWeatherSkyCoversAndClockFaceTheShellSends()
+    {
+        string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Pages", "start.html"));
+        foreach (string field in new[] { "mods.backgroundKind", "mods.backgroundUrl", "mods.backgroundGifUrl", ".weather", ".homeSky", ".dayNight",
+                     "s.clockFace", ".assetId", ".coverUrl" })
+            Assert.Contains(field, text);
     }
 }
