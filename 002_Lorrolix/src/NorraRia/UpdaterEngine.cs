@@ -46,6 +46,8 @@ internal sealed class UpdaterEngine : IDisposable
 	}
 
 	public UpdaterTarget Target { get; }
+	/// <summary>The key the feed's signature is checked against; tests sign with their own.</summary>
+	internal string ManifestKey { get; init; } = AutomaticUpdateDeployment.ManifestPublicKey;
 	public bool Preview => Target == PreviewTarget;
 
 	/// <summary>
@@ -61,8 +63,9 @@ internal sealed class UpdaterEngine : IDisposable
 		}
 		using var feed = new MemoryStream();
 		await CopyAsync(_testFeed, Target.Feed, feed, 64 * 1024, null, TimeSpan.FromSeconds(20), cancellation);
+		// Early reads the stable feed, whose manifest names the stable channel.
 		var manifest = AutomaticUpdateSecurity.ReadManifest(feed.ToArray(),
-			AutomaticUpdateDeployment.ManifestPublicKey, Target.Feed, Target.Channel, Target.Current);
+			ManifestKey, Target.Feed, Target.Channel == "preview" ? "preview" : "stable", Target.Current);
 		return Version.Parse(manifest.Version) == Target.Current ? null : manifest;
 	}
 

@@ -23,8 +23,8 @@ internal sealed class UpdaterTarget
 	public static string Display(Version version) => version.ToString();
 
 	/// <summary>
-	/// Reads the [Install] keys QuaraVik writes beside Lorrolix.exe: AppId, AppName, Version,
-	/// Channel and DesktopShortcut, all required. Keys ignore case; blank lines, ';' comments and
+	/// Reads the [Install] keys QuaraVik writes beside Lorrolix.exe: AppId, AppName, Version and
+	/// Channel, all required. Keys ignore case; blank lines, ';' comments and
 	/// the section line are skipped. A missing file throws FileNotFoundException; a bad line, key
 	/// or value throws InvalidDataException.
 	/// </summary>
@@ -50,10 +50,9 @@ internal sealed class UpdaterTarget
 		string Value(string key) => values.TryGetValue(key, out var value) && value.Length > 0
 			? value : throw new InvalidDataException(path + " has no " + key + ".");
 		if (!Version.TryParse(Value("Version"), out var version)
-			|| Value("Channel") is not ("stable" or "preview" or "early")
-			|| !bool.TryParse(Value("DesktopShortcut"), out _))
+			|| Value("Channel") is not ("stable" or "preview" or "early"))
 		{
-			throw new InvalidDataException(path + " holds a bad Version, Channel or DesktopShortcut.");
+			throw new InvalidDataException(path + " holds a bad Version or Channel.");
 		}
 		return new UpdaterTarget
 		{

@@ -66,6 +66,8 @@ namespace QuaraVik
               folder = a.Substring(3);
           if ( SetupEngine.CheckFolderText( folder, out string checkedFolder ) == null )
           {
+            // An update keeps the options of the install it replaces.
+            existing = engine.ReadExistingInstall( checkedFolder );
             await engine.PrepareAsync();
             code = ( await engine.InstallAsync( checkedFolder, existing.Item2, existing.Item3 ) ).ExitCode;
           }

@@ -130,7 +130,8 @@ namespace QuaraVik
 
         void OnOpenLorrolix(object sender, RoutedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Path.Combine(_installed, "Lorrolix.exe"))
+            // Nothing was installed when -screen=done opened this screen.
+            if (_installed != null) Process.Start(new ProcessStartInfo(Path.Combine(_installed, "Lorrolix.exe"))
                 { UseShellExecute = true, WorkingDirectory = _installed })?.Dispose();
             Close();
         }

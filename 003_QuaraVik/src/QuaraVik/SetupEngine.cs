@@ -38,7 +38,8 @@ namespace QuaraVik
         Version _version;
 
         // The folder and the two options an earlier install remembered, or the per-user defaults.
-        public (string, string, bool) ReadExistingInstall()
+        // A target folder that holds its own install-state.ini gives its own options.
+        public (string, string, bool) ReadExistingInstall(string target = null)
         {
             string folder = Path.Combine(UserData, "Programs", "Lorrolix");
             if (File.Exists(LastInstallFile))
@@ -46,6 +47,7 @@ namespace QuaraVik
                 string last = File.ReadAllText(LastInstallFile).Trim();
                 if (File.Exists(Path.Combine(last, StateFile))) folder = last;
             }
+            if (target != null && File.Exists(Path.Combine(target, StateFile))) folder = target;
             var state = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string path = Path.Combine(folder, StateFile);
             if (File.Exists(path))

@@ -60,6 +60,20 @@ public class NorraRiaUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task AnEarlyInstallReadsTheStableFeedAndTakesItsManifest()
+    {
+        using var key = RSA.Create(3072);
+        var manifest = Manifest();
+        File.WriteAllBytes(Path.Combine(folder, "feed.json"), Signed(key, manifest));
+        // QuaraVik's DesktopShortcut key is no concern of the updater's.
+        Write("install-state.ini", "[Install]\nAppId=Lorrolix\nAppName=Lorrolix\nVersion=1.2.0.0\nChannel=early\n");
+        using var engine = new UpdaterEngine(UpdaterTarget.Detect(folder), Path.Combine(folder, "feed.json"), null)
+            { ManifestKey = key.ExportSubjectPublicKeyInfoPem() };
+        Assert.Equal(AutomaticUpdateDeployment.StableFeed, engine.Target.Feed.AbsoluteUri);
+        Assert.Equal(manifest, await engine.CheckAsync(CancellationToken.None));
+    }
+
+    [Fact]
     public void ReadManifestTakesAGoodManifestOnlyForItsChannelAndTime()
     {
         using var key = RSA.Create(3072);

@@ -86,6 +86,21 @@ public sealed class QuaraVikSetupTests : IDisposable
     }
 
     [Fact]
+    public async Task SilentUpdateKeepsTheOptionsOfTheInstallItReplaces()
+    {
+        using var engine = new SetupEngine();
+        await engine.PrepareAsync();
+        await engine.InstallAsync(Path.Combine(_root, "A"), "stable", true);
+        await engine.InstallAsync(Path.Combine(_root, "B"), "preview", false);
+        // As RunSilent with /D= naming A, while B is the remembered last install.
+        Assert.Null(SetupEngine.CheckFolderText(Path.Combine(_root, "A"), out string folder));
+        var existing = engine.ReadExistingInstall(folder);
+        Assert.Equal(0, (await engine.InstallAsync(folder, existing.Item2, existing.Item3)).ExitCode);
+        Assert.Equal(new[] { "Channel=stable", "DesktopShortcut=true" },
+            File.ReadAllLines(Path.Combine(folder, "install-state.ini")).TakeLast(2));
+    }
+
+    [Fact]
     public async Task FailedInstallPutsTheFolderBack()
     {
         string target = Directory.CreateDirectory(Path.Combine(_root, "Old")).FullName;
