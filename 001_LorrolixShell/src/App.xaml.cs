@@ -313,8 +313,7 @@ public partial class App : Application
                 // restore decision true before restore has been examined.
                 CreateBrowserWindow(
                     initialAction == BrowserLaunchAction.NewPrivateWindow,
-                    restore: initialAction is BrowserLaunchAction.NewWindow or
-                        BrowserLaunchAction.ActivateProfile ||
+                    restore: initialLaunch.RestoresSession ||
                         lowerConfiguredRestore, address: initialAddress);
                 if (lowerConfiguredRestore)
                     HandleBrowserLaunch(initialLaunch);

@@ -116,6 +116,13 @@ internal sealed record BrowserLaunchRequest(
     }
 
     /// <summary>
+    /// A plain start, a new window or a profile activation opens its first window on the saved
+    /// session; CreateBrowserWindow restores only while startup behavior is "restore".
+    /// </summary>
+    public bool RestoresSession => Action is BrowserLaunchAction.Activate or BrowserLaunchAction.NewWindow
+        or BrowserLaunchAction.ActivateProfile;
+
+    /// <summary>
     /// A relaunch that carries only a valid profile identity becomes a new-window request;
     /// any other control switch keeps the result of Parse.
     /// </summary>

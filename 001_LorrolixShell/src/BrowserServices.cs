@@ -36,7 +36,6 @@ internal sealed class BrowserServices
     public TabSessionFactory Sessions { get; } = new();
     public ClosedTabStore ClosedTabs { get; } = new();
     public SiteZoomStore SiteZoom { get; } = new();
-    internal BrowserUpdates AutomaticUpdates { get; } = new();
     internal PluginTrust Plugins { get; } = new();
     public List<BookmarkEntry> Bookmarks { get; } = ShellUserData.ReadBookmarks();
     public List<string> BookmarkFolders { get; } = ShellUserData.ReadBookmarkFolders();

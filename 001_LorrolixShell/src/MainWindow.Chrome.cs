@@ -158,9 +158,9 @@ public partial class MainWindow
         Row(menu, "Profiles (" + ProfilePaths.CurrentDisplayName + ")", "profile", "", OpenProfilesManager);
         Sub(menu, "Updates", "update", updates =>
         {
-            Row(updates, "Check now", "update", "", services.AutomaticUpdates.CheckNow);
-            Row(updates, "Open NorraRia", "window", "", services.AutomaticUpdates.OpenSettings);
-            Row(updates, "Restart to install", "reload", "", services.AutomaticUpdates.RestartToInstall);
+            Row(updates, "Check now", "update", "", () => RunBrowserUpdates((coordinator, token) => coordinator.CheckAsync(token)));
+            Row(updates, "Open NorraRia", "window", "", OpenBrowserUpdates);
+            Row(updates, "Restart to install", "reload", "", () => RunBrowserUpdates((coordinator, token) => coordinator.RestartAsync(token)));
         });
         // Offered only when a pending recovery record exists at build time.
         if (services.Recovery.ReadPending() != null)
@@ -444,6 +444,13 @@ public partial class MainWindow
         // Clearing the reference on close makes the next call build a fresh window.
         automaticUpdatesWindow.Closed += (_, _) => automaticUpdatesWindow = null;
         automaticUpdatesWindow.Show();
+    }
+
+    /// <summary>The menu's Check now and Restart to install run on the window's own coordinator.</summary>
+    private void RunBrowserUpdates(Func<AutomaticUpdateCoordinator, CancellationToken, Task> run)
+    {
+        StartBrowserUpdates();
+        _ = run(automaticUpdateCoordinator!, automaticUpdatesLifetime!.Token);
     }
 
     /// <summary>

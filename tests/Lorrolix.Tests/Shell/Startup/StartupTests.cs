@@ -27,6 +27,16 @@ public class StartupTests
     }
 
     [Fact]
+    public void APlainStartRestoresTheSessionButAnAddressOrSettingsDoNot()
+    {
+        Assert.True(BrowserLaunchRequest.Parse([]).RestoresSession);
+        Assert.True(BrowserLaunchRequest.Parse(["--lorrolix-task=activate-profile"]).RestoresSession);
+        // An address restores only through App's "restore" replay; settings open on their own page.
+        Assert.False(BrowserLaunchRequest.Parse(["https://example.com/"]).RestoresSession);
+        Assert.False(BrowserLaunchRequest.Parse(["--lorrolix-task=settings"]).RestoresSession);
+    }
+
+    [Fact]
     public void DuplicateValuelessOrBadSwitchesOnlyActivate()
     {
         var duplicate = BrowserLaunchRequest.Parse(["--lorrolix-task=new-tab", "--lorrolix-task=settings"]);
