@@ -30,7 +30,7 @@ internal sealed class BookmarkEditorWindow : NativeBookmarkWindow
             var label = folder.Text.Trim();
             if (title.Length == 0 || title.Any(char.IsControl)) { error.Text = "Enter a name."; return; }
             if (!BookmarkHtml.TryCanonicalAddress(address.Text, out var canonical)) { error.Text = "Enter an http or https address without sign-in details."; return; }
-            if (label.Length > 120 || label.Any(char.IsControl)) { error.Text = "Use a folder name of up to 120 characters."; return; }
+            if (label.Length > 80 || label.Any(char.IsControl)) { error.Text = "Use a folder name of up to 80 characters."; return; }
             Result = new BookmarkEntry(title, canonical, label.Length == 0 ? null : label);
             DialogResult = true;
         });
@@ -63,7 +63,7 @@ internal sealed class BookmarkFolderEditorWindow : NativeBookmarkWindow
         Width = 420; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         var fields = new StackPanel { Margin = new Thickness(22) };
         fields.Children.Add(Label("Folder name", false));
-        var name = Input(folder ?? "", "Folder name", 120);
+        var name = Input(folder ?? "", "Folder name", 80);
         fields.Children.Add(name);
         var error = Label("", true);
         fields.Children.Add(error);

@@ -544,9 +544,11 @@ public partial class MainWindow : Window, IPageNotesController
             case ShellAction.FocusToolbar:
                 FocusToolbar();
                 return true;
+            case ShellAction.FocusNextPane:
             case ShellAction.CycleFocus:
                 CycleFocusRegion(true);
                 return true;
+            case ShellAction.FocusPreviousPane:
             case ShellAction.CycleFocusBack:
                 CycleFocusRegion(false);
                 return true;

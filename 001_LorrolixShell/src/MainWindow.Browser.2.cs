@@ -405,8 +405,8 @@ public partial class MainWindow : IPageNotesController
             Button? undoRemove = null;
             void Label(string text) => view.Body.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
             async Task Refresh()
-            { records = await Task.Run(() => services.Watches.List());
-                list.ItemsSource = records.Select(r => $"{WatchStatusText(r.Status)} — {r.Name} — {r.Source.Title}").ToArray(); list.SelectedIndex = -1;
+            { records = await Task.Run(() => services.Watches.List()); var selected = list.SelectedIndex;
+                list.ItemsSource = records.Select(r => $"{WatchStatusText(r.Status)} — {r.Name} — {r.Source.Title}").ToArray(); list.SelectedIndex = selected;
                 while (view.Body.Children.Count > detailStart) view.Body.Children.RemoveAt(detailStart);
                 Label("Region text");
                 var oldText = new TextBox { MaxLength = 4000, IsReadOnly = true }; view.Body.Children.Add(oldText);

@@ -47,7 +47,7 @@ public partial class MainWindow
 
     private static readonly (string Id, string Title, string Keys)[] PaletteCommands =
     [
-        ("new", "New tab", "Ctrl+T"), ("reload", "Reload", "Ctrl+R"), ("back", "Back", "Alt+Left"), ("forward", "Forward", "Alt+Right"),
+        ("new", "New tab", "Ctrl+T"), ("reload", "Reload", "Ctrl+R"), ("back", "Back", ""), ("forward", "Forward", ""),
         ("downloads", "Downloads", "Ctrl+J"), ("reader", "Reader view", "Ctrl+Shift+R"), ("find", "Find in page", "Ctrl+F"),
         ("address", "Go to address bar", "Ctrl+L"), ("reopen", "Reopen closed tab", "Ctrl+Shift+T"), ("hunting", "AI Hunting", ""),
         ("calculator", "Calculator", ""), ("performance", "Performance", "Shift+Esc"), ("sitecontrols", "Site controls", ""),
@@ -340,6 +340,8 @@ public partial class MainWindow
     }
 
     private void ShowExtensions() => ShowExtensionManager(false, null);
+
+    private void ShowExtensionsClick(object sender, RoutedEventArgs e) => ShowExtensions();
 
     private void ShowAppearance() => OpenAppearanceEditor();
 

@@ -304,7 +304,8 @@ public partial class MainWindow : IPageNotesController
                 || navigation is not { } owned || clearingBrowsingData || !NativeRenderer.LorrolixCanInputBrowser(view, navigation)) return;
             // A fresh search forces a repaint so old highlights are not left on screen.
             if (reset) view.GetBrowser().GetHost().Invalidate(CefSharp.PaintElementType.View);
-            view.Find(query, forward: !previous, matchCase: matchCase, findNext: next);
+            new PageFindRequest { owner = this, view = view, epoch = epoch, navigation = navigation, reset = reset, handler = handler,
+                query = query, previous = previous, matchCase = matchCase, next = next }.Run();
         }); }
         catch (Exception exception) when (exception is ObjectDisposedException || exception is InvalidOperationException || exception is TaskCanceledException) { if (findEpoch == epoch && ReferenceEquals(findTab, tab) && findOpen) FindCount.Text = "Not ready"; }
     }

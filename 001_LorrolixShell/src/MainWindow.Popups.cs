@@ -490,8 +490,11 @@ public partial class MainWindow
             // FocusSettingsSearch runs inside the guard. When it succeeds, Find falls through to
             // default.
             case ShellAction.Find when !FocusSettingsSearch(): ShowFind(); break;
+            case ShellAction.NextMatch:
             case ShellAction.FindNext: NextFindMatch(false); break;
+            case ShellAction.PreviousMatch:
             case ShellAction.FindPrevious: NextFindMatch(true); break;
+            case ShellAction.Readability: ToggleReaderMode(); break;
             case ShellAction.ZoomIn: ChangeZoom(1); break;
             case ShellAction.ZoomOut: ChangeZoom(-1); break;
             case ShellAction.ZoomReset: ChangeZoom(0); break;

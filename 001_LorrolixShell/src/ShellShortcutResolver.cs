@@ -35,15 +35,15 @@ public static class ShellShortcutResolver
         }
         if (alt) return default;
         // This key is checked before the Control split, so it works with or without Control;
-        // adding Control or Shift reloads without the cache.
-        if (virtualKey == 0x74) return new((control || shift) ? ShellAction.ReloadIgnoringCache : ShellAction.Reload);
-        if (control && virtualKey == 0x52) return new(shift ? ShellAction.ReloadIgnoringCache : ShellAction.Reload);
+        // adding Control or Shift gives Readability.
+        if (virtualKey == 0x74) return new((control || shift) ? ShellAction.Readability : ShellAction.Reload);
+        if (control && virtualKey == 0x52) return new(shift ? ShellAction.Readability : ShellAction.Reload);
         // Without Control, Shift reaches only the three checks below; every other Shift chord
         // resolves to nothing.
         if (!control)
         {
             if (shift && virtualKey == 0x1B) return new(ShellAction.Performance);
-            if (virtualKey == 0x72) return new(shift ? ShellAction.FindPrevious : ShellAction.FindNext);
+            if (virtualKey == 0x72) return new(shift ? ShellAction.PreviousMatch : ShellAction.NextMatch);
             if (virtualKey == 0x75) return new(shift ? ShellAction.FocusPreviousPane : ShellAction.FocusNextPane);
             if (shift) return default;
             switch (virtualKey)
