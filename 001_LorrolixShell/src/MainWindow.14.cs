@@ -398,7 +398,8 @@ public partial class MainWindow
             address => browser.PrepareShieldDocument?.Invoke(address) ?? Task.CompletedTask,
             ((url, disposition, _) => OpenLinkInNewTab(browser, session.IsPrivate, url, disposition)),
             (status, code, words) => PageEnded(browser, status, code, words),
-            (origin, proxy, host, port, callback) => RequestHttpSignIn(browser, origin, proxy, host, port, callback));
+            (origin, proxy, host, port, callback) => RequestHttpSignIn(browser, origin, proxy, host, port, callback),
+            (address, policy) => Task.Run(() => services.SitePermissions.RecordPolicy(address, policy, session.IsPrivate ? session.SessionId : null)));
         return browser;
     }
 }

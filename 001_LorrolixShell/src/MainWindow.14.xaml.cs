@@ -394,6 +394,8 @@ public partial class MainWindow
         owner.QueueUi(() => {
             if (!IsCurrent() || tab.IsBurning)
                 return;
+            // The Shield badge, start page and Settings hear of what this load blocked.
+            owner.protection.RecordPage();
             // A bootstrap page only triggers the pending navigation; none of the page work below
             // runs for it.
             if (IsBootstrapAddress(loadedAddress))

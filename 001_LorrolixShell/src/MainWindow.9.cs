@@ -39,7 +39,7 @@ namespace Lorrolix.Shell
             }
             bool hunting = IsHunting;
             var flower = new SolidColorBrush(hunting ? Color.FromRgb(167, 115, 72) : Color.FromRgb(102, 102, 102));
-            long count = protection.GetSiteBlockedCount(site);
+            long count = protection.GetSiteBlockedCount(site, privateSessionId);
             ProtectionGlyph.Fill = flower;
             ProtectionGlyph.Stroke = ClubOutline;
             ProtectionArt.Opacity = ShieldHeroArt.Opacity = hunting ? 1 : 0.55;

@@ -87,6 +87,12 @@ public partial class MainWindow
         }
         // Copied to an array first, so a disposal that changes the map does not break the loop.
         foreach (Action dispose in pendingBrowserDisposals.Values.ToArray()) dispose();
+        // A private window's downloads and its tabs' icons are forgotten with it.
+        if (IsPrivateWindow)
+        {
+            services.Downloads.ForgetPrivateScope(downloadWindowScope);
+            foreach (BrowserTab tab in tabs) services.Favicons.ForgetPrivateScope(tab.Session.SessionId);
+        }
         application.BrowserWindowClosed(this);
         if (IsPrivateWindow && !application.BrowserWindows.Any(window =>
             window != this && window.IsPrivateWindow))

@@ -567,12 +567,20 @@ public partial class MainWindow : IPageNotesController
         TabSearchPopup.Closed += ToolbarPopupClosed;
         ShieldPopup.Opened += (_, _) => UpdateProtection();
         ProtectionButton.Click += (_, _) => ToggleToolbarPopup(ShieldPopup, ProtectionButton);
-        // The panel's switch saves this site's choice; a refused or failed save shows in the panel.
+        // The panel's switch saves this site's choice and reloads the site, or on an internal page
+        // sets the default; a refused or failed save shows in the panel.
         ShieldSiteToggle.Click += (_, _) =>
         {
             bool enabled = ShieldSiteToggle.IsChecked == true;
             shieldSaveError = null;
-            try { if (enabled || !ProfileRules.Refuses("shield")) protection.SetSiteProtectionEnabled(activeTab?.Browser.Address ?? "", enabled, ActivePrivateSessionId); }
+            try
+            {
+                if (enabled || !ProfileRules.Refuses("shield"))
+                {
+                    if (TrackerProtection.GetSiteKey(activeTab?.Browser.Address) is null) protection.IsEnabled = enabled;
+                    else { protection.SetSiteProtectionEnabled(activeTab!.Browser.Address, enabled, ActivePrivateSessionId); RetryNavigation(activeTab); }
+                }
+            }
             catch (Exception error) when (error is ArgumentException or IOException or InvalidDataException or UnauthorizedAccessException) { shieldSaveError = error.Message; }
             UpdateProtection();
         };

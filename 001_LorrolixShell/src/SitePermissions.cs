@@ -127,6 +127,24 @@ internal sealed class SitePermissionStore
         }
     }
     internal void ForgetPrivate(string scope) { lock (gate) privateRules.Remove(scope); }
+    /// <summary>
+    /// Keeps the Permissions-Policy header a site's page last sent on that site's rules; an empty
+    /// header clears it. A site without rules keeps nothing.
+    /// </summary>
+    internal void RecordPolicy(string address, string header, string scope)
+    {
+        string? top = Origin(address), policy = string.IsNullOrEmpty(header) ? null : header;
+        lock (gate)
+        {
+            var generation = normal.Generation;
+            var rules = List(scope);
+            // Nothing is written unless one of the site's rules keeps another header.
+            if (rules.All(r => r.TopOrigin != top || r.PermissionsPolicyHeader == policy)) return;
+            var list = rules.Select(r => r.TopOrigin == top ? r with { PermissionsPolicyHeader = policy } : r).ToList();
+            if (scope is null) normal.Write(list, generation);
+            else privateRules[scope] = list;
+        }
+    }
 }
 internal static class PermissionArt
 {

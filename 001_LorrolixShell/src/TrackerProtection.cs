@@ -73,7 +73,7 @@ internal sealed class TrackerProtection : IDisposable
         StateChanged?.Invoke();
     }
 
-    internal long GetSiteBlockedCount(string? url, string? privateSession = null) =>
+    internal long GetSiteBlockedCount(string? url, string? privateSession) =>
         GetSiteKey(url) is { } key ? Stats.Blocked(key, privateSession).Sum(entry => entry.Count) : 0;
 
     /// <summary>Publishes the counts of the page that just loaded, once, if anything was blocked.</summary>
@@ -108,16 +108,17 @@ internal sealed class TrackerProtection : IDisposable
         Func<string, Task>? prepareDocument = null,
         Func<string, WindowOpenDisposition, bool, bool>? openNewTab = null,
         Action<CefTerminationStatus, int, string>? pageEnded = null,
-        Func<string, bool, string, int, IAuthCallback, bool>? signIn = null) =>
+        Func<string, bool, string, int, IAuthCallback, bool>? signIn = null,
+        Action<string, string>? observePolicy = null) =>
         new TrackerRequestHandler(this, privateSession, recordNavigationStarting, cancelNavigation, observeNavigation,
-            observeInitiator, prepareDocument, openNewTab, pageEnded, signIn);
+            observeInitiator, prepareDocument, openNewTab, pageEnded, signIn, observePolicy);
 
     /// <summary>True when the request is blocked on that page; a block is counted.</summary>
     internal bool Blocks(string url, string pageUrl, string type, string method, string? privateSession)
     {
         if (GetSiteKey(pageUrl) is not { } page || GetSiteKey(url) is not { } target || !GetSiteProtectionEnabled(pageUrl, privateSession)) return false;
         var decision = Engine.Check(url, pageUrl, type, method);
-        var listed = (StrictBlocking || !Engine.IsReady) && Listed(target) is { } tracker && !page.EndsWith(tracker, StringComparison.Ordinal);
+        var listed = (StrictBlocking || !Engine.IsReady) && Listed(target, page);
         if (!listed && (!decision.Matched || decision.Exception)) return false;
         Stats.Record(page, target, privateSession);
         Interlocked.Increment(ref blocked);
@@ -125,8 +126,12 @@ internal sealed class TrackerProtection : IDisposable
         return true;
     }
 
-    private static string? Listed(string host) =>
-        TrackerHosts.FirstOrDefault(tracker => host == tracker || host.EndsWith("." + tracker, StringComparison.Ordinal));
+    /// <summary>A request to a built-in tracker host, from a page that is not on that tracker's own site.</summary>
+    internal static bool Listed(string host, string page) =>
+        TrackerHosts.FirstOrDefault(tracker => OnHost(host, tracker)) is { } tracker && !OnHost(page, tracker);
+
+    /// <summary>The host itself or one of its dot-separated subdomains.</summary>
+    private static bool OnHost(string host, string tracker) => host == tracker || host.EndsWith("." + tracker, StringComparison.Ordinal);
 
     public void Dispose()
     {
@@ -137,16 +142,16 @@ internal sealed class TrackerProtection : IDisposable
 
 /// <summary>
 /// Applies Shield to a browser's requests and passes its navigation, new-tab, crash and sign-in
-/// events to the window that owns it.
+/// events and its main frame's permissions policy to the window that owns it.
 /// </summary>
 internal sealed class TrackerRequestHandler(
     TrackerProtection protection, string? privateSession, Action recordNavigationStarting,
     Func<string, TransitionType, bool> cancelNavigation, Action<string, TransitionType, bool, bool>? observeNavigation,
     Action<int, string, string>? observeInitiator, Func<string, Task>? prepareDocument,
     Func<string, WindowOpenDisposition, bool, bool>? openNewTab, Action<CefTerminationStatus, int, string>? pageEnded,
-    Func<string, bool, string, int, IAuthCallback, bool>? signIn) : CefSharp.Handler.RequestHandler
+    Func<string, bool, string, int, IAuthCallback, bool>? signIn, Action<string, string>? observePolicy) : CefSharp.Handler.RequestHandler
 {
-    private readonly Resources resources = new(protection, privateSession);
+    private readonly Resources resources = new(protection, privateSession, observePolicy);
 
     protected override bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect)
     {
@@ -179,7 +184,7 @@ internal sealed class TrackerRequestHandler(
     protected override void OnRenderProcessTerminated(IWebBrowser chromiumWebBrowser, IBrowser browser, CefTerminationStatus status, int errorCode, string errorMessage)
         => pageEnded?.Invoke(status, errorCode, errorMessage);
 
-    private sealed class Resources(TrackerProtection protection, string? privateSession) : CefSharp.Handler.ResourceRequestHandler
+    private sealed class Resources(TrackerProtection protection, string? privateSession, Action<string, string>? observePolicy) : CefSharp.Handler.ResourceRequestHandler
     {
         protected override CefReturnValue OnBeforeResourceLoad(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, IRequestCallback callback)
         {
@@ -190,6 +195,8 @@ internal sealed class TrackerRequestHandler(
 
         protected override IResponseFilter? GetResourceResponseFilter(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, IResponse response)
         {
+            // The main frame's Permissions-Policy header is passed on for the site controls.
+            if (request.ResourceType == ResourceType.MainFrame) observePolicy?.Invoke(request.Url, response.GetHeaderByName("Permissions-Policy"));
             var page = browser.MainFrame.Url;
             return YouTubeEmbedAds.Applies(request.Url, TrackerProtection.GetSiteKey(page) ?? "")
                 && protection.GetSiteProtectionEnabled(page, privateSession) ? new YouTubeEmbedAds.AdFilter(request.Url) : null;

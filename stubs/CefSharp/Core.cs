@@ -58,7 +58,7 @@ namespace CefSharp
         ResourceType ResourceType { get; }
     }
 
-    public interface IResponse { }
+    public interface IResponse { string GetHeaderByName(string name); }
     public interface IRequestCallback { }
 
     public interface IRequestContext : IDisposable

@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Lorrolix.Tests.Shell.Home;
 
+/// <summary>Runs in the profile files collection: TrackerProtection reads the profile's shield-sites.json.</summary>
+[Collection("profile files")]
 public class ShieldTests
 {
     static string TotalsFile() => Path.Combine(Directory.CreateTempSubdirectory("shield-").FullName, "shield-totals.json");
@@ -53,6 +55,18 @@ public class ShieldTests
         using var saved = JsonDocument.Parse(File.ReadAllText(file));
         var kept = saved.RootElement.GetProperty("Days").EnumerateObject().Select(day => day.Name).Order().ToArray();
         Assert.Equal((51, 40, "2020-01-07"), (saved.RootElement.GetProperty("AllTime").GetInt32(), kept.Length, kept[0]));
+    }
+
+    [Fact]
+    public void BuiltInTrackersSpareOnlyTheirOwnSitesAndAPrivateTabCountsItsOwnBlocks()
+    {
+        Assert.Equal((true, true, false, false, false), (TrackerProtection.Listed("static.criteo.net", "mycriteo.net"),
+            TrackerProtection.Listed("criteo.net", "news.test"), TrackerProtection.Listed("static.criteo.net", "www.criteo.net"),
+            TrackerProtection.Listed("criteo.net", "criteo.net"), TrackerProtection.Listed("mycriteo.net", "news.test")));
+
+        using var protection = new TrackerProtection();
+        protection.Stats.Record("news.test", "ads.test", "private-1");
+        Assert.Equal((1L, 0L), (protection.GetSiteBlockedCount("https://news.test/", "private-1"), protection.GetSiteBlockedCount("https://news.test/", null)));
     }
 
     [Fact]

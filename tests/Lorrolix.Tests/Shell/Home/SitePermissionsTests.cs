@@ -43,4 +43,18 @@ public class SitePermissionsTests
         Assert.Equal((null, null), (SitePermissionStore.Origin("https://me:secret@shop.test/"), SitePermissionStore.Origin("file:///C:/page.html")));
         Assert.DoesNotContain(store.List(null), rule => rule.TopOrigin == site);
     }
+
+    [Fact]
+    public void AMainFramePolicyHeaderIsKeptOnItsSitesRulesInItsOwnScope()
+    {
+        var store = new SitePermissionStore();
+        const string site = "https://policy.test";
+        store.Set(site, site, SitePermission.Camera, PermissionDecision.Block, null);
+        store.Set(site, site, SitePermission.Camera, PermissionDecision.Block, "private-2");
+        store.RecordPolicy(site + "/page", "camera=()", null);
+        string? Policy(SitePermissionStore from, string? scope) => from.List(scope).Single(rule => rule.TopOrigin == site).PermissionsPolicyHeader;
+        Assert.Equal(("camera=()", null), (Policy(new SitePermissionStore(), null), Policy(store, "private-2")));
+        store.RecordPolicy(site + "/", "", null);
+        Assert.Null(Policy(new SitePermissionStore(), null));
+    }
 }
