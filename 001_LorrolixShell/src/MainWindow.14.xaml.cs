@@ -546,8 +546,17 @@ public partial class MainWindow
         }
         if (owner.IsResearchPage(frameUrl))
         {
-            owner.ReceiveResearchMessage(
-                tab, browser, messageType, message);
+            // ReceiveResearchMessage takes delete, clear-old and lock-change, which
+            // OnResearchBrowserMessage lacks; that one takes the rest on the UI thread, for the page
+            // current now.
+            if (messageType is "lorrolix.research.delete" or "lorrolix.research.clear-old" or "lorrolix.research.lock-change")
+                owner.ReceiveResearchMessage(
+                    tab, browser, messageType, message);
+            else if (owner.services.Documents.CurrentPage(tab.Session.SessionId) is { } sourcePage)
+            {
+                var shared = new SharedBrowserMessage(System.Text.Json.JsonSerializer.Serialize(message));
+                owner.QueueUi(() => owner.OnResearchBrowserMessage(shared, tab, browser, sourcePage));
+            }
             return;
         }
         // Beyond this point only start and settings pages are served.

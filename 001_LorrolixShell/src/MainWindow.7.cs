@@ -243,7 +243,7 @@ public partial class MainWindow : IPageNotesController
                 {
                 if (authorization != null && !authorization()) { view.Status.Text = "Starting software update. Export was discarded; choose Save export again after the update closes Lorrolix."; return; }
                 var prepared = PreparedExport(); if (prepared.Sources.Count == 0) return;
-                var extension = (Enum.Parse<ResearchExportFormat>(format.SelectedItem.ToString()!) == ResearchExportFormat.Markdown ? "md" : "html");
+                var extension = ResearchExportService.Extension(Enum.Parse<ResearchExportFormat>(format.SelectedItem.ToString()!));
                 // Saving is refused when the title box no longer yields the prepared title, so the
                 // file name and heading match the title box.
                 if (string.CompareOrdinal(prepared.Title, ResearchExportService.PreparedTitle(title.Text, prepared)) != 0)

@@ -8,6 +8,7 @@ namespace Lorrolix.Shell;
 
 public partial class MainWindow
 {
+#if RESEARCH_PHONE_HANDOFF_DUPLICATE // duplicate of SharePageToPhone (MainWindow.Notes.cs)
     private void OnResearchAddressChanged(CefSharp.Wpf.HwndHost.ChromiumWebBrowser browser)
     {
         if ((BrowserTab)browser.Tag is not { } tab || tab.IsBurning || !IsResearchPage(browser.Address) || tab != activeTab)
@@ -62,6 +63,7 @@ public partial class MainWindow
         };
         dialog.Show();
     }
+#endif
 
     private void OnResearchBrowserMessage(SharedBrowserMessage message, BrowserTab tab, CefSharp.Wpf.HwndHost.ChromiumWebBrowser browser, PageIdentity sourcePage)
     {
@@ -197,7 +199,7 @@ public partial class MainWindow
                         {
                             throw new InvalidOperationException("This branch exceeds 100 pages. Choose an earlier step.");
                         }
-                        var pages = nodes.Select(node => new CapturedStudyTab(node.Address, node.Title, false, false)).ToArray();
+                        var pages = nodes.Select(node => new CapturedStudyTab(node.Address, node.Title, false, false, null, false, false)).ToArray();
                         if (type == "lorrolix.research.export")
                         {
                             var browserVersion = ((TabWebBrowser)browser).NativeNavigationVersion;
@@ -230,6 +232,7 @@ public partial class MainWindow
         }
     }
 
+#if RESEARCH_EXPORT_DUPLICATE // duplicate of OpenResearchExport (MainWindow.7.cs), which the handler above calls
     private void OpenResearchExport(IReadOnlyList<CapturedStudyTab> selectedPages, Func<bool>? authorization = null)
     {
         // Clear generations are taken when the export opens. A later clear of annotations or study
@@ -360,4 +363,5 @@ public partial class MainWindow
         ((Panel)view.Body).Children.Add(view.Button("Preview", PreviewNow));
         ((Panel)view.Body).Children.Add(view.Button("Export", ExportNow));
     }
+#endif
 }

@@ -89,6 +89,10 @@ internal static class ResearchExportService
         return title.Length == 0 ? prepared.Title : title.Length > 200 ? title[..200] : title;
     }
 
+    /// <summary>The file extension of format: html, json, or md for Markdown.</summary>
+    internal static string Extension(ResearchExportFormat format) =>
+        format == ResearchExportFormat.Html ? "html" : format == ResearchExportFormat.Json ? "json" : "md";
+
     /// <summary>Writes the export of document to output as UTF-8.</summary>
     internal static void Save(ResearchExportDocument document, Stream output, ResearchExportFormat format) =>
         output.Write(Encoding.UTF8.GetBytes(Render(document, format)));

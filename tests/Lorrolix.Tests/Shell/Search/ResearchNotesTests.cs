@@ -49,6 +49,10 @@ public class ResearchNotesTests
     }
 
     [Fact]
+    public void EachExportFormatIsSavedUnderItsOwnExtension() =>
+        Assert.Equal(["html", "md", "json"], new[] { ResearchExportFormat.Html, ResearchExportFormat.Markdown, ResearchExportFormat.Json }.Select(ResearchExportService.Extension));
+
+    [Fact]
     public void PageNotesSaveEditDeleteRestoreAndRefuseStaleOrForeignChanges()
     {
         var store = new PageAnnotationStore();
