@@ -8,10 +8,10 @@ using System.Text.Json;
 namespace Lorrolix.Shell;
 
 /// <summary>
-/// The AI Hunting settings of one profile (the agents with their keys, addresses and models, the
-/// default agent, the level and permissions, saved sets and the quick and backup jobs), kept in one
-/// JSON file, and the asking itself. Every agent speaks the OpenAI-compatible chat API and streams
-/// its answer as server-sent events.
+/// The AI Hunting settings of one profile: the agents' keys, addresses and models and the quick and
+/// backup jobs, kept in one JSON file; the agents switched on, the default agent, the permissions (and
+/// with them the level) and the saved sets, kept in the preferences; and the asking itself. Every
+/// agent speaks the OpenAI-compatible chat API and streams its answer as server-sent events.
 /// </summary>
 internal sealed class AiHunting
 {
@@ -30,7 +30,6 @@ internal sealed class AiHunting
 
     sealed class Account
     {
-        public bool Used { get; set; }
         public string Key { get; set; } = "";
         public string Model { get; set; } = "";
         public string[] Models { get; set; } = [];
@@ -41,20 +40,18 @@ internal sealed class AiHunting
     sealed class Saved
     {
         public Dictionary<string, Account> Providers { get; set; } = new(StringComparer.Ordinal);
-        public string Default { get; set; } = "";
-        public string Level { get; set; } = HuntingPermissions.StartLevel;
-        public Dictionary<string, string> Permissions { get; set; } = HuntingPermissions.Preset(HuntingPermissions.StartLevel);
-        public List<HuntingSet> Sets { get; set; } = [];
         public string Quick { get; set; } = "";
         public string Backup { get; set; } = "";
     }
 
     readonly string path;
     readonly Saved saved;
+    readonly SettingsStore settings;
 
-    internal AiHunting(string path)
+    internal AiHunting(string path, SettingsStore settings)
     {
         this.path = path;
+        this.settings = settings;
         saved = File.Exists(path) ? JsonSerializer.Deserialize<Saved>(File.ReadAllText(path), Json) ?? new() : new();
     }
 
@@ -80,17 +77,17 @@ internal sealed class AiHunting
 
     // Connected: switched on, with an address, a key where the agent needs one, and a model.
     bool IsConnected(string provider) =>
-        Find(provider) is { } known && saved.Providers.TryGetValue(provider, out var account) && account.Used && account.Model.Length > 0
+        Find(provider) is { } known && saved.Providers.TryGetValue(provider, out var account) && settings.Current.AiHuntingProviders.Contains(provider) && account.Model.Length > 0
         && (account.Address.Length > 0 || known.Address.Length > 0) && (known.Kind != "key" || account.Key.Length > 0);
 
     internal bool AnyConnected => Catalog.Any(known => IsConnected(known.Id));
 
     // The chosen agent while it is connected, otherwise the first connected one, otherwise "".
-    internal string Default => IsConnected(saved.Default) ? saved.Default : Catalog.FirstOrDefault(known => IsConnected(known.Id))?.Id ?? "";
+    internal string Default => IsConnected(settings.Current.AiHuntingDefault) ? settings.Current.AiHuntingDefault : Catalog.FirstOrDefault(known => IsConnected(known.Id))?.Id ?? "";
 
-    internal string Level => saved.Level;
-    internal IReadOnlyDictionary<string, string> Permissions => HuntingPermissions.Clean(saved.Permissions);
-    internal IReadOnlyList<HuntingSet> Sets => saved.Sets;
+    internal string Level => HuntingPermissions.LevelOf(Permissions);
+    internal IReadOnlyDictionary<string, string> Permissions => HuntingPermissions.Clean(settings.Current.AiHuntingPermissions);
+    internal IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Sets => settings.Current.AiHuntingSets;
     internal string Quick => saved.Quick;
     internal string Backup => saved.Backup;
 
@@ -108,8 +105,8 @@ internal sealed class AiHunting
 
     internal void SetUsed(string provider, bool used)
     {
-        AccountOf(provider).Used = used;
-        Save();
+        AccountOf(provider);
+        settings.Update("aiHuntingProviders", settings.Current.AiHuntingProviders.Where(item => item != provider).Concat(Enumerable.Repeat(provider, used ? 1 : 0)).ToArray());
     }
 
     // The key is tried on the agent's model list before it is kept.
@@ -118,9 +115,9 @@ internal sealed class AiHunting
         var account = AccountOf(provider);
         var models = await HuntingModels.ListAsync(AddressOf(provider), account.Model, key.Trim(), cancellationToken);
         account.Key = key.Trim();
-        account.Used = true;
         Take(account, models);
         Save();
+        SetUsed(provider, true);
     }
 
     internal void RemoveKey(string provider)
@@ -134,9 +131,9 @@ internal sealed class AiHunting
         var account = AccountOf(provider);
         var models = await HuntingModels.ListAsync(Checked(address), account.Model, account.Key, cancellationToken);
         account.Address = Checked(address);
-        account.Used = true;
         Take(account, models);
         Save();
+        SetUsed(provider, true);
     }
 
     // With a model named, the server is not asked for its list; the first answer shows whether it works.
@@ -147,9 +144,9 @@ internal sealed class AiHunting
         account.Address = Checked(address);
         account.Key = key.Trim();
         account.Model = model.Trim();
-        account.Used = true;
         Take(account, models);
         Save();
+        SetUsed("custom", true);
     }
 
     internal void RemoveCustom()
@@ -167,29 +164,25 @@ internal sealed class AiHunting
         Save();
     }
 
-    // A set remembers the default agent, its model and the level under one name.
+    // A set remembers the default agent and its level under one name; a "custom" level keeps its
+    // permissions beside the agent.
     internal void SaveSet(string name)
     {
-        var model = AccountOf(Default).Model;
-        saved.Sets.RemoveAll(set => set.Name == name);
-        saved.Sets.Add(new(name, Default, model, Level));
-        Save();
+        var set = new Dictionary<string, string>(Level == "custom" ? Permissions : new Dictionary<string, string>(), StringComparer.Ordinal) { [Default] = Level };
+        settings.Update("aiHuntingSets", new Dictionary<string, IReadOnlyDictionary<string, string>>(Sets, StringComparer.Ordinal) { [name] = set });
     }
 
+    // The set's first agent becomes the default, at the set's level.
     internal void UseSet(string name)
     {
-        if (saved.Sets.FirstOrDefault(set => set.Name == name) is not { } set) return;
-        if (set.Model.Length > 0) AccountOf(set.Provider).Model = set.Model;
-        saved.Default = set.Provider;
-        SetLevel(set.Level);
-        Save();
+        if (!Sets.TryGetValue(name, out var set) || set.Keys.FirstOrDefault(key => Find(key) is not null) is not { } provider) return;
+        settings.Update("aiHuntingDefault", provider);
+        if (set[provider] == "custom") settings.Update("aiHuntingPermissions", HuntingPermissions.Clean(set));
+        else SetLevel(set[provider]);
     }
 
-    internal void RemoveSet(string name)
-    {
-        saved.Sets.RemoveAll(set => set.Name == name);
-        Save();
-    }
+    internal void RemoveSet(string name) =>
+        settings.Update("aiHuntingSets", Sets.Where(set => set.Key != name).ToDictionary(set => set.Key, set => set.Value));
 
     internal async Task EnsureModelsAsync(string provider, CancellationToken cancellationToken)
     {
@@ -202,7 +195,7 @@ internal sealed class AiHunting
     // Every agent in use is asked for its models again; one that fails keeps its reason in Detail.
     internal async Task RefreshAsync(CancellationToken cancellationToken)
     {
-        foreach (var (provider, account) in saved.Providers.Where(item => item.Value.Used && Find(item.Key) is not null).ToArray())
+        foreach (var (provider, account) in saved.Providers.Where(item => settings.Current.AiHuntingProviders.Contains(item.Key) && Find(item.Key) is not null).ToArray())
         {
             try
             {
@@ -220,42 +213,30 @@ internal sealed class AiHunting
     {
         var account = AccountOf(provider);
         if (model.Length > 0) account.Model = model;
-        saved.Default = provider;
         Save();
+        settings.Update("aiHuntingDefault", provider);
     }
 
     // "custom" and unknown names are not levels: the permissions stay as they are.
     internal void SetLevel(string level)
     {
         if (!HuntingPermissions.Levels.Contains(level)) return;
-        saved.Level = level;
-        saved.Permissions = HuntingPermissions.Preset(level);
-        Save();
+        settings.Update("aiHuntingPermissions", HuntingPermissions.Preset(level));
     }
 
     // One action's permission; the level becomes whichever preset the result matches, or "custom".
-    internal void SetPermission(string action, string value)
-    {
-        saved.Permissions = HuntingPermissions.Clean(new Dictionary<string, string>(Permissions) { [action] = value });
-        saved.Level = HuntingPermissions.LevelOf(saved.Permissions);
-        Save();
-    }
+    internal void SetPermission(string action, string value) =>
+        settings.Update("aiHuntingPermissions", HuntingPermissions.Clean(new Dictionary<string, string>(Permissions) { [action] = value }));
 
     /// <summary>
-    /// The hunting page's own run. The page id and the act flag only tie the run to its tab for the
-    /// caller; the pages' text already comes in the turns.
-    /// </summary>
-    internal IAsyncEnumerable<string> AskAsync(string provider, IReadOnlyList<HuntingTurn> turns, string page, bool act, CancellationToken cancellationToken) =>
-        AskAsync(provider, turns, null, null, cancellationToken);
-
-    /// <summary>
-    /// Streams the answer in pieces as the agent sends them. A page's text goes with the last turn,
-    /// between page tags. When the agent cannot be reached or refuses before answering, a connected
-    /// backup agent answers instead, with its own model.
+    /// Streams the answer in pieces as the agent sends them; an empty provider asks the default agent.
+    /// A page's text goes with the last turn, between page tags. When the agent cannot be reached or
+    /// refuses before answering, a connected backup agent answers instead, with its own model.
     /// </summary>
     internal async IAsyncEnumerable<string> AskAsync(string provider, IReadOnlyList<HuntingTurn> turns, string? title = null, string? text = null,
         [EnumeratorCancellation] CancellationToken cancellationToken = default, string? instructions = null, string? model = null)
     {
+        provider = provider.Length > 0 ? provider : Default;
         HttpResponseMessage response;
         try
         {

@@ -164,11 +164,14 @@ public sealed record BrowserPreferences
     public string WeatherPlace { get; init; } = "";
     /// <summary>Whether new Hunting activity from your goals counts as unseen (red dot).</summary>
     public bool AiHunting { get; init; }
-    /// <summary>Saved AI Hunting sets: set name, then agent and the level it holds in that set.</summary>
+    /// <summary>Saved AI Hunting sets: set name, then agent and the level it holds in that set (a "custom"
+    /// level keeps its permissions by action beside it).</summary>
     public IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> AiHuntingSets { get; init; } = new Dictionary<string, IReadOnlyDictionary<string, string>>();
-    /// <summary>The level each AI Hunting agent may act at.</summary>
-    public IReadOnlyDictionary<string, string> AiHuntingPermissions { get; init; } = new Dictionary<string, string>();
-    /// <summary>The AI Hunting agents the person added.</summary>
+    /// <summary>What the AI Hunting agent may do, by action (HuntingPermissions.Actions): allow, ask or never.</summary>
+    public IReadOnlyDictionary<string, string> AiHuntingPermissions { get; init; } = HuntingPermissions.Preset(HuntingPermissions.StartLevel);
+    /// <summary>The AI Hunting agent that answers unless another is chosen.</summary>
+    public string AiHuntingDefault { get; init; } = "";
+    /// <summary>The AI Hunting agents the person switched on.</summary>
     public string[] AiHuntingProviders { get; init; } = [];
     /// <summary>The id each AI Hunting agent is known by.</summary>
     public IReadOnlyDictionary<string, string> AiHuntingProviderIds { get; init; } = new Dictionary<string, string>();

@@ -450,8 +450,10 @@ public partial class MainWindow : Window, IPageNotesController
                     return;
                 case "stop":
                     view.Asking?.Cancel();
+                    hmh.StopYoutube();
                     return;
                 case "ask":
+                    view.Provider = provider;
                     await hmh.AskHuntingAsync(tab, view, turns, page, act);
                     return;
                 default:

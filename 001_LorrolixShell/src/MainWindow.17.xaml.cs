@@ -136,6 +136,9 @@ public partial class MainWindow : Window, IPageNotesController
             if (source != null && (!tabs.Contains(source) || !Uri.TryCreate(source.Browser.Address, UriKind.Absolute, out var now) || now.Host != host))
                 return ("the page changed while waiting, look again", source);
         }
+        // The live runner carries the allowed step out on the elements the page reading marked.
+        return await DoHuntingStepAsync(tab, view, source, step, items, startedHost, token);
+#if HUNTING_STEP_OWN_ACTIONS // acts on a window.__lorrolixHunt list that nothing fills; DoHuntingStepAsync (MainWindow.5.cs) acts instead
 
         // Only open, newtab and search get this far without a page, and each of them set target.
         // Open with no page therefore becomes a new tab.
@@ -197,6 +200,7 @@ public partial class MainWindow : Window, IPageNotesController
 
         var result = await source.Browser.LorrolixEvaluateAsync("(() => { " + guard + command + " })()", TimeSpan.FromSeconds(6));
         return ((result is { Success: true } ? result.Result as string : null) ?? "it did not work", source);
+#endif
     }
 
     /// <summary>

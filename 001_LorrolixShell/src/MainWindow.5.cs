@@ -131,7 +131,8 @@ public partial class MainWindow : Window, IPageNotesController
                 return;
             }
             if (wanted.Say.Length > 0) SendHuntingStep(tab, view, wanted.Say);
-            var (trace, followed) = await DoHuntingStepAsync(tab, view, source, wanted, items, started, token);
+            // The step is checked against the level first; a newtab step's address is its element's link.
+            var (trace, followed) = await RunHuntingStep(source, items, wanted.Action == "newtab" ? wanted with { Url = items.FirstOrDefault(item => item.Id == wanted.Id)?.Href ?? "" } : wanted, token, started, tab, view);
             // A step that lands on another tab makes that tab the page for later steps. The
             // starting host is taken from it only if the run began without a page.
             if (followed is not null && !ReferenceEquals(followed, source))

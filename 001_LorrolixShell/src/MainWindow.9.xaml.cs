@@ -23,6 +23,7 @@ public partial class MainWindow
         // Set before the rest of teardown so later player notices are skipped and other windows'
         // replacement searches pass over this one.
         closed = true;
+        StopYoutube();
         EndModsEditor();
         DisposeModsVisuals();
         ClearTabPreviews();

@@ -8,7 +8,7 @@ public partial class MainWindow
 	/// Created lazily in a static field, so every window shares one instance for the profile file.
 	/// </summary>
 	private static AiHunting Hunting =>
-		hunting ??= new(ProfilePaths.FilePath("ai-hunting.json"));
+		hunting ??= new(ProfilePaths.FilePath("ai-hunting.json"), ((App)App.Current).Services.Settings);
 	// One per profile, not per window.
 	private static HuntingChats Chats =>
 		huntingChats ??= new(ProfilePaths.FilePath("ai-hunting-chats.bin"));

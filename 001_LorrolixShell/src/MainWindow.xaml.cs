@@ -310,6 +310,7 @@ public partial class MainWindow : Window, IPageNotesController
         case "hunt":
           if (IsHuntingCurrent(tab, View(tab)))
           {
+            View(tab).Provider = provider;
             _ = AskHuntingAsync(tab, View(tab), turns, page, act);
           }
           break;
@@ -424,12 +425,10 @@ public partial class MainWindow : Window, IPageNotesController
           Hunting.SetJob(value, "quick");
           ShowHuntingEverywhere();
           break;
-        case "models":
-          _ = HuntingModels.ListAsync(address, model);
-          break;
         case "read":
           {
-            ToolPermission permission = settings.Current.AiToolPermissions.GetValueOrDefault(AiToolCatalog.PrivatePages.Identity, ToolPermission.Ask);
+            // Reading the person's pages follows the level's "read" permission.
+            ToolPermission permission = Hunting.Permissions["read"] == "allow" ? ToolPermission.Allow : ToolPermission.Ask;
             // Pages are sent only when the tool is not set to Ask and the Hunting tab can run
             // scripts. Otherwise the list is empty. The size passed is 4240 * 3 / 2 = 6360.
             SendHuntingPayload(tab, View(tab), new { documentId = View(tab).DocumentId, kind = "pages", pages = permission == ToolPermission.Ask || !NativeRenderer.LorrolixCanRunScripts(tab.Browser) ? Array.Empty<object>() : HuntingContext.Gather(Tabs(), settings.Current.CommandPage, permission == ToolPermission.Allow, SearchEngines.SearchAddresses(settings.Current.CustomSearchEngines), 4240 * 3 / 2) });
@@ -461,7 +460,7 @@ public partial class MainWindow : Window, IPageNotesController
           }
           break;
         default:
-          // The panel's other orders (agents, keys, sets, chats by id, test, stop, ask) are run by aan.
+          // The panel's other orders (agents, keys, models, sets, chats by id, test, stop, ask) are run by aan.
           new aan { hmh = this, tab = tab, browser = browser, action = action, documentId = documentId, provider = provider, value = value, page = page, act = act, data = data, address = address, model = model, turns = turns }.Run();
           break;
       }
@@ -577,7 +576,10 @@ public partial class MainWindow : Window, IPageNotesController
   private async Task AskHuntingAsync(BrowserTab tab, HuntingView view, List<HuntingTurn> turns, string pageId, bool act)
   {
     using CancellationTokenSource deadline = new(TimeSpan.FromSeconds(300));
-    IAsyncEnumerator<string> answer = hunting!.AskAsync(view.Provider, turns, pageId, act, deadline.Token).GetAsyncEnumerator();
+    // The page the person chose goes to the agent with its title and text.
+    BrowserTab? source = tabs.FirstOrDefault(item => item.Session.SessionId == pageId && CanHuntOn(item));
+    JavascriptResponse? look = source is null ? null : await NativeRenderer.LorrolixEvaluateAsync(source.Browser, HuntingLook, TimeSpan.FromSeconds(6));
+    IAsyncEnumerator<string> answer = hunting!.AskAsync(view.Provider, turns, source?.DisplayTitle, look is { Success: true, Result: string json } ? JsonSerializer.Deserialize<JsonElement>(json).GetProperty("text").GetString() : null, deadline.Token).GetAsyncEnumerator();
     try
     {
       while (await answer.MoveNextAsync())

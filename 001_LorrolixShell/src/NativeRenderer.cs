@@ -86,7 +86,11 @@ internal static partial class NativeRenderer
             using var frame = browser?.MainFrame;
             if (frame is not { IsValid: true })
                 return new JavascriptResponse { Success = false, Message = "The page cannot run scripts." };
-            return await frame.EvaluateScriptAsync(script, timeout: timeout);
+            var response = await frame.EvaluateScriptAsync(script, timeout: timeout);
+            // A script written as a function body (a return at its top level) does not parse, so
+            // nothing ran; it runs again as the body of a function. Expressions run as they are.
+            return response is { Success: false, Message: { } message } && message.Contains("Illegal return statement", StringComparison.Ordinal)
+                ? await frame.EvaluateScriptAsync("(function () { " + script + "\n})()", timeout: timeout) : response;
         }
         catch (Exception error) when (error is TaskCanceledException or ObjectDisposedException or
             InvalidOperationException)

@@ -4,13 +4,15 @@ using Xunit;
 
 namespace Lorrolix.Tests.Shell.Home;
 
+/// <summary>The permissions live in Preferences.json, so this runs with the other tests that write it.</summary>
+[Collection("profile files")]
 public class HuntingLevelsTests
 {
     [Fact]
     public void LevelsSetTheirPresetsAndRiskyAsksUntilEverythingElseIsAllowed()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("hunting-levels-").FullName, "ai-hunting.json");
-        var hunting = new AiHunting(path);
+        var hunting = new AiHunting(path, new SettingsStore());
         Assert.Equal(("navigate", "never", "ask"), (hunting.Level, hunting.Permissions["submit"], hunting.Permissions["leave"]));
         hunting.SetLevel("assist");
         hunting.SetPermission("risky", "allow");
@@ -18,8 +20,9 @@ public class HuntingLevelsTests
         hunting.SetLevel("trust");
         hunting.SetPermission("leave", "ask");
         hunting.SetLevel("custom");
-        var reread = new AiHunting(path);
+        var reread = new AiHunting(path, new SettingsStore());
         Assert.Equal(("custom", "ask", "allow"), (reread.Level, reread.Permissions["risky"], reread.Permissions["submit"]));
+        File.Delete(ProfilePaths.FilePath("Preferences.json"));
 
         // Rows from an older version with no "leave" row follow the level they match; a value this
         // version does not know falls back to the starting level.

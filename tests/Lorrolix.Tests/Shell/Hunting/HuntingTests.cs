@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Lorrolix.Tests.Shell.Hunting;
 
+/// <summary>The agent's choices live in Preferences.json, so these run with the other tests that write it.</summary>
+[Collection("profile files")]
 public class HuntingTests
 {
     static string Folder() => Directory.CreateTempSubdirectory("hunting-").FullName;
@@ -45,7 +47,7 @@ public class HuntingTests
     }
 
     [Fact]
-    public async Task AskStreamsTheAgentsChunksAndReportsItsError()
+    public async Task AskStreamsTheChosenAgentsAnswerWithThePageAndReportsItsError()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -59,6 +61,12 @@ public class HuntingTests
             while (server.IsListening)
             {
                 var context = await server.GetContextAsync();
+                if (context.Request.HttpMethod == "GET")
+                {
+                    await context.Response.OutputStream.WriteAsync("{\"data\":[{\"id\":\"local-model\"}]}"u8.ToArray());
+                    context.Response.Close();
+                    continue;
+                }
                 using var body = JsonDocument.Parse(context.Request.InputStream);
                 var model = body.RootElement.GetProperty("model").GetString()!;
                 var said = body.RootElement.GetProperty("messages").EnumerateArray().Last().GetProperty("content").GetString()!;
@@ -70,12 +78,16 @@ public class HuntingTests
             }
         });
         var path = Path.Combine(Folder(), "ai-hunting.json");
-        await new AiHunting(path).ConnectCustomAsync(address, "secret", "echo", CancellationToken.None);
-        var hunting = new AiHunting(path);
-        Assert.Equal("custom", hunting.Default);
+        var settings = new SettingsStore();
+        await new AiHunting(path, settings).SetAddressAsync("local", address, CancellationToken.None);
+        await new AiHunting(path, settings).ConnectCustomAsync(address, "secret", "echo", CancellationToken.None);
+        var hunting = new AiHunting(path, settings);
+        Assert.Equal("local", hunting.Default);
+        // The panel's "default" order; an ask that names no agent goes to that one.
+        settings.Update("aiHuntingDefault", "custom");
 
         var pieces = new List<string>();
-        await foreach (var piece in hunting.AskAsync("custom", [new HuntingTurn("user", "hello")], "Fire", "sticks", CancellationToken.None, "Be brief."))
+        await foreach (var piece in hunting.AskAsync("", [new HuntingTurn("user", "hello")], "Fire", "sticks", CancellationToken.None, "Be brief."))
             pieces.Add(piece);
         Assert.Equal(2, pieces.Count);
         Assert.Equal("echo", pieces[0]);
@@ -88,5 +100,37 @@ public class HuntingTests
         });
         Assert.Equal("no key for refuse", failure.Detail);
         Assert.Contains("401", failure.Message);
+        File.Delete(ProfilePaths.FilePath("Preferences.json"));
+    }
+
+    [Fact]
+    public async Task TheDefaultPermissionSetAndRemoveOrdersChangeWhatTheAgentUses()
+    {
+        var settings = new SettingsStore();
+        var hunting = new AiHunting(Path.Combine(Folder(), "ai-hunting.json"), settings);
+        await hunting.ConnectCustomAsync("http://127.0.0.1:9/v1", "", "c", CancellationToken.None);
+        hunting.SetDefault("local", "m");
+        hunting.SetUsed("local", true);
+        Assert.Equal(("local", "navigate"), (hunting.Default, hunting.Level));
+
+        // Each order writes the preference as ReceiveHuntingMessage does; "permission" changes only a known action.
+        settings.Update("aiHuntingDefault", "custom");
+        Assert.True(settings.Current.AiHuntingPermissions.ContainsKey("submit"));
+        settings.Update("aiHuntingPermissions", new Dictionary<string, string>(settings.Current.AiHuntingPermissions) { ["submit"] = "allow" });
+        Assert.Equal(("custom", "custom", "allow"), (hunting.Default, hunting.Level, hunting.Permissions["submit"]));
+
+        // A set saved at the custom level brings those permissions back.
+        hunting.SaveSet("mine");
+        hunting.SetLevel("trust");
+        hunting.UseSet("mine");
+        Assert.Equal(("custom", "allow", "never"), (hunting.Level, hunting.Permissions["submit"], hunting.Permissions["type"]));
+
+        settings.Update("aiHuntingSets", new Dictionary<string, IReadOnlyDictionary<string, string>>(settings.Current.AiHuntingSets) { ["work"] = new Dictionary<string, string> { ["local"] = "assist" } });
+        hunting.UseSet("work");
+        Assert.Equal(("local", "assist"), (hunting.Default, hunting.Level));
+
+        settings.Update("aiHuntingProviders", settings.Current.AiHuntingProviders.Where(provider => provider != "local").ToArray());
+        Assert.Equal("custom", hunting.Default);
+        File.Delete(ProfilePaths.FilePath("Preferences.json"));
     }
 }

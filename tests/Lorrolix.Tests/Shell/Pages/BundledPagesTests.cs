@@ -33,7 +33,7 @@ public class BundledPagesTests
         ("error.html", ["lorrolix.: navigation.retry"]),
         ("research.html", ["lorrolix.research.: get leave lock unlock lock-change retention clear clear-old open branch save export delete", "lorrolixResearch= receive"]),
         ("hunting.html", [
-            "lorrolix.hunting.: ready prompt hunt background chats changechat resumechat newchat level set addset default permission remove backup quick models read resize",
+            "lorrolix.hunting.: ready prompt hunt background chats changechat resumechat newchat level set addset default permission remove backup quick models read",
             "lorrolixHunting= receive"]),
         ("factcheck.html", []),
         ("engines.html", [])
