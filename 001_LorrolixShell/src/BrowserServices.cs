@@ -48,17 +48,7 @@ internal sealed class BrowserServices
         // Created after Downloads.Rules is set, so the notifier is handed a services object whose
         // downloads already consult the URL rules.
         CompletionNotices = new DownloadCompletionNotifier(this);
-        // Research trails follow search history: clearing history or removing a session clears or
-        // removes the matching trail data.
-        SearchHistory.Clearing += ResearchTrails.Clear;
-        SearchHistory.RemovingSession += ResearchTrails.RemoveSession;
-        // Each change to query references passes the full current set of search-history ids,
-        // compared ordinally. Links outside that set are queued for removal.
-        SearchHistory.QueryReferencesChanged += () => ResearchTrails.QueueQueryLinkRemoval(
-            SearchHistory.Entries.Select(entry => entry.Id).ToHashSet(StringComparer.Ordinal));
-        // Seeds the trail store with the ids present at load, before any history event can fire.
-        ResearchTrails.SetKnownQueryReferences(SearchHistory.Entries
-            .Select(entry => entry.Id).ToHashSet(StringComparer.Ordinal));
+        FollowSearchHistory(SearchHistory, ResearchTrails);
         // Icon requests are prepared by the tracker protection of this same profile.
         Favicons = new FaviconService(Protection.PrepareIconRequest);
         // Assets used by the current customization's shortcuts count as referenced.
@@ -70,6 +60,23 @@ internal sealed class BrowserServices
         // reads Settings.Current again each time, so replacing the settings object is picked up.
         Sessions.ChromiumPasswordSaving = Settings.Current.AskToSaveLogins;
         Settings.Changed += () => Sessions.ChromiumPasswordSaving = Settings.Current.AskToSaveLogins;
+    }
+
+    /// <summary>
+    /// Research trails follow search history: clearing history or removing a session clears or
+    /// removes the matching trail data.
+    /// </summary>
+    internal static void FollowSearchHistory(SearchHistoryStore history, ResearchTrailStore trails)
+    {
+        history.Clearing += trails.Clear;
+        history.RemovingSession += trails.RemoveSession;
+        // Each change to query references passes the full current set of search-history ids,
+        // compared ordinally. Links outside that set are queued for removal.
+        history.QueryReferencesChanged += () => trails.QueueQueryLinkRemoval(
+            history.Entries.Select(entry => entry.Id).ToHashSet(StringComparer.Ordinal));
+        // Seeds the trail store with the ids present at load, before any history event can fire.
+        trails.SetKnownQueryReferences(history.Entries
+            .Select(entry => entry.Id).ToHashSet(StringComparer.Ordinal));
     }
 
     private int optionalMaintenanceStarted;

@@ -103,9 +103,6 @@ public sealed class BrowserTab : INotifyPropertyChanged
     internal DateTime LastLoginOffer { get; set; }
     /// <summary>Cancelled when the tab's own work should stop; icon lookups are tied to it.</summary>
     internal CancellationTokenSource Source { get; } = new();
-    internal bool PageHasFocus { get; set; }
-    /// <summary>Share of the current load done, 0 to 1; null while unknown.</summary>
-    internal double? LoadingProgress { get; set; }
     /// <summary>The highest ordinal used so far when this tab named a new group.</summary>
     internal int LastGroupOrdinal { get; set; }
     /// <summary>The address the tab is to show: the pending one while it waits, else the loaded one.</summary>

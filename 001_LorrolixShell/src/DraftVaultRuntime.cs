@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Lorrolix.Shell;
@@ -7,23 +6,18 @@ namespace Lorrolix.Internal.Runtimes;
 
 /// <summary>
 /// Reads the text of saved form drafts straight from the sealed draft file (the one FormDraftStore
-/// writes), so a copy or restore uses what is stored and not what a list showed earlier. The sealed
-/// records are cached per file; skipCache reads the file again.
+/// writes), so a copy or restore uses what is stored and not what a list showed earlier.
 /// </summary>
 internal sealed class DraftVaultRuntime : IDisposable
 {
-    private static readonly ConcurrentDictionary<string, EncryptedFormDraft[]> Cache = new(StringComparer.Ordinal);
     private EncryptedFormDraft[]? drafts;
 
     private DraftVaultRuntime(EncryptedFormDraft[] drafts) => this.drafts = drafts;
 
     /// <param name="fileName">The draft file in the profile's data directory.</param>
-    internal static Task<DraftVaultRuntime> OpenAsync(string fileName, bool skipCache = false) => Task.Run(() =>
-    {
-        if (skipCache || !Cache.TryGetValue(fileName, out var drafts))
-            Cache[fileName] = drafts = ProfileJson.Read<EncryptedFormDraft[]>(fileName, 4_194_304) ?? [];
-        return new DraftVaultRuntime(drafts);
-    });
+    /// <param name="skipCache">Every open reads the file; nothing is cached.</param>
+    internal static Task<DraftVaultRuntime> OpenAsync(string fileName, bool skipCache) =>
+        Task.Run(() => new DraftVaultRuntime(ProfileJson.Read<EncryptedFormDraft[]>(fileName, 4_194_304) ?? []));
 
     /// <summary>The stored text of draft, unsealed for this Windows user. Throws when the draft is gone or no longer matches.</summary>
     internal string ReadText(CapturedDraft draft)

@@ -40,13 +40,13 @@ internal sealed class HistoryLockStore{
   finally{gate.Release();}
  }
  /// <summary>
- /// There are exactly five ASCII digits, so 100000 possible codes, for example "00042".
- /// </summary>
- /// <summary>
  /// The unlock a correct passcode gave in this lock generation; null once the lock changes, fails to
  /// load or was never unlocked.
  /// </summary>
  public HistoryLockAuthorization? CurrentAuthorization()=>LoadError is null&&document.Enabled&&authorized==Generation?new(Generation):null;
+ /// <summary>
+ /// There are exactly five ASCII digits, so 100000 possible codes, for example "00042".
+ /// </summary>
  internal static void ValidateCode(string code){if(code.Length!=5||code.Any(character=>character<'0'||character>'9'))throw new ArgumentException("Enter exactly 5 digits (0–9). Leading zeroes are allowed.");}
  static void RequireCurrent(Func<bool>isCurrentDocument){if(!isCurrentDocument())throw new InvalidOperationException("This Search History page is no longer active. Open it again.");}
  /// <summary>

@@ -19,15 +19,10 @@ internal sealed class LoginVault
     private const int MaximumLogins = 5000;
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Lorrolix.LoginVault.v1");
     private readonly object gate = new();
-    private readonly Func<byte[], byte[]> seal;
-    private readonly Func<byte[], byte[]> unseal;
     private List<Saved> logins = [];
 
-    /// <summary>The sealing defaults to DPAPI for the current user.</summary>
-    internal LoginVault(Func<byte[], byte[]>? seal = null, Func<byte[], byte[]>? unseal = null)
+    internal LoginVault()
     {
-        this.seal = seal ?? (plain => ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser));
-        this.unseal = unseal ?? (sealed_ => ProtectedData.Unprotect(sealed_, Entropy, DataProtectionScope.CurrentUser));
         try { logins = [.. ProfileJson.Read<Saved[]>(FileName, 16 * 1024 * 1024) ?? []]; }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
@@ -58,7 +53,7 @@ internal sealed class LoginVault
     {
         Saved login;
         lock (gate) login = logins.FirstOrDefault(item => item.Id == id) ?? throw new ArgumentException("This saved login no longer exists.");
-        var plain = unseal(Convert.FromBase64String(login.Password));
+        var plain = ProtectedData.Unprotect(Convert.FromBase64String(login.Password), Entropy, DataProtectionScope.CurrentUser);
         try { return Encoding.UTF8.GetString(plain); }
         finally { CryptographicOperations.ZeroMemory(plain); }
     }
@@ -97,7 +92,7 @@ internal sealed class LoginVault
         var plain = Encoding.UTF8.GetBytes(password);
         try
         {
-            var saved = new Saved(index < 0 ? Guid.NewGuid().ToString("N") : list[index].Id, origin, username, Convert.ToBase64String(seal(plain)));
+            var saved = new Saved(index < 0 ? Guid.NewGuid().ToString("N") : list[index].Id, origin, username, Convert.ToBase64String(ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser)));
             if (index < 0) list.Add(saved);
             else list[index] = saved;
         }

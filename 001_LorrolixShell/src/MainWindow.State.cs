@@ -46,8 +46,6 @@ public partial class MainWindow
     private string Home => startAddress;
     /// <summary>The folder of the bundled pages, with a trailing separator.</summary>
     private static readonly string LocalPagesFolder = System.IO.Path.Combine(AppContext.BaseDirectory, "Pages") + System.IO.Path.DirectorySeparatorChar;
-    /// <summary>The research trails page is also the page research is exported from.</summary>
-    private string ResearchExportFile => ResearchAddress;
     /// <summary>Tabs record the window they belong to by this id.</summary>
     internal string WindowId => RecoveryWindowId;
 
@@ -92,7 +90,6 @@ public partial class MainWindow
     private Popup? tabNote;
     private IInputElement? tabSearchReturnFocus;
     private BrowserTab? resourcesTab;
-    private BrowserTab? activeBrowser => activeTab;
 
     // Tab drag along the strip and out of the window.
     private BrowserTab? draggedTab;

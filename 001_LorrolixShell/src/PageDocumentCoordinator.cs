@@ -85,31 +85,6 @@ internal sealed class PageDocumentCoordinator
         }
     }
 
-    /// <summary>
-    /// Registers a page the shell shows itself under key, with no owner, and returns its fresh
-    /// identity. It stays current until the key is set again or invalidated.
-    /// </summary>
-    internal PageIdentity Set(string key, string address)
-    {
-        lock (gate)
-        {
-            var identity = new PageIdentity(key, Guid.NewGuid().ToString("N"), address) { HasDocument = true };
-            pages[key] = (identity, 0);
-            return identity;
-        }
-    }
-
-    /// <summary>Drops every session attached under owner, with its page, when that browser goes away.</summary>
-    internal void Forget(string owner)
-    {
-        lock (gate)
-            foreach (var session in owners.Where(entry => entry.Value == owner).Select(entry => entry.Key).ToArray())
-            {
-                owners.Remove(session);
-                pages.Remove(session);
-            }
-    }
-
     internal void Invalidate(string sessionId, string? owner = null)
     {
         lock (gate)

@@ -41,15 +41,11 @@ internal sealed class ReminderStore
 {
     internal const int MaximumItems = 500;
     private const int MaximumBytes = 4 * 1024 * 1024;
-    private readonly string path;
+    private readonly string path = ProfilePaths.FilePath("reminders.json");
     private readonly object gate = new();
 
     /// <summary>Raised after a change a person made, on the thread that made it.</summary>
     internal event Action? Changed;
-
-    /// <summary>Without a path, the store is the current profile's reminders.json.</summary>
-    internal ReminderStore(string? path = null) =>
-        this.path = path ?? ProfilePaths.FilePath("reminders.json");
 
     internal IReadOnlyList<ReminderItem> List()
     {

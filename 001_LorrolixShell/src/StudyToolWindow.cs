@@ -136,9 +136,6 @@ internal class StudyToolWindow : Window
         timer.Start();
     }
 
-    /// <summary>Raised once the window has closed and its own clean-up has run.</summary>
-    internal event EventHandler AfterClosed { add => Closed += value; remove => Closed -= value; }
-
     /// <summary>True while keyboard focus is inside this window, for example while its list is being moved through.</summary>
     internal bool IsDescendantFocused => IsKeyboardFocusWithin;
 

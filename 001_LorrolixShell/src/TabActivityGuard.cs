@@ -219,24 +219,6 @@ sealed class TabActivityGuard : IDisposable
             Interlocked.Increment(ref activityRevision);
         }
     }
-
-    /// <summary>
-    /// What the tab is loading right now, for its activity display; FinishTransfer clears it.
-    /// Either call also moves the activity revision, so a sleep probed before it is not committed.
-    /// </summary>
-    internal (TransferKind Kind, string Text)? Transfer { get; private set; }
-
-    internal void SetTransfer(TransferKind kind, string text)
-    {
-        Transfer = (kind, text);
-        Interlocked.Increment(ref activityRevision);
-    }
-
-    internal void FinishTransfer()
-    {
-        Transfer = null;
-        Interlocked.Increment(ref activityRevision);
-    }
     public bool IsReady => ready && !initializationTimedOut && !observationFailed && !disposed;
 
     public bool HasAudioOrMediaActivity => mediaPlayerSeen || !realtimeContexts.IsEmpty;

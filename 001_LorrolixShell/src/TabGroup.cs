@@ -6,8 +6,6 @@ namespace Lorrolix.Shell;
 /// <summary>A named, collapsible group of tabs in the strip. Private tabs only join private groups.</summary>
 internal sealed class TabGroup(string id, string name, bool isPrivate) : INotifyPropertyChanged
 {
-    private static readonly Brush[] Accents = new[] { "#FF7FA7D9", "#FFD98F7F", "#FF8FC98F", "#FFD9C27F", "#FFB58FD9", "#FF7FC9C9" }
-        .Select(hex => (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)).GetAsFrozen()).ToArray();
     private string name = name;
     private bool isCollapsed;
 
@@ -15,8 +13,8 @@ internal sealed class TabGroup(string id, string name, bool isPrivate) : INotify
 
     internal string Id { get; } = id;
     internal bool IsPrivate { get; } = isPrivate;
-    /// <summary>Chosen from the id, so a restored group keeps its colour.</summary>
-    public Brush Accent => Accents[id.Sum(character => character) % Accents.Length];
+    /// <summary>What BrowserTab.GroupAccent shows for the group's tabs; groups take no colour of their own.</summary>
+    public Brush Accent => Brushes.Transparent;
 
     public string Name
     {

@@ -86,13 +86,17 @@ public class NorraRiaUpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadCopiesTheTestPackageAndRefusesAChangedOne()
+    public async Task DownloadAndInstallRefuseAnInstallerThatNoLongerMatches()
     {
         var package = Write("QuaraVik.exe", "MZ stand-in installer");
         using var engine = Engine(testPackage: package);
         var manifest = Manifest(package: File.ReadAllBytes(package));
         Task<string> Download() => engine.DownloadAsync(manifest, new Progress<(long, long)>(), CancellationToken.None);
-        Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(await Download()));
+        var setup = await Download();
+        Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(setup));
+        // Setup is hashed again before it runs, since it may have waited on disk.
+        File.WriteAllText(setup, "MZ stand-in installeX");
+        await Assert.ThrowsAsync<CryptographicException>(() => engine.InstallAsync(setup, manifest, CancellationToken.None));
         File.AppendAllText(package, "!");
         await Assert.ThrowsAsync<InvalidDataException>(Download);
         File.WriteAllText(package, "MZ stand-in installeX");

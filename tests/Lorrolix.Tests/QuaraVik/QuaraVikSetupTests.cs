@@ -51,7 +51,7 @@ public sealed class QuaraVikSetupTests : IDisposable
     }
 
     [Fact]
-    public async Task SilentInstallCopiesThePayloadAndWritesInstallState()
+    public async Task SilentInstallCopiesThePayloadAndWritesAnInstallStateThatReadsBack()
     {
         Assert.True(SetupEngine.IsPackaged);
         using var engine = new SetupEngine();
@@ -68,21 +68,9 @@ public sealed class QuaraVikSetupTests : IDisposable
         Assert.Equal(new[] { "[Install]", "AppId=Lorrolix", "AppName=Lorrolix",
             "Version=" + typeof(SetupEngine).Assembly.GetName().Version, "Channel=stable", "DesktopShortcut=true" },
             File.ReadAllLines(Path.Combine(target, "install-state.ini")));
-    }
-
-    [Fact]
-    public async Task ReadExistingInstallReadsBackTheLastInstall()
-    {
-        string target = Path.Combine(_root, "Elsewhere");
-        using (var engine = new SetupEngine())
-        {
-            await engine.PrepareAsync();
-            Assert.Equal(0, (await engine.InstallAsync(target, "preview", false)).ExitCode);
-        }
-        Assert.Equal((target, "preview", false), new SetupEngine().ReadExistingInstall());
         // Keys ignore case, ; starts a comment, and the last value wins.
-        File.AppendAllText(Path.Combine(target, "install-state.ini"), "; Channel=stable\nCHANNEL = early\n");
-        Assert.Equal("early", new SetupEngine().ReadExistingInstall().Item2);
+        File.AppendAllText(Path.Combine(target, "install-state.ini"), "; Channel=preview\nCHANNEL = early\nDesktopShortcut=false\n");
+        Assert.Equal((target, "early", false), new SetupEngine().ReadExistingInstall());
     }
 
     [Fact]

@@ -39,7 +39,7 @@ public class DownloadRoutingTests
         var rules = new DownloadRuleStore();
         Assert.Equal((true, false, false, false, false), (DownloadRuleStore.ValidTemplate("{date}-{name}{ext}"), DownloadRuleStore.ValidTemplate("{nam}"),
             DownloadRuleStore.ValidTemplate("{name}}"), DownloadRuleStore.ValidTemplate("a/{name}"), DownloadRuleStore.ValidTemplate("")));
-        // An extension without its dot (as the rules dialog builds it), a page instead of an origin and a relative folder.
+        // An extension without its dot, a page instead of an origin and a relative folder.
         foreach (var bad in new[] { Rule("https://a.example", "pdf"), Rule("https://a.example/page"), Rule("https://a.example", folder: "downloads") })
             Assert.Throws<ArgumentException>(() => rules.Replace([bad], rules.Generation));
         var kept = Rule("https://dup.example");
@@ -79,13 +79,14 @@ public class DownloadRoutingTests
     }
 
     [Fact]
-    public void DryRunNamesTheFirstMatchingRuleOrWhyNoneRoutes()
+    public void DryRunNamesTheFirstRuleMatchingSiteExtensionAndTypeOrWhyNoneRoutes()
     {
-        List<DownloadRule> table = [Rule("https://dry.example", enabled: false), Rule("https://dry.example", template: "{title}"), Rule("https://dry.example")];
+        List<DownloadRule> table = [Rule("https://dry.example", enabled: false), Rule("https://dry.example", ".zip"),
+            Rule("https://dry.example") with { MimeType = "text/plain" }, Rule("https://dry.example", template: "{title}"), Rule("https://dry.example")];
         var broken = DownloadRuleStore.DryRun(table, Candidate("https://dry.example"));
-        Assert.Equal<(int?, string?)>((2, null), (broken.RuleNumber, broken.Destination));
+        Assert.Equal<(int?, string?)>((4, null), (broken.RuleNumber, broken.Destination));
         Assert.Contains("matches first but cannot route", broken.Message);
-        table.RemoveAt(1);
+        table.RemoveAt(3);
         Assert.Equal(Path.Combine(Folder, "notes.pdf"), DownloadRuleStore.DryRun(table, Candidate("https://dry.example")).Destination);
         Assert.StartsWith("Private downloads", DownloadRuleStore.DryRun(table, Candidate("https://dry.example", isPrivate: true)).Message);
         Assert.Null(DownloadRuleStore.DryRun(table, Candidate("https://other.example")).RuleNumber);

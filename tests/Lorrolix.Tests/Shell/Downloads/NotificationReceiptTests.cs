@@ -11,28 +11,18 @@ public class NotificationReceiptTests
         JsonSerializer.Deserialize<NotificationReceipt[]>(File.ReadAllText(ProfilePaths.FilePath("notification-receipts.json"))) ?? [];
 
     [Fact]
-    public void ADownloadReceiptIsRecordedAndOpensItsFileOnce()
+    public void AReceiptOpensItsTargetOnceForItsOwnActionProfileAndGeneration()
     {
         var file = Path.Combine(Directory.CreateTempSubdirectory("done-").FullName, "report.pdf");
-        var receipts = new NotificationReceiptStore();
-        var generation = receipts.Generation;
-        var receipt = receipts.Add("download", file, generation);
-        Assert.Equal((generation, "download", file, ProfilePaths.CurrentId), (receipts.Generation, receipt.Kind, receipt.Target, receipt.Profile));
-
+        var store = new NotificationReceiptStore();
+        var receipt = store.Add("download", file, store.Generation);
+        Assert.Equal(("download", file, ProfilePaths.CurrentId), (receipt.Kind, receipt.Target, receipt.Profile));
+        Assert.Null(store.Consume(new(receipt.Id, "watch", ProfilePaths.CurrentId)));
+        Assert.Null(store.Consume(new(receipt.Id, "folder", Guid.NewGuid().ToString("N"))));
+        Assert.Null(store.Consume(new(Guid.NewGuid().ToString("N"), "folder", ProfilePaths.CurrentId)));
         // A cold start from the toast reads a fresh store, as App does before any window exists.
         var opened = new NotificationReceiptStore().Consume(new(receipt.Id, "folder", ProfilePaths.CurrentId));
         Assert.Equal<(string?, NotificationReceipt?)>((file, null), (opened?.Target, new NotificationReceiptStore().Consume(new(receipt.Id, "open", ProfilePaths.CurrentId))));
-    }
-
-    [Fact]
-    public void ReceiptsOpenOnlyTheirOwnActionProfileAndGeneration()
-    {
-        var store = new NotificationReceiptStore();
-        var watch = store.Add("watch", "w1", store.Generation);
-        Assert.Null(store.Consume(new(watch.Id, "open", ProfilePaths.CurrentId)));
-        Assert.Null(store.Consume(new(watch.Id, "watch", Guid.NewGuid().ToString("N"))));
-        Assert.Null(store.Consume(new(Guid.NewGuid().ToString("N"), "watch", ProfilePaths.CurrentId)));
-        Assert.Equal("w1", store.Consume(new(watch.Id, "watch", ProfilePaths.CurrentId))?.Target);
         Assert.Throws<ArgumentException>(() => store.Add("file", "/tmp/x", store.Generation));
 
         var generation = store.Generation;

@@ -4,15 +4,12 @@ using Xunit;
 
 namespace Lorrolix.Tests.Shell.Home;
 
-/// <summary>
-/// Runs in the services tests' collection: both
-/// rewrite the profile's shield-sites.json, so they must not run at once.
-/// </summary>
+/// <summary>Runs in the profile files collection: it rewrites the profile's shield-sites.json.</summary>
 [Collection("profile files")]
 public class ProfilePreferencesTests
 {
     [Fact]
-    public void ShieldDefaultAndSavedSitesAreNormalizedAndADamagedFileFailsClosed()
+    public void ShieldSiteChoicesAreSavedPrivateOnesKeptInMemoryAndADamagedFileFailsClosed()
     {
         var path = ProfilePaths.FilePath("shield-sites.json");
         using (var protection = new TrackerProtection())
@@ -20,7 +17,15 @@ public class ProfilePreferencesTests
             protection.IsEnabled = false;
             Assert.False(protection.GetSiteProtectionEnabled("https://any.test/"));
             protection.IsEnabled = true;
+            protection.SetSiteProtectionEnabled("https://news.test/a", false);
+            protection.SetSiteProtectionEnabled("https://shop.test/", false, "private-1");
+            Assert.Equal((false, true, false), (protection.GetSiteProtectionEnabled("https://news.test/b"),
+                protection.GetSiteProtectionEnabled("https://shop.test/"), protection.GetSiteProtectionEnabled("https://shop.test/", "private-1")));
+            protection.ClearPrivateSession("private-1");
+            Assert.True(protection.GetSiteProtectionEnabled("https://shop.test/", "private-1"));
+            Assert.Throws<ArgumentException>(() => protection.SetSiteProtectionEnabled("file:///c/page.html", false));
         }
+        Assert.False(new ShieldPreferencesStore().GetEnabled("news.test"));
         File.WriteAllText(path, "{\"$default\":true,\"Example.TEST\":false,\"b.test:8080\":false,\"c.test/x\":false,\"10.0.0.1\":false}");
         var sites = new ShieldPreferencesStore();
         Assert.Equal((true, false, true, true, false), (sites.GetEnabled("$default", false), sites.GetEnabled("example.test"),

@@ -90,36 +90,25 @@ public class ServicesTests
     }
 
     [Fact]
-    public void LoginVaultSavesReadsRemovesAndImportsCsv()
+    public void LoginVaultReadsRemovesAndRefusesBeforeItSeals()
     {
-        static byte[] Flip(byte[] bytes) => bytes.Select(value => (byte)~value).ToArray();
+        // Passwords are sealed with DPAPI, which Linux lacks: the saved logins are written here, and
+        // only what runs before a seal is tried.
+        var path = ProfilePaths.FilePath("logins.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, """[{"Id":"a","Origin":"https://mail.test","Username":"ana","Password":""},{"Id":"b","Origin":"https://shop.test","Username":"bo","Password":""}]""");
         var csv = Path.Combine(Directory.CreateTempSubdirectory("logins-").FullName, "export.csv");
-        File.WriteAllText(csv, "name,url,username,password\nmail,https://mail.test/login,ana,pa55\nold,ftp://files.test,bo,pw\n");
-        var vault = new LoginVault(Flip, Flip);
-        vault.Save("https://shop.test/cart", "bo", "secret");
-        Assert.Equal((1, 1), vault.Import(csv));
+        File.WriteAllText(csv, "name,url,username,password\nold,ftp://files.test,bo,pw\n");
+        var vault = new LoginVault();
+        Assert.Equal(["https://mail.test", "https://shop.test"], vault.Summaries.Select(login => login.Origin));
         Assert.Throws<ArgumentException>(() => vault.Save("http://plain.test/", "bo", "secret"));
+        Assert.Equal((0, 1), vault.Import(csv));
+        vault.Remove("a");
+        Assert.Equal("bo", new LoginVault().Summaries.Single().Username);
 
-        var reread = new LoginVault(Flip, Flip);
-        Assert.Equal(["https://shop.test", "https://mail.test"], reread.Summaries.Select(login => login.Origin));
-        var mail = reread.Summaries.Single(login => login.Username == "ana");
-        Assert.Equal("pa55", reread.ReadPassword(mail.Id));
-        reread.Remove(mail.Id);
-        Assert.Equal("bo", new LoginVault(Flip, Flip).Summaries.Single().Username);
-    }
-
-    [Fact]
-    public void TrackerProtectionKeepsPerSiteChoicesPrivateSessionsInMemory()
-    {
-        using var protection = new TrackerProtection();
-        protection.SetSiteProtectionEnabled("https://news.test/a", false);
-        protection.SetSiteProtectionEnabled("https://shop.test/", false, "private-1");
-        Assert.False(protection.GetSiteProtectionEnabled("https://news.test/b"));
-        Assert.Equal((true, false), (protection.GetSiteProtectionEnabled("https://shop.test/"), protection.GetSiteProtectionEnabled("https://shop.test/", "private-1")));
-        protection.ClearPrivateSession("private-1");
-        Assert.True(protection.GetSiteProtectionEnabled("https://shop.test/", "private-1"));
-        Assert.Throws<ArgumentException>(() => protection.SetSiteProtectionEnabled("file:///c/page.html", false));
-        Assert.False(new ShieldPreferencesStore().GetEnabled("news.test"));
+        File.WriteAllText(path, "{ not json");
+        Assert.Throws<InvalidOperationException>(() => new LoginVault().Save("https://shop.test/", "bo", "secret"));
+        Assert.Equal("{ not json", File.ReadAllText(path));
     }
 
     [Fact]

@@ -9,10 +9,18 @@ public class RemindersAndReleaseNotesTests
     private static string TemporaryFile(string name) =>
         Path.Combine(Directory.CreateTempSubdirectory("lorrolix-start-").FullName, name);
 
+    /// <summary>The profile's reminders.json, emptied first: both reminder tests use it.</summary>
+    private static ReminderStore EmptyReminders()
+    {
+        var path = ProfilePaths.FilePath("reminders.json");
+        if (File.Exists(path)) File.Delete(path);
+        return new ReminderStore();
+    }
+
     [Fact]
     public void RemindersSaveSnoozeCompleteAndRefuseStaleEdits()
     {
-        var store = new ReminderStore(TemporaryFile("reminders.json"));
+        var store = EmptyReminders();
         var changes = 0;
         store.Changed += () => changes++;
         var now = DateTimeOffset.UtcNow;
@@ -35,8 +43,7 @@ public class RemindersAndReleaseNotesTests
     [Fact]
     public void ASchedulerFiresEachDueAlertOnceAndNeverRepairsABadLibrary()
     {
-        var path = TemporaryFile("reminders.json");
-        var store = new ReminderStore(path);
+        var store = EmptyReminders();
         var now = DateTimeOffset.UtcNow;
         var due = store.Save(null, "Missed while closed", "", now.AddMinutes(-5), now, null);
         store.Save(null, "Later", "", now.AddHours(1), now, null);
@@ -53,6 +60,7 @@ public class RemindersAndReleaseNotesTests
         scheduler.Tick();
         Assert.Equal(2, fired.Count);
 
+        var path = ProfilePaths.FilePath("reminders.json");
         File.WriteAllText(path, "[{ broken");
         Assert.Throws<InvalidDataException>(scheduler.Tick);
         Assert.Throws<InvalidDataException>(() => store.Save(null, "New", "", null, now, null));

@@ -40,12 +40,7 @@ public class PageDocumentTests
             Assert.Null(documents.Commit("tab-1", blank, 3, owner));
             Assert.Null(documents.CurrentPage("tab-1"));
         }
-        documents.Forget(owner);
+        documents.Invalidate("tab-1");
         Assert.Null(documents.Commit("tab-1", "https://cave.test/", 4, owner));
-        // A page the shell shows itself has no owner and stays current until set again.
-        var research = documents.Set("research-1", "file:///c/export.html");
-        Assert.True(documents.IsCurrent(research, 0));
-        documents.Invalidate("research-1");
-        Assert.False(documents.IsCurrent(research, 0));
     }
 }

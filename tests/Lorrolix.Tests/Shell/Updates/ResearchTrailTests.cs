@@ -13,15 +13,12 @@ public class ResearchTrailTests
 
     /// <summary>
     /// BrowserServices can't be built here (its TaskbarStore asks for the WPF Application), so its
-    /// constructor's wiring of the two stores is repeated.
+    /// two stores are made and joined as its constructor joins them.
     /// </summary>
     private static (SearchHistoryStore, ResearchTrailStore) Services()
     {
         var (history, trails) = (new SearchHistoryStore(), new ResearchTrailStore());
-        history.Clearing += trails.Clear;
-        history.RemovingSession += trails.RemoveSession;
-        history.QueryReferencesChanged += () => trails.QueueQueryLinkRemoval(history.Entries.Select(entry => entry.Id).ToHashSet(StringComparer.Ordinal));
-        trails.SetKnownQueryReferences(history.Entries.Select(entry => entry.Id).ToHashSet(StringComparer.Ordinal));
+        BrowserServices.FollowSearchHistory(history, trails);
         return (history, trails);
     }
 
