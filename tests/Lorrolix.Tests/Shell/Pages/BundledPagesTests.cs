@@ -47,10 +47,10 @@ public class BundledPagesTests
         return types.Distinct();
     }
 
-    // A route hands on what starts with a prefix (StartsWith("p.") or text["p.".Length..]) to its own file and to the
-    // methods called in its statement, or in the block its if opens. A type is handled where it is compared whole (by
-    // case, is, or, == or an accept list's !=), or where the rest after a route's prefix is compared, in the route's
-    // reach or a further route's there.
+    // A route hands on what starts with a prefix (StartsWith("p.") or text["p.".Length..]) to its own file, to the
+    // methods called in its statement, or in the block its if opens, and to the classes its file makes. A type is
+    // handled where it is compared whole (by case, is, or, == or an accept list's !=), or where the rest after a
+    // route's prefix is compared, in the route's reach or a further route's there.
     static readonly (string File, string Prefix, string[] Scope)[] Routes =
         Shell.SelectMany(file => Regex.Matches(file.Value, @"(?:StartsWith\(|\[)""([\w.]+\.)""").Select(route => Route(file.Key, route))).ToArray();
 
@@ -61,8 +61,10 @@ public class BundledPagesTests
         if (open >= 0 && open < end)
             for (int depth = 0; (depth += text[open] == '{' ? 1 : text[open] == '}' ? -1 : 0) > 0; open++) end = open + 1;
         var called = Words(text[start..end], @"(\w+)\(").ToHashSet();
+        var made = Words(text, @"new (\w+) \{").ToHashSet();
         return (file, route.Groups[1].Value, Shell.Keys.Where(other => other == file
-            || called.Any(method => Regex.IsMatch(Shell[other], $@"(?:private|internal|public)[\w<>?\s]* {method}\("))).ToArray());
+            || called.Any(method => Regex.IsMatch(Shell[other], $@"(?:private|internal|public)[\w<>?\s]* {method}\("))
+            || made.Any(type => Regex.IsMatch(Shell[other], $@"\bclass {type}\b"))).ToArray());
     }
 
     static bool Compared(IEnumerable<string> files, string value) =>
@@ -75,10 +77,7 @@ public class BundledPagesTests
     [Fact]
     public void EachTypeAPagePostsIsComparedByNameInTheBuiltShell()
     {
-        // Skipped until the AI Hunting handler is mended: it has no case for address, ask, chat.clear, chat.delete,
-        // chat.open, chat.rename, chat.save, close, custom.add, custom.remove, enable, get, job, key.add, key.remove,
-        // keypage, off, refresh, set.remove, set.save, set.use, settings, stop, test and use.
-        foreach (string page in Pages.Where(page => Path.GetFileName(page) != "hunting.html"))
+        foreach (string page in Pages)
         {
             string text = File.ReadAllText(page);
             var types = PostedTypes(text).ToArray();
