@@ -580,6 +580,8 @@ public partial class MainWindow : Window, IPageNotesController
     BrowserTab? source = tabs.FirstOrDefault(item => item.Session.SessionId == pageId && CanHuntOn(item));
     JavascriptResponse? look = source is null ? null : await NativeRenderer.LorrolixEvaluateAsync(source.Browser, HuntingLook, TimeSpan.FromSeconds(6));
     IAsyncEnumerator<string> answer = hunting!.AskAsync(view.Provider, turns, source?.DisplayTitle, look is { Success: true, Result: string json } ? JsonSerializer.Deserialize<JsonElement>(json).GetProperty("text").GetString() : null, deadline.Token).GetAsyncEnumerator();
+    // The reply counts as a run on its page until the finally below releases it.
+    if (view.Runs.Add((pageId, act))) SendHuntingWatchState(tab, view);
     try
     {
       while (await answer.MoveNextAsync())
