@@ -63,9 +63,8 @@ internal sealed class UpdaterEngine : IDisposable
 		}
 		using var feed = new MemoryStream();
 		await CopyAsync(_testFeed, Target.Feed, feed, 64 * 1024, null, TimeSpan.FromSeconds(20), cancellation);
-		// Early reads the stable feed, whose manifest names the stable channel.
 		var manifest = AutomaticUpdateSecurity.ReadManifest(feed.ToArray(),
-			ManifestKey, Target.Feed, Target.Channel == "preview" ? "preview" : "stable", Target.Current);
+			ManifestKey, Target.Feed, Target.FeedChannel, Target.Current);
 		return Version.Parse(manifest.Version) == Target.Current ? null : manifest;
 	}
 

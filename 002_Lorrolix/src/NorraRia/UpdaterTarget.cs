@@ -15,9 +15,13 @@ internal sealed class UpdaterTarget
 	public required string Channel { get; init; }
 
 	/// <summary>
-	/// The shell's feed for the channel. There is no early feed, so early reads the stable one.
+	/// The shell's channel whose feed this install reads. There is no early feed, so early reads the
+	/// stable one, whose manifest names the stable channel.
 	/// </summary>
-	public Uri Feed => new(Channel == "preview"
+	public string FeedChannel => Channel == "preview" ? "preview" : "stable";
+
+	/// <summary>The shell's feed for FeedChannel.</summary>
+	public Uri Feed => new(FeedChannel == "preview"
 		? AutomaticUpdateDeployment.PreviewFeed : AutomaticUpdateDeployment.StableFeed);
 
 	public static string Display(Version version) => version.ToString();
