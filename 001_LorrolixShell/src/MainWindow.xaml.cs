@@ -576,8 +576,8 @@ public partial class MainWindow : Window, IPageNotesController
   private async Task AskHuntingAsync(BrowserTab tab, HuntingView view, List<HuntingTurn> turns, string pageId, bool act)
   {
     using CancellationTokenSource deadline = new(TimeSpan.FromSeconds(300));
-    // The page the person chose goes to the agent with its title and text.
-    BrowserTab? source = tabs.FirstOrDefault(item => item.Session.SessionId == pageId && CanHuntOn(item));
+    // The page the person chose goes to the agent with its title and text, unless the level never reads pages.
+    BrowserTab? source = Hunting.Permissions["read"] == "never" ? null : tabs.FirstOrDefault(item => item.Session.SessionId == pageId && CanHuntOn(item));
     JavascriptResponse? look = source is null ? null : await NativeRenderer.LorrolixEvaluateAsync(source.Browser, HuntingLook, TimeSpan.FromSeconds(6));
     IAsyncEnumerator<string> answer = hunting!.AskAsync(view.Provider, turns, source?.DisplayTitle, look is { Success: true, Result: string json } ? JsonSerializer.Deserialize<JsonElement>(json).GetProperty("text").GetString() : null, deadline.Token).GetAsyncEnumerator();
     // The reply counts as a run on its page until the finally below releases it.
