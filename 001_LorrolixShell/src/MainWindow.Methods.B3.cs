@@ -138,6 +138,17 @@ public partial class MainWindow
                 children.Children.Add(button);
             }
             header.Click += (_, _) => view.SetExpandedAnimated(!header.Expanded);
+            // The header holds the mouse captured from its press, so a release over the editor page's
+            // native window still reaches it; dragged past the system distance, the folder goes back there.
+            var pressedAt = new Point();
+            header.PreviewMouseLeftButtonDown += (_, press) => pressedAt = press.GetPosition(header);
+            header.PreviewMouseLeftButtonUp += (_, release) =>
+            {
+                var point = release.GetPosition(header);
+                if (header.IsMouseCaptured && (Math.Abs(point.X - pressedAt.X) >= SystemParameters.MinimumHorizontalDragDistance
+                    || Math.Abs(point.Y - pressedAt.Y) >= SystemParameters.MinimumVerticalDragDistance))
+                    state.ReturnToHomepage(header.PointToScreen(point));
+            };
             host.Children.Add(header);
             host.Children.Add(view.viewport);
             view.SetExpanded(expandedShortcutFolders.Contains(folder.Id), false);
