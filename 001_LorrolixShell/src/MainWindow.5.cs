@@ -18,7 +18,7 @@ public partial class MainWindow : Window, IPageNotesController
     /// The hunting agent's browser-using loop: read the page, ask the model whether to follow,
     /// do what it answered, repeat, and finally give the answer.
     /// </summary>
-    async Task RunHuntingAgentAsync(BrowserTab tab, HuntingView view, string goal, BrowserTab? source, CancellationTokenSource cancel)
+    async Task RunHuntingAgentAsync(BrowserTab tab, HuntingView view, string goal, BrowserTab? source, CancellationTokenSource cancel, string provider = "")
     {
         var token = cancel.Token;
         // The page is shown beside the agent only when the agent's tab is active and no split is
@@ -109,7 +109,7 @@ public partial class MainWindow : Window, IPageNotesController
                 prompt.AppendLine("</page>");
             }
             var reply = new StringBuilder();
-            await foreach (var token2 in Hunting.AskAsync(Hunting.Default, [new HuntingTurn("user", prompt.ToString())], cancellationToken: token, instructions: HuntingAgentInstructions))
+            await foreach (var token2 in Hunting.AskAsync(provider, [new HuntingTurn("user", prompt.ToString())], cancellationToken: token, instructions: HuntingAgentInstructions))
             {
                 reply.Append(token2);
                 // The reply is capped: reading stops after more than 30,000 characters have

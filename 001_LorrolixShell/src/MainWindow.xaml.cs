@@ -590,7 +590,7 @@ public partial class MainWindow : Window, IPageNotesController
       // and it sends its own answers.
       if (act)
       {
-        await RunHuntingAgentAsync(tab, view, turns.LastOrDefault()?.Text ?? "", source, deadline);
+        await RunHuntingAgentAsync(tab, view, turns.LastOrDefault()?.Text ?? "", source, deadline, view.Provider);
         return;
       }
       while (await answer.MoveNextAsync())
