@@ -123,24 +123,23 @@ public partial class MainWindow
                 entries.Add(new("history:" + search.Id, search.Query, "History", "Searched " + search.SearchedAt.LocalDateTime.ToString("g"), search.Query, search.SearchedAt));
         foreach (var collection in services.StudySessions.List())
             entries.Add(new("study:" + collection.Id, collection.Name, "Study session", collection.Tabs.Count + " pages", string.Join(' ', collection.Tabs.Select(tab => tab.Title)), collection.ModifiedAt));
-        foreach (var reading in ReadingLibraryStore.Shared.List())
-            entries.Add(new("reading:" + reading.Id, reading.Article.Title, "Reading", reading.Article.SiteName, reading.Article.Byline + " " + reading.Article.SourceUrl, reading.SavedAt));
         var library = new CommandPaletteWindow(this, entries, () => CanSearchProfileLibrary, OpenLibraryEntryAsync);
         library.Title = "History and library";
         library.Closed += (_, _) => { if (ReferenceEquals(unifiedLibraryWindow, library)) unifiedLibraryWindow = null; };
         unifiedLibraryWindow = library;
         library.Show();
-        // Page notes load off the UI thread and join the list when they are read.
+        // Reading articles and page notes load off the UI thread and join the list when they are read.
         try
         {
-            var notes = await Task.Run(services.PageAnnotations.List);
+            var (readings, notes) = await Task.Run(() => (ReadingLibraryStore.Shared.List(), services.PageAnnotations.List()));
             if (library.Retired) return;
-            library.SetEntries([.. entries, .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
+            library.SetEntries([.. entries, .. readings.Select(reading => new LocalSearchItem("reading:" + reading.Id, reading.Article.Title, "Reading",
+                reading.Article.SiteName, reading.Article.Byline + " " + reading.Article.SourceUrl, reading.SavedAt)), .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
                 note.Note, note.Anchor.Exact + " " + note.Source.Address, note.ModifiedAt))]);
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            library.SetEntries(entries, "Page notes could not be read. " + error.Message);
+            library.SetEntries(entries, "Reading articles or page notes could not be read. " + error.Message);
         }
 
         async Task OpenLibraryEntryAsync(LocalSearchItem item)
