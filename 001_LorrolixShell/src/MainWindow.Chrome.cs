@@ -102,8 +102,8 @@ public partial class MainWindow
         Sub(menu, "Tabs and workspaces", "tabs", tabs =>
         {
             Sub(tabs, "Workspaces", "", WorkspaceMenu);
-            // Prefers the tab's source address so the copy opens what the tab was asked to load.
-            Row(tabs, "Duplicate this tab", "", "", () => { if (activeTab != null) AddTab(activeTab.SourceUrl ?? activeTab.Url, true, activeTab.IsPrivate); });
+            // The tab menu's copy: a private tab's copy keeps its session, and a vertical tab its place.
+            Row(tabs, "Duplicate this tab", "", "", () => { if (activeTab != null) DuplicateTab(activeTab); });
             Row(tabs, "Reload apps / frames", "reload", "", ReloadAppsAndFrames);
             Row(tabs, "Open last closed tab", "reopen", "Ctrl+Shift+T", ReopenLastClosedTab);
         });
