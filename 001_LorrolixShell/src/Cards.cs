@@ -30,6 +30,11 @@ internal sealed class CardVaultWindow : VaultWindow
         // This window owns the open vault and disposes it on close, so nothing may read or change
         // open.Cards after that.
         Closed += (_, _) => open.Dispose();
+        // Two minutes after opening the vault locks by closing, or as soon after as no card dialog is open over it.
+        System.Windows.Threading.DispatcherTimer locking = new() { Interval = TimeSpan.FromMinutes(2) };
+        locking.Tick += (_, _) => { if (OwnedWindows.Count == 0) Close(); };
+        locking.Start();
+        Closed += (_, _) => locking.Stop();
     }
     private void Fill()
     {
