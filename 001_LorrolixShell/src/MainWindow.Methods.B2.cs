@@ -214,6 +214,34 @@ public partial class MainWindow
         Row(more, "Performance", "tools", "Shift+Esc", OpenPerformancePanel);
         Row(more, "Profile backup", "tools", "", OpenProfileBackup, !IsPrivateWindow);
         Row(more, "What's new", "update", "", ShowReleaseLog);
+        Row(more, "Toolbar order…", "tools", "", OpenToolbarOrder, CanCustomizeToolbar);
+    }
+
+    /// <summary>The toolbar's tools in order, with a box for each that shows it; Save keeps both.</summary>
+    private void OpenToolbarOrder()
+    {
+        if (closed || !CanCustomizeToolbar) return;
+        CloseAllPopups();
+        var view = new StudyToolWindow(this, "Toolbar order", "Drag a tool, or select it and move it. Unchecked tools stay in the app menu.");
+        var editor = new ToolbarOrderEditor { owner = this, view = view, list = view.Library("Order", ""), visibility = new(),
+            order = settings.Current.ToolbarOrder.Concat(utilityButtons.Keys).Distinct(StringComparer.Ordinal).ToList(),
+            hidden = settings.Current.ToolbarHiddenItems.ToHashSet(StringComparer.Ordinal) };
+        editor.list.AllowDrop = true;
+        editor.list.PreviewMouseMove += editor.StartDrag;
+        editor.list.Drop += editor.Drop;
+        editor.Rebind();
+        foreach (var (key, label, _) in ToolbarTools)
+        {
+            var box = editor.visibility[key] = new CheckBox { Content = label, IsChecked = !editor.hidden.Contains(key), Margin = new Thickness(0, 0, 0, 8) };
+            box.SetResourceReference(Control.ForegroundProperty, "ChromeText");
+            view.Body.Children.Add(box);
+        }
+        foreach (var (name, action) in new (string, Func<Task>)[] { ("Move up", editor.MoveUp), ("Move down", editor.MoveDown),
+            ("Media preset", editor.ApplyMediaPreset), ("Study preset", editor.ApplyStudyPreset), ("Minimal preset", editor.ApplyMinimalPreset) })
+            view.Body.Children.Add(view.Button(name, action));
+        // A preset swaps in a new order list, so the save is built from the editor as it stands at the click.
+        view.FooterAction(view.Button("Save", () => new pl { gem = this, order = editor.order, visibility = editor.visibility, view = view }.SaveToolbarAsync()));
+        view.Show();
     }
 
     /// <summary>Saved workspaces open here; the manager saves, renames and removes them.</summary>
