@@ -372,7 +372,33 @@ public partial class MainWindow
 
     private void ShowExtensions() => ShowExtensionManager(false, null);
 
-    private void ShowExtensionsClick(object sender, RoutedEventArgs e) => ShowExtensions();
+    /// <summary>The toolbar's Extensions button lists the installed extensions in their saved order, with the manager below.</summary>
+    private async void ShowExtensionsClick(object sender, RoutedEventArgs e)
+    {
+        var tab = activeTab;
+        if (closed || sender is not FrameworkElement anchor || !BeginToolbarFlyout(anchor)) return;
+        var panel = new StackPanel();
+        panel.Children.Add(FlyoutText("Extensions", true));
+        // MoveExtensionAsync and the Pin button rebuild rows in place, so it holds the extension rows alone.
+        var rows = new StackPanel();
+        panel.Children.Add(new ScrollViewer { Content = rows, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var status = FlyoutText("Reading the installed extensions…");
+        panel.Children.Add(status);
+        panel.Children.Add(FlyoutButton("Manage extensions", ShowExtensions));
+        var popup = CreateShellFlyout(anchor, panel, 360);
+        activeToolbarPopup = popup; activeFlyoutAnchor = anchor; popup.IsOpen = true; toolbarFlyoutOpen = popup.IsOpen;
+        if (tab == null || tab.IsBurning || clearingBrowsingData) { status.Text = "Extensions are listed for an open tab."; return; }
+        try
+        {
+            var installed = await ExtensionSupport.ReadInstalledAsync(tab.Session);
+            if (closed || !popup.IsOpen || activeTab != tab || tab.IsBurning || clearingBrowsingData) return;
+            var sorted = OrderedExtensions(installed).ToArray();
+            for (var index = 0; index < sorted.Length; index++)
+                rows.Children.Add(CreateExtensionRow(sorted[index], rows, installed, status, index == 0, index == sorted.Length - 1, ""));
+            status.Text = sorted.Length == 0 ? "No extension is installed." : "";
+        }
+        catch (Exception error) { if (popup.IsOpen) status.Text = "The installed extensions could not be read. " + error.Message; }
+    }
 
     private void ShowAppearance() => OpenAppearanceEditor();
 
