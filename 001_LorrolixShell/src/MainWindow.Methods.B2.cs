@@ -213,6 +213,34 @@ public partial class MainWindow
         Row(more, "Performance", "tools", "Shift+Esc", OpenPerformancePanel);
         Row(more, "Profile backup", "tools", "", OpenProfileBackup, !IsPrivateWindow);
         Row(more, "What's new", "update", "", ShowReleaseLog);
+        Row(more, "Toolbar order…", "tools", "", OpenToolbarOrder, CanCustomizeToolbar);
+    }
+
+    /// <summary>The toolbar's tools in order, with a box for each that shows it; Save keeps both.</summary>
+    private void OpenToolbarOrder()
+    {
+        if (closed || !CanCustomizeToolbar) return;
+        CloseAllPopups();
+        var view = new StudyToolWindow(this, "Toolbar order", "Drag a tool, or select it and move it. Unchecked tools stay in the app menu.");
+        var editor = new ToolbarOrderEditor { owner = this, view = view, list = view.Library("Order", ""), visibility = new(),
+            order = settings.Current.ToolbarOrder.Concat(utilityButtons.Keys).Distinct(StringComparer.Ordinal).ToList(),
+            hidden = settings.Current.ToolbarHiddenItems.ToHashSet(StringComparer.Ordinal) };
+        editor.list.AllowDrop = true;
+        editor.list.PreviewMouseMove += editor.StartDrag;
+        editor.list.Drop += editor.Drop;
+        editor.Rebind();
+        foreach (var (key, label, _) in ToolbarTools)
+        {
+            var box = editor.visibility[key] = new CheckBox { Content = label, IsChecked = !editor.hidden.Contains(key), Margin = new Thickness(0, 0, 0, 8) };
+            box.SetResourceReference(Control.ForegroundProperty, "ChromeText");
+            view.Body.Children.Add(box);
+        }
+        foreach (var (name, action) in new (string, Func<Task>)[] { ("Move up", editor.MoveUp), ("Move down", editor.MoveDown),
+            ("Media preset", editor.ApplyMediaPreset), ("Study preset", editor.ApplyStudyPreset), ("Minimal preset", editor.ApplyMinimalPreset) })
+            view.Body.Children.Add(view.Button(name, action));
+        // A preset swaps in a new order list, so the save is built from the editor as it stands at the click.
+        view.FooterAction(view.Button("Save", () => new pl { gem = this, order = editor.order, visibility = editor.visibility, view = view }.SaveToolbarAsync()));
+        view.Show();
     }
 
     /// <summary>Saved workspaces open here; the manager saves, renames and removes them.</summary>
@@ -343,7 +371,33 @@ public partial class MainWindow
 
     private void ShowExtensions() => ShowExtensionManager(false, null);
 
-    private void ShowExtensionsClick(object sender, RoutedEventArgs e) => ShowExtensions();
+    /// <summary>The toolbar's Extensions button lists the installed extensions in their saved order, with the manager below.</summary>
+    private async void ShowExtensionsClick(object sender, RoutedEventArgs e)
+    {
+        var tab = activeTab;
+        if (closed || sender is not FrameworkElement anchor || !BeginToolbarFlyout(anchor)) return;
+        var panel = new StackPanel();
+        panel.Children.Add(FlyoutText("Extensions", true));
+        // MoveExtensionAsync and the Pin button rebuild rows in place, so it holds the extension rows alone.
+        var rows = new StackPanel();
+        panel.Children.Add(new ScrollViewer { Content = rows, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var status = FlyoutText("Reading the installed extensions…");
+        panel.Children.Add(status);
+        panel.Children.Add(FlyoutButton("Manage extensions", ShowExtensions));
+        var popup = CreateShellFlyout(anchor, panel, 360);
+        activeToolbarPopup = popup; activeFlyoutAnchor = anchor; popup.IsOpen = true; toolbarFlyoutOpen = popup.IsOpen;
+        if (tab == null || tab.IsBurning || clearingBrowsingData) { status.Text = "Extensions are listed for an open tab."; return; }
+        try
+        {
+            var installed = await ExtensionSupport.ReadInstalledAsync(tab.Session);
+            if (closed || !popup.IsOpen || activeTab != tab || tab.IsBurning || clearingBrowsingData) return;
+            var sorted = OrderedExtensions(installed).ToArray();
+            for (var index = 0; index < sorted.Length; index++)
+                rows.Children.Add(CreateExtensionRow(sorted[index], rows, installed, status, index == 0, index == sorted.Length - 1, ""));
+            status.Text = sorted.Length == 0 ? "No extension is installed." : "";
+        }
+        catch (Exception error) { if (popup.IsOpen) status.Text = "The installed extensions could not be read. " + error.Message; }
+    }
 
     private void ShowAppearance() => OpenAppearanceEditor();
 
