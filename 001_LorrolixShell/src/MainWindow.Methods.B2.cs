@@ -128,18 +128,28 @@ public partial class MainWindow
         library.Closed += (_, _) => { if (ReferenceEquals(unifiedLibraryWindow, library)) unifiedLibraryWindow = null; };
         unifiedLibraryWindow = library;
         library.Show();
-        // Reading articles and page notes load off the UI thread and join the list when they are read.
+        // Reading articles and page notes load off the UI thread and join the list when they are read;
+        // a file that cannot be read leaves only its own entries out.
+        string? readingFailure = null;
         try
         {
-            var (readings, notes) = await Task.Run(() => (ReadingLibraryStore.Shared.List(), services.PageAnnotations.List()));
-            if (library.Retired) return;
-            library.SetEntries([.. entries, .. readings.Select(reading => new LocalSearchItem("reading:" + reading.Id, reading.Article.Title, "Reading",
-                reading.Article.SiteName, reading.Article.Byline + " " + reading.Article.SourceUrl, reading.SavedAt)), .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
-                note.Note, note.Anchor.Exact + " " + note.Source.Address, note.ModifiedAt))]);
+            entries.AddRange((await Task.Run(ReadingLibraryStore.Shared.List)).Select(reading => new LocalSearchItem("reading:" + reading.Id, reading.Article.Title, "Reading",
+                reading.Article.SiteName, reading.Article.Byline + " " + reading.Article.SourceUrl, reading.SavedAt)));
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            library.SetEntries(entries, "Reading articles or page notes could not be read. " + error.Message);
+            readingFailure = "Reading articles could not be read. " + error.Message;
+        }
+        try
+        {
+            var notes = await Task.Run(services.PageAnnotations.List);
+            if (library.Retired) return;
+            library.SetEntries([.. entries, .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
+                note.Note, note.Anchor.Exact + " " + note.Source.Address, note.ModifiedAt))], readingFailure);
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            library.SetEntries(entries, "Page notes could not be read. " + error.Message);
         }
 
         async Task OpenLibraryEntryAsync(LocalSearchItem item)
