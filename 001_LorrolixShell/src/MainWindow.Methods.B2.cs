@@ -130,11 +130,13 @@ public partial class MainWindow
         library.Show();
         // Reading articles and page notes load off the UI thread and join the list when they are read;
         // a file that cannot be read leaves only its own entries out.
+        // The window searches entries off the UI thread, so the articles go to a list of their own.
+        List<LocalSearchItem> readings = [];
         string? readingFailure = null;
         try
         {
-            entries.AddRange((await Task.Run(ReadingLibraryStore.Shared.List)).Select(reading => new LocalSearchItem("reading:" + reading.Id, reading.Article.Title, "Reading",
-                reading.Article.SiteName, reading.Article.Byline + " " + reading.Article.SourceUrl, reading.SavedAt)));
+            readings = [.. (await Task.Run(ReadingLibraryStore.Shared.List)).Select(reading => new LocalSearchItem("reading:" + reading.Id, reading.Article.Title, "Reading",
+                reading.Article.SiteName, reading.Article.Byline + " " + reading.Article.SourceUrl, reading.SavedAt))];
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
         {
@@ -144,12 +146,12 @@ public partial class MainWindow
         {
             var notes = await Task.Run(services.PageAnnotations.List);
             if (library.Retired) return;
-            library.SetEntries([.. entries, .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
+            library.SetEntries([.. entries, .. readings, .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
                 note.Note, note.Anchor.Exact + " " + note.Source.Address, note.ModifiedAt))], readingFailure);
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            library.SetEntries(entries, "Page notes could not be read. " + error.Message);
+            library.SetEntries([.. entries, .. readings], "Page notes could not be read. " + error.Message);
         }
 
         async Task OpenLibraryEntryAsync(LocalSearchItem item)
