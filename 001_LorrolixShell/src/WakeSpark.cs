@@ -12,7 +12,8 @@ public sealed class WakeSpark : FrameworkElement
 
     /// <summary>
     /// Count only triggers the burst. Any change to a non-zero value starts it, and setting the
-    /// same value does nothing.
+    /// same value does nothing. A spark not yet loaded, such as a new tab header taking its first
+    /// value, plays none.
     /// </summary>
     public static readonly DependencyProperty CountProperty =
         DependencyProperty.Register(nameof(Count), typeof(int), typeof(WakeSpark), new(0, Woken));
@@ -28,7 +29,7 @@ public sealed class WakeSpark : FrameworkElement
 
     static void Woken(DependencyObject target, DependencyPropertyChangedEventArgs args)
     {
-        if ((int)args.NewValue == 0 || !ShellMotion.Enabled)
+        if ((int)args.NewValue == 0 || !ShellMotion.Enabled || !((WakeSpark)target).IsLoaded)
         {
             return;
         }
