@@ -30,9 +30,10 @@ internal sealed class CardVaultWindow : VaultWindow
         // This window owns the open vault and disposes it on close, so nothing may read or change
         // open.Cards after that.
         Closed += (_, _) => open.Dispose();
-        // Two minutes after opening the vault locks by closing, or as soon after as no card dialog is open over it.
+        // Two minutes after opening the vault locks by closing, or as soon after as no card dialog is open over it
+        // (while one is, it looks again each second).
         System.Windows.Threading.DispatcherTimer locking = new() { Interval = TimeSpan.FromMinutes(2) };
-        locking.Tick += (_, _) => { if (OwnedWindows.Count == 0) Close(); };
+        locking.Tick += (_, _) => { if (OwnedWindows.Count == 0) Close(); else locking.Interval = TimeSpan.FromSeconds(1); };
         locking.Start();
         Closed += (_, _) => locking.Stop();
     }
