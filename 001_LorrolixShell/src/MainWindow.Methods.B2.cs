@@ -387,7 +387,7 @@ public partial class MainWindow
     private async void ShowExtensionsClick(object sender, RoutedEventArgs e)
     {
         var tab = activeTab;
-        if (closed || sender is not FrameworkElement anchor || !BeginToolbarFlyout(anchor)) return;
+        if (closed || ProfileRules.Refuses("extensions") || sender is not FrameworkElement anchor || !BeginToolbarFlyout(anchor)) return;
         var panel = new StackPanel();
         panel.Children.Add(FlyoutText("Extensions", true));
         // MoveExtensionAsync and the Pin button rebuild rows in place, so it holds the extension rows alone.
