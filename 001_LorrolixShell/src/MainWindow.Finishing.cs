@@ -247,9 +247,9 @@ public partial class MainWindow
         {
             var gone = companion; companion = null; companionHome = null; gone?.Close();
         }
-        // Another window that hosts the companion and is active keeps it. In every other case the
-        // companion moves here.
-        if (!show || (!ReferenceEquals(companionHome, this) && (companionHome?.IsActive ?? false)))
+        // This window keeps a companion it already hosts, and another window that hosts the
+        // companion and is active keeps it. In every other case the companion moves here.
+        if (!show || ReferenceEquals(companionHome, this) || (companionHome?.IsActive ?? false))
             return;
 
         companion?.Close();
