@@ -105,7 +105,7 @@ public partial class MainWindow
                     loaded = true;
                 }
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException)
             {
                 // Once this is false, PersistWebsitePanels refuses to write, so an unreadable file
                 // is never replaced by the default list.
