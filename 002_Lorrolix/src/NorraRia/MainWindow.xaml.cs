@@ -912,8 +912,8 @@ namespace NorraRia
         /// </summary>
         private static string Friendly(Exception ex) => ex switch
         {
-            HttpRequestException => "Lorrolix couldn't reach updates.example. Check your internet connection and try again.",
-            TaskCanceledException => "updates.example took too long to answer. Try again in a moment.",
+            HttpRequestException => "Lorrolix couldn't reach downloads.example. Check your internet connection and try again.",
+            TaskCanceledException => "downloads.example took too long to answer. Try again in a moment.",
             System.Security.Cryptography.CryptographicException =>
                 "The update failed Lorrolix's security check, so it was not installed.",
             _ => ex.Message,
