@@ -41,7 +41,7 @@ public partial class MainWindow : IPageNotesController
 		// Mods and the Updates submenu appear only for the trusted case.
 		if (canCustomize)
 		{
-			Row(item, "Mods and plugins", "ticket", "", () => OpenModsManager(), false);
+			Row(item, "Mods and plugins", "ticket", "", () => OpenModsManager(), true);
 			var sub = new MenuItem { Background = item.Background, Foreground = item.Foreground, Header = UiText.T("Updates"), Icon = MenuIcon("update") };
 			updates(sub);
 			item.Items.Add(sub);
