@@ -120,7 +120,10 @@ public partial class MainWindow
             sidebar.Children.Insert(sidebar.Children.IndexOf(list), host);
         }
         host.Children.Clear();
-        var document = IsPrivateWindow ? null : services.HomeShortcuts.Read();
+        HomeShortcutDocument? document;
+        // A shortcut store that cannot be read leaves the sidebar without folders.
+        try { document = IsPrivateWindow ? null : services.HomeShortcuts.Read(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or JsonException) { document = null; }
         foreach (var folder in document?.Folders.Where(FolderInSidebar) ?? [])
         {
             var state = new SidebarFolderState { folder = folder, owner = this };
