@@ -41,6 +41,7 @@ internal sealed class BookmarkManagerWindow : NativeBookmarkWindow
             if (owner.DeleteBookmarkFolder(name)) Refresh(null);
         }));
         folderActions.Children.Add(ActionButton("Open all", (_, _) => owner.OpenBookmarkFolderInTabs(Folder(), this)));
+        folderActions.Children.Add(ActionButton("Import…", (_, _) => { owner.ImportBookmarks(); Refresh(Folder()); }));
         folderActions.Children.Add(ActionButton("Export…", (_, _) => owner.ExportBookmarks()));
         Grid.SetRow(folderActions, 1);
         var actions = new WrapPanel();
