@@ -452,7 +452,7 @@ public partial class MainWindow
             services.HomeShortcuts.Save(document with { Links = [.. document.Links, link] }, document.Revision);
             ShowNotice("Added to the start page");
         }
-        catch (Exception error) when (error is IOException or InvalidOperationException or ArgumentException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or InvalidOperationException or ArgumentException or UnauthorizedAccessException or JsonException)
         {
             LorrolixMessageBox.Show(this, error.Message, "Add to dashboard", MessageBoxButton.OK, MessageBoxImage.Information);
         }
