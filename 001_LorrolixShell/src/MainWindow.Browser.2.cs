@@ -469,8 +469,8 @@ public partial class MainWindow : IPageNotesController
                 resume = view.Button("Resume automatic checks", () => {
                     var rec = view.BoundRecord(records, list); if (rec == null) return Task.CompletedTask;
                     return Task.Run(() => services.Watches.Resume(rec.Id)); });
-                ((ButtonBase)pause).IsEnabled = refreshing && records[list.SelectedIndex].Status is not WatchStatus.Paused and not WatchStatus.NotChecked and not WatchStatus.Checking;
-                ((ButtonBase)resume).IsEnabled = refreshing && records[list.SelectedIndex].Status is WatchStatus.Paused or WatchStatus.NotChecked or WatchStatus.Checking;
+                ((ButtonBase)pause).IsEnabled = refreshing && !records[list.SelectedIndex].Paused;
+                ((ButtonBase)resume).IsEnabled = refreshing && records[list.SelectedIndex].Paused;
                 ((ButtonBase)undoRemove!).Visibility = removed == null ? Visibility.Collapsed : Visibility.Visible;
                 view.Body.Children.Add(pause); view.Body.Children.Add(resume);
                 view.Body.Children.Add(view.Button("Remove this watch", () => {
