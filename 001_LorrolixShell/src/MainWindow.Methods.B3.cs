@@ -508,7 +508,7 @@ public partial class MainWindow
             panel.Children.Add(FlyoutButton("Search on Spotify", () => { CloseAllPopups(); AddTab(found.Spotify, true, isPrivate); }));
         }
         catch (OperationCanceledException) { }
-        catch (Exception error) when (error is InvalidOperationException or IOException or System.Net.Http.HttpRequestException or DllNotFoundException)
+        catch (Exception error) when (error is InvalidOperationException or IOException or InvalidDataException or JsonException or System.Net.Http.HttpRequestException or DllNotFoundException)
         {
             status.Text = "The song could not be found. " + error.Message;
         }
