@@ -507,7 +507,8 @@ public partial class MainWindow
             panel.Children.Add(FlyoutButton("Search on YouTube", () => { CloseAllPopups(); AddTab(found.YouTube, true, isPrivate); }));
             panel.Children.Add(FlyoutButton("Search on Spotify", () => { CloseAllPopups(); AddTab(found.Spotify, true, isPrivate); }));
         }
-        catch (OperationCanceledException) { }
+        // A cancel that is not the flyout's or the window's is the lookup's own time limit.
+        catch (OperationCanceledException) { if (!listening.IsCancellationRequested) status.Text = "The song could not be found. The lookup took too long; try again."; }
         catch (Exception error) when (error is InvalidOperationException or IOException or InvalidDataException or JsonException or System.Net.Http.HttpRequestException or DllNotFoundException)
         {
             status.Text = "The song could not be found. " + error.Message;
