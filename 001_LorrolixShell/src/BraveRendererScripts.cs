@@ -229,8 +229,10 @@ internal static class BraveRendererScripts
             }
             if (work || procedureDirty) schedule();
           });
-          observer.observe(document, { subtree: true, childList: true, attributes: !c.generichide || c.procedures.length > 0,
-            attributeFilter: ['class','id'], characterData: c.procedures.length > 0 });
+          // An attributeFilter beside attributes: false makes observe throw, so it is left out then.
+          const attributes = !c.generichide || c.procedures.length > 0;
+          observer.observe(document, { subtree: true, childList: true, attributes,
+            attributeFilter: attributes ? ['class','id'] : undefined, characterData: c.procedures.length > 0 });
           const resume = () => { alive = true; queue(document); procedureDirty = true; schedule(0); };
           const suspend = () => { alive = false; clearTimeout(timer); clearTimeout(ackTimer); timer = 0; ackTimer = 0; inFlight = 0; };
           addEventListener('pagehide', suspend, { passive: true });
