@@ -185,10 +185,16 @@ public partial class MainWindow
         return SameHuntingSite(to.Host, from.Host) ? BrowsingScope.Private : BrowsingScope.External;
     }
 
-    /// <summary>The permissions policy the site last sent with a permission request, if any.</summary>
-    private string? CurrentSiteHostPolicySource(SiteDataClearScope scope) =>
-        services.SitePermissions.List(scope.PrivateScope)
-            .LastOrDefault(rule => rule.TopOrigin == scope.Origin && rule.PermissionsPolicyHeader != null)?.PermissionsPolicyHeader;
+    /// <summary>The permissions policy the site last sent with a permission request, if any; none when the saved rules cannot be read.</summary>
+    private string? CurrentSiteHostPolicySource(SiteDataClearScope scope)
+    {
+        try
+        {
+            return services.SitePermissions.List(scope.PrivateScope)
+                .LastOrDefault(rule => rule.TopOrigin == scope.Origin && rule.PermissionsPolicyHeader != null)?.PermissionsPolicyHeader;
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException) { return null; }
+    }
 
     /// <summary>
     /// The settings tab that opened a history lock action still shows the same Search History
