@@ -528,7 +528,7 @@ public partial class MainWindow : Window, IPageNotesController
                 var renderer = tab.IsPrivate ? null : await ObservedTasks.WaitObservedAsync(BrowserSessionState.ReadAsync(tab.Session, [BrowserSessionPart.StartupLinks]), TimeSpan.FromSeconds(2));
                 // Results are dropped when the box was replaced, the tab changed or the text moved
                 // on since the query was taken.
-                if (!ReferenceEquals(floatingAddress, window) || closed || ReferenceEquals(activeTab, tab) == false || input.Text != query) return;
+                if (!ReferenceEquals(floatingAddress, window) || closed || ReferenceEquals(activeTab, tab) == false || input.Text.Trim() != query) return;
                 rows.Children.Clear();
                 picks.Clear();
                 void Add(string title, string value)
