@@ -102,7 +102,7 @@ public partial class MainWindow
         Sub(menu, "Tabs and workspaces", "tabs", tabs =>
         {
             Sub(tabs, "Workspaces", "", WorkspaceMenu);
-            // The tab menu's copy: a private tab's copy keeps its session, and a vertical tab its place.
+            // The tab menu's copy: a private tab's copy stays private, and a vertical tab keeps its place.
             Row(tabs, "Duplicate this tab", "", "", () => { if (activeTab != null) DuplicateTab(activeTab); });
             Row(tabs, "Reload apps / frames", "reload", "", ReloadAppsAndFrames);
             Row(tabs, "Open last closed tab", "reopen", "Ctrl+Shift+T", ReopenLastClosedTab);

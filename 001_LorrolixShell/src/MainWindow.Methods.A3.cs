@@ -91,12 +91,14 @@ public partial class MainWindow
         return new Grid { Width = 16, Height = 16, Children = { glyph } };
     }
 
-    /// <summary>Opens a copy of the tab beside it, at the address the tab was asked to load.</summary>
+    /// <summary>
+    /// Opens a copy of the tab beside it, at the address the tab was asked to load. A private tab's copy is private in
+    /// a session of its own, since the session factory gives each private tab its own and refuses to reuse one.
+    /// </summary>
     private void DuplicateTab(BrowserTab tab)
     {
         if (!CanUseWorkspaceTab(tab)) return;
-        AddTab(tab.SourceUrl ?? tab.Address, true, tab.IsPrivate, tab.IsPrivate ? tab.Session.SessionId : null,
-            isVertical: tab.IsVertical);
+        AddTab(tab.SourceUrl ?? tab.Address, true, tab.IsPrivate, isVertical: tab.IsVertical);
     }
 
     /// <summary>
