@@ -108,7 +108,7 @@ public partial class MainWindow : IPageNotesController
             SettingsStore.Validate(draft);
             edit.Update(draft);
             RefreshModsPreview();
-            PublishModsEditor("Preview ready. Save to keep it.", false);
+            PublishModsEditor("Preview ready. Save to keep it.", true);
         }
         finally { if (ReferenceEquals(modsEdit, edit)) { modsEditBusy = false; PublishModsEditor(null, false); } }
     }
