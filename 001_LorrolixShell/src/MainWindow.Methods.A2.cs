@@ -128,7 +128,7 @@ public partial class MainWindow
         {
             if (Current()) SendShortcutMediaResult(tab, edit, "canceled", null, null);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or NotSupportedException or FormatException)
         {
             if (Current()) SendShortcutMediaResult(tab, edit, "error", ex.Message, null);
         }
