@@ -149,7 +149,7 @@ public partial class MainWindow
             library.SetEntries([.. entries, .. readings, .. notes.Select(note => new LocalSearchItem("note:" + note.Id, note.Source.Title, "Page note",
                 note.Note, note.Anchor.Exact + " " + note.Source.Address, note.ModifiedAt))], readingFailure);
         }
-        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
         {
             library.SetEntries([.. entries, .. readings], "Page notes could not be read. " + error.Message);
         }
