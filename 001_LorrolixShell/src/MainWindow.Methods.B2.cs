@@ -151,7 +151,7 @@ public partial class MainWindow
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
         {
-            library.SetEntries([.. entries, .. readings], "Page notes could not be read. " + error.Message);
+            library.SetEntries([.. entries, .. readings], error is InvalidOperationException ? error.Message : "Page notes could not be read. " + error.Message);
         }
 
         async Task OpenLibraryEntryAsync(LocalSearchItem item)
