@@ -379,13 +379,18 @@ internal sealed class CaveCompanion : Window
         var moved = dragging;
         LetGo();
         ((UIElement)sender).ReleaseMouseCapture();
-        if (!moved) Touch();
+        if (!moved && mood != Mood.Fall) Touch();
     }
 
     private void LetGo()
     {
         pressed = false;
-        if (!dragging) return;
+        if (!dragging)
+        {
+            // A click without a drag lets an interrupted flight carry on.
+            if (mood == Mood.Fall) { lastStep = Environment.TickCount64; air.Start(); }
+            return;
+        }
         dragging = false;
         Throw(HandSpeed());
     }
@@ -405,8 +410,8 @@ internal sealed class CaveCompanion : Window
             air.Stop();
             angle = 0;
             Be(Mood.Stand);
-            Settle();
             KeepPlace();
+            Settle();
             SavePlace();
             return;
         }
