@@ -42,10 +42,15 @@ internal static class FileIcons {
 // moving at constant speed.
 internal sealed class DabBar : ProgressBar {
     /// <summary>
-    /// With the template cleared, OnRender is the only drawing, and here only Value changes request
-    /// a repaint.
+    /// With the template cleared, OnRender is the only drawing. Value changes request a repaint,
+    /// and while indeterminate a 180 ms timer does too.
     /// </summary>
-    internal DabBar() { Template = null; Height = 12; ValueChanged += (_, _) => InvalidateVisual(); }
+    internal DabBar() {
+        Template = null; Height = 12; ValueChanged += (_, _) => InvalidateVisual();
+        var step = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+        step.Tick += (_, _) => { if (IsIndeterminate) InvalidateVisual(); };
+        Loaded += (_, _) => step.Start(); Unloaded += (_, _) => step.Stop();
+    }
     protected override void OnRender(DrawingContext drawing) {
         // ActualWidth is 0 before layout, so nothing is drawn then.
         double cell = ActualWidth / 26; if (cell <= 0) return;
