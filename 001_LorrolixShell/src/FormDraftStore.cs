@@ -1,9 +1,11 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 namespace Lorrolix.Shell; internal sealed class FormDraftStore{
  readonly object gate=new();
+ static readonly JsonSerializerOptions draftJson=new(){Encoder=JavaScriptEncoder.UnsafeRelaxedJsonEscaping};
  /// <summary>
  /// Records need a 32-hex-digit "N" GUID id and a payload of 1 to 180000 characters. The store
  /// holds at most 50 records and 4194304 bytes.
@@ -41,7 +43,7 @@ namespace Lorrolix.Shell; internal sealed class FormDraftStore{
  /// Records how a restore went. The draft is kept either way; a fill that failed on a page that did not move is traced.
  /// </summary>
  internal void FinishFieldRestore(SavedDraftRestoreState checkpoint,DraftDeliveryExecution execution,DraftDeliveryResult result){if(Volatile.Read(ref checkpoint.Retired)==0&&(execution!=DraftDeliveryExecution.Executed||result!=DraftDeliveryResult.Confirmed))System.Diagnostics.Trace.TraceWarning("Form draft restore: {0}, {1}",execution,result);}
- static EncryptedFormDraft Encode(CapturedDraft value)=>new(value.Id,Convert.ToBase64String(ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(value),null,DataProtectionScope.CurrentUser)));
+ static EncryptedFormDraft Encode(CapturedDraft value)=>new(value.Id,Convert.ToBase64String(ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(value,draftJson),null,DataProtectionScope.CurrentUser)));
  /// <summary>
  /// Decrypted payloads over 100000 bytes are rejected before JSON parsing.
  /// </summary>
