@@ -54,15 +54,16 @@ internal static class LorrolixMessageBox
         string safeCaption = caption ?? "Lorrolix";
         // A passed owner is used only when it is loaded and visible. Otherwise the active window
         // is borrowed, so a hidden or closed owner still gets a styled dialog.
-        Window? lorrolixOwner = owner is { IsLoaded: true, IsVisible: true } ? owner : ActiveLorrolixWindow();
+        bool ownerOnThread = owner is not null && owner.Dispatcher.CheckAccess();
+        Window? lorrolixOwner = ownerOnThread && owner is { IsLoaded: true, IsVisible: true } ? owner : ActiveLorrolixWindow();
         // The dialog must be built on the owner's dispatcher thread. Calls from other threads go
         // to the stock box, which works from any thread.
         if (lorrolixOwner is null || !lorrolixOwner.Dispatcher.CheckAccess() || options != MessageBoxOptions.None)
         {
             // No Lorrolix window, or Right-to-Left options the Lorrolix chrome
             // cannot mirror yet: the stock MessageBox keeps those semantics.
-            return owner is not null
-                ? MessageBox.Show(owner, safeText, safeCaption, button, icon, defaultResult, options)
+            return ownerOnThread
+                ? MessageBox.Show(owner!, safeText, safeCaption, button, icon, defaultResult, options)
                 : MessageBox.Show(safeText, safeCaption, button, icon, defaultResult, options);
         }
         try
