@@ -71,7 +71,7 @@ public partial class MainWindow : IPageNotesController
         // Like mute, every target copies the clicked tab's inverted flag instead of toggling on
         // its own.
         AddItem("Keep awake", "", "update",
-            () => { foreach (var entry in targets) SetKeepAwake(entry, !tab.KeepAwake); }, burnable, tab.KeepAwake);
+            () => { bool keep = !tab.KeepAwake; foreach (var entry in targets) SetKeepAwake(entry, keep); }, burnable, tab.KeepAwake);
         menu.Items.Add(new Separator());
         AddItem(IsSplitTab(tab) ? "Close split view" : "Open in split view", "", "@SplitViewGlyph", () => SplitWithRight(tab), burnable);
         AddItem(tab.IsVertical ? "Move to the top tab row" : "Move to vertical tabs", "", "@VerticalTabsGlyph",
