@@ -206,7 +206,7 @@ public partial class MainWindow
             {
                 pendingHttpAuthentication.CompletePresentation(
                     owningTab,
-                    pendingResolver ?? ((_, _, _, _) => { }),
+                    pendingResolver ?? ((_, _, _, _) => callback.Cancel()),
                     false,
                     string.Empty,
                     string.Empty,
