@@ -130,7 +130,7 @@ public partial class MainWindow
             if (IsCurrentBrowser(tab, browser))
                 BrowserVisibilityChanged(sender, e);
         };
-        EventHandler<LoadingStateChangedEventArgs> loading = delegate(object? _, LoadingStateChangedEventArgs e)
+        EventHandler<LoadingStateChangedEventArgs> loading = (_, e) => QueueUi(delegate
         {
             if (!IsCurrentBrowser(tab, browser))
                 return;
@@ -143,7 +143,7 @@ public partial class MainWindow
             UpdateAddressIndicators();
             RefreshReloadAvailability();
             RefreshZoomDisplay();
-        };
+        });
         EventHandler<FrameLoadStartEventArgs> frameStart = (_, e) => QueueUi(delegate
         {
             if (!IsCurrentBrowser(tab, browser))
@@ -185,7 +185,7 @@ public partial class MainWindow
             }
             TryRevealBrowserAsync(tab, browser).FireAndForget();
         }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-        EventHandler<LoadErrorEventArgs> loadError = (_, e) =>
+        EventHandler<LoadErrorEventArgs> loadError = (_, e) => QueueUi(delegate
         {
             if (!IsCurrentBrowser(tab, browser))
                 return;
@@ -206,7 +206,7 @@ public partial class MainWindow
             if (e.ErrorCode != CefErrorCode.Aborted && !IsErrorPage(e.FailedUrl))
                 PresentNavigationError(tab, browser, e.FailedUrl, e.ErrorCode, e.ErrorText,
                     new Uri(e.FailedUrl).Scheme is "http" or "https", null);
-        };
+        });
         PageScriptBridge? scriptBridge = null;
         EventHandler<JavascriptMessageReceivedEventArgs> javascript = (_, e) => QueueUi(delegate
         {

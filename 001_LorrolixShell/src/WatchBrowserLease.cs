@@ -27,7 +27,8 @@ internal sealed class WatchBrowserLease(MainWindow owner, BrowserServices servic
             WindowStyle = WindowStyle.None, ShowInTaskbar = false, ShowActivated = false,
         };
         var loaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        View.LoadingStateChanged += (_, e) => { if (!e.IsLoading && View.Address is { Length: > 0 }) loaded.TrySetResult(); };
+        // The event comes on the engine's thread; Address is read on the dispatcher.
+        View.LoadingStateChanged += (_, e) => { if (!e.IsLoading) View.Dispatcher.BeginInvoke(() => { if (View.Address is { Length: > 0 }) loaded.TrySetResult(); }); };
         host.Show();
         View.Load(address);
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellation, closing.Token);
