@@ -225,8 +225,12 @@ public partial class MainWindow : Window, IPageNotesController
             // This projects the gauge width Compact would give. For a 1200 frame the column is
             // 540; with 300 of other toolbar items that leaves 240 for the gauge.
             double content = ((Grid)ShellFrame.Child).ActualWidth * .45;
-            double others = NavigationToolbar.ActualWidth - gauge;
-            if (Math.Clamp(content, 380, 760) - others < CompactAddressRestore) return;
+            Rect slot = System.Windows.Controls.Primitives.LayoutInformation.GetLayoutSlot(AddressSurface);
+            double free = Math.Max(0, slot.Width - AddressSurface.Margin.Left - AddressSurface.Margin.Right - AddressSurface.ActualWidth);
+            double others = NavigationToolbar.ActualWidth - gauge - free;
+            // The centered surface is no wider than its content, so Compact cannot give the gauge more
+            // than it has now; else Compact would come back only to fall back again.
+            if (Math.Min(gauge, Math.Clamp(content, 380, 760) - others) < CompactAddressRestore) return;
             compactTooNarrow = false;
         }
         ApplyBrowserLayout();
