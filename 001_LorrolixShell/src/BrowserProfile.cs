@@ -645,7 +645,7 @@ internal sealed class PinWindow : LorrolixStyledWindow
             // Null means the PIN was accepted. Any other value is the message to show.
             help = ProfileRules.Check(key, first.Password);
         }
-        catch (Exception reason) when (reason is IOException or UnauthorizedAccessException)
+        catch (Exception reason) when (reason is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             // A file error is shown like a wrong PIN, and the window stays open.
             help = reason.Message;

@@ -201,7 +201,7 @@ internal static class ProfileRules
                 known = file.Exists ? Open() : Empty;
                 stamp = change;
             }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or CryptographicException)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or CryptographicException or InvalidDataException)
             {
                 // After one good read, a later failure keeps the last good rules. The first
                 // failure sets -2, so it is logged only once.
