@@ -476,7 +476,20 @@ internal sealed class ReleaseFeedClient : IReleaseFeedClient
                 {
                     // An existing cache that no longer reads back is copied aside once before it
                     // is overwritten, so the damaged file is preserved.
-                    try { _ = ReadCache(new Uri(cache.Endpoint)); }
+                    try
+                    {
+                        string? stored;
+                        using (FileStream existing = new FileStream(
+                            cachePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
+                            stored = existing.Length > MaximumCacheBytes
+                                ? null
+                                : JsonSerializer.Deserialize<ReleaseFeedCache>(
+                                    existing, Json)?.Endpoint;
+                        }
+                        _ = ReadCache(Uri.TryCreate(stored, UriKind.Absolute,
+                            out Uri? storedUri) ? storedUri : new Uri(cache.Endpoint));
+                    }
                     catch (Exception error) when (IsReadFailure(error))
                     {
                         string quarantine = ProfilePaths.FilePath(
