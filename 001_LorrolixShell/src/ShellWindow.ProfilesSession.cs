@@ -23,7 +23,7 @@ public partial class MainWindow
                     return "You are already in " + openTarget.Name + ".";
                 }
 
-                await Task.Run(() => ProfileCatalog.Launch(openTarget, privateWindow: true));
+                await Task.Run(() => ProfileCatalog.Launch(openTarget, privateWindow: false));
                 return openTarget.Name + " opens in its own window.";
             case "picture":
                 return ChooseProfilePicture(ResolveProfile().Id, this) ? "Picture saved." : "No picture chosen.";
