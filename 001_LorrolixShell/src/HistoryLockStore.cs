@@ -66,6 +66,6 @@ internal sealed class HistoryLockStore{
  /// </summary>
  void Write(Document next,bool configurationChanged){var bytes=JsonSerializer.SerializeToUtf8Bytes(next,JsonOptions);byte[]protectedBytes;try{protectedBytes=ProtectedData.Protect(bytes,Entropy,DataProtectionScope.CurrentUser);}finally{CryptographicOperations.ZeroMemory(bytes);}var directory=Path.GetDirectoryName(path)!;Directory.CreateDirectory(directory);var temporary=Path.Combine(directory,$".history-lock-{Guid.NewGuid():N}.tmp");try{using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){output.Write(protectedBytes);output.Flush(true);}File.Move(temporary,path,true);document=next;LoadError=null;}finally{try{File.Delete(temporary);}catch(Exception error)when(error is IOException or UnauthorizedAccessException)
   {}}if(!configurationChanged)return;Generation++;var action=Changed;if(action is not null)foreach(var callSite in action.GetInvocationList())try{((Action)callSite)();}catch{System.Diagnostics.Trace.TraceWarning("History lock display could not be refreshed.");}}
- static bool IsStorageFailure(Exception error)=>error is IOException or UnauthorizedAccessException or JsonException or CryptographicException or ArgumentException;
+ static bool IsStorageFailure(Exception error)=>error is IOException or UnauthorizedAccessException or JsonException or CryptographicException or ArgumentException or InvalidDataException;
  sealed record Document(int Version,bool Enabled,byte[]Salt,byte[]Hash,int Failures,DateTimeOffset RetryAfter);
 }

@@ -78,7 +78,7 @@ internal sealed class TaskbarStore
         string value = new((title ?? string.Empty).Where(character => !char.IsControl(character)).ToArray());
         value = value.Trim();
         if (value.Length == 0) value = new Uri(url).Host;
-        return value.Length <= 120 ? value : value[..120];
+        return value.Length <= 120 ? value : value[..120].TrimEnd();
     }
 
     public void RecordVisit(string url, string title, string sessionId)
@@ -473,7 +473,7 @@ internal sealed class TaskbarStore
     /// ArgumentException counts because NormalizeUrl and RequireId report bad stored entries with
     /// it during Read.
     /// </summary>
-    internal static bool IsStorageFailure(Exception error) => error is IOException or UnauthorizedAccessException or JsonException or ArgumentException;
+    internal static bool IsStorageFailure(Exception error) => error is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidDataException;
 
     private sealed record Document(int Version, TaskbarFavourite[] Favourites, TaskbarVisit[] Visits, TaskbarClosed[] Closed, string[] HiddenUrls);
 }

@@ -58,6 +58,9 @@ public class ReopenLaunchTaskbarAndSetupTests
             Assert.Throws<ArgumentException>(() => TaskbarStore.NormalizeUrl(refused));
         Assert.Equal(("Cave map", "wiki.test", 120), (TaskbarStore.CleanTitle(" Cave\u0007 map ", "https://a.test/"),
             TaskbarStore.CleanTitle("\t", "https://wiki.test/b"), TaskbarStore.CleanTitle(new string('t', 200), "https://a.test/").Length));
+        // A cut that ends at a space is trimmed, so the store's read, which cleans again, takes the title.
+        var cut = TaskbarStore.CleanTitle(new string('t', 119) + " cave paintings", "https://a.test/");
+        Assert.Equal((cut, 119), (TaskbarStore.CleanTitle(cut, "https://a.test/"), cut.Length));
     }
 
     [Fact]
