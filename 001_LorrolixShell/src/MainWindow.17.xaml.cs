@@ -138,7 +138,7 @@ public partial class MainWindow : Window, IPageNotesController
         }
         // The live runner carries the allowed step out on the elements the page reading marked.
         return await DoHuntingStepAsync(tab, view, source, step, items, startedHost, token);
-#if HUNTING_STEP_OWN_ACTIONS // acts on a window.__lorrolixHunt list that nothing fills; DoHuntingStepAsync (MainWindow.5.cs) acts instead
+#if HUNTING_STEP_OWN_ACTIONS // acts on a window.__lorrolixHunt list that nothing fills; DoHuntingStepAsync (MainWindow.HuntingAgentAndInspector.cs) acts instead
 
         // Only open, newtab and search get this far without a page, and each of them set target.
         // Open with no page therefore becomes a new tab.

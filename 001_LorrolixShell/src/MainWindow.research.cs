@@ -232,7 +232,7 @@ public partial class MainWindow
         }
     }
 
-#if RESEARCH_EXPORT_DUPLICATE // duplicate of OpenResearchExport (MainWindow.7.cs), which the handler above calls
+#if RESEARCH_EXPORT_DUPLICATE // duplicate of OpenResearchExport (MainWindow.ReleaseNotesAndResearchTrails.cs), which the handler above calls
     private void OpenResearchExport(IReadOnlyList<CapturedStudyTab> selectedPages, Func<bool>? authorization = null)
     {
         // Clear generations are taken when the export opens. A later clear of annotations or study
