@@ -1,5 +1,5 @@
 // Namespaces the MainWindow pieces name in their using lines. The pieces take nothing from them but
-// the one type MainWindow.13.xaml.cs names in a using alias.
+// the one type MainWindow.ShortcutMessagesAndClosures.cs names in a using alias.
 namespace Lorrolix.Shell.Translation
 {
 }
