@@ -277,32 +277,32 @@ namespace Lorrolix.Shell
                 double jump = Math.Max(0, Math.Sin(celebrate)) * 16 * energy;
                 // This runs at half the jump rate, so one sideways sway spans two hops.
                 double hop = Math.Sin(celebrate * 0.5) * 4 * energy;
-                // feet marks the hip, and the legs reach 34 down to the ground. At the top of a
-                // jump with energy 1 the foot is 16 + 10 = 26 above the ground.
-                double ox = x + hop, feet = ground - 34 - jump;
+                // The legs reach 34 down from the hip to the ground. At the top of a jump with
+                // energy 1 the foot is 16 + 10 = 26 above the ground.
+                double ox = x + hop, hip = ground - 34 - jump;
 
-                double backX = ox + hop * 0.3, shoulderY = feet - 26;
-                Set(body, ox, feet, backX, shoulderY);
+                double backX = ox + hop * 0.3, shoulderY = hip - 26;
+                Set(body, ox, hip, backX, shoulderY);
                 CanvasPlace(head, backX - 7.5, shoulderY - 17);   // head sits above the shoulders
 
                 // Push-off bend: dipping with the jump.
                 double bend = Math.Max(0, Math.Sin(celebrate)) * 10 * energy;
-                Set(thighL, ox, feet, ox - 8, feet + 17 - bend * 0.4);
-                Set(shinL, ox - 8, feet + 17 - bend * 0.4, ox - 11, feet + 34 - bend);
-                Set(thighR, ox, feet, ox + 8, feet + 17 - bend * 0.4);
-                Set(shinR, ox + 8, feet + 17 - bend * 0.4, ox + 12, feet + 34 - bend);
+                Set(thighL, ox, hip, ox - 8, hip + 17 - bend * 0.4);
+                Set(shinL, ox - 8, hip + 17 - bend * 0.4, ox - 11, hip + 34 - bend);
+                Set(thighR, ox, hip, ox + 8, hip + 17 - bend * 0.4);
+                Set(shinR, ox + 8, hip + 17 - bend * 0.4, ox + 12, hip + 34 - bend);
 
                 // raise stays within ±0.5, so Arm gets 0..1 and each upper arm sits 35° to 60° off
                 // vertical, mirrored by side.
                 double raise = Math.Sin(celebrate * 1.3) * 0.5; // the celebrate arm wave (0.5 phase)
-                var (sidex, sidey) = Arm(1, 0.5 + raise);
-                var (upx, upy) = Arm(-1, 0.5 - raise);
-                Set(armL, backX, shoulderY + 3, sidex, sidey);
-                Set(armR, backX, shoulderY + 3, upx, upy);
-                // haner is the right forearm's end, where the club attaches.
-                var (handl, haner) = (new { X = sidex - 4, Y = sidey - 13 }, new { X = upx + 4, Y = upy - 13 });
-                Set(foreL, sidex, sidey, handl.X, handl.Y);
-                Set(foreR, upx, upy, haner.X, haner.Y);
+                var (elbowLX, elbowLY) = Arm(1, 0.5 + raise);
+                var (elbowRX, elbowRY) = Arm(-1, 0.5 - raise);
+                Set(armL, backX, shoulderY + 3, elbowLX, elbowLY);
+                Set(armR, backX, shoulderY + 3, elbowRX, elbowRY);
+                // handR is the right forearm's end, where the club attaches.
+                var (handL, handR) = (new { X = elbowLX - 4, Y = elbowLY - 13 }, new { X = elbowRX + 4, Y = elbowRY - 13 });
+                Set(foreL, elbowLX, elbowLY, handL.X, handL.Y);
+                Set(foreR, elbowRX, elbowRY, handR.X, handR.Y);
 
                 if (club != null)
                 {
@@ -310,7 +310,7 @@ namespace Lorrolix.Shell
                     // high carry and 40 ± 12 for a low swing.
                     double sway = (clubHigh ? 15 : 40) + Math.Sin(celebrate * 2) * 12; // high carry or low swing
                     double ang = (-90 + sway) * Math.PI / 180;
-                    club.Data = ClubShape(haner.X, haner.Y, haner.X + Math.Cos(ang) * 30, haner.Y + Math.Sin(ang) * 30).Data;
+                    club.Data = ClubShape(handR.X, handR.Y, handR.X + Math.Cos(ang) * 30, handR.Y + Math.Sin(ang) * 30).Data;
                 }
                 (double, double) Arm(double side, double raise)
                 {
