@@ -399,10 +399,10 @@ public partial class App
             reminderAlert = new ReminderAlertWindow(OpenReminderLibrary, () =>
             {
                 // Snooze moves every reminder counted in this alert to ten minutes from now.
-                var tomorrow = DateTimeOffset.UtcNow.AddMinutes(10);
+                var snoozedUntil = DateTimeOffset.UtcNow.AddMinutes(10);
                 foreach (var reminder in Reminders.List()
                     .Where(reminder => alertedReminderIds.Contains(reminder.Id)))
-                    Reminders.Snooze(reminder.Id, tomorrow);
+                    Reminders.Snooze(reminder.Id, snoozedUntil);
             });
             reminderAlert.Closed += (_, _) =>
             {

@@ -102,10 +102,10 @@ internal class CommandPaletteWindow : EverydayToolWindow {
 
    IReadOnlyList<LocalSearchItem> WithSuggestions(IReadOnlyList<LocalSearchItem> found, string text) {
       if (Suggest is null || string.IsNullOrWhiteSpace(text)) return found;
-      var talent = Suggest(text.Trim());
+      var suggestions = Suggest(text.Trim());
       // Suggestions stamped with DateTimeOffset.MaxValue go ahead of the search results. All other
       // suggestions go after them.
-      return talent.Where(item => item.UpdatedAt == DateTimeOffset.MaxValue).Concat(found).Concat(talent.Where(item => item.UpdatedAt != DateTimeOffset.MaxValue)).ToArray();
+      return suggestions.Where(item => item.UpdatedAt == DateTimeOffset.MaxValue).Concat(found).Concat(suggestions.Where(item => item.UpdatedAt != DateTimeOffset.MaxValue)).ToArray();
    }
    void ShowPreview(LocalSearchItem item) {
       if (preview is null) return;
