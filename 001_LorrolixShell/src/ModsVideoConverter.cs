@@ -453,7 +453,7 @@ internal static class ModsVideoConverter
                     files.Add(new CachedToolFile(Path.GetFileName(path),
                         Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellation).ConfigureAwait(false)).ToLowerInvariant()));
                 }
-                var notice1 = $"FFmpeg 8.1.3-9-g29e619e767 (LGPL shared build), BtbN September 2026 monthly release.\n" +
+                var sourceNotice = $"FFmpeg 8.1.3-9-g29e619e767 (LGPL shared build), BtbN September 2026 monthly release.\n" +
                     $"Archive: {ArchiveUrl}\nArchive SHA-256: {ArchiveSha256}\n" +
                     $"FFmpeg source commit: {SourceCommit}\n" +
                     $"Matching FFmpeg source: https://github.com/FFmpeg/FFmpeg/archive/{SourceCommit}.zip\n" +
@@ -461,12 +461,12 @@ internal static class ModsVideoConverter
                     $"FFmpeg project and license information: https://ffmpeg.org/legal.html\n" +
                     $"The original build's license/readme files are retained beside this notice.\n";
                 // The notice file is not listed in the manifest and is never re-hashed.
-                await File.WriteAllTextAsync(Path.Combine(ToolsDirectory, "LORROLIX_SOURCE_NOTICE.txt"), notice1, cancellation).ConfigureAwait(false);
-                var textPayload2 = JsonSerializer.Serialize(new ToolManifest(ArchiveSha256, files.ToArray()));
+                await File.WriteAllTextAsync(Path.Combine(ToolsDirectory, "LORROLIX_SOURCE_NOTICE.txt"), sourceNotice, cancellation).ConfigureAwait(false);
+                var manifestJson = JsonSerializer.Serialize(new ToolManifest(ArchiveSha256, files.ToArray()));
                 var temporaryVerified = verifiedFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 // Writing to a temporary file and then moving it means verified.json is never seen
                 // half-written.
-                try { await File.WriteAllTextAsync(temporaryVerified, textPayload2, cancellation).ConfigureAwait(false); File.Move(temporaryVerified, verifiedFile, overwrite: true); }
+                try { await File.WriteAllTextAsync(temporaryVerified, manifestJson, cancellation).ConfigureAwait(false); File.Move(temporaryVerified, verifiedFile, overwrite: true); }
                 finally { if (File.Exists(temporaryVerified)) File.Delete(temporaryVerified); }
             }
             return Path.Combine(ToolsDirectory, "ffmpeg.exe");
