@@ -681,9 +681,8 @@ internal sealed class ElasticMemoryCap : IDisposable
             live.Add(id);
             if (!helpers.ContainsKey(id))
             {
-                // This access is PROCESS_SET_QUOTA plus PROCESS_QUERY_LIMITED_INFORMATION. If the
-                // open fails, the process is not added, and the next Refresh tries again.
-                var handle = OpenProcess(0x0100 | 0x1000, false, id);
+                // If the open fails, the process is not added, and the next Refresh tries again.
+                var handle = OpenProcess(ProcessSetQuota | ProcessQueryLimited, false, id);
                 if (handle != IntPtr.Zero)
                 {
                     var commandLine = CommandLine(handle);
