@@ -108,7 +108,7 @@ internal static class MicrophoneSampleCapture
         // recording.
         headerPointer = Marshal.AllocHGlobal((int)headerSize);
         Marshal.StructureToPtr(
-          new WaveHeader { Data = buffer, Length = (uint)capacity },
+          new WaveHeader { Data = buffer, Length = capacity },
           headerPointer,
           false);
         Check(waveInPrepareHeader(handle, headerPointer, headerSize));

@@ -36,7 +36,7 @@ internal static class NativeToolAccessibility
         }
         KeyboardNavigation.SetTabNavigation(root, KeyboardNavigationMode.Cycle);
         AutomationProperties.SetName(root, name ?? window.Title);
-        var previous = Keyboard.FocusedElement as IInputElement;
+        var previous = Keyboard.FocusedElement;
         window.Loaded += (_, _) =>
         {
             if (focus is not null) focus.Focus();

@@ -24,7 +24,7 @@ sealed class ProfilePictureStore(Func<string?, string>? directoryFor = null) {
   /// The current profile resolves to the live DataDirectory and other profiles to their computed
   /// folders.
   /// </summary>
-  readonly Func<string?, string> directoryFor = directoryFor ?? (Func<string?, string>)(id =>
+  readonly Func<string?, string> directoryFor = directoryFor ?? (id =>
     ProfilePaths.Matches(id) ? ProfilePaths.DataDirectory : ProfilePaths.DirectoryFor(id));
   /// <summary>
   /// Entries are keyed by full path and validated by write time and length. A null picture is
