@@ -162,7 +162,7 @@ public static class NavigationRouter
 
         // localhost and IP literals get http; named hosts get https.
         var scheme = host == "localhost" ||
-            IPAddress.TryParse(host.Trim('[', ']'), out var addressUnused)
+            IPAddress.TryParse(host.Trim('[', ']'), out _)
                 ? Uri.UriSchemeHttp : Uri.UriSchemeHttps;
         // The result is accepted only if it round-trips with the same scheme and a non-empty host.
         if (!IsValidPort(port) ||
