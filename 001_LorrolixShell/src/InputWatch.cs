@@ -150,16 +150,16 @@ internal static class InputWatch
 			// The static field keeps the delegate alive for as long as the window can call into
 			// it. The same goes for hook below.
 			proc = WindowProcedure;
-			var window = new WndClassEx
+			var windowClass = new WndClassEx
 			{
 				Size = (uint)Marshal.SizeOf<WndClassEx>(),
 				Proc = proc,
 				Instance = GetModuleHandle(null),
 				ClassName = "LorrolixInputWatch",
 			};
-			RegisterClassEx(ref window);
+			RegisterClassEx(ref windowClass);
 			// HWND_MESSAGE: a window that belongs to nobody and never appears anywhere.
-			InputWatch.window = CreateWindowEx(0, window.ClassName, string.Empty, 0, 0, 0, 0, 0, new nint(-3), 0, window.Instance, 0);
+			window = CreateWindowEx(0, windowClass.ClassName, string.Empty, 0, 0, 0, 0, 0, new nint(-3), 0, windowClass.Instance, 0);
 
 			// Foreground changes and the end of moving or sizing a window.
 			hook = WinEvent;
