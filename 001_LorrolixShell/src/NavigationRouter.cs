@@ -67,15 +67,15 @@ public static class NavigationRouter
                 case "https":
                     // An http or https address must parse with a host. Input like "http:foo"
                     // yields null rather than a search.
-                    return Uri.TryCreate(value, UriKind.Absolute, out var webUnused) &&
-                        webUnused.Host.Length > 0 &&
-                        (webUnused.Scheme == Uri.UriSchemeHttp || webUnused.Scheme == Uri.UriSchemeHttps)
-                        ? webUnused.AbsoluteUri : null;
+                    return Uri.TryCreate(value, UriKind.Absolute, out var webUri) &&
+                        webUri.Host.Length > 0 &&
+                        (webUri.Scheme == Uri.UriSchemeHttp || webUri.Scheme == Uri.UriSchemeHttps)
+                        ? webUri.AbsoluteUri : null;
                 case "file":
                 case "about":
-                    return Uri.TryCreate(value, UriKind.Absolute, out var externalUnused) &&
-                        string.Equals(externalUnused.Scheme, scheme, StringComparison.OrdinalIgnoreCase)
-                        ? externalUnused.AbsoluteUri : null;
+                    return Uri.TryCreate(value, UriKind.Absolute, out var externalUri) &&
+                        string.Equals(externalUri.Scheme, scheme, StringComparison.OrdinalIgnoreCase)
+                        ? externalUri.AbsoluteUri : null;
                 case "ftp":
                 case "ftps":
                 case "data":
@@ -101,10 +101,10 @@ public static class NavigationRouter
                     // with a host. The "view-source:" prefix is then put back on the normalized
                     // form.
                     var inner = value[(value.IndexOf(':') + 1)..].Trim();
-                    return Uri.TryCreate(inner, UriKind.Absolute, out var viewUnused) &&
-                        viewUnused.Host.Length > 0 &&
-                        (viewUnused.Scheme == Uri.UriSchemeHttp || viewUnused.Scheme == Uri.UriSchemeHttps)
-                        ? "view-source:" + viewUnused.AbsoluteUri : null;
+                    return Uri.TryCreate(inner, UriKind.Absolute, out var viewUri) &&
+                        viewUri.Host.Length > 0 &&
+                        (viewUri.Scheme == Uri.UriSchemeHttp || viewUri.Scheme == Uri.UriSchemeHttps)
+                        ? "view-source:" + viewUri.AbsoluteUri : null;
                 default:
                     var unknownAfterScheme = value[(scheme!.Length + 1)..];
                     if (unknownAfterScheme.StartsWith("//", StringComparison.Ordinal) ||
