@@ -15,8 +15,7 @@ internal static class ExternalLaunch
         // Quotes are stripped between two trims, so ` "C:\a b.html" ` becomes `C:\a b.html`.
         var value = raw.Trim().Trim('"').Trim();
         const int maximumLength = 8192;   // bounds a hostile or runaway argument
-        int length = value.Length;
-        if (length is 0 or > maximumLength) return null;
+        if (value.Length is 0 or > maximumLength) return null;
         if (Uri.TryCreate(value, UriKind.Absolute, out var uri))
         {
             if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
