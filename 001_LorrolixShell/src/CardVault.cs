@@ -396,10 +396,10 @@ internal sealed class CardVault
             throw new InvalidDataException( "The card vault is too large." );
         }
 
-        var sealed_ = File.ReadAllBytes( this.path );
+        var sealedBytes = File.ReadAllBytes( this.path );
         // Only the same Windows user can unprotect the file. For anyone else this throws, and no
         // way is tried.
-        var bytes = ProtectedData.Unprotect( sealed_, Entropy, DataProtectionScope.CurrentUser );
+        var bytes = ProtectedData.Unprotect( sealedBytes, Entropy, DataProtectionScope.CurrentUser );
         var file = JsonSerializer.Deserialize<File_>( bytes );
 
         return file is not null && file.Version == 1 && file.Ways is not null && file.Body is not null

@@ -39,7 +39,7 @@ internal sealed class CardVaultWindow : VaultWindow
     }
     private void Fill()
     {
-        Button Small_(string text, Action run)
+        Button SmallButton(string text, Action run)
         {
             Button b = LorrolixStyledWindow.Secondary(text, run);
             b.MinWidth = 0; b.Height = 32; b.Padding = new Thickness(13, 0, 13, 0); b.Margin = new Thickness(0, 0, 8, 0); b.FontSize = 12.5;
@@ -56,10 +56,10 @@ internal sealed class CardVaultWindow : VaultWindow
             Button show = null!;
             // The button is declared first so its own handler can relabel it. Each card captures
             // its own shown flag, so Show and Hide toggle only that face.
-            show = Small_("Show", () => { shown = !shown; face.Show(shown); show.Content = shown ? "Hide" : "Show"; });
+            show = SmallButton("Show", () => { shown = !shown; face.Show(shown); show.Content = shown ? "Hide" : "Show"; });
             buttons.Children.Add(show);
-            buttons.Children.Add(Small_("Edit", () => Edit(card)));
-            buttons.Children.Add(Small_("Delete", () =>
+            buttons.Children.Add(SmallButton("Edit", () => Edit(card)));
+            buttons.Children.Add(SmallButton("Delete", () =>
             {
                 if (LorrolixMessageBox.Show(this, "Delete the " + card.Brand + " card ending in " + card.Last4 + "?", "Payment cards",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
