@@ -59,7 +59,7 @@ internal static class MusicRecognitionService
         var body = JsonSerializer.Serialize(new
         {
             timezone = "Etc/UTC",
-            signature = new { uri = signature, samplems = pcm.Length * 1000 / 16000 },
+            signature = new { uri = signature, samplems = pcm.Length * 1000 / MicrophoneSampleCapture.SampleRate },
             timestamp,
             context = new { },
             geolocation = new { }
