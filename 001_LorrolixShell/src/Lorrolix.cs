@@ -152,8 +152,8 @@ internal class EverydayToolWindow : Window
         // The native window handle exists from SourceInitialized onwards.
         SourceInitialized += (_, _) => InstallerToolChrome.RoundedDarkFrame(this);
         var root = new DockPanel();
-        var details = InstallerToolChrome.TitleBar(this, title, true);
-                DockPanel.SetDock(details, Dock.Top); root.Children.Add(details);
+        var titleBar = InstallerToolChrome.TitleBar(this, title, true);
+                DockPanel.SetDock(titleBar, Dock.Top); root.Children.Add(titleBar);
                 // This replaces the margin set in the field initializer.
                 Body.Margin=new Thickness(26,4,26,24); root.Children.Add(Body);
                 var host = new Grid();
