@@ -190,7 +190,7 @@ public sealed class BrowserTabStripPanel : Panel
             ? Math.Clamp(52 + group.Name.Length * 6, 72, 132) : 0d).ToArray();
         // At least 1, so a strip of only pinned tabs and groups does not divide by zero. Children
         // with an animated width still count here.
-        int remainingCount = Math.Max(1, pinned.Length - pinnedCount - groups.Count(height => height > 0));
+        int remainingCount = Math.Max(1, pinned.Length - pinnedCount - groups.Count(width => width > 0));
         double maximum = Math.Max(MinimumTabWidth, MaximumTabWidth);
         double viewport = double.IsFinite(ViewportWidth) ? ViewportWidth : availableWidth;
         // An infinite width gives every shared tab the maximum.
