@@ -17,20 +17,20 @@ public partial class MainWindow : Window, IPageNotesController
     {
         public MainWindow Window
         {
-            get => fkt;
-            init => fkt = value;
+            get => window;
+            init => window = value;
         }
 
         public BrowserTab BeforeTab
         {
-            get => fku;
-            init => fku = value;
+            get => beforeTab;
+            init => beforeTab = value;
         }
 
         public double MarkerX
         {
-            get => fkv;
-            init => fkv = value;
+            get => markerX;
+            init => markerX = value;
         }
     }
 

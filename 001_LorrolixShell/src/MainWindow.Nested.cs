@@ -15,16 +15,16 @@ public partial class MainWindow
 
     private sealed partial record TabDropTarget
     {
-        private MainWindow fkt;
-        private BrowserTab fku;
-        private double fkv;
+        private MainWindow window;
+        private BrowserTab beforeTab;
+        private double markerX;
 
         /// <summary>A drop into window's strip before beforeTab (null: after the last tab), marked at markerX.</summary>
         public TabDropTarget(MainWindow window, BrowserTab? beforeTab, double markerX)
         {
-            fkt = window;
-            fku = beforeTab!;
-            fkv = markerX;
+            this.window = window;
+            this.beforeTab = beforeTab!;
+            this.markerX = markerX;
         }
     }
 
