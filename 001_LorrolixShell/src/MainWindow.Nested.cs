@@ -30,9 +30,9 @@ public partial class MainWindow
 
     private sealed partial class AddressFocusHandler
     {
-        private readonly MainWindow fim;
+        private readonly MainWindow owner;
 
-        public AddressFocusHandler(MainWindow owner) => fim = owner;
+        public AddressFocusHandler(MainWindow owner) => this.owner = owner;
     }
 
     /// <summary>The toolbar order and visibility edited in a tool window, saved by SaveToolbarAsync.</summary>

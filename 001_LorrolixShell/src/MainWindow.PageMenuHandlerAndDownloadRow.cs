@@ -25,10 +25,10 @@ public partial class MainWindow : Window, IPageNotesController
             // Focus leaves the page from CEF's side, so the work is queued. It acts only if this
             // browser still belongs to the active tab. Moving forward goes to the address bar,
             // moving backward to the toolbar.
-            fim.QueueUi(() =>
+            owner.QueueUi(() =>
             {
-                if (fim.activeTab?.Browser != browserControl) return;
-                if (next) fim.FocusAddressBar(); else fim.FocusToolbar();
+                if (owner.activeTab?.Browser != browserControl) return;
+                if (next) owner.FocusAddressBar(); else owner.FocusToolbar();
             });
         }
 
@@ -36,30 +36,30 @@ public partial class MainWindow : Window, IPageNotesController
 
         protected override void OnGotFocus(IWebBrowser browserControl, IBrowser browser)
         {
-            fim.QueueUi(() =>
+            owner.QueueUi(() =>
             {
                 // Focus inside a presented split tab that is not the active tab selects that tab.
-                var splitTab = fim.tabs.FirstOrDefault(candidate =>
+                var splitTab = owner.tabs.FirstOrDefault(candidate =>
                     ReferenceEquals(candidate.Browser, browserControl) && IsTabPresented(candidate) &&
-                    fim.IsCurrentBrowser(candidate, candidate.Browser));
+                    owner.IsCurrentBrowser(candidate, candidate.Browser));
                 // Only a split tab is selected by page focus. Other tabs that are not active are
                 // left as they are.
-                if (splitTab is not null && !ReferenceEquals(splitTab, fim.activeTab) && fim.IsSplitTab(splitTab))
-                    fim.SelectTab(splitTab, false);
-                var tab = fim.activeTab;
+                if (splitTab is not null && !ReferenceEquals(splitTab, owner.activeTab) && owner.IsSplitTab(splitTab))
+                    owner.SelectTab(splitTab, false);
+                var tab = owner.activeTab;
                 // Focus reported for a browser that is not the active tab's current one does not
                 // change address editing.
-                if (tab is null || !ReferenceEquals(tab.Browser, browserControl) || !fim.IsCurrentBrowser(tab, tab.Browser)) return;
+                if (tab is null || !ReferenceEquals(tab.Browser, browserControl) || !owner.IsCurrentBrowser(tab, tab.Browser)) return;
                 // Keep address editing while the window hosting the address bar holds native focus.
-                var addressSource = PresentationSource.FromVisual(fim.AddressBar) as HwndSource;
+                var addressSource = PresentationSource.FromVisual(owner.AddressBar) as HwndSource;
                 // When the address bar's own window holds native focus, the page's focus event
                 // does not end the edit in progress.
                 if (addressSource is not null && GetNativeFocus() == addressSource.Handle) return;
                 // Page focus ends address editing, cancels any address mouse gesture and closes
                 // the suggestions.
-                fim.addressEditing = false;
-                fim.addressMouseGestureActive = false;
-                fim.CloseAddressSuggestions();
+                owner.addressEditing = false;
+                owner.addressMouseGestureActive = false;
+                owner.CloseAddressSuggestions();
             });
         }
     }
