@@ -36,11 +36,11 @@ public partial class MainWindow
     }
 
     /// <summary>The toolbar order and visibility edited in a tool window, saved by SaveToolbarAsync.</summary>
-    private sealed partial class pl
+    private sealed partial class ToolbarSave
     {
         public List<string> order;
         public Dictionary<string, CheckBox> visibility;
-        public MainWindow gem;
+        public MainWindow owner;
         public StudyToolWindow view;
     }
 

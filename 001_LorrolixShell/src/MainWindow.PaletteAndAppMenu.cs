@@ -251,7 +251,7 @@ public partial class MainWindow
             ("Media preset", editor.ApplyMediaPreset), ("Study preset", editor.ApplyStudyPreset), ("Minimal preset", editor.ApplyMinimalPreset) })
             view.Body.Children.Add(view.Button(name, action));
         // A preset swaps in a new order list, so the save is built from the editor as it stands at the click.
-        view.FooterAction(view.Button("Save", () => new pl { gem = this, order = editor.order, visibility = editor.visibility, view = view }.SaveToolbarAsync()));
+        view.FooterAction(view.Button("Save", () => new ToolbarSave { owner = this, order = editor.order, visibility = editor.visibility, view = view }.SaveToolbarAsync()));
         view.Show();
     }
 

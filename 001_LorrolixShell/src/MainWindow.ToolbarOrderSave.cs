@@ -20,7 +20,7 @@ namespace Lorrolix.Shell;
 
 public partial class MainWindow : Window, IPageNotesController
 {
-    private sealed partial class pl
+    private sealed partial class ToolbarSave
     {
         /// <summary>
         /// Both lists are copied on the UI thread before the save moves to a worker thread, so
@@ -35,8 +35,8 @@ public partial class MainWindow : Window, IPageNotesController
 
             await System.Threading.Tasks.Task.Run(() =>
             {
-                gem.settings.Update("toolbarOrder", entries);
-                gem.settings.Update("toolbarHiddenItems", hide);
+                owner.settings.Update("toolbarOrder", entries);
+                owner.settings.Update("toolbarHiddenItems", hide);
             }, view.Lifetime.Token);
 
             // This status is set only after both settings writes have finished.
