@@ -45,19 +45,19 @@ public partial class MainWindow
     }
 
     /// <summary>The saved-bookmarks submenu, built on its first open.</summary>
-    private sealed partial class ur
+    private sealed partial class SavedBookmarksMenu
     {
-        public MainWindow gvg;
+        public MainWindow owner;
         public MenuItem saved;
         public bool built;
-        public Action? gvh;
+        public Action? openManager;
     }
 
     /// <summary>The bookmarks the saved menu lists: those kept outside any folder.</summary>
-    private sealed class pg
+    private sealed class OutsideFolderFilter
     {
-        internal static readonly pg fms = new();
-        internal readonly Func<BookmarkEntry, bool> fwf = bookmark => string.IsNullOrWhiteSpace(bookmark.Folder);
+        internal static readonly OutsideFolderFilter Instance = new();
+        internal readonly Func<BookmarkEntry, bool> Matches = bookmark => string.IsNullOrWhiteSpace(bookmark.Folder);
     }
 
     /// <summary>One order from the AI Hunting page, run by Run on the UI thread.</summary>

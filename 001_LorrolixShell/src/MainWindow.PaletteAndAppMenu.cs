@@ -273,7 +273,7 @@ public partial class MainWindow
     }
 
     /// <summary>The bookmarks submenu: the manager first, then up to 30 bookmarks kept outside any folder.</summary>
-    private void WorkspaceBookmarkMenu(MenuItem saved) => new ur { gvg = this, saved = saved }.BuildSavedMenu(saved, new RoutedEventArgs());
+    private void WorkspaceBookmarkMenu(MenuItem saved) => new SavedBookmarksMenu { owner = this, saved = saved }.BuildSavedMenu(saved, new RoutedEventArgs());
 
     /// <summary>Reloads every awake tab of this window, so web apps and their frames start fresh.</summary>
     private void ReloadAppsAndFrames()

@@ -16,7 +16,7 @@ namespace Lorrolix.Shell;
 
 public partial class MainWindow
 {
-    private sealed partial class ur
+    private sealed partial class SavedBookmarksMenu
 {
     internal void BuildSavedMenu(object? a, RoutedEventArgs b)
     {
@@ -25,29 +25,29 @@ public partial class MainWindow
             return;
         built = true;
         saved.Items.Clear();
-        gvg.Row(saved, "Manage bookmarks and folders",
-            "@FolderGlyph", "", gvh ?? (gvh = OpenBookmarkManager), true);
-        gvg.Separate(saved);
+        owner.Row(saved, "Manage bookmarks and folders",
+            "@FolderGlyph", "", openManager ?? (openManager = OpenBookmarkManager), true);
+        owner.Separate(saved);
         bool c = false;
         // At most 30 bookmarks are listed, in the collection's order.
         foreach (var bookmark in
-                 gvg.bookmarks.Where(pg.fms.fwf).Take(30))
+                 owner.bookmarks.Where(OutsideFolderFilter.Instance.Matches).Take(30))
         {
             c = true;
             var item = new MenuItem {
                 Header = bookmark.Title,
                 ToolTip = bookmark.Address,
-                Style = (Style)gvg.FindResource("AppMenuItemStyle"),
+                Style = (Style)owner.FindResource("AppMenuItemStyle"),
                 Icon = new Image {
-                    Source = gvg.GetBookmarkIcon(bookmark.Address),
+                    Source = owner.GetBookmarkIcon(bookmark.Address),
                     Width = 16,
                     Height = 16
                 }
             };
             item.Click += (_, _) => {
                 // The active tab is read at click time; with no active tab the click does nothing.
-                if (gvg.activeTab != null)
-                    gvg.Navigate(gvg.activeTab, bookmark.Address);
+                if (owner.activeTab != null)
+                    owner.Navigate(owner.activeTab, bookmark.Address);
             };
             saved.Items.Add(item);
         }
@@ -56,12 +56,12 @@ public partial class MainWindow
             saved.Items.Add(new MenuItem {
                 Header = "No saved bookmarks yet",
                 IsEnabled = false,
-                Style = (Style)gvg.FindResource("AppMenuItemStyle")
+                Style = (Style)owner.FindResource("AppMenuItemStyle")
             });
     }
     internal void OpenBookmarkManager()
     {
-        gvg.ShowBookmarkManager(null);
+        owner.ShowBookmarkManager(null);
     }
 }
     private sealed class ZoomMenuState
