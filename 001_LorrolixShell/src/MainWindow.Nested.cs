@@ -61,9 +61,9 @@ public partial class MainWindow
     }
 
     /// <summary>One order from the AI Hunting page, run by Run on the UI thread.</summary>
-    private sealed partial class aan
+    private sealed partial class HuntingOrder
     {
-        public MainWindow hmh;
+        public MainWindow owner;
         public BrowserTab tab;
         public ChromiumWebBrowser browser;
         public string action;

@@ -232,34 +232,34 @@ public partial class MainWindow : Window, IPageNotesController
     /// <summary>
     /// Answers one AI Hunting order from the page, in the background.
     /// </summary>
-    private sealed partial class aan
+    private sealed partial class HuntingOrder
     {
         public async void Run()
         {
             // Orders from a tab that is no longer current, a tab that is burning, or a page other
             // than the hunting page are ignored.
-            if (!hmh.IsCurrentBrowser(tab, browser) || tab.IsBurning || !MainWindow.IsHuntingPage(browser.Address)) {
+            if (!owner.IsCurrentBrowser(tab, browser) || tab.IsBurning || !MainWindow.IsHuntingPage(browser.Address)) {
                 return;
             }
             // "get" starts a new panel document: any answer still running for the old one is
             // cancelled before the new view replaces it.
             if (action == "get") {
-                if (hmh.huntingViews.Remove(tab, out MainWindow.HuntingView old)) {
+                if (owner.huntingViews.Remove(tab, out MainWindow.HuntingView old)) {
                     old.Asking?.Cancel();
                 }
-                hmh.huntingViews[tab] = new MainWindow.HuntingView(documentId);
+                owner.huntingViews[tab] = new MainWindow.HuntingView(documentId);
             }
             // Orders that carry a document id other than the current view's come from a stale page
             // and are dropped.
-            if (!hmh.huntingViews.TryGetValue(tab, out MainWindow.HuntingView view) || view.DocumentId != documentId) {
+            if (!owner.huntingViews.TryGetValue(tab, out MainWindow.HuntingView view) || view.DocumentId != documentId) {
                 return;
             }
-            if (tab.IsPrivate || hmh.clearingBrowsingData) {
-                hmh.SendHunting(tab, view, "Open AI Hunting in a normal window.", "");
+            if (tab.IsPrivate || owner.clearingBrowsingData) {
+                owner.SendHunting(tab, view, "Open AI Hunting in a normal window.", "");
                 return;
             }
             if (ProfileRules.IsOff("hunting")) {
-                hmh.SendHunting(tab, view, "AI Hunting is off in this profile.", "");
+                owner.SendHunting(tab, view, "AI Hunting is off in this profile.", "");
                 return;
             }
             // Cases that break fall through to the final SendHunting, with this error or null;
@@ -268,7 +268,7 @@ public partial class MainWindow : Window, IPageNotesController
             try {
                 switch (action) {
                 case "get":
-                    hmh.SendHunting(tab, view, null, "");
+                    owner.SendHunting(tab, view, null, "");
                     await MainWindow.Hunting.RefreshAsync(System.Threading.CancellationToken.None);
                     break;
                 case "refresh":
@@ -280,21 +280,21 @@ public partial class MainWindow : Window, IPageNotesController
                     if (value == "true" && !MainWindow.Hunting.AnyConnected) {
                         throw new System.InvalidOperationException("Connect an agent first.");
                     }
-                    hmh.settings.Update("aiHunting", value == "true");
-                    if (value == "true" && hmh.settings.Current.ToolbarHiddenItems.Contains("hunting")) {
-                        hmh.settings.Update("toolbarHiddenItems", hmh.settings.Current.ToolbarHiddenItems.Where((string item) => item != "hunting").ToArray());
+                    owner.settings.Update("aiHunting", value == "true");
+                    if (value == "true" && owner.settings.Current.ToolbarHiddenItems.Contains("hunting")) {
+                        owner.settings.Update("toolbarHiddenItems", owner.settings.Current.ToolbarHiddenItems.Where((string item) => item != "hunting").ToArray());
                     }
                     break;
                 case "use":
                     MainWindow.Hunting.SetUsed(provider, value == "true");
-                    hmh.TurnOffIfNothingConnected();
+                    owner.TurnOffIfNothingConnected();
                     break;
                 case "key.add":
                     await MainWindow.Hunting.AddKeyAsync(provider, value, System.Threading.CancellationToken.None);
                     break;
                 case "key.remove":
                     MainWindow.Hunting.RemoveKey(provider);
-                    hmh.TurnOffIfNothingConnected();
+                    owner.TurnOffIfNothingConnected();
                     break;
                 case "address":
                     await MainWindow.Hunting.SetAddressAsync(provider, address, System.Threading.CancellationToken.None);
@@ -304,7 +304,7 @@ public partial class MainWindow : Window, IPageNotesController
                     break;
                 case "custom.remove":
                     MainWindow.Hunting.RemoveCustom();
-                    hmh.TurnOffIfNothingConnected();
+                    owner.TurnOffIfNothingConnected();
                     break;
                 case "job":
                     MainWindow.Hunting.SetJob(provider, value);
@@ -356,12 +356,12 @@ public partial class MainWindow : Window, IPageNotesController
                                         answer.Append(piece);
                                     }
                                 }
-                                hmh.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", text = answer.ToString().Trim(), seconds = watch.Elapsed.TotalSeconds });
+                                owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", text = answer.ToString().Trim(), seconds = watch.Elapsed.TotalSeconds });
                             }
                             catch (System.Exception w) {
                                 // The 60-second timeout arrives as cancellation and is reported as
                                 // no answer.
-                                hmh.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", error = w is System.OperationCanceledException ? "No answer within a minute." : w.Message });
+                                owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", error = w is System.OperationCanceledException ? "No answer within a minute." : w.Message });
                             }
                         }
                         finally {
@@ -373,22 +373,22 @@ public partial class MainWindow : Window, IPageNotesController
                     return;
                 case "keypage":
                     if (provider == "altare") {
-                        hmh.AddTab("https://altare.gg/", true, false, null, false, false, false, false, false, null);
+                        owner.AddTab("https://altare.gg/", true, false, null, false, false, false, false, false, null);
                     }
                     else {
                         string x = AiHunting.KeyPage(provider);
                         if (x != null) {
-                            hmh.AddTab(x, true, false, null, false, false, false, false, false, null);
+                            owner.AddTab(x, true, false, null, false, false, false, false, false, null);
                         }
                     }
                     return;
                 case "chats":
-                    hmh.SendHuntingChats(tab, view);
+                    owner.SendHuntingChats(tab, view);
                     return;
                 case "chat.open": {
                     HuntingChat d = MainWindow.Chats.Find(page);
                     if (d != null) {
-                        hmh.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "chat", id = d.Id, title = d.Title, turns = d.Turns });
+                        owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "chat", id = d.Id, title = d.Title, turns = d.Turns });
                     }
                     return;
                 }
@@ -396,7 +396,7 @@ public partial class MainWindow : Window, IPageNotesController
                     // A null payload is treated as an empty chat.
                     HuntingChatTurn[] e = JsonSerializer.Deserialize<HuntingChatTurn[]>(data, MainWindow.BridgeJson) ?? System.Array.Empty<HuntingChatTurn>();
                     HuntingChat f = MainWindow.Chats.Save(page, e);
-                    hmh.ShowHuntingChatsEverywhere();
+                    owner.ShowHuntingChatsEverywhere();
                     // Only an unnamed chat gets a name, and only once its second turn is an
                     // assistant reply with text; naming runs without being awaited.
                     if (!f.Named) {
@@ -404,7 +404,7 @@ public partial class MainWindow : Window, IPageNotesController
                         if (y != null && y.Length >= 2) {
                             HuntingChatTurn reply = y[1];
                             if (reply != null && reply.Role == "assistant" && !string.IsNullOrEmpty(reply.Text)) {
-                                hmh.NameHuntingChatAsync(f);
+                                owner.NameHuntingChatAsync(f);
                             }
                         }
                     }
@@ -412,49 +412,49 @@ public partial class MainWindow : Window, IPageNotesController
                 }
                 case "chat.rename":
                     MainWindow.Chats.Rename(page, value);
-                    hmh.ShowHuntingChatsEverywhere();
+                    owner.ShowHuntingChatsEverywhere();
                     return;
                 case "chat.delete":
                     MainWindow.Chats.Delete(page);
-                    hmh.ShowHuntingChatsEverywhere();
+                    owner.ShowHuntingChatsEverywhere();
                     return;
                 case "chat.clear":
                     // Deletes every chat only after the person confirms.
-                    if (LorrolixMessageBox.Show(hmh, "Delete all AI Hunting chats in this profile? This cannot be undone.", "AI Hunting", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) {
+                    if (LorrolixMessageBox.Show(owner, "Delete all AI Hunting chats in this profile? This cannot be undone.", "AI Hunting", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) {
                         MainWindow.Chats.Clear();
-                        hmh.ShowHuntingChatsEverywhere();
+                        owner.ShowHuntingChatsEverywhere();
                     }
                     return;
                 case "off":
-                    hmh.settings.Update("aiHunting", false);
+                    owner.settings.Update("aiHunting", false);
                     // Checked first so "hunting" is never added to the hidden list twice.
-                    if (!hmh.settings.Current.ToolbarHiddenItems.Contains("hunting")) {
-                        hmh.settings.Update("toolbarHiddenItems", hmh.settings.Current.ToolbarHiddenItems.Append("hunting").ToArray());
+                    if (!owner.settings.Current.ToolbarHiddenItems.Contains("hunting")) {
+                        owner.settings.Update("toolbarHiddenItems", owner.settings.Current.ToolbarHiddenItems.Append("hunting").ToArray());
                     }
                     break;
                 case "settings":
-                    hmh.OpenSettingsTab("hunting");
+                    owner.OpenSettingsTab("hunting");
                     break;
                 case "close":
                     // Goes back on the active tab when possible, otherwise closes the tab; the
                     // last remaining tab is never closed but sent to its start address.
-                    if (tab == hmh.activeTab && browser.CanGoBack) {
-                        await hmh.NavigateBackAsync();
+                    if (tab == owner.activeTab && browser.CanGoBack) {
+                        await owner.NavigateBackAsync();
                     }
-                    else if (hmh.tabs.Count > 1) {
-                        hmh.CloseTab(tab);
+                    else if (owner.tabs.Count > 1) {
+                        owner.CloseTab(tab);
                     }
                     else {
-                        hmh.Navigate(tab, hmh.StartAddressFor(tab));
+                        owner.Navigate(tab, owner.StartAddressFor(tab));
                     }
                     return;
                 case "stop":
                     view.Asking?.Cancel();
-                    hmh.StopYoutube();
+                    owner.StopYoutube();
                     return;
                 case "ask":
                     view.Provider = provider;
-                    await hmh.AskHuntingAsync(tab, view, turns, page, act);
+                    await owner.AskHuntingAsync(tab, view, turns, page, act);
                     return;
                 default:
                     return;
@@ -464,7 +464,7 @@ public partial class MainWindow : Window, IPageNotesController
                 // A cancelled operation reports no error.
                 error = at is System.OperationCanceledException ? null : at.Message;
             }
-            hmh.SendHunting(tab, view, error, action);
+            owner.SendHunting(tab, view, error, action);
         }
     }
 }

@@ -460,8 +460,8 @@ public partial class MainWindow : Window, IPageNotesController
           }
           break;
         default:
-          // The panel's other orders (agents, keys, models, sets, chats by id, test, stop, ask) are run by aan.
-          new aan { hmh = this, tab = tab, browser = browser, action = action, documentId = documentId, provider = provider, value = value, page = page, act = act, data = data, address = address, model = model, turns = turns }.Run();
+          // The panel's other orders (agents, keys, models, sets, chats by id, test, stop, ask) are run by HuntingOrder.
+          new HuntingOrder { owner = this, tab = tab, browser = browser, action = action, documentId = documentId, provider = provider, value = value, page = page, act = act, data = data, address = address, model = model, turns = turns }.Run();
           break;
       }
     }, DispatcherPriority.Normal);
