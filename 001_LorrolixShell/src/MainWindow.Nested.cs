@@ -79,14 +79,14 @@ public partial class MainWindow
     }
 
     /// <summary>A message from a tab's page, read on Chromium's thread and acted on in the window.</summary>
-    private sealed class vi
+    private sealed class PageMessageContext
     {
-        public TabBrowserHooks gxt;
+        public TabBrowserHooks hooks;
         public IDictionary<string, object?> message;
         public string text;
 
         /// <summary>A number the page sent under key, or NaN when it sent none.</summary>
-        internal double gxu(string key) => message.TryGetValue(key, out var value) ? value switch
+        internal double Number(string key) => message.TryGetValue(key, out var value) ? value switch
         {
             int whole => whole,
             long wide => wide,
@@ -95,23 +95,23 @@ public partial class MainWindow
         } : double.NaN;
 
         /// <summary>Text typed into the start page's search box goes where the address bar would send it.</summary>
-        internal void gxv()
+        internal void SubmitSearchText()
         {
-            if (gxt.IsCurrent() && !gxt.tab.IsBurning && ReferenceEquals(gxt.owner.activeTab, gxt.tab))
-                gxt.owner.SubmitAddressText(text);
+            if (hooks.IsCurrent() && !hooks.tab.IsBurning && ReferenceEquals(hooks.owner.activeTab, hooks.tab))
+                hooks.owner.SubmitAddressText(text);
         }
     }
 
     /// <summary>A start or settings page that announced it is ready to be shown.</summary>
-    private sealed class vj
+    private sealed class PresentationReady
     {
-        public vi gxw;
+        public PageMessageContext context;
         public string documentId;
         public string frameAddress;
 
-        internal void gxx()
+        internal void Reveal()
         {
-            var hooks = gxw.gxt;
+            var hooks = context.hooks;
             if (hooks.IsCurrent() && !hooks.tab.IsBurning)
                 _ = hooks.owner.TryRevealBrowserAsync(hooks.tab, hooks.browser, documentId, frameAddress);
         }
@@ -121,17 +121,17 @@ public partial class MainWindow
     /// The start page's Shield button, given in page pixels: the Shield panel opens under it and
     /// goes back to its toolbar placement once closed.
     /// </summary>
-    private sealed class vk
+    private sealed class StartPageShieldButton
     {
-        public vi gxy;
+        public PageMessageContext context;
         public double left;
         public double top;
         public double width;
         public double height;
 
-        internal void gxz()
+        internal void OpenShieldPanel()
         {
-            var hooks = gxy.gxt;
+            var hooks = context.hooks;
             var owner = hooks.owner;
             if (!hooks.IsCurrent() || hooks.tab.IsBurning || !ReferenceEquals(owner.activeTab, hooks.tab)
                 || !double.IsFinite(left) || !double.IsFinite(top) || !double.IsFinite(width) || !double.IsFinite(height))

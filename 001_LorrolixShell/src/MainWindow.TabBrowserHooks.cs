@@ -495,7 +495,7 @@ public partial class MainWindow
             !message.TryGetValue("type", out var type) ||
             type is not string messageType)
             return;
-        var context = new vi { gxt = this, message = message };
+        var context = new PageMessageContext { hooks = this, message = message };
         // Dispatch order matters. The types tested before the hunting and research checks are
         // accepted from any main frame, except mods messages, which need a non-private normal
         // start page.
@@ -577,12 +577,12 @@ public partial class MainWindow
                 readyId is not string readyDocumentId ||
                 readyDocumentId.Length is < 1 or > 80)
                 return;
-            var ready = new vj {
-                gxw = context,
+            var ready = new PresentationReady {
+                context = context,
                 documentId = readyDocumentId,
                 frameAddress = frameUrl
             };
-            owner.QueueUi(ready.gxx,
+            owner.QueueUi(ready.Reveal,
                 System.Windows.Threading.DispatcherPriority.Loaded);
             return;
         }
@@ -619,18 +619,18 @@ public partial class MainWindow
                     tab, browser, messageType, message);
             else if (messageType == "lorrolix.home.shield")
             {
-                var x = context.gxu("x");
-                var y = context.gxu("y");
-                var width = context.gxu("width");
-                var height = context.gxu("height");
-                var shield = new vk {
-                    gxy = context,
+                var x = context.Number("x");
+                var y = context.Number("y");
+                var width = context.Number("width");
+                var height = context.Number("height");
+                var shield = new StartPageShieldButton {
+                    context = context,
                     height = height,
                     width = width,
                     top = y,
                     left = x
                 };
-                owner.QueueUi(shield.gxz,
+                owner.QueueUi(shield.OpenShieldPanel,
                     System.Windows.Threading.DispatcherPriority.Normal);
             }
             else if (messageType == "lorrolix.navigate" &&
@@ -638,7 +638,7 @@ public partial class MainWindow
                      nested is string text)
             {
                 context.text = text;
-                owner.QueueUi(context.gxv,
+                owner.QueueUi(context.SubmitSearchText,
                     System.Windows.Threading.DispatcherPriority.Normal);
             }
         }
