@@ -54,14 +54,14 @@ namespace Lorrolix.Shell;
 
 public partial class MainWindow
 {
-    private sealed partial class qh
+    private sealed partial class ShortcutMediaRequest
     {
-        internal void ghn()
+        internal void Handle()
         {
             // Every message is dropped without a reply unless this tab, browser and document id
             // are still the live shortcut page. A stale page therefore never reads or changes the
             // store.
-            if (!ghj.IsShortcutMediaDocument(tab, browser, documentId))
+            if (!owner.IsShortcutMediaDocument(tab, browser, documentId))
             {
                 return;
             }
@@ -70,7 +70,7 @@ public partial class MainWindow
             {
                 if (type == "lorrolix.shortcuts.read")
                 {
-                    var document = ghj.services.HomeShortcuts.Read();
+                    var document = owner.services.HomeShortcuts.Read();
                     if (document is null)
                     {
                         if (tab.IsPrivate)
@@ -92,17 +92,17 @@ public partial class MainWindow
                             }
 
                             var legacy = outcome.TryGetProperty("legacy", out var serialized) && serialized.ValueKind == JsonValueKind.String ? serialized.GetString() : null;
-                            document = ghj.services.HomeShortcuts.Migrate(legacy);
+                            document = owner.services.HomeShortcuts.Migrate(legacy);
                         }
                     }
 
-                    ghj.SendHomeShortcuts(tab, documentId, requestId, document);
+                    owner.SendHomeShortcuts(tab, documentId, requestId, document);
                 }
                 else if (type == "lorrolix.shortcuts.rendered")
                 {
                     // Rendered reports count only for the lease this tab holds for this same
                     // document. Reports from an older document or with no payload are ignored.
-                    if (json is null || !ghj.shortcutRenderLeases.TryGetValue(tab, out var rendered) || rendered.DocumentId != documentId)
+                    if (json is null || !owner.shortcutRenderLeases.TryGetValue(tab, out var rendered) || rendered.DocumentId != documentId)
                     {
                         return;
                     }
@@ -128,13 +128,13 @@ public partial class MainWindow
                 }
                 else if (type == "lorrolix.shortcuts.cancel")
                 {
-                    ghj.CancelShortcutMedia(tab);
+                    owner.CancelShortcutMedia(tab);
                 }
                 else if (type == "lorrolix.shortcuts.abort")
                 {
-                    ghj.AbortShortcutMedia(tab);
+                    owner.AbortShortcutMedia(tab);
                 }
-                else if (tab.IsPrivate || ghj.activeTab != tab || !ghj.IsActive || ghj.WindowState == System.Windows.WindowState.Minimized)
+                else if (tab.IsPrivate || owner.activeTab != tab || !owner.IsActive || owner.WindowState == System.Windows.WindowState.Minimized)
                 {
                     throw new InvalidOperationException("Homepage customization is read-only in private or inactive pages.");
                 }
@@ -144,21 +144,21 @@ public partial class MainWindow
                     // sees the same fields. When GuardModsIntent returns false, nothing is reset
                     // here.
                     var replay = new Dictionary<string, object>(message);
-                    if (!ghj.GuardModsIntent(() => ghj.ReceiveShortcutMediaMessage(tab, browser, replay), SendResetRefused))
+                    if (!owner.GuardModsIntent(() => owner.ReceiveShortcutMediaMessage(tab, browser, replay), SendResetRefused))
                     {
                         return;
                     }
                     // The user is asked to confirm only after the guard lets the request through.
                     // Anything but OK leaves the shortcuts untouched and sends no reply.
-                    if (LorrolixMessageBox.Show(ghj, "Restore the four default shortcuts? Native shortcut files are backed up when present, and imported covers stay in the library. If legacy storage was unavailable or exceeded the migration limit, recover/export it before resetting.", "Reset shortcuts", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+                    if (LorrolixMessageBox.Show(owner, "Restore the four default shortcuts? Native shortcut files are backed up when present, and imported covers stay in the library. If legacy storage was unavailable or exceeded the migration limit, recover/export it before resetting.", "Reset shortcuts", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
                     {
                         return;
                     }
 
                     // Any pending cover edit for this tab is cancelled before Reset replaces the
                     // document.
-                    ghj.CancelShortcutMedia(tab);
-                    ghj.SendHomeShortcuts(tab, documentId, requestId, ghj.services.HomeShortcuts.Reset());
+                    owner.CancelShortcutMedia(tab);
+                    owner.SendHomeShortcuts(tab, documentId, requestId, owner.services.HomeShortcuts.Reset());
                 }
                 else if (type == "lorrolix.shortcuts.folder.pin")
                 {
@@ -174,19 +174,19 @@ public partial class MainWindow
                     // opened with. A null Read() never matches, so a missing store also fails.
                     if (!pinRoot.TryGetProperty("id", out var pinnedFolder) || pinnedFolder.ValueKind != JsonValueKind.String || !pinRoot.TryGetProperty("pinned", out var pinned) ||
                         pinned.ValueKind is not (JsonValueKind.True or JsonValueKind.False) || !pinRoot.TryGetProperty("revision", out var replayRevision) || !replayRevision.TryGetInt64(out var expectedPlacementRevision) ||
-                        ghj.services.HomeShortcuts.Read()?.Revision != expectedPlacementRevision)
+                        owner.services.HomeShortcuts.Read()?.Revision != expectedPlacementRevision)
                     {
                         throw new InvalidOperationException("Folders changed. Reopen the menu and try again.");
                     }
 
                     var replay = new Dictionary<string, object>(message);
-                    if (!ghj.GuardModsIntent(() => ghj.ReceiveShortcutMediaMessage(tab, browser, replay), SendPlacementRefused))
+                    if (!owner.GuardModsIntent(() => owner.ReceiveShortcutMediaMessage(tab, browser, replay), SendPlacementRefused))
                     {
                         return;
                     }
 
-                    ghj.SetFolderSidebarPlacement(pinnedFolder.GetString()!, pinned.GetBoolean());
-                    ghj.SendHomeShortcuts(tab, documentId, requestId, ghj.services.HomeShortcuts.Read());
+                    owner.SetFolderSidebarPlacement(pinnedFolder.GetString()!, pinned.GetBoolean());
+                    owner.SendHomeShortcuts(tab, documentId, requestId, owner.services.HomeShortcuts.Read());
                 }
                 else if (type == "lorrolix.shortcuts.save" || type == "lorrolix.shortcuts.folders.save")
                 {
@@ -200,9 +200,9 @@ public partial class MainWindow
                     // Folder saves always pass through the guard. Plain saves go through it only
                     // when ShortcutStructureChanged reports a structural change; other saves skip
                     // it.
-                    if (type == "lorrolix.shortcuts.folders.save" || ghj.ShortcutStructureChanged(document))
+                    if (type == "lorrolix.shortcuts.folders.save" || owner.ShortcutStructureChanged(document))
                     {
-                        if (!ghj.GuardModsIntent(() => ghj.ReceiveShortcutMediaMessage(tab, browser, replay), SendChangesRefused))
+                        if (!owner.GuardModsIntent(() => owner.ReceiveShortcutMediaMessage(tab, browser, replay), SendChangesRefused))
                         {
                             return;
                         }
@@ -210,19 +210,19 @@ public partial class MainWindow
 
                     // The page's own revision is passed as the expected revision, so a page
                     // working from an older copy cannot overwrite newer changes.
-                    var saved = ghj.services.HomeShortcuts.Save(document, document.Revision);
+                    var saved = owner.services.HomeShortcuts.Save(document, document.Revision);
                     // The pending cover edit is cancelled only after Save returns. A failed save
                     // throws first and leaves the edit in place.
-                    ghj.CancelShortcutMedia(tab);
-                    ghj.SendHomeShortcuts(tab, documentId, requestId, saved);
+                    owner.CancelShortcutMedia(tab);
+                    owner.SendHomeShortcuts(tab, documentId, requestId, saved);
                 }
                 else if (type == "lorrolix.shortcuts.homepage.edit.open")
                 {
-                    ghj.OpenLiveModsEditor();
+                    owner.OpenLiveModsEditor();
                 }
                 else if (type == "lorrolix.shortcuts.appearance.open")
                 {
-                    ghj.OpenAppearanceEditor();
+                    owner.OpenAppearanceEditor();
                 }
                 else if (type == "lorrolix.shortcuts.folder.appearance.open")
                 {
@@ -240,18 +240,18 @@ public partial class MainWindow
                     var desiredFolderId = desiredFolder.GetString()!;
                     // The folder must still exist in the stored document, not just in the page's
                     // copy of it.
-                    if (ghj.services.HomeShortcuts.Read() is not { } currentShortcuts || !currentShortcuts.Folders.Any(folder => folder.Id == desiredFolderId))
+                    if (owner.services.HomeShortcuts.Read() is not { } currentShortcuts || !currentShortcuts.Folders.Any(folder => folder.Id == desiredFolderId))
                     {
                         throw new ArgumentException("This folder was removed. Reopen its menu.");
                     }
 
-                    ghj.OpenLiveModsEditor();
+                    owner.OpenLiveModsEditor();
                     // The editor is told to select the folder only if OpenLiveModsEditor left both
                     // an editor tab and a document. The id is JSON-serialized, so it reaches the
                     // script as a quoted, escaped string literal.
-                    if (ghj.modsEditTab is { } editTab && ghj.modsEditDocument is { } editDocument)
+                    if (owner.modsEditTab is { } editTab && owner.modsEditDocument is { } editDocument)
                     {
-                        ghj.ExecuteDashboardScript(
+                        owner.ExecuteDashboardScript(
                             editTab,
                             $"window.lorrolixModsEditor?.selectItem({JsonSerializer.Serialize(desiredFolderId)});",
                             editDocument);
@@ -259,11 +259,11 @@ public partial class MainWindow
                 }
                 else if (type == "lorrolix.shortcuts.library.manage")
                 {
-                    ghj.OpenShortcutMediaLibrary();
+                    owner.OpenShortcutMediaLibrary();
                 }
                 else if (type == "lorrolix.shortcuts.decks.open")
                 {
-                    ghj.OpenShortcutDecks();
+                    owner.OpenShortcutDecks();
                 }
                 else if (type == "lorrolix.shortcuts.pick" || type == "lorrolix.shortcuts.rebuild" || type == "lorrolix.shortcuts.reuse")
                 {
@@ -280,7 +280,7 @@ public partial class MainWindow
                         throw new InvalidOperationException("Shortcuts changed. Close this editor and reopen it to use the latest state.");
                     }
 
-                    var fresh = ghj.services.HomeShortcuts.Read();
+                    var fresh = owner.services.HomeShortcuts.Read();
                     if (fresh is null || fresh.Revision != expectedRevision)
                     {
                         throw new InvalidOperationException("Shortcuts changed. Close this editor and reopen it to use the latest state.");
@@ -307,7 +307,7 @@ public partial class MainWindow
                     string? source = null;
                     // Only one edit may run per tab. An edit from another document, or one still
                     // importing, blocks a new pick, rebuild or reuse.
-                    if (ghj.shortcutMediaEdits.TryGetValue(tab, out var current) && current is not null)
+                    if (owner.shortcutMediaEdits.TryGetValue(tab, out var current) && current is not null)
                     {
                         if (current.DocumentId != documentId || current.Busy)
                         {
@@ -329,23 +329,23 @@ public partial class MainWindow
 
                     if (type == "lorrolix.shortcuts.reuse")
                     {
-                        var dialog = new ShortcutMediaLibraryWindow(ghj, ghj.services.ShortcutMedia, ghj.services.HomeShortcuts, select: true);
+                        var dialog = new ShortcutMediaLibraryWindow(owner, owner.services.ShortcutMedia, owner.services.HomeShortcuts, select: true);
                         bool? accepted;
                         // The page is put in modal state before the dialog opens and always
                         // restored in finally, even if ShowDialog throws.
-                        ghj.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(true);", documentId);
+                        owner.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(true);", documentId);
                         try
                         {
                             accepted = dialog.ShowDialog();
                         }
                         finally
                         {
-                            ghj.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(false);", documentId);
+                            owner.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(false);", documentId);
                         }
                         // While the dialog was open, the page may have navigated or the shortcuts
                         // may have changed. In that case the chosen asset's lease is released and
                         // no reply is sent.
-                        if (!ghj.IsShortcutMediaDocument(tab, browser, documentId) || ghj.services.HomeShortcuts.Read()?.Revision != expectedRevision)
+                        if (!owner.IsShortcutMediaDocument(tab, browser, documentId) || owner.services.HomeShortcuts.Read()?.Revision != expectedRevision)
                         {
                             dialog.Selected?.Lease.Dispose();
                             return;
@@ -355,7 +355,7 @@ public partial class MainWindow
                         {
                             // The cancel reply tells the page whether a previously picked file is
                             // still available for rebuilding.
-                            ghj.SendShortcutMediaReply(tab, documentId, requestId, "canceled", null, null, current?.PickedSource is not null);
+                            owner.SendShortcutMediaReply(tab, documentId, requestId, "canceled", null, null, current?.PickedSource is not null);
                             return;
                         }
 
@@ -372,13 +372,13 @@ public partial class MainWindow
                         {
                             current.Import = null;
                         }
-                        ghj.CancelShortcutMedia(tab);
+                        owner.CancelShortcutMedia(tab);
                         var reused = new MainWindow.ShortcutMediaEdit(documentId, requestId, expectedRevision, linkId) { Import = dialog.Selected, History = retainedHistory };
                         // The import being replaced is handed to Retain on the new edit rather
                         // than dropped.
                         reused.Retain(replacedImport);
-                        ghj.shortcutMediaEdits[tab] = reused;
-                        ghj.SendShortcutMediaResult(tab, reused, "imported", null, ghj.services.ShortcutMedia.Describe(reused.Import.Asset));
+                        owner.shortcutMediaEdits[tab] = reused;
+                        owner.SendShortcutMediaResult(tab, reused, "imported", null, owner.services.ShortcutMedia.Describe(reused.Import.Asset));
                         return;
                     }
 
@@ -394,16 +394,16 @@ public partial class MainWindow
                             CheckFileExists = true,
                             Multiselect = false
                         };
-                        ghj.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(true);", documentId);
+                        owner.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(true);", documentId);
                         bool accepted;
                         try {
-                            accepted = dialog.ShowDialog(ghj) == true;
+                            accepted = dialog.ShowDialog(owner) == true;
                         } finally {
-                            ghj.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(false);", documentId);
+                            owner.ExecuteDashboardScript(tab, "window.lorrolixDashboard?.setShortcutModal(false);", documentId);
                         }
                         if (!accepted)
                         {
-                            ghj.SendShortcutMediaReply(tab, documentId, requestId, "canceled", null, null, current?.PickedSource is not null);
+                            owner.SendShortcutMediaReply(tab, documentId, requestId, "canceled", null, null, current?.PickedSource is not null);
                             return;
                         }
 
@@ -413,7 +413,7 @@ public partial class MainWindow
                     // The same staleness check runs again after the file dialog, because the page
                     // or the revision may have changed while it was open. In that case nothing is
                     // sent.
-                    if (!ghj.IsShortcutMediaDocument(tab, browser, documentId) || ghj.services.HomeShortcuts.Read()?.Revision != expectedRevision)
+                    if (!owner.IsShortcutMediaDocument(tab, browser, documentId) || owner.services.HomeShortcuts.Read()?.Revision != expectedRevision)
                     {
                         return;
                     }
@@ -431,34 +431,34 @@ public partial class MainWindow
 
                     // The old import, selected source and history move to the new edit, which is
                     // registered before the import starts.
-                    ghj.CancelShortcutMedia(tab);
+                    owner.CancelShortcutMedia(tab);
                     var edit = new MainWindow.ShortcutMediaEdit(documentId, requestId, expectedRevision, linkId) { Import = replaced, SelectedSource = current?.SelectedSource, History = history };
-                    ghj.shortcutMediaEdits[tab] = edit;
+                    owner.shortcutMediaEdits[tab] = edit;
                     edit.PickedSource = source;
                     // Busy is set before the import starts, so further pick, rebuild or reuse
                     // requests from this tab are refused until it clears. The import call is not
                     // awaited here.
                     edit.Busy = true;
-                    ghj.ImportShortcutMediaAsync(tab, browser, edit, options);
+                    owner.ImportShortcutMediaAsync(tab, browser, edit, options);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or JsonException or InvalidOperationException or NotSupportedException)
             {
-                ghj.SendShortcutMediaError(tab, documentId, requestId, ex.Message);
+                owner.SendShortcutMediaError(tab, documentId, requestId, ex.Message);
             }
         }
 
-        internal void SendResetRefused() => ghj.SendShortcutMediaError(tab, documentId, requestId, "Shortcuts were not reset. Keep editing, or retry after closing Lorrolix Mods.");
+        internal void SendResetRefused() => owner.SendShortcutMediaError(tab, documentId, requestId, "Shortcuts were not reset. Keep editing, or retry after closing Lorrolix Mods.");
 
-        internal void SendPlacementRefused() => ghj.SendShortcutMediaError(tab, documentId, requestId, "Folder placement was not saved. Finish Lorrolix Mods and retry.");
+        internal void SendPlacementRefused() => owner.SendShortcutMediaError(tab, documentId, requestId, "Folder placement was not saved. Finish Lorrolix Mods and retry.");
 
-        internal void SendChangesRefused() => ghj.SendShortcutMediaError(tab, documentId, requestId, "Shortcut or folder changes were not saved. Keep editing, or retry after closing Lorrolix Mods.");
+        internal void SendChangesRefused() => owner.SendShortcutMediaError(tab, documentId, requestId, "Shortcut or folder changes were not saved. Keep editing, or retry after closing Lorrolix Mods.");
     }
 
     private sealed class ShortcutLinkMatch
     {
         public string linkId;
-        public MainWindow.qh message;
+        public MainWindow.ShortcutMediaRequest message;
 
         /// <summary>
         /// A single id is compared against both links and folders, because a cover may target
@@ -482,7 +482,7 @@ public partial class MainWindow
         public Dictionary<string, object> replay;
         public MainWindow.ShortcutLinkMatch match;
 
-        internal void Replay() => match.message.ghj.ReceiveShortcutMediaMessage(match.message.tab, match.message.browser, replay);
+        internal void Replay() => match.message.owner.ReceiveShortcutMediaMessage(match.message.tab, match.message.browser, replay);
     }
 
     private sealed class FolderPinReplay
@@ -490,7 +490,7 @@ public partial class MainWindow
         public Dictionary<string, object> replay;
         public MainWindow.ShortcutLinkMatch match;
 
-        internal void Replay() => match.message.ghj.ReceiveShortcutMediaMessage(match.message.tab, match.message.browser, replay);
+        internal void Replay() => match.message.owner.ReceiveShortcutMediaMessage(match.message.tab, match.message.browser, replay);
     }
 
     private sealed class SaveReplay
@@ -498,7 +498,7 @@ public partial class MainWindow
         public Dictionary<string, object> replay;
         public MainWindow.ShortcutLinkMatch match;
 
-        internal void Replay() => match.message.ghj.ReceiveShortcutMediaMessage(match.message.tab, match.message.browser, replay);
+        internal void Replay() => match.message.owner.ReceiveShortcutMediaMessage(match.message.tab, match.message.browser, replay);
     }
 
     private sealed class FolderMatch

@@ -24,13 +24,13 @@ public partial class MainWindow
         if (!message.TryGetValue("type", out var type) || type is not string kind
             || !message.TryGetValue("documentId", out var document) || document is not string documentId || documentId.Length is < 1 or > 80)
             return;
-        var request = new qh
+        var request = new ShortcutMediaRequest
         {
-            ghj = this, tab = tab, browser = browser, message = message, type = kind, documentId = documentId,
+            owner = this, tab = tab, browser = browser, message = message, type = kind, documentId = documentId,
             requestId = message.TryGetValue("requestId", out var id) && id is string requestId && requestId.Length <= 80 ? requestId : "",
             json = message.TryGetValue("json", out var payload) && payload is string json && json.Length <= HomeShortcutStore.MaximumBytes ? json : null
         };
-        QueueUi(request.ghn);
+        QueueUi(request.Handle);
     }
 
     /// <summary>

@@ -17,9 +17,9 @@ namespace Lorrolix.Shell;
 
 public partial class MainWindow
 {
-    private sealed partial class qh
+    private sealed partial class ShortcutMediaRequest
     {
-        public MainWindow ghj;
+        public MainWindow owner;
 
         public BrowserTab tab;
 
