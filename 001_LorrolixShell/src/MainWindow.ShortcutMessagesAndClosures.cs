@@ -764,10 +764,10 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class rt
+    private sealed partial class TabIdentityHooks
     {
         public int detached;
-        public MainWindow gll;
+        public MainWindow owner;
         public BrowserTab tab;
         public ChromiumWebBrowser browser;
         public CancellationTokenSource? iconRequest;
@@ -779,9 +779,9 @@ public partial class MainWindow
         /// <summary>
         /// Volatile.Read is used so a detach written on another thread is seen here.
         /// </summary>
-        internal bool glm() => Volatile.Read(ref detached) == 0 && gll.IsCurrentBrowser(tab, browser);
+        internal bool IsCurrent() => Volatile.Read(ref detached) == 0 && owner.IsCurrentBrowser(tab, browser);
 
-        internal void gln()
+        internal void CancelIconRequest()
         {
             // The field is cleared before Cancel, which can run registered callbacks
             // synchronously. Re-entry then finds nothing left to cancel or dispose twice.
@@ -791,47 +791,47 @@ public partial class MainWindow
             request?.Dispose();
         }
 
-        internal void glo()
+        internal void ApplyCachedIcon()
         {
-            if (!glm())
+            if (!IsCurrent())
             {
                 return;
             }
 
             // Only the cached icon is applied here. Private tabs look it up under their
             // privateScope.
-            tab.Favicon = gll.services.Favicons.GetCached(tab.Address, tab.IsPrivate, privateScope);
+            tab.Favicon = owner.services.Favicons.GetCached(tab.Address, tab.IsPrivate, privateScope);
         }
 
-        internal void glp(object? sender, PropertyChangedEventArgs args)
+        internal void OnTabPropertyChanged(object? sender, PropertyChangedEventArgs args)
         {
             if (args.PropertyName != nameof(BrowserTab.Address))
             {
                 return;
             }
 
-            gln();
-            glo();
+            CancelIconRequest();
+            ApplyCachedIcon();
             // The music dismissal is cleared only when the browser's navigation version differs
             // from the one recorded when the music was dismissed.
-            if (gll.dismissedMusicSource == tab && gll.dismissedMusicNavigation != (browser as TabWebBrowser)?.NativeNavigationVersion)
+            if (owner.dismissedMusicSource == tab && owner.dismissedMusicNavigation != (browser as TabWebBrowser)?.NativeNavigationVersion)
             {
-                gll.dismissedMusicSource = null;
+                owner.dismissedMusicSource = null;
             }
 
-            gll.RefreshMusicWatchVisibility();
+            owner.RefreshMusicWatchVisibility();
         }
 
         /// <summary>
         /// The refresh is queued onto the UI thread rather than run on the caller's thread.
         /// </summary>
-        internal void glq() => gll.QueueUi(glo, DispatcherPriority.Normal);
+        internal void QueueCachedIcon() => owner.QueueUi(ApplyCachedIcon, DispatcherPriority.Normal);
 
-        internal void glr(bool playing) => gll.QueueUi(() =>
+        internal void OnAudioPlayingChanged(bool playing) => owner.QueueUi(() =>
         {
             // A queued report is dropped if the browser has detached or the tab's activity guard
             // was replaced after it was queued.
-            if (!glm() || tab.Activity != activity)
+            if (!IsCurrent() || tab.Activity != activity)
             {
                 return;
             }
@@ -839,16 +839,16 @@ public partial class MainWindow
             tab.IsAudioPlaying = playing;
             // When playback stops, the dismissal is cleared, so the next playback can show the
             // music control again.
-            if (!playing && gll.dismissedMusicSource == tab)
+            if (!playing && owner.dismissedMusicSource == tab)
             {
-                gll.dismissedMusicSource = null;
+                owner.dismissedMusicSource = null;
             }
 
-            gll.RefreshMusicWatchVisibility();
+            owner.RefreshMusicWatchVisibility();
             // Playback detection runs only while this window is active.
-            if (playing && gll.IsActive)
+            if (playing && owner.IsActive)
             {
-                gll.DetectMusicPlayback(gll, EventArgs.Empty);
+                owner.DetectMusicPlayback(owner, EventArgs.Empty);
             }
         }, DispatcherPriority.Normal);
     }
