@@ -43,8 +43,7 @@ public partial class MainWindow : Window, IPageNotesController
                 if (command.HasValue) {
                     // With no command the request is cancelled, which is what happens when the
                     // menu closes without a click.
-                    CefSharp.CefMenuCommand a = command.GetValueOrDefault();
-                    continueWith.Invoke(a);
+                    continueWith.Invoke(command.GetValueOrDefault());
                 }
                 else {
                     cancel.Invoke();
@@ -86,20 +85,19 @@ public partial class MainWindow : Window, IPageNotesController
                 g.Style = (System.Windows.Style)reply.owner.FindResource("AppMenuItemStyle");
                 g.Icon = reply.owner.MenuIcon(MainWindow.PageMenuIcon(d.Command, d.Label));
                 g.InputGestureText = MainWindow.PageMenuGesture(d.Command);
-                System.Windows.Controls.MenuItem f = g;
                 // A checked entry shows the check mark in place of its command icon.
                 if (d.Checked) {
-                    f.Icon = reply.owner.CheckMark();
+                    g.Icon = reply.owner.CheckMark();
                 }
                 // Submenu headers get no click handler, so only leaf items can set the picked
                 // command.
                 if (d.Type == CefSharp.MenuItemType.SubMenu) {
-                    AddItems(f, d.Children);
+                    AddItems(g, d.Children);
                 }
                 else {
                     // Copied per entry so each handler reports its own command.
                     CefSharp.CefMenuCommand command = d.Command;
-                    f.Click += (object _, System.Windows.RoutedEventArgs _) =>
+                    g.Click += (object _, System.Windows.RoutedEventArgs _) =>
                     {
                         // Set before closing, because closing raises Closed, which settles with
                         // whatever is picked at that moment.
@@ -107,7 +105,7 @@ public partial class MainWindow : Window, IPageNotesController
                         menu.IsOpen = false;
                     };
                 }
-                parent.Items.Add(f);
+                parent.Items.Add(g);
             }
         }
         public void OnClosed(object a, System.Windows.RoutedEventArgs b)
@@ -151,9 +149,7 @@ public partial class MainWindow : Window, IPageNotesController
                 e = navigation.HasValue;
             }
             else {
-                long d = c.NativeNavigationVersion;
-                System.Nullable<long> b = navigation;
-                e = d != b.GetValueOrDefault() | !b.HasValue;
+                e = c.NativeNavigationVersion != navigation;
             }
             if (e) {
                 return;
