@@ -84,11 +84,11 @@ public partial class MainWindow
 
         internal void OnDeckPicked(Object a, SelectionChangedEventArgs b)
         {
-            HomeShortcutDeck c = picker.SelectedItem as HomeShortcutDeck;
+            HomeShortcutDeck deck = picker.SelectedItem as HomeShortcutDeck;
 
-            if (c != null)
+            if (deck != null)
             {
-                name.Text = c.Name;
+                name.Text = deck.Name;
             }
         }
 

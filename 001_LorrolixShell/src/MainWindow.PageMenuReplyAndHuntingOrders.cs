@@ -49,8 +49,8 @@ public partial class MainWindow : Window, IPageNotesController
                     cancel.Invoke();
                 }
             }
-            catch (System.Exception b) {
-                CrashLog.Write("Page menu callback failed", b, null);
+            catch (System.Exception ex) {
+                CrashLog.Write("Page menu callback failed", ex, null);
             }
         }
     }
@@ -70,34 +70,34 @@ public partial class MainWindow : Window, IPageNotesController
         /// </summary>
         public void AddItems(System.Windows.Controls.ItemsControl parent, System.Collections.Generic.IReadOnlyList<MainWindow.PageMenuEntry> list)
         {
-            foreach (MainWindow.PageMenuEntry d in list) {
-                if (d.Type == CefSharp.MenuItemType.Separator) {
+            foreach (MainWindow.PageMenuEntry entry in list) {
+                if (entry.Type == CefSharp.MenuItemType.Separator) {
                     reply.owner.Separate(parent);
                     continue;
                 }
-                string e = MainWindow.PageMenuLabel(d.Label);
-                if (e.Length == 0) {
+                string label = MainWindow.PageMenuLabel(entry.Label);
+                if (label.Length == 0) {
                     continue;
                 }
-                System.Windows.Controls.MenuItem g = new System.Windows.Controls.MenuItem();
-                g.Header = e;
-                g.IsEnabled = d.Enabled;
-                g.Style = (System.Windows.Style)reply.owner.FindResource("AppMenuItemStyle");
-                g.Icon = reply.owner.MenuIcon(MainWindow.PageMenuIcon(d.Command, d.Label));
-                g.InputGestureText = MainWindow.PageMenuGesture(d.Command);
+                System.Windows.Controls.MenuItem item = new System.Windows.Controls.MenuItem();
+                item.Header = label;
+                item.IsEnabled = entry.Enabled;
+                item.Style = (System.Windows.Style)reply.owner.FindResource("AppMenuItemStyle");
+                item.Icon = reply.owner.MenuIcon(MainWindow.PageMenuIcon(entry.Command, entry.Label));
+                item.InputGestureText = MainWindow.PageMenuGesture(entry.Command);
                 // A checked entry shows the check mark in place of its command icon.
-                if (d.Checked) {
-                    g.Icon = reply.owner.CheckMark();
+                if (entry.Checked) {
+                    item.Icon = reply.owner.CheckMark();
                 }
                 // Submenu headers get no click handler, so only leaf items can set the picked
                 // command.
-                if (d.Type == CefSharp.MenuItemType.SubMenu) {
-                    AddItems(g, d.Children);
+                if (entry.Type == CefSharp.MenuItemType.SubMenu) {
+                    AddItems(item, entry.Children);
                 }
                 else {
                     // Copied per entry so each handler reports its own command.
-                    CefSharp.CefMenuCommand command = d.Command;
-                    g.Click += (object _, System.Windows.RoutedEventArgs _) =>
+                    CefSharp.CefMenuCommand command = entry.Command;
+                    item.Click += (object _, System.Windows.RoutedEventArgs _) =>
                     {
                         // Set before closing, because closing raises Closed, which settles with
                         // whatever is picked at that moment.
@@ -105,7 +105,7 @@ public partial class MainWindow : Window, IPageNotesController
                         menu.IsOpen = false;
                     };
                 }
-                parent.Items.Add(g);
+                parent.Items.Add(item);
             }
         }
         public void OnClosed(object a, System.Windows.RoutedEventArgs b)
@@ -134,41 +134,41 @@ public partial class MainWindow : Window, IPageNotesController
         /// </summary>
         public void Run()
         {
-            CefSharp.IBrowserHost a;
+            CefSharp.IBrowserHost host;
             if (owner.closed || view.IsDisposed) {
                 return;
             }
             if (System.Threading.Interlocked.Read(in owner.findEpoch) != epoch) {
                 return;
             }
-            TabWebBrowser c = view as TabWebBrowser;
-            bool e;
+            TabWebBrowser tabBrowser = view as TabWebBrowser;
+            bool stale;
             // A plain view only runs requests made without a navigation version; a TabWebBrowser
             // needs one that equals its current NativeNavigationVersion.
-            if (c == null) {
-                e = navigation.HasValue;
+            if (tabBrowser == null) {
+                stale = navigation.HasValue;
             }
             else {
-                e = c.NativeNavigationVersion != navigation;
+                stale = tabBrowser.NativeNavigationVersion != navigation;
             }
-            if (e) {
+            if (stale) {
                 return;
             }
-            a = view.GetBrowser()?.GetHost();
-            if (a == null || a.IsDisposed) {
+            host = view.GetBrowser()?.GetHost();
+            if (host == null || host.IsDisposed) {
                 return;
             }
             // Stops the previous search first, so a new query does not continue from the old one's
             // matches.
             if (reset) {
-                a.StopFinding(false);
+                host.StopFinding(false);
             }
             // Registered before Find so the results that come back are matched to this epoch and
             // navigation.
             handler.BeginRequest(epoch, navigation);
             // Searches forward unless previous is set; next continues from the current match
             // instead of starting over.
-            a.Find(query, !previous, matchCase, next);
+            host.Find(query, !previous, matchCase, next);
         }
     }
 
@@ -354,10 +354,10 @@ public partial class MainWindow : Window, IPageNotesController
                                 }
                                 owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", text = answer.ToString().Trim(), seconds = watch.Elapsed.TotalSeconds });
                             }
-                            catch (System.Exception w) {
+                            catch (System.Exception ex) {
                                 // The 60-second timeout arrives as cancellation and is reported as
                                 // no answer.
-                                owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", error = w is System.OperationCanceledException ? "No answer within a minute." : w.Message });
+                                owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "test", error = ex is System.OperationCanceledException ? "No answer within a minute." : ex.Message });
                             }
                         }
                         finally {
@@ -372,9 +372,9 @@ public partial class MainWindow : Window, IPageNotesController
                         owner.AddTab("https://altare.gg/", true, false, null, false, false, false, false, false, null);
                     }
                     else {
-                        string x = AiHunting.KeyPage(provider);
-                        if (x != null) {
-                            owner.AddTab(x, true, false, null, false, false, false, false, false, null);
+                        string keyPage = AiHunting.KeyPage(provider);
+                        if (keyPage != null) {
+                            owner.AddTab(keyPage, true, false, null, false, false, false, false, false, null);
                         }
                     }
                     return;
@@ -382,25 +382,25 @@ public partial class MainWindow : Window, IPageNotesController
                     owner.SendHuntingChats(tab, view);
                     return;
                 case "chat.open": {
-                    HuntingChat d = MainWindow.Chats.Find(page);
-                    if (d != null) {
-                        owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "chat", id = d.Id, title = d.Title, turns = d.Turns });
+                    HuntingChat chat = MainWindow.Chats.Find(page);
+                    if (chat != null) {
+                        owner.SendHuntingPayload(tab, view, new { documentId = view.DocumentId, kind = "chat", id = chat.Id, title = chat.Title, turns = chat.Turns });
                     }
                     return;
                 }
                 case "chat.save": {
                     // A null payload is treated as an empty chat.
-                    HuntingChatTurn[] e = JsonSerializer.Deserialize<HuntingChatTurn[]>(data, MainWindow.BridgeJson) ?? System.Array.Empty<HuntingChatTurn>();
-                    HuntingChat f = MainWindow.Chats.Save(page, e);
+                    HuntingChatTurn[] chatTurns = JsonSerializer.Deserialize<HuntingChatTurn[]>(data, MainWindow.BridgeJson) ?? System.Array.Empty<HuntingChatTurn>();
+                    HuntingChat chat = MainWindow.Chats.Save(page, chatTurns);
                     owner.ShowHuntingChatsEverywhere();
                     // Only an unnamed chat gets a name, and only once its second turn is an
                     // assistant reply with text; naming runs without being awaited.
-                    if (!f.Named) {
-                        HuntingChatTurn[] y = f.Turns;
-                        if (y != null && y.Length >= 2) {
-                            HuntingChatTurn reply = y[1];
+                    if (!chat.Named) {
+                        HuntingChatTurn[] storedTurns = chat.Turns;
+                        if (storedTurns != null && storedTurns.Length >= 2) {
+                            HuntingChatTurn reply = storedTurns[1];
                             if (reply != null && reply.Role == "assistant" && !string.IsNullOrEmpty(reply.Text)) {
-                                owner.NameHuntingChatAsync(f);
+                                owner.NameHuntingChatAsync(chat);
                             }
                         }
                     }
@@ -456,9 +456,9 @@ public partial class MainWindow : Window, IPageNotesController
                     return;
                 }
             }
-            catch (System.Exception at) {
+            catch (System.Exception ex) {
                 // A cancelled operation reports no error.
-                error = at is System.OperationCanceledException ? null : at.Message;
+                error = ex is System.OperationCanceledException ? null : ex.Message;
             }
             owner.SendHunting(tab, view, error, action);
         }

@@ -28,12 +28,12 @@ public partial class MainWindow
         owner.Row(saved, "Manage bookmarks and folders",
             "@FolderGlyph", "", openManager ?? (openManager = OpenBookmarkManager), true);
         owner.Separate(saved);
-        bool c = false;
+        bool listed = false;
         // At most 30 bookmarks are listed, in the collection's order.
         foreach (var bookmark in
                  owner.bookmarks.Where(OutsideFolderFilter.Instance.Matches).Take(30))
         {
-            c = true;
+            listed = true;
             var item = new MenuItem {
                 Header = bookmark.Title,
                 ToolTip = bookmark.Address,
@@ -52,7 +52,7 @@ public partial class MainWindow
             saved.Items.Add(item);
         }
         // A disabled placeholder is added only when no bookmark was listed.
-        if (!c)
+        if (!listed)
             saved.Items.Add(new MenuItem {
                 Header = "No saved bookmarks yet",
                 IsEnabled = false,
