@@ -407,7 +407,7 @@ public partial class MainWindow : Window, IPageNotesController
                 "Enable form rescue", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             var browser = tab.Browser;
             // Snapshot used to detect a navigation during the awaits below.
-            var version = ((TabWebBrowser)(object)browser).NativeNavigationVersion;
+            var version = ((TabWebBrowser)browser).NativeNavigationVersion;
             var token = Guid.NewGuid().ToString("N");
             // Returns the field id only for a focused, visible, editable textarea without
             // sensitive-looking names. The id must be unique among at most 200 textareas.
@@ -415,7 +415,7 @@ public partial class MainWindow : Window, IPageNotesController
             var response = await NativeRenderer.LorrolixEvaluateAsync(browser,
                 "(() => { const e=document.activeElement; if(!(e instanceof HTMLTextAreaElement)||!e.isConnected||!e.getClientRects().length||e.disabled||e.readOnly||e.autocomplete==='off'||/password|card|credit|cvv|otp|token|secret|ssn/i.test(e.name+' '+e.id+' '+e.autocomplete)) return null; const id=(e.id||e.name); if(!id||id.length>160||[...document.querySelectorAll('textarea')].filter(x=>(x.id||x.name)===id).length!==1||document.querySelectorAll('textarea').length>200) return null; return id; })();");
             // Give up if the page, browser or navigation changed while the script ran.
-            if (!IsCurrent(page) || !IsCurrentBrowser(tab, browser) || version != ((TabWebBrowser)(object)browser).NativeNavigationVersion ||
+            if (!IsCurrent(page) || !IsCurrentBrowser(tab, browser) || version != ((TabWebBrowser)browser).NativeNavigationVersion ||
                 response.Result is not string field) return;
             var capture = new DraftCapture(page, new DraftFieldKey(page.Address, field), token,
                 services.FormDrafts.Generation, version);
@@ -446,7 +446,7 @@ public partial class MainWindow : Window, IPageNotesController
             // A token from an earlier capture, or a navigated page, is dropped.
             if (tab.IsPrivate || !draftCaptures.TryGetValue(tab, out var capture) || capture.Token != token || !IsCurrent(capture.Page) ||
                 !IsCurrentBrowser(tab, browser)) return;
-            var documentBrowser = (TabWebBrowser)(object)browser;
+            var documentBrowser = (TabWebBrowser)browser;
             try
             {
                 // The predicate lets the store refuse the save if the capture stopped or the page
@@ -494,7 +494,7 @@ public partial class MainWindow : Window, IPageNotesController
                     string restored;
                     try
                     {
-                        checkpoint = await Task.Run(() => services.FormDrafts.BeginFieldRestore(draft.Id, draft.Key, services.Documents, page, ((TabWebBrowser)(object)browser).NativeNavigationVersion));
+                        checkpoint = await Task.Run(() => services.FormDrafts.BeginFieldRestore(draft.Id, draft.Key, services.Documents, page, ((TabWebBrowser)browser).NativeNavigationVersion));
                         // Null means the store declined this restore.
                         if (checkpoint is null) return;
                         using var uncached = await DraftVaultRuntime.OpenAsync(services.Paths.FormDraftKey, skipCache: true);

@@ -261,8 +261,8 @@ public partial class MainWindow
         {
             // The current height is read before the running animation is cleared, so a reversed
             // toggle starts from where the folder is now instead of jumping.
-            Double starting = ((FrameworkElement)viewport).ActualHeight;
-            ((UIElement)viewport).BeginAnimation(FrameworkElement.HeightProperty, null);
+            Double starting = viewport.ActualHeight;
+            viewport.BeginAnimation(FrameworkElement.HeightProperty, null);
 
             if (value)
             {
@@ -277,10 +277,10 @@ public partial class MainWindow
             header.SetExpanded(value);
             AutomationProperties.SetName(header, folderState.folder.Name);
             AutomationProperties.SetHelpText(header, value ? "Expanded saved folder" : "Collapsed saved folder");
-            ((UIElement)children).Measure(new Size((Double)220, Double.PositiveInfinity));
-            Double target = value ? ((UIElement)children).DesiredSize.Height : 0;
-            ((UIElement)viewport).Visibility = Visibility.Visible;
-            ((FrameworkElement)viewport).Height = target;
+            children.Measure(new Size(220, Double.PositiveInfinity));
+            Double target = value ? children.DesiredSize.Height : 0;
+            viewport.Visibility = Visibility.Visible;
+            viewport.Height = target;
 
             if (animate && folderState.owner.MotionEnabled)
             {
@@ -288,21 +288,21 @@ public partial class MainWindow
                 // ends, so the final height stays the target.
                 DoubleAnimation animation = new(starting, target, TimeSpan.FromMilliseconds(165));
                 animation.EasingFunction = new QuadraticEase{ EasingMode = EasingMode.EaseOut };
-                ((Timeline)animation).FillBehavior = FillBehavior.Stop;
+                animation.FillBehavior = FillBehavior.Stop;
                 animation.Completed += delegate
                 {
                     // The user may have expanded the folder again before this animation ended, so
                     // it is hidden only if it is still collapsed.
                     if (!header.Expanded)
                     {
-                        ((UIElement)viewport).Visibility = Visibility.Collapsed;
+                        viewport.Visibility = Visibility.Collapsed;
                     }
                 };
-                ((UIElement)viewport).BeginAnimation(FrameworkElement.HeightProperty, animation);
+                viewport.BeginAnimation(FrameworkElement.HeightProperty, animation);
             }
             else if (!value)
             {
-                ((UIElement)viewport).Visibility = Visibility.Collapsed;
+                viewport.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -310,7 +310,7 @@ public partial class MainWindow
         {
             if (!header.Expanded)
             {
-                ((UIElement)viewport).Visibility = Visibility.Collapsed;
+                viewport.Visibility = Visibility.Collapsed;
             }
         }
 
