@@ -593,8 +593,8 @@ public partial class MainWindow : Window, IPageNotesController
         // Windows 11 rounds the uncomposited window. Older systems ignore this.
         try
         {
-            int value = 2 /* DWMWCP_ROUND */;
-            DwmSetWindowAttribute(handle, 33 /* DWMWA_WINDOW_CORNER_PREFERENCE */, ref value, sizeof(int));
+            int value = DwmCornerRound;
+            DwmSetWindowAttribute(handle, DwmWindowCornerPreferenceAttribute, ref value, sizeof(int));
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
     }
