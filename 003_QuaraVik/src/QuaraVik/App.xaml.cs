@@ -13,7 +13,7 @@ namespace QuaraVik
 
     protected override void OnStartup( StartupEventArgs e )
     {
-      strings args = new strings { e = e };
+      StartupArgs args = new StartupArgs { e = e };
       StartScreen = arg(args, "screen") ?? "welcome";
       Strings.Use( arg(args, "lang") ?? Strings.FromWindows() );
       if ( SetupEngine.IsPackaged )
@@ -87,11 +87,11 @@ namespace QuaraVik
     }
 
     /* A value supplied as "-name=value" or "/name=value", whichever came last. */
-    struct strings { public StartupEventArgs e; }
+    struct StartupArgs { public StartupEventArgs e; }
     /// <summary>
     /// Splits at the first '=' only, so values may contain '='; arguments without '=' never match.
     /// </summary>
-    static string arg( strings a, string name ) => a.e.Args
+    static string arg( StartupArgs a, string name ) => a.e.Args
       .Select( b => b.Split(new[]{'='}, 2) )
       .Where( p => p.Length == 2 && p[0].TrimStart('-', '/').Equals(name, StringComparison.OrdinalIgnoreCase) )
       .Select( p => p[1] ).LastOrDefault();
