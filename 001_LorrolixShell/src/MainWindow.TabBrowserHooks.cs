@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CefSharp;
 using CefSharp.Wpf.HwndHost;
-using UiTextResolver = Lorrolix.Shell.UiText;
 
 namespace Lorrolix.Shell;
 
@@ -391,7 +390,7 @@ public partial class MainWindow
         if (e.Frame.IsMain && e.Frame.IsValid &&
             IsLorrolixPage(loadedAddress) && LanguageWasUsed)
             e.Frame.ExecuteJavaScriptAsync(
-                UiTextResolver.PageScript(), "about:blank");
+                UiText.PageScript(), "about:blank");
         // This if covers only the QueueUi call below; the dashboard block further down has its own
         // IsMain check.
         if (e.Frame.IsMain)

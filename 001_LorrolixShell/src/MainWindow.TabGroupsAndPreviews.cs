@@ -17,8 +17,6 @@ using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Point = System.Windows.Point;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using ToolTip = System.Windows.Controls.ToolTip;
-using BrowserTextBox = System.Windows.Controls.TextBox;
-using BrowserThickness = System.Windows.Thickness;
 using CaptureScreenshotFormat = CefSharp.DevTools.Page.CaptureScreenshotFormat;
 
 namespace Lorrolix.Shell;
@@ -187,11 +185,11 @@ public partial class MainWindow : IPageNotesController
             return;
         var panel = new StackPanel();
         panel.Children.Add(FlyoutText(group is null ? "Name this tab group" : "Rename group", true));
-        var field = new BrowserTextBox { Text = group?.Name ?? "", MaxLength = 40, Style = (Style)FindResource("FlyoutInput") };
+        var field = new TextBox { Text = group?.Name ?? "", MaxLength = 40, Style = (Style)FindResource("FlyoutInput") };
         AutomationProperties.SetName(field, "Tab group name");
         panel.Children.Add(field);
         var error = FlyoutText("", false);
-        error.Margin = new BrowserThickness(0, 8, 0, 0);
+        error.Margin = new Thickness(0, 8, 0, 0);
         error.Visibility = Visibility.Collapsed;
         panel.Children.Add(error);
         field.TextChanged += (_, _) => error.Visibility = Visibility.Collapsed;
@@ -209,7 +207,7 @@ public partial class MainWindow : IPageNotesController
             RefreshTabGroupStrip();
             SaveSessionSnapshot();
         });
-        save.Style = (Style)FindResource("FlyoutPrimaryButton"); save.Width = double.NaN; save.MinWidth = 90; save.IsDefault = true; save.HorizontalAlignment = HorizontalAlignment.Right; save.Margin = new BrowserThickness(0, 10, 0, 0);
+        save.Style = (Style)FindResource("FlyoutPrimaryButton"); save.Width = double.NaN; save.MinWidth = 90; save.IsDefault = true; save.HorizontalAlignment = HorizontalAlignment.Right; save.Margin = new Thickness(0, 10, 0, 0);
         panel.Children.Add(save);
         var popup = CreateShellFlyout(anchor, panel, 260);
         activeToolbarPopup = popup;

@@ -17,9 +17,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Lorrolix.Shell;
 using Brushes = System.Windows.Media.Brushes;
-using Geo = System.Windows.Media.Geometry;
 using Path = System.Windows.Shapes.Path;
-using UColor = System.Windows.Media.Color;
 
 namespace NorraRia
 {
@@ -61,37 +59,37 @@ namespace NorraRia
         };
 
         // The hunter's head and body.
-        private static readonly Geo HunterBodyShape = Geo.Parse(
+        private static readonly Geometry HunterBodyShape = Geometry.Parse(
             "M20,7 A4,4 0 1 0 28,7 A4,4 0 1 0 20,7 Z M18,12 L30,12 L24,21 Z M24,21 L19,29 L29,29 Z");
 
         // Limbs alone, in four running poses.
-        private static readonly Geo[] HunterRun =
+        private static readonly Geometry[] HunterRun =
         {
-            Geo.Parse("M20,14 L13,20 M28,14 L35,13 M12,20 L46,8 M21,29 L15,37 L9,44 M27,29 L33,36 L40,37"),
-            Geo.Parse("M20,14 L14,21 M28,14 L35,14 M12,21 L46,10 M22,29 L21,37 L18,46 M26,29 L28,37 L31,46"),
-            Geo.Parse("M20,14 L13,20 M28,14 L35,13 M12,20 L46,8 M21,29 L17,37 L12,39 M27,29 L31,38 L35,46"),
-            Geo.Parse("M20,14 L14,21 M28,14 L35,14 M12,21 L46,10 M22,29 L21,37 L18,46 M26,29 L28,37 L31,46"),
+            Geometry.Parse("M20,14 L13,20 M28,14 L35,13 M12,20 L46,8 M21,29 L15,37 L9,44 M27,29 L33,36 L40,37"),
+            Geometry.Parse("M20,14 L14,21 M28,14 L35,14 M12,21 L46,10 M22,29 L21,37 L18,46 M26,29 L28,37 L31,46"),
+            Geometry.Parse("M20,14 L13,20 M28,14 L35,13 M12,20 L46,8 M21,29 L17,37 L12,39 M27,29 L31,38 L35,46"),
+            Geometry.Parse("M20,14 L14,21 M28,14 L35,14 M12,21 L46,10 M22,29 L21,37 L18,46 M26,29 L28,37 L31,46"),
         };
 
         private static readonly double[] HunterLift = { 3.5, 0, 3.5, 0 };
 
         // Arms up with the spear raised, for the finish.
-        private static readonly Geo HunterCheer = Geo.Parse(
+        private static readonly Geometry HunterCheer = Geometry.Parse(
             "M20,13 L14,3 M28,13 L34,3 M34,3 L36,-16 M21,29 L17,46 M27,29 L31,46");
 
         // The deer's body and head.
-        private static readonly Geo DeerBodyShape = Geo.Parse(
+        private static readonly Geometry DeerBodyShape = Geometry.Parse(
             "M9,19 C11,13 20,12 28,13 C32,13 35,14 36,16 C35,21 30,22 24,22 C18,22 12,23 9,19 Z " +
             "M33,15 C35,11 37,8 39,6 L44,7.5 C45,8 44.5,9 43.5,9 L41,10 C39,13 38,16 36,19 Z " +
             "M39,6.5 L37.5,3 L40.8,5.3 Z");
 
         // Antlers, tail and legs in four gallop poses.
-        private static readonly Geo[] DeerGallop =
+        private static readonly Geometry[] DeerGallop =
         {
-            Geo.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L38,26 L44,28 M31,21 L35,28 L40,31 M13,20 L7,26 L1,27 M15,21 L10,28 L5,31"),
-            Geo.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L34,28 L31,34 M31,21 L31,29 L29,35 M13,20 L15,28 L18,34 M15,21 L17,29 L20,35"),
-            Geo.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L35,29 L36,38 M31,21 L32,30 L33,38 M13,20 L10,27 L6,31 M15,21 L12,28 L9,33"),
-            Geo.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L37,27 L41,32 M31,21 L34,28 L37,33 M13,20 L12,29 L11,38 M15,21 L15,30 L16,38"),
+            Geometry.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L38,26 L44,28 M31,21 L35,28 L40,31 M13,20 L7,26 L1,27 M15,21 L10,28 L5,31"),
+            Geometry.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L34,28 L31,34 M31,21 L31,29 L29,35 M13,20 L15,28 L18,34 M15,21 L17,29 L20,35"),
+            Geometry.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L35,29 L36,38 M31,21 L32,30 L33,38 M13,20 L10,27 L6,31 M15,21 L12,28 L9,33"),
+            Geometry.Parse("M39.5,6 C38.5,3 37,1 35,0 M38.2,3 L35.5,3.6 M40.8,5.6 C42,3 43.5,1 45.5,0.3 M42.4,3 L45,3.6 M9.5,17 L6,14 M33,20 L37,27 L41,32 M31,21 L34,28 L37,33 M13,20 L12,29 L11,38 M15,21 L15,30 L16,38"),
         };
 
         // How far each gallop pose lifts the body.
@@ -343,7 +341,7 @@ namespace NorraRia
             {
                 Width = 6,
                 Height = 4,
-                Fill = new SolidColorBrush(UColor.FromArgb(112, 239, 233, 222)),
+                Fill = new SolidColorBrush(Color.FromArgb(112, 239, 233, 222)),
                 RenderTransformOrigin = new Point(0.5, 0.5),
                 Tag = strength,
             };
@@ -754,7 +752,7 @@ namespace NorraRia
                     dot.Children.Add(new Ellipse { Fill = (Brush)FindResource("Text") });
                     dot.Children.Add(new Path
                     {
-                        Data = Geo.Parse("M1,4 L3.6,6.6 L8.5,1.5"), Stroke = Brushes.Black, StrokeThickness = 1.6,
+                        Data = Geometry.Parse("M1,4 L3.6,6.6 L8.5,1.5"), Stroke = Brushes.Black, StrokeThickness = 1.6,
                         Width = 9.5, Height = 8, HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center, StrokeStartLineCap = PenLineCap.Round,
                         StrokeEndLineCap = PenLineCap.Round,
