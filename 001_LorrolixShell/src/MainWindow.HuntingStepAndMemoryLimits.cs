@@ -26,7 +26,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using static Lorrolix.Shell.NativeRenderer;
 using Clipboard = System.Windows.Clipboard;
-using WIN = System.Windows.Input;
 
 #nullable enable
 

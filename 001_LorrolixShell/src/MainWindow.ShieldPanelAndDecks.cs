@@ -17,7 +17,6 @@ using CefSharp;
 using CefSharp.Handler;
 using CefSharp.Wpf;
 using Microsoft.Win32;
-using PointColor = System.Windows.Media.Color;
 
 namespace Lorrolix.Shell
 {

@@ -45,7 +45,6 @@ using FontFamily = System.Windows.Media.FontFamily;
 using File = System.IO.File;
 using Size = System.Windows.Size;
 using BrowserWindow = Lorrolix.Shell.BrowserExperience.BrowserWindow;
-using DevToolsTabInfo = CefSharp.DevTools.Target.TargetInfo;
 using System.Windows.Shell;
 using WpfPoint = System.Windows.Point;
 using WpfCursors = System.Windows.Input.Cursors;

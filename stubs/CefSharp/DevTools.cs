@@ -269,8 +269,3 @@ namespace CefSharp.DevTools.Input
 {
     internal static class NamespaceAnchor { }
 }
-
-namespace CefSharp.DevTools.Target
-{
-    public class TargetInfo { }
-}
