@@ -430,7 +430,7 @@ public partial class MainWindow : Window, IPageNotesController
         // The navigation version is read on the UI thread before the worker runs. The check passed
         // to Save compares against it later.
         long? version = sourceBrowser?.NativeNavigationVersion;
-        var saved2 = await Task.Run(() => services.PageAnnotations.Save(annotation, generation,
+        var stored = await Task.Run(() => services.PageAnnotations.Save(annotation, generation,
             () => !cancellationToken.IsCancellationRequested && (capturedPage is null ||
                 version is long value && sourceBrowser?.NativeNavigationVersion == value &&
                 services.Documents.IsCurrent(capturedPage, value)), capturedPage is null), cancellationToken);
@@ -440,7 +440,7 @@ public partial class MainWindow : Window, IPageNotesController
             generation != services.PageAnnotations.ClearGeneration ||
             (capturedPage is not null && !IsCurrent(capturedPage)))
             throw new InvalidOperationException("The page changed while saving. The library may contain the saved note; your draft has been kept.");
-        return saved2;
+        return stored;
     }
 
     /// <summary>
