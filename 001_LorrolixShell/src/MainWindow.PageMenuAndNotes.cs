@@ -398,7 +398,7 @@ public partial class MainWindow : Window, IPageNotesController
         {
             // Temporary notes are capped at 2000. Replacing an existing id is still allowed at the
             // cap.
-            if (temporaryPageNotes.Count >= 2000 &&
+            if (temporaryPageNotes.Count >= PageAnnotationStore.MaximumRecords &&
                 temporaryPageNotes.All(item => item.Id != annotation.Id))
                 throw new InvalidOperationException("Temporary notes are full. Delete a note first.");
             var saved = annotation with { ModifiedAt = DateTimeOffset.UtcNow };
@@ -410,7 +410,7 @@ public partial class MainWindow : Window, IPageNotesController
                 PageAnnotationStore.Validate(saved);
                 // The limit is 16,777,216 bytes of serialized JSON for all temporary notes
                 // together.
-                if (JsonSerializer.SerializeToUtf8Bytes(candidate).Length > 16 * 1024 * 1024)
+                if (JsonSerializer.SerializeToUtf8Bytes(candidate).Length > PageAnnotationStore.MaximumBytes)
                     throw new InvalidOperationException("Temporary page notes would exceed 16 MiB. Shorten or delete notes first.");
             }, cancellationToken);
             // State can change during the await, so every check is repeated. The list is only
