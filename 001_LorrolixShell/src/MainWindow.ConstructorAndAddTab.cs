@@ -40,7 +40,7 @@ public partial class MainWindow
         {
             // Private and unusable tabs are excluded, as is every tab past the 100th capture. Each
             // exclusion is counted for the summary.
-            if (tab.IsPrivate || !CanUseWorkspaceTab(tab) || captured.Count >= 100) { excluded++; continue; }
+            if (tab.IsPrivate || !CanUseWorkspaceTab(tab) || captured.Count >= WorkspaceStore.MaximumTabs) { excluded++; continue; }
             if (!WorkspaceStore.TryNormalizeAddress(RecoveryAddress(tab), out var normalized)) { excluded++; continue; }
             // This maps each tab to its position in the saved list, not in tabs. Active and split
             // indexes therefore stay valid after earlier tabs are excluded.

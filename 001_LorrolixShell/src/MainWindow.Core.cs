@@ -524,7 +524,7 @@ public partial class MainWindow : Window
             StringComparer.Ordinal);
         // At most the first 100 exported tabs are examined. Addresses that fail normalization are
         // dropped after that cut, so fewer than 100 entries can result.
-        var entries = ExportSessionTabs().Take(100)
+        var entries = ExportSessionTabs().Take(SessionSnapshotStore.MaximumTabs)
             .Where(saved => SessionSnapshotStore.TryNormalizeAddress(saved.Address,
                 out _))
             .Select(saved => new RecoveryTabSnapshot(

@@ -191,7 +191,7 @@ public partial class MainWindow : Window, IPageNotesController
                 // 100-tab limit counts only accepted tabs. Later eligible tabs are counted under
                 // that limit reason.
                 if (!StudySessionStore.TryNormalizeAddress(rawAddress, out var address, out var rejection)) reason = rejection.ToLowerInvariant();
-                else if (result.Count >= 100) reason = "tabs beyond the 100-tab limit";
+                else if (result.Count >= StudySessionStore.MaximumTabs) reason = "tabs beyond the 100-tab limit";
                 else
                 {
                     // Control characters are stripped and titles are capped at 512 characters. An
