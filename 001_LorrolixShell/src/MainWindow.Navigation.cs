@@ -38,7 +38,7 @@ public partial class MainWindow
         return true;
     }
 
-#if NAVIGATION_ATTACH_DUPLICATE // duplicate of TabBrowserHooks (MainWindow.TabBrowserHooks.cs), which AttachBrowser in MainWindow.Methods.B.cs wires
+#if NAVIGATION_ATTACH_DUPLICATE // duplicate of TabBrowserHooks (MainWindow.TabBrowserHooks.cs), which AttachBrowser in MainWindow.AttachBrowserAndMenuActions.cs wires
     private void AttachBrowser(BrowserTab tab, ChromiumWebBrowser browser)
     {
         browser.MenuHandler = new PageContextMenuHandler(this, tab, OpenInspector, OpenWebsitePanel);
