@@ -387,14 +387,14 @@ public partial class MainWindow
             sidePeek.MouseLeave += (_, _) =>
             {
                 var hide = new SidePeekHide { revision = sidePeekRevision, owner = this };
-                var delay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(sidePeek?.Tag is true ? 0 : 350) };
+                var delay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(sidePeekPreview ? 0 : 350) };
                 delay.Tick += (_, _) => { delay.Stop(); hide.OnHideElapsed(delay, EventArgs.Empty); };
                 delay.Start();
             };
         }
         sidePeekRevision++;
         // The handler above is made once, so each opening records whether it is Settings' preview.
-        sidePeek.Tag = preview;
+        sidePeekPreview = preview;
         sidePeekPins!.Children.Clear();
         sidePeekList!.Children.Clear();
         foreach (var tab in tabs.Where(CanUseWorkspaceTab))

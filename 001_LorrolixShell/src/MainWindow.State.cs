@@ -319,6 +319,8 @@ public partial class MainWindow
     private StackPanel? sidePeekList;
     private StackPanel? sidePeekPins;
     private int sidePeekRevision;
+    // Whether the side peek's current opening is Settings' preview, which hides as soon as the pointer leaves.
+    private bool sidePeekPreview;
     private readonly Dictionary<BrowserTab, HomepageSuggestionRequest> homepageSuggestionRequests = new();
 
     // Lorrolix Mods editing.
