@@ -391,9 +391,10 @@ internal sealed class ReleaseFeedClient : IReleaseFeedClient
 
     /// <summary>
     /// Returns null only when no file exists. A file that is present but too large, malformed,
-    /// stale-dated or recorded for another endpoint throws. It never modifies the file.
+    /// stale-dated or recorded for another endpoint throws; a null endpoint takes the one the file
+    /// records, which must be a canonical absolute address. It never modifies the file.
     /// </summary>
-    private ReleaseFeedCache? ReadCache(Uri endpoint)
+    private ReleaseFeedCache? ReadCache(Uri? endpoint)
     {
         ProfilePaths.AssertNoLinks(cachePath);
         if (!File.Exists(cachePath))
@@ -413,7 +414,9 @@ internal sealed class ReleaseFeedClient : IReleaseFeedClient
             throw new InvalidDataException("Empty release metadata cache.");
         // The endpoint must match exactly, so saved data from another feed is never shown.
         if (cache.SchemaVersion != 1 ||
-            cache.Endpoint != endpoint.AbsoluteUri ||
+            (endpoint is null
+                ? !Uri.TryCreate(cache.Endpoint, UriKind.Absolute, out Uri? own) || cache.Endpoint != own.AbsoluteUri
+                : cache.Endpoint != endpoint.AbsoluteUri) ||
             cache.CheckedUtc > DateTimeOffset.UtcNow.AddDays(1) ||
             cache.CheckedUtc <
                 new DateTimeOffset(2020, 1, 1, 0, 0, 0, TimeSpan.Zero))
@@ -476,20 +479,9 @@ internal sealed class ReleaseFeedClient : IReleaseFeedClient
                 {
                     // An existing cache that no longer reads back is copied aside once before it
                     // is overwritten, so the damaged file is preserved.
-                    try
-                    {
-                        string? stored;
-                        using (FileStream existing = new FileStream(
-                            cachePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-                        {
-                            stored = existing.Length > MaximumCacheBytes
-                                ? null
-                                : JsonSerializer.Deserialize<ReleaseFeedCache>(
-                                    existing, Json)?.Endpoint;
-                        }
-                        _ = ReadCache(Uri.TryCreate(stored, UriKind.Absolute,
-                            out Uri? storedUri) ? storedUri : new Uri(cache.Endpoint));
-                    }
+                    // It is read against the endpoint it was saved for, so a valid cache of an earlier
+                    // endpoint is not taken for damaged.
+                    try { _ = ReadCache(null); }
                     catch (Exception error) when (IsReadFailure(error))
                     {
                         string quarantine = ProfilePaths.FilePath(
