@@ -14,6 +14,9 @@ namespace Lorrolix.Shell;
 
 public partial class MainWindow : Window, IPageNotesController
 {
+    /// <summary>The page-side refusal of a typing step into a password, card-number or code field, on the element e.</summary>
+    const string HuntingTypeRefusal = "if (/^(password|file|hidden)$/i.test(e.type || '') || /cc-|password|one-time/i.test(e.autocomplete || '') || /card.?number|cvv|cvc|iban|passport|ssn|\\bpin\\b|otp/i.test((e.name || '') + ' ' + (e.id || ''))) return 'refused: Lorrolix never lets an agent fill passwords, card numbers or codes';";
+
     /// <summary>
     /// The hunting agent's browser-using loop: read the page, ask the model whether to follow,
     /// do what it answered, repeat, and finally give the answer.
@@ -235,7 +238,7 @@ public partial class MainWindow : Window, IPageNotesController
                 // id. The text goes through JsonSerializer so quotes and newlines form a valid
                 // JavaScript string. Input and change events bubble so page listeners see the new
                 // value.
-                var script = "const e = document.querySelector('[data-lorrolix-hunt=\"" + step.Id + "\"]'); if (!e) return 'gone'; if (/^(password|file|hidden)$/i.test(e.type || '') || /cc-|password|one-time/i.test(e.autocomplete || '') || /card.?number|cvv|cvc|iban|passport|ssn|\\bpin\\b|otp/i.test((e.name || '') + ' ' + (e.id || ''))) return 'refused: Lorrolix never lets an agent fill passwords, card numbers or codes'; e.focus(); e.value = " + JsonSerializer.Serialize(step.Text) + "; e.dispatchEvent(new Event('input', { bubbles: true })); e.dispatchEvent(new Event('change', { bubbles: true })); return 'typed';";
+                var script = "const e = document.querySelector('[data-lorrolix-hunt=\"" + step.Id + "\"]'); if (!e) return 'gone'; " + HuntingTypeRefusal + " e.focus(); e.value = " + JsonSerializer.Serialize(step.Text) + "; e.dispatchEvent(new Event('input', { bubbles: true })); e.dispatchEvent(new Event('change', { bubbles: true })); return 'typed';";
                 var typed = await NativeRenderer.LorrolixEvaluateAsync(source.Browser, script, TimeSpan.FromSeconds(6));
                 // A password, card-number or code field refuses in the page, as RunHuntingStep's first copy did, and says so.
                 if (typed is { Success: true, Result: string refused } && refused.StartsWith("refused", StringComparison.Ordinal)) return (refused, null);

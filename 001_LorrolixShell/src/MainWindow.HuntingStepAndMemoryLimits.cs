@@ -183,7 +183,7 @@ public partial class MainWindow : Window, IPageNotesController
         // the recorded type alone would miss. The value goes through the prototype's setter, and
         // then input and change fire so page scripts see the edit.
         string command = step.Action switch {
-            "type" => "if (/^(password|file|hidden)$/i.test(e.type || '') || /cc-|password|one-time/i.test(e.autocomplete || '') || /card.?number|cvv|cvc|iban|passport|ssn|\\bpin\\b|otp/i.test((e.name || '') + ' ' + (e.id || ''))) return 'refused: Lorrolix never lets an agent fill passwords, card numbers or codes';"
+            "type" => HuntingTypeRefusal
                 + " const v = " + JsonSerializer.Serialize(step.Text) + "; e.focus();"
                 + " if (e.isContentEditable) { document.execCommand('selectAll'); document.execCommand('insertText', false, v); }"
                 + " else if (e.tagName === 'SELECT') { const o = [...e.options].find(o => o.text.trim() === v || o.value === v); if (!o) return 'there is no such choice'; e.value = o.value; }"
