@@ -404,6 +404,8 @@ public partial class MainWindow : IPageNotesController
             WatchRecord? removed = null;
             var undoTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
             Button? undoRemove = null;
+            // The latest Refresh's text controls, so a check writes its result where it is shown.
+            TextBox? newText = null; TextBlock? detail = null;
             void Label(string text) => view.Body.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
             async Task Refresh()
             { records = await Task.Run(() => services.Watches.List()); var selected = list.SelectedIndex;
@@ -412,8 +414,8 @@ public partial class MainWindow : IPageNotesController
                 Label("Region text");
                 var oldText = new TextBox { MaxLength = 4000, IsReadOnly = true }; view.Body.Children.Add(oldText);
                 Label("Current checked text");
-                var newText = new TextBox { MaxLength = 4000, IsReadOnly = true }; view.Body.Children.Add(newText);
-                var detail = new TextBlock { TextWrapping = TextWrapping.Wrap }; view.Body.Children.Add(detail);
+                newText = new TextBox { MaxLength = 4000, IsReadOnly = true }; view.Body.Children.Add(newText);
+                detail = new TextBlock { TextWrapping = TextWrapping.Wrap }; view.Body.Children.Add(detail);
                 bool refreshing = list.SelectedIndex >= 0 && records.Length > list.SelectedIndex; if (refreshing)
                 { var r = records[list.SelectedIndex]; oldText.Text = r.Baseline; newText.Text = r.Candidate ?? ""; detail.Text = "Lorrolix can open this saved page in a reset disposable session and require a fresh gesture. It never signs in for you, sends cookies, or accepts confirmations there. If that check needs login, Needs sign-in, or fails, this baseline is never replaced."; }
                 var check = view.Button("Check now", async () => {
@@ -422,7 +424,7 @@ public partial class MainWindow : IPageNotesController
                     var updated = await Task.Run(() => services.Watches.Get(rec.Id));
                     if (!view.RecordStillSelected(records, list, rec, updated))
                     { if (!view.Retired) view.Status.Text = updated.Status == WatchStatus.Changed ? "Changed. Select that watch again to review it." : "Status refreshed. Select that watch again."; await Refresh(); return; }
-                    await Refresh(); detail.Text = "Status: " + WatchStatusText(updated.Status) + ". " + updated.Detail; if (updated.Status == WatchStatus.Changed) newText.Text = updated.Candidate ?? ""; if (!view.Retired) view.Status.Text = "Checked"; });
+                    await Refresh(); detail!.Text = "Status: " + WatchStatusText(updated.Status) + ". " + updated.Detail; if (updated.Status == WatchStatus.Changed) newText!.Text = updated.Candidate ?? ""; if (!view.Retired) view.Status.Text = "Checked"; });
                 view.Body.Children.Add(check);
                 var edit = view.Button("Edit name, address or interval", () => {
                     var rec = view.BoundRecord(records, list); if (rec == null) return Task.CompletedTask;
